@@ -1,0 +1,8 @@
+using Nop.Web.Framework.Models;
+
+namespace MelveVo.Plugin.Misc.FortnoxIntegration.Models
+{
+    public record FortnoxTaxMappingSearchModel : BaseSearchModel
+    {
+    }
+}
