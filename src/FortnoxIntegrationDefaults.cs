@@ -19,19 +19,21 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration
         public const string TaskName = "Fortnox (export orders)";
 
         /// <summary>
-        /// The base URL of the Fortnox REST API (v3)
+        /// The base URL of the Fortnox REST API (v3); the host's configuration ("Fortnox:ApiUrl") overrides it
         /// </summary>
-        public const string ApiBaseUrl = "https://api.fortnox.se/3/";
+        public static string ApiBaseUrl { get; set; } = "https://api.fortnox.se/3/";
 
         /// <summary>
-        /// The Fortnox OAuth 2.0 authorization endpoint (Authorization Code flow)
+        /// The Fortnox OAuth 2.0 authorization endpoint (Authorization Code flow); the host's configuration
+        /// ("Fortnox:AuthorizeUrl") overrides it
         /// </summary>
-        public const string AuthorizeUrl = "https://apps.fortnox.se/oauth-v1/auth";
+        public static string AuthorizeUrl { get; set; } = "https://apps.fortnox.se/oauth-v1/auth";
 
         /// <summary>
-        /// The Fortnox OAuth 2.0 token endpoint: authorization code exchange and refresh token grant
+        /// The Fortnox OAuth 2.0 token endpoint: authorization code exchange and refresh token grant; the host's
+        /// configuration ("Fortnox:TokenUrl") overrides it
         /// </summary>
-        public const string TokenUrl = "https://apps.fortnox.se/oauth-v1/token";
+        public static string TokenUrl { get; set; } = "https://apps.fortnox.se/oauth-v1/token";
 
         /// <summary>
         /// The web application to which the user must log in to authorize third party clients
@@ -159,9 +161,20 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration
         public const string VatTypeExport = "EXPORT";
 
         /// <summary>
+        /// A VAT-free treatment: Fortnox has no such VAT type, so it is not one of <see cref="VatTypes"/>
+        /// </summary>
+        public const string VatTypeVatFree = "VATFREE";
+
+        /// <summary>
         /// The country code of Sweden (domestic invoices; used for the VAT treatment decision)
         /// </summary>
         public const string SwedenCountryCode = "SE";
+
+        /// <summary>
+        /// The document language codes of Fortnox (Language: SV, EN); the Swedish one is also the prefix of Swedish cultures
+        /// </summary>
+        public const string SwedishCode = "SV";
+        public const string EnglishCode = "EN";
 
         /// <summary>
         /// The number of days a document is kept in the local queue and retried
@@ -337,5 +350,114 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration
             "AT", "BE", "BG", "CY", "CZ", "DE", "DK", "EE", "ES", "FI", "FR", "GR", "HR", "HU", "IE",
             "IT", "LT", "LU", "LV", "MT", "NL", "PL", "PT", "RO", "SI", "SK"
         };
+
+        /// <summary>
+        /// The Fortnox date format and the format of the "lastmodified" filter (Swedish local time)
+        /// </summary>
+        public const string DateFormat = "yyyy-MM-dd";
+        public const string TimestampFormat = "yyyy-MM-dd HH:mm";
+
+        /// <summary>
+        /// The content types asked for when downloading a PDF document: the preferred one, then the classic one after HTTP 406
+        /// </summary>
+        public const string PdfContentTypeV2 = "application/pdf";
+        public const string PdfContentType = "application/octet-stream";
+
+        /// <summary>
+        /// The hints appended to authorization errors
+        /// </summary>
+        public const string ReauthorizeHint = " Authorize the integration again in the plugin settings.";
+        public const string AuthorizationScopeHint = " Check the scopes of the Fortnox app and the Fortnox user's permissions, then authorize the integration again.";
+
+        /// <summary>
+        /// The Fortnox API resources (paths relative to <see cref="ApiBaseUrl"/>) and the roots of their JSON envelopes
+        /// </summary>
+        public const string CompanyInformationPath = "companyinformation";
+        public const string CompanyInformationRoot = "CompanyInformation";
+        public const string CompanySettingsPath = "settings/company";
+        public const string CompanySettingsRoot = "CompanySettings";
+        public const string FinancialYearsPath = "financialyears";
+        public const string FinancialYearsListRoot = "FinancialYears";
+        public const string TermsOfPaymentPath = "termsofpayments";
+        public const string TermsOfPaymentListRoot = "TermsOfPayments";
+        public const string ModesOfPaymentPath = "modesofpayments";
+        public const string ModesOfPaymentListRoot = "ModesOfPayments";
+        public const string CurrenciesPath = "currencies";
+        public const string CurrenciesListRoot = "Currencies";
+        public const string UnitsPath = "units";
+        public const string UnitsListRoot = "Units";
+        public const string UnitRoot = "Unit";
+        public const string PrintTemplatesPath = "printtemplates";
+        public const string PrintTemplatesListRoot = "PrintTemplates";
+        public const string PrintTemplateTypeInvoice = "invoice";
+        public const string PreDefinedAccountsPath = "predefinedaccounts";
+        public const string PreDefinedAccountsListRoot = "PreDefinedAccounts";
+        public const string CustomersPath = "customers";
+        public const string CustomerRoot = "Customer";
+        public const string CustomerCreateRoot = "Customer";
+        public const string CustomersListRoot = "Customers";
+        public const string ArticlesPath = "articles";
+        public const string ArticleRoot = "Article";
+        public const string ArticleCreateRoot = "Article";
+        public const string InvoicesPath = "invoices";
+        public const string InvoiceRoot = "Invoice";
+        public const string InvoiceCreateRoot = "Invoice";
+        public const string InvoiceListRoot = "Invoices";
+        public const string InvoicePdfPath = "/print";
+        public const string InvoicePaymentsPath = "invoicepayments";
+        public const string InvoicePaymentCreateRoot = "InvoicePayment";
+        public const string InvoicePaymentListRoot = "InvoicePayments";
+        public const string OrdersPath = "orders";
+        public const string OrderRoot = "Order";
+        public const string OrderCreateRoot = "Order";
+        public const string OrderListRoot = "Orders";
+        public const string OrderPdfPath = "/print";
+
+        /// <summary>
+        /// The Fortnox invoice type, article types and customer types
+        /// </summary>
+        public const string FortnoxInvoiceTypeStandard = "INVOICE";
+        public const string ArticleTypeStock = "STOCK";
+        public const string ArticleTypeService = "SERVICE";
+        public const string CustomerTypePrivate = "PRIVATE";
+        public const string CustomerTypeCompany = "COMPANY";
+
+        /// <summary>
+        /// The unit of invoice rows when the settings name none (the plugin's install default)
+        /// </summary>
+        public const string DefaultUnit = "st";
+
+        /// <summary>
+        /// The tags of the remarks and comments templates; the quantity tag has no value on a document and is left as the placeholder
+        /// </summary>
+        public const string TagCustom = "{order_number}";
+        public const string TagOrder = "{order_id}";
+        public const string TagDate = "{order_date}";
+        public const string TagPaid = "{paid_date}";
+        public const string TagShop = "{store}";
+        public const string TagShipping = "{shipping_method}";
+        public const string TagEmail = "{email}";
+        public const string TagName = "{customer_name}";
+        public const string TagPaymentReference = "{payment_reference}";
+        public const string TagPaymentDays = "{payment_days}";
+        public const string TagQuantity = "{quantity}";
+        public const string TagPaymentMethod = "{payment_method}";
+        public const string QuantityPlaceholder = "";
+
+        /// <summary>
+        /// The address of the licence server; only the host's configuration ("Fortnox:LicenceServerUrl") gives
+        /// it, and without it registration and trial renewal fail
+        /// </summary>
+        public static string LicenceServerUrl { get; set; }
+
+        /// <summary>
+        /// The length of the trial period, in days, counted from the plugin's first use
+        /// </summary>
+        public const int TrialPeriodDays = 30;
+
+        /// <summary>
+        /// The timeout of licence server requests, in seconds
+        /// </summary>
+        public const int LicenceRequestTimeoutSeconds = 15;
     }
 }

@@ -8,9 +8,7 @@ public class FortnoxRefundSyncBuilder : NopEntityBuilder<FortnoxRefundSync>
 {
     public override void MapEntity(CreateTableExpressionBuilder table)
     {
-        table.WithColumn("RefundedAmount").AsDecimal(18, 4)
-             .WithColumn("FortnoxCreditNumber").AsString(50).Nullable()
-             .WithColumn("CreditInvoiceDraftUrl").AsString(50).Nullable()
-             .WithColumn("ProcessedAt").AsString(50).Nullable();
+        table.WithColumn(nameof(FortnoxRefundSync.Amount)).AsDecimal(18, 4)
+             .WithColumn(nameof(FortnoxRefundSync.CreditInvoiceNumber)).AsString(50).Nullable();
     }
 }

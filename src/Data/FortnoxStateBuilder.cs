@@ -8,7 +8,7 @@ public class FortnoxStateBuilder : NopEntityBuilder<FortnoxState>
 {
     public override void MapEntity(CreateTableExpressionBuilder table)
     {
-        table.WithColumn("Key").AsString(200).NotNullable()
+        table.WithColumn(nameof(FortnoxState.Name)).AsString(200).NotNullable()
              .WithColumn("Value").AsString(int.MaxValue).Nullable();
     }
 }

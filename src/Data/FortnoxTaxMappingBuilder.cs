@@ -8,8 +8,7 @@ public class FortnoxTaxMappingBuilder : NopEntityBuilder<FortnoxTaxMapping>
 {
     public override void MapEntity(CreateTableExpressionBuilder table)
     {
-        table.WithColumn("FortnoxId").AsString(20).Nullable()
-             .WithColumn("TaxCode").AsString(10).Nullable()
-             .WithColumn("Description").AsString(1000).Nullable();
+        table.WithColumn(nameof(FortnoxTaxMapping.VatCode)).AsString(10).Nullable()
+             .WithColumn(nameof(FortnoxTaxMapping.Note)).AsString(1000).Nullable();
     }
 }

@@ -20,5 +20,9 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Domain
         /// </summary>
         public const string LastStatusCheckPrefix = "LastStatusCheck.";
         public const string ImportedFromSettings = "ImportedFromSettings";
+        /// <summary>
+        /// When the plugin was first used (store 0); the licence's trial period is counted from it
+        /// </summary>
+        public const string TrialStartedOnUtc = "TrialStartedOnUtc";
     }
 }

@@ -23,6 +23,13 @@ public class NopStartup : INopStartup
     /// <param name="configuration">Configuration root of the application</param>
     public void ConfigureServices(IServiceCollection services, IConfiguration configuration)
     {
+        //Fortnox addresses: the host's configuration (section "Fortnox") overrides the defaults
+        var fortnox = configuration.GetSection("Fortnox");
+        FortnoxIntegrationDefaults.ApiBaseUrl = fortnox["ApiUrl"] ?? FortnoxIntegrationDefaults.ApiBaseUrl;
+        FortnoxIntegrationDefaults.AuthorizeUrl = fortnox["AuthorizeUrl"] ?? FortnoxIntegrationDefaults.AuthorizeUrl;
+        FortnoxIntegrationDefaults.TokenUrl = fortnox["TokenUrl"] ?? FortnoxIntegrationDefaults.TokenUrl;
+        FortnoxIntegrationDefaults.LicenceServerUrl = fortnox["LicenceServerUrl"] ?? FortnoxIntegrationDefaults.LicenceServerUrl;
+
         //http client
         services.AddHttpClient<FortnoxHttpClient>().WithProxy();
 

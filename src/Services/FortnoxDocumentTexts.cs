@@ -68,7 +68,7 @@ public static class FortnoxDocumentTexts
 
     public static string ToFortnoxLanguage(string language)
     {
-        return IsSwedish(language) ? "SE" : "EN";
+        return IsSwedish(language) ? "SV" : "EN";
     }
 
     public static CultureInfo GetCulture(string language)

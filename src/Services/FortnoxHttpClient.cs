@@ -72,7 +72,7 @@ public class FortnoxHttpClient
         httpClient.Timeout = Timeout.InfiniteTimeSpan;
 
         // The required User-Agent header
-        httpClient.DefaultRequestHeaders.UserAgent.TryParseAdd("ZENDATRA-Client/1.0 NopCommerce/4.80");
+        httpClient.DefaultRequestHeaders.UserAgent.TryParseAdd(FortnoxIntegrationDefaults.UserAgent);
 
         _zendatraLogger = zendatraLogger;
         _httpClient = httpClient;
@@ -482,7 +482,7 @@ public class FortnoxHttpClient
     }
 
     /// <summary>
-    /// Fortnox response body { "ErrorInformation": { "error": 2000255, "message": "..." } }
+    /// Fortnox response body { "ErrorInformation": { "error": 1, "message": "...", "code": 2000255 } }
     /// Returns the message and the error code
     /// </summary>
     public static (string Error, int Code) ParseError(int statusCode, string? body)
@@ -585,7 +585,7 @@ public class FortnoxHttpClient
             parameters.Add(new("code_challenge_method", "S256"));
         }
 
-        return FortnoxIntegrationDefaults.AuthorizationUrl + BuildQuery(parameters);
+        return FortnoxIntegrationDefaults.AuthorizeUrl + BuildQuery(parameters);
     }
 
     /// <summary>
@@ -733,7 +733,7 @@ public class FortnoxHttpClient
     /// </summary>
     public virtual async Task<FortnoxResponse<TResult>> SendAsync<TResult>(FortnoxConnection connection, HttpMethod method, string path, string rootName, object? body = null, IEnumerable<KeyValuePair<string, string>>? query = null, string? listRootName = null, bool emptyBody = false)
     {
-        var url = FortnoxIntegrationDefaults.ApiUrl + path + BuildQuery(query);
+        var url = FortnoxIntegrationDefaults.ApiBaseUrl + path + BuildQuery(query);
         var json = body is not null || emptyBody ? SerializeEnvelope(rootName, body) : null;
         var isGet = method == HttpMethod.Get;
         string? declinedToken = null;
@@ -903,7 +903,7 @@ public class FortnoxHttpClient
     /// </summary>
     public virtual async Task<(FortnoxResponse<object> Result, byte[] Content)> DownloadAsync(FortnoxConnection connection, string path)
     {
-        var url = FortnoxIntegrationDefaults.ApiUrl + path;
+        var url = FortnoxIntegrationDefaults.ApiBaseUrl + path;
         string? declinedToken = null;
         var renewedAfterDecline = false;
 

@@ -89,8 +89,8 @@ public class FortnoxInvoiceBuilder
         public bool IsBusiness { get; set; }
 
         public bool IsVatFree => VatType is FortnoxIntegrationDefaults.VatTypeExport or FortnoxIntegrationDefaults.VatTypeVatFree;
-        public bool AllowForeignRates => VatType == FortnoxIntegrationDefaults.VatTypeForeignSalesVat;
-        public bool RequiresPerCustomer => VatType is FortnoxIntegrationDefaults.VatTypeMovingGoodsAcquisition or FortnoxIntegrationDefaults.VatTypeServiceAcquisitionReverse;
+        public bool AllowForeignRates => VatType == FortnoxIntegrationDefaults.VatTypeEu;
+        public bool RequiresPerCustomer => VatType is FortnoxIntegrationDefaults.VatTypeEuReversed or FortnoxIntegrationDefaults.VatTypeSeReversed;
     }
 
     protected class LineDraft
@@ -307,21 +307,21 @@ public class FortnoxInvoiceBuilder
         }
         else if (decision.IsSweden)
         {
-            decision.VatType = FortnoxIntegrationDefaults.VatTypeSalesVat;
+            decision.VatType = FortnoxIntegrationDefaults.VatTypeSe;
         }
         else if (decision.IsEu)
         {
             if (decision.IsBusiness && !taxCharged)
             {
-                decision.VatType = FortnoxIntegrationDefaults.VatTypeMovingGoodsAcquisition;
+                decision.VatType = FortnoxIntegrationDefaults.VatTypeEuReversed;
             }
             else if (taxCharged)
             {
-                decision.VatType = settings.UseOss ? FortnoxIntegrationDefaults.VatTypeOss : FortnoxIntegrationDefaults.VatTypeSalesVat;
+                decision.VatType = settings.UseOss ? FortnoxIntegrationDefaults.VatTypeEu : FortnoxIntegrationDefaults.VatTypeSe;
             }
             else
             {
-                decision.VatType = FortnoxIntegrationDefaults.VatTypeSalesVat;
+                decision.VatType = FortnoxIntegrationDefaults.VatTypeSe;
                 warnings?.Add("Försäljningen till " + decision.CountryName + " debiterades inte med moms och hanteras därför som svensk försäljning. Om OSS-försäljning avses kan adressen vara fel på ordern.");
             }
         }
@@ -353,7 +353,7 @@ public class FortnoxInvoiceBuilder
         draft.CountryCode = decision.CountryCode;
         draft.RequiresPerCustomer = decision.RequiresPerCustomer;
 
-        if (decision.VatType == FortnoxIntegrationDefaults.VatTypeMovingGoodsAcquisition && string.IsNullOrWhiteSpace(order.VatNumber))
+        if (decision.VatType == FortnoxIntegrationDefaults.VatTypeEuReversed && string.IsNullOrWhiteSpace(order.VatNumber))
         {
             draft.Error = $"Order billingLande:VATType:ADGK:{decision.VatType} requires a validated EU VAT number.";
             draft.FailedStep = FortnoxLogType.Tax;
@@ -418,7 +418,7 @@ public class FortnoxInvoiceBuilder
 
             rows.Add(ToRow(new LineDraft
             {
-                Description = FortnoxDocumentTexts.Get(language, FortnoxDocumentTexts.RoundingLine),
+                Description = FortnoxDocumentTexts.Get(language, FortnoxDocumentTexts.Rounding),
                 AmountExclTax = difference,
                 AmountInclTax = difference,
                 Rate = 0,
@@ -455,8 +455,8 @@ public class FortnoxInvoiceBuilder
             email = (await _customerService.GetCustomerByIdAsync(order.CustomerId))?.Email?.Trim();
 
         draft.CustomerEmail = email;
-        var externalReference1 = $"{FortnoxIntegrationDefaults.OrderSourcePrefix}{order.Id}";
-        var externalReference2 = $"{FortnoxIntegrationDefaults.StoreSourcePrefix}{order.StoreId}";
+        var externalReference1 = $"{FortnoxIntegrationDefaults.ExternalReferencePrefix}{order.Id}";
+        var externalReference2 = $"{FortnoxIntegrationDefaults.StoreReferencePrefix}{order.StoreId}";
         var yourReference = Cut(!string.IsNullOrWhiteSpace(billingAddress.Company) && !string.IsNullOrWhiteSpace(personName)
             ? personName : customerName, 50);
 
@@ -644,7 +644,7 @@ public class FortnoxInvoiceBuilder
 
         if (decision.IsVatFree && Round2(order.OrderTax) != 0)
         {
-            draft.Error = $"Order orderrad.Moms is {order.OrderTax}, but the order belongs to a Swedish tax rule. VATType is {decision.VatType}; configure "
+            draft.Error = $"Order orderrad.Moms is {order.OrderTax}, but the order belongs to a VAT-free tax rule. VATType is {decision.VatType}; configure "
                 + (decision.VatType == FortnoxIntegrationDefaults.VatTypeExport
                     ? "an export/DOTYP mapping or verify the tax calculation."
                     : "a VATFREE/FTOMS mapping or verify the tax calculation.");
@@ -673,14 +673,14 @@ public class FortnoxInvoiceBuilder
             var productName = await _localizationService.GetLocalizedAsync(product, entity => entity.Name, order.CustomerLanguageId);
             if (string.IsNullOrWhiteSpace(productName))
                 productName = product.Name;
-            var attributes = ToPlainText(item.AttributeDescription).Replace("<br />", ", ");
+            var attributes = ToPlainText(item.AttributeDescription).Replace("\n", ", ");
             var @internal = await _productService.FormatSkuAsync(product, item.AttributesXml);
             var description = string.IsNullOrWhiteSpace(attributes)
                 ? productName.Trim()
                 : productName.Trim() + ", " + attributes;
 
-            if (settings.ItemSyncMode == ItemSyncMode.Rows && !string.IsNullOrWhiteSpace(@internal))
-                description += $" ({FortnoxDocumentTexts.Get(language, FortnoxDocumentTexts.Product)}: {@internal.Trim()})";
+            if (settings.ItemSyncMode == ItemSyncMode.CustomLines && !string.IsNullOrWhiteSpace(@internal))
+                description += $" ({FortnoxDocumentTexts.Format(language, FortnoxDocumentTexts.ArticleNumber, @internal.Trim())})";
 
             var line = new LineDraft
             {
@@ -693,7 +693,7 @@ public class FortnoxInvoiceBuilder
             };
             lines.Add(line);
 
-            if (settings.ItemSyncMode != ItemSyncMode.Rows)
+            if (settings.ItemSyncMode != ItemSyncMode.CustomLines)
             {
                 var articleNumber = await GetArticleNumberAsync(settings, product, item.AttributesXml);
                 if (string.IsNullOrWhiteSpace(articleNumber))
@@ -708,7 +708,7 @@ public class FortnoxInvoiceBuilder
                     {
                         ArticleNumber = articleNumber,
                         Description = Cut(productName, 200),
-                        Type = settings.SalesType == SalesType.Warehouse && product.IsShipEnabled
+                        Type = settings.SalesType == SalesType.Goods && product.IsShipEnabled
                             ? FortnoxIntegrationDefaults.ArticleTypeStock
                             : FortnoxIntegrationDefaults.ArticleTypeService,
                         Vat = goodsRate.Rate,
@@ -725,10 +725,10 @@ public class FortnoxInvoiceBuilder
         {
             var giftRate = GetRate(mathItemsExcl, mathItemsIncl);
             if (!string.IsNullOrEmpty(giftRate.Error))
-                return SetError(FortnoxDocumentTexts.Get(language, FortnoxDocumentTexts.GiftWrap) + ": " + giftRate.Error, FortnoxLogType.Tax);
+                return SetError(FortnoxDocumentTexts.Get(language, FortnoxDocumentTexts.CheckoutAttributes) + ": " + giftRate.Error, FortnoxLogType.Tax);
 
-            var attributes = ToPlainText(order.CheckoutAttributeDescription).Replace("<br />", ", ");
-            var giftName = FortnoxDocumentTexts.Get(language, FortnoxDocumentTexts.GiftWrap);
+            var attributes = ToPlainText(order.CheckoutAttributeDescription).Replace("\n", ", ");
+            var giftName = FortnoxDocumentTexts.Get(language, FortnoxDocumentTexts.CheckoutAttributes);
             lines.Add(new LineDraft
             {
                 Description = string.IsNullOrWhiteSpace(attributes) ? giftName : giftName + ": " + attributes,
@@ -791,7 +791,7 @@ public class FortnoxInvoiceBuilder
                     : order.OrderDiscount;
             }
 
-            AddSplitDiscount(lines, FortnoxDocumentTexts.Get(language, FortnoxDocumentTexts.VoucherOrReward),
+            AddSplitDiscount(lines, FortnoxDocumentTexts.Get(language, FortnoxDocumentTexts.OrderDiscount),
                 language,
                 decision.IsVatFree ? order.OrderDiscount : voucherDiscount,
                 order.OrderDiscount);
@@ -803,7 +803,7 @@ public class FortnoxInvoiceBuilder
                 continue;
 
             var giftCard = await _giftCardService.GetGiftCardByIdAsync(history.GiftCardId);
-            var voucherName = FortnoxDocumentTexts.Get(language, FortnoxDocumentTexts.VoucherOrReward);
+            var voucherName = FortnoxDocumentTexts.Get(language, FortnoxDocumentTexts.GiftCard);
             lines.Add(new LineDraft
             {
                 Description = string.IsNullOrWhiteSpace(giftCard?.GiftCardCouponCode)
@@ -822,7 +822,7 @@ public class FortnoxInvoiceBuilder
             {
                 lines.Add(new LineDraft
                 {
-                    Description = $"{FortnoxDocumentTexts.Get(language, FortnoxDocumentTexts.VoucherOrReward)} ({Math.Abs(history.Points)})",
+                    Description = $"{FortnoxDocumentTexts.Get(language, FortnoxDocumentTexts.RewardPoints)} ({Math.Abs(history.Points)})",
                     AmountExclTax = -history.UsedAmount,
                     AmountInclTax = -history.UsedAmount,
                     Rate = 0,
@@ -837,9 +837,9 @@ public class FortnoxInvoiceBuilder
     {
         var accountNumber = decision.SalesAccount is > 0 ? decision.SalesAccount.Value : decision.VatType switch
         {
-            FortnoxIntegrationDefaults.VatTypeMovingGoodsAcquisition => settings.SalesAccountEuReverse,
+            FortnoxIntegrationDefaults.VatTypeEuReversed => settings.SalesAccountEuReverse,
             FortnoxIntegrationDefaults.VatTypeExport => settings.SalesAccountExport,
-            FortnoxIntegrationDefaults.VatTypeOss => 0,
+            FortnoxIntegrationDefaults.VatTypeEu => 0,
             _ => rate switch
             {
                 0 => settings.SalesAccount0,
@@ -883,8 +883,8 @@ public class FortnoxInvoiceBuilder
     }
 
     protected static string GetDifferenceError(decimal orderTotal, decimal difference, string currencyCode) =>
-        $"WooCommerce total is {orderTotal} {currencyCode}; the converted invoice rows differ by {difference} {currencyCode} (tolerance {1.00m})."
-        + " Verify the billing address, VAT number, and saved WooCommerce rates.";
+        $"nopCommerce total is {orderTotal} {currencyCode}; the converted invoice rows differ by {difference} {currencyCode} (tolerance {1.00m})."
+        + " Verify the billing address, VAT number, and saved nopCommerce rates.";
 
     public virtual async Task<FortnoxCustomer> PrepareCustomerAsync(Order order, FortnoxIntegrationSettings settings, FortnoxInvoiceDraft draft, bool collective)
     {
@@ -898,7 +898,7 @@ public class FortnoxInvoiceBuilder
                 VATType = draft.VatType,
                 CountryCode = draft.CountryCode,
                 Currency = draft.CurrencyCode,
-                Comments = "SYSTEMGEN: WooCommerce-Collective",
+                Comments = "SYSTEMGEN: nopCommerce-Collective",
             };
         }
 
@@ -941,13 +941,13 @@ public class FortnoxInvoiceBuilder
             DeliveryZipCode = Cut(shippingAddress?.ZipPostalCode, 10),
             DeliveryCity = Cut(shippingAddress?.City, 1024),
             DeliveryCountryCode = shippingAddress is null ? null : await GetCountryCodeAsync(shippingAddress),
-            Comments = Cut("SYSTEMGEN: WooCommerce-KundID: " + order.CustomerId, 1024),
+            Comments = Cut("SYSTEMGEN: nopCommerce-KundID: " + order.CustomerId, 1024),
         };
     }
 
     public virtual List<FortnoxInvoiceRow> BuildCreditRows(FortnoxInvoice invoice, decimal amount, string unit)
     {
-        var language = string.Equals(invoice.Language, FortnoxIntegrationDefaults.FortnoxLanguageSwedish, StringComparison.InvariantCultureIgnoreCase) ? "SV" : "EN";
+        var language = string.Equals(invoice.Language, FortnoxIntegrationDefaults.SwedishCode, StringComparison.InvariantCultureIgnoreCase) ? "SV" : "EN";
         var vatIncluded = invoice.VATIncluded == true;
         var total = Round2(amount);
         var rows = new List<FortnoxInvoiceRow>();
@@ -967,7 +967,7 @@ public class FortnoxInvoiceBuilder
 
         var totalBase = groups.Sum(group => group.Amount);
         var remaining = total;
-        var description = FortnoxDocumentTexts.Get(language, FortnoxDocumentTexts.Credit);
+        var description = FortnoxDocumentTexts.Get(language, FortnoxDocumentTexts.Refund);
         var accountsByRate = (invoice.InvoiceRows ?? new())
             .Where(row => row.AccountNumber is > 0)
             .GroupBy(row => row.VAT ?? 0)
@@ -1019,7 +1019,7 @@ public class FortnoxInvoiceBuilder
         {
             rows.Add(new FortnoxInvoiceRow
             {
-                Description = FortnoxDocumentTexts.Get(language, FortnoxDocumentTexts.RoundingLine),
+                Description = FortnoxDocumentTexts.Get(language, FortnoxDocumentTexts.Rounding),
                 DeliveredQuantity = "1",
                 Price = difference,
                 VAT = 0,

@@ -13,6 +13,12 @@ public partial class FortnoxStateService : IFortnoxStateService
 {
     #region Constants
 
+    /// <summary>
+    /// Put before the property name of an imported FortnoxIntegrationSettings.* setting; empty, so a setting such as
+    /// FortnoxIntegrationDefaults.StatusCheckSettingPrefix + n is read back under FortnoxStateNames.LastStatusCheckPrefix + n
+    /// </summary>
+    private const string FortnoxStatePrefix = "";
+
     private static readonly Dictionary<string, string> LegacySettingNames = new(StringComparer.InvariantCultureIgnoreCase)
     {
         [$"{nameof(FortnoxIntegrationSettings)}.{nameof(FortnoxIntegrationSettings.ClientId)}"] = nameof(FortnoxIntegrationSettings.ClientId),
@@ -20,7 +26,9 @@ public partial class FortnoxStateService : IFortnoxStateService
         [$"{nameof(FortnoxIntegrationSettings)}.{nameof(FortnoxIntegrationSettings.AccessToken)}"] = nameof(FortnoxIntegrationSettings.AccessToken),
         [$"{nameof(FortnoxIntegrationSettings)}.{nameof(FortnoxIntegrationSettings.RefreshToken)}"] = nameof(FortnoxIntegrationSettings.RefreshToken),
         [$"{nameof(FortnoxIntegrationSettings)}.{nameof(FortnoxIntegrationSettings.AccessTokenExpiresOnUtc)}"] = nameof(FortnoxIntegrationSettings.AccessTokenExpiresOnUtc),
-        [$"{nameof(FortnoxIntegrationSettings)}.{nameof(FortnoxIntegrationSettings.RefreshTokenIssuedOnUtc)}"] = nameof(FortnoxIntegrationSettings.RefreshTokenIssuedOnUtc)
+        [$"{nameof(FortnoxIntegrationSettings)}.{nameof(FortnoxIntegrationSettings.RefreshTokenIssuedOnUtc)}"] = nameof(FortnoxIntegrationSettings.RefreshTokenIssuedOnUtc),
+        [$"{nameof(FortnoxIntegrationSettings)}.{nameof(FortnoxIntegrationSettings.GrantedScopes)}"] = nameof(FortnoxIntegrationSettings.GrantedScopes),
+        [$"{nameof(FortnoxIntegrationSettings)}.{nameof(FortnoxIntegrationSettings.ConnectionError)}"] = nameof(FortnoxIntegrationSettings.ConnectionError)
     };
 
     #endregion
@@ -85,7 +93,7 @@ public partial class FortnoxStateService : IFortnoxStateService
     {
         var states = await _stateRepository.Table.ToListAsync();
 
-        if (FindValue(states, nameof(FortnoxIntegrationSettings.MigratedSettingsVersion), 0, false) is not null)
+        if (FindValue(states, FortnoxStateNames.ImportedFromSettings, 0, false) is not null)
             return;
 
         foreach (var setting in await _settingService.GetAllSettingsAsync())
@@ -110,7 +118,7 @@ public partial class FortnoxStateService : IFortnoxStateService
         await TryInsertAsync(new FortnoxState
         {
             StoreId = 0,
-            Name = nameof(FortnoxIntegrationSettings.MigratedSettingsVersion),
+            Name = FortnoxStateNames.ImportedFromSettings,
             Value = 101.ToString(),
             UpdatedOnUtc = DateTime.UtcNow
         });

@@ -1,0 +1,22 @@
+// Stand-in for nopCommerce (Nop.Core.Domain.Payments): written from the plugin's calls, not nopCommerce's code.
+using Nop.Core.Configuration;
+
+namespace Nop.Core.Domain.Payments;
+
+public enum PaymentStatus
+{
+    Pending = 10,
+    Authorized = 20,
+    Paid = 30,
+    PartiallyRefunded = 35,
+    Refunded = 40,
+    Voided = 50
+}
+
+/// <summary>
+/// Payment settings: the payment methods a store offers
+/// </summary>
+public class PaymentSettings : ISettings
+{
+    public List<string> ActivePaymentMethodSystemNames { get; set; } = new() { "Payments.CheckMoneyOrder", "Payments.Manual" };
+}

@@ -1,0 +1,20 @@
+// Stand-in for nopCommerce (Nop.Services.Customers): written from the plugin's calls, not nopCommerce's code.
+using Nop.Core.Domain.Customers;
+using Nop.Data;
+
+namespace Nop.Services.Customers;
+
+public interface ICustomerService
+{
+    Task<Customer> GetCustomerByIdAsync(int customerId);
+}
+
+public class CustomerService : ICustomerService
+{
+    private readonly IRepository<Customer> _customerRepository;
+
+    public CustomerService(IRepository<Customer> customerRepository) => _customerRepository = customerRepository;
+
+    public virtual async Task<Customer> GetCustomerByIdAsync(int customerId) =>
+        customerId > 0 ? await _customerRepository.GetByIdAsync(customerId) : null;
+}

@@ -1,0 +1,96 @@
+// Stand-in for nopCommerce (Nop.Services.Common): written from the plugin's calls, not nopCommerce's code.
+using System.ComponentModel;
+using System.Globalization;
+using Nop.Core;
+using Nop.Core.Domain.Common;
+using Nop.Data;
+
+namespace Nop.Services.Common;
+
+/// <summary>
+/// Generic attributes: key/values per entity (KeyGroup = entity type name) and store
+/// </summary>
+public interface IGenericAttributeService
+{
+    Task<TPropType> GetAttributeAsync<TPropType>(BaseEntity entity, string key, int storeId = 0, TPropType defaultValue = default);
+
+    /// <summary>
+    /// Saves the value; a null or empty value deletes the attribute
+    /// </summary>
+    Task SaveAttributeAsync<TPropType>(BaseEntity entity, string key, TPropType value, int storeId = 0);
+}
+
+public class GenericAttributeService : IGenericAttributeService
+{
+    private readonly IRepository<GenericAttribute> _genericAttributeRepository;
+
+    public GenericAttributeService(IRepository<GenericAttribute> genericAttributeRepository)
+    {
+        _genericAttributeRepository = genericAttributeRepository;
+    }
+
+    protected virtual async Task<GenericAttribute> FindAttributeAsync(BaseEntity entity, string key, int storeId)
+    {
+        ArgumentNullException.ThrowIfNull(entity);
+        ArgumentException.ThrowIfNullOrWhiteSpace(key);
+
+        var keyGroup = entity.GetType().Name;
+        var entityId = entity.Id;
+
+        return (await _genericAttributeRepository.GetAllAsync(query => query.Where(attribute =>
+                attribute.EntityId == entityId && attribute.KeyGroup == keyGroup && attribute.Key == key && attribute.StoreId == storeId)))
+            .FirstOrDefault();
+    }
+
+    public virtual async Task<TPropType> GetAttributeAsync<TPropType>(BaseEntity entity, string key, int storeId = 0, TPropType defaultValue = default)
+    {
+        var attribute = await FindAttributeAsync(entity, key, storeId);
+        if (string.IsNullOrEmpty(attribute?.Value))
+            return defaultValue;
+
+        var converter = TypeDescriptor.GetConverter(typeof(TPropType));
+        try
+        {
+            return (TPropType)converter.ConvertFromString(null, CultureInfo.InvariantCulture, attribute.Value);
+        }
+        catch (Exception)
+        {
+            return defaultValue;
+        }
+    }
+
+    public virtual async Task SaveAttributeAsync<TPropType>(BaseEntity entity, string key, TPropType value, int storeId = 0)
+    {
+        var attribute = await FindAttributeAsync(entity, key, storeId);
+        var valueStr = value == null
+            ? null
+            : TypeDescriptor.GetConverter(typeof(TPropType)).ConvertToString(null, CultureInfo.InvariantCulture, value);
+
+        if (string.IsNullOrEmpty(valueStr))
+        {
+            if (attribute != null)
+                await _genericAttributeRepository.DeleteAsync(attribute);
+
+            return;
+        }
+
+        if (attribute == null)
+        {
+            await _genericAttributeRepository.InsertAsync(new GenericAttribute
+            {
+                EntityId = entity.Id,
+                KeyGroup = entity.GetType().Name,
+                Key = key,
+                Value = valueStr,
+                StoreId = storeId,
+                CreatedOrUpdatedDateUTC = DateTime.UtcNow
+            });
+        }
+        else if (attribute.Value != valueStr)
+        {
+            attribute.Value = valueStr;
+            attribute.CreatedOrUpdatedDateUTC = DateTime.UtcNow;
+            await _genericAttributeRepository.UpdateAsync(attribute);
+        }
+    }
+}
