@@ -247,6 +247,22 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration
         public const string DocumentsFolder = "~/App_Data/MelveVo.FortnoxIntegration/";
 
         /// <summary>
+        /// The path of the plugin's views before and after a view name
+        /// </summary>
+        public const string ViewOverrideMelveVoMisc = "~/Plugins/MelveVo.Plugin.Misc.FortnoxIntegration/Views/";
+        public const string ViewOverrideMelveVoAdmin = ".cshtml";
+
+        /// <summary>
+        /// The prefix of the resource keys of the VAT type names (the VAT type is appended)
+        /// </summary>
+        public const string Localization_SaveAction_WithValue_Key = "Plugins.MelveVo.FortnoxIntegration.TaxMapping.VatType.";
+
+        /// <summary>
+        /// The value of the "any" item of the tax mapping drop-downs (store or country 0)
+        /// </summary>
+        public const string DefaultItemValue = "0";
+
+        /// <summary>
         /// The generic attribute names of the admin page block states
         /// </summary>
         public const string HideOrderBlockAttribute = "ZENDATRAFortnoxIntegrationPage.HideOrderBlock";
@@ -428,6 +444,16 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration
         public const string DefaultUnit = "st";
 
         /// <summary>
+        /// The prefix of collective customer numbers when the settings name none (the collective customer code's fallback)
+        /// </summary>
+        public const string DefaultCollectiveCustomerNumberPrefix = "CO";
+
+        /// <summary>
+        /// The separator of the payment method system names in the ExcludedPaymentMethods setting (its readers split on it)
+        /// </summary>
+        public const char ExcludedPaymentMethodsSeparator = ',';
+
+        /// <summary>
         /// The tags of the remarks and comments templates; the quantity tag has no value on a document and is left as the placeholder
         /// </summary>
         public const string TagCustom = "{order_number}";
@@ -449,6 +475,16 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration
         /// it, and without it registration and trial renewal fail
         /// </summary>
         public static string LicenceServerUrl { get; set; }
+
+        /// <summary>
+        /// The path of the OAuth callback (the settings controller's OAuthCallback action) under the store URL
+        /// </summary>
+        public const string AuthorizationPath = "Admin/FortnoxIntegrationSettings/OAuthCallback";
+
+        /// <summary>
+        /// The path of the configuration page (the settings controller's Configure action) under the store URL
+        /// </summary>
+        public const string ReconnectPath = "Admin/FortnoxIntegrationSettings/Configure";
 
         /// <summary>
         /// The length of the trial period, in days, counted from the plugin's first use

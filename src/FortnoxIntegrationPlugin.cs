@@ -82,7 +82,7 @@ public class FortnoxIntegrationPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
 
     public override string GetConfigurationPageUrl()
     {
-        return $"{_webHelper.GetStoreLocation()}Deploy/Plugins/Configure";
+        return $"{_webHelper.GetStoreLocation()}{FortnoxIntegrationDefaults.ReconnectPath}";
     }
 
     public Task<IList<string>> GetWidgetZonesAsync()
@@ -111,7 +111,7 @@ public class FortnoxIntegrationPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
             Enabled = true,
             ClientId = string.Empty,
             ClientSecret = string.Empty,
-            Scopes = "companyinformation invoice article customer bookkeeping payment print order",
+            Scopes = FortnoxIntegrationDefaults.DefaultScopes,
 
             UseServiceAccount = true,
             UsePkce = false,
@@ -198,14 +198,14 @@ public class FortnoxIntegrationPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
         }
 
 
-        var versionTask = await _scheduleTaskService.GetTaskByTypeAsync("MelveVo.Plugin.Misc.FortnoxIntegration.Services.FortnoxIntegrationVersionTask");
+        var versionTask = await _scheduleTaskService.GetTaskByTypeAsync(FortnoxIntegrationDefaults.TaskType);
         if (versionTask == null)
         {
             await _scheduleTaskService.InsertTaskAsync(new ScheduleTask
             {
-                Name = "FortnoxVersionTask",
+                Name = FortnoxIntegrationDefaults.TaskName,
                 Seconds = 600,
-                Type = "MelveVo.Plugin.Misc.FortnoxIntegration.Services.FortnoxIntegrationVersionTask",
+                Type = FortnoxIntegrationDefaults.TaskType,
                 Enabled = true,
                 StopOnError = false
             });
@@ -218,7 +218,7 @@ public class FortnoxIntegrationPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
     {
         await InstallLocaleResources.UnInstallAsync();
 
-        var task = await _scheduleTaskService.GetTaskByTypeAsync("MelveVo.Plugin.Misc.FortnoxIntegration.Services.FortnoxIntegrationVersionTask");
+        var task = await _scheduleTaskService.GetTaskByTypeAsync(FortnoxIntegrationDefaults.TaskType);
         if (task != null)
         {
             await _scheduleTaskService.DeleteTaskAsync(task);

@@ -23,18 +23,18 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Controllers
         [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
         public async Task<IActionResult> Disconnect()
         {
-            var storeId = (await GetActiveStoreScopeConfigurationAsync()).storeId;
+            var storeId = (await GetStoreScopeAsync()).StoreScope;
             var (disconnected, error) = await _fortnoxIntegrationService.DisconnectAsync(storeId);
 
             if (!disconnected)
             {
                 _notificationService.ErrorNotification(error);
-                return this.GetActiveProviderConfigurationView();
+                return BackToConfiguration();
             }
 
             _notificationService.SuccessNotification(await _localizationService.GetResourceAsync("FortnoxIntegration.Connection.Disconnected"));
 
-            return this.GetActiveProviderConfigurationView();
+            return BackToConfiguration();
         }
 
         [HttpPost, ActionName("Configure"), FormValueRequired("reloadlists")]
@@ -45,7 +45,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Controllers
 
             _notificationService.SuccessNotification(await _localizationService.GetResourceAsync("FortnoxIntegration.Reloaded"));
 
-            return this.GetActiveProviderConfigurationView();
+            return BackToConfiguration();
         }
 
         [HttpPost]
@@ -54,7 +54,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Controllers
         {
             try
             {
-                var runResult = await _fortnoxIntegrationService.ExportOrdersAsync(sync: true);
+                var runResult = await _fortnoxIntegrationService.ExportOrdersAsync(waitForRun: true);
                 string summary;
                 if (runResult.IsBusy && runResult.Processed == 0)
                 {
@@ -114,28 +114,28 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Controllers
                 await _notificationService.ErrorNotificationAsync(ex);
             }
 
-            return this.GetActiveProviderConfigurationView();
+            return BackToConfiguration();
         }
 
         [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
         public IActionResult ClearLogFile()
         {
-            _logger.ClearLogFile();
+            _zendatraLogger.ClearLogFile();
 
-            return this.GetActiveProviderConfigurationView();
+            return BackToConfiguration();
         }
 
         [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
         public async Task<IActionResult> GetLogFile()
         {
-            var logFile = await _logger.ReadAllBytesAsync();
+            var logFile = await _zendatraLogger.ReadAllBytesAsync();
 
             if (logFile != null)
             {
-                return File(logFile, MimeTypes.TextXml, _nopFileProvider.GetFileName(_logger.GetLogFilePath()));
+                return File(logFile, MimeTypes.TextXml, _fileProvider.GetFileName(_zendatraLogger.GetLogFilePath()));
             }
 
-            return this.GetActiveProviderConfigurationView();
+            return BackToConfiguration();
         }
 
         [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
@@ -156,7 +156,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Controllers
                 _notificationService.SuccessNotification("International trial has been extended by 14 days");
             }
 
-            return this.GetActiveProviderConfigurationView();
+            return BackToConfiguration();
         }
 
 		#endregion Actions

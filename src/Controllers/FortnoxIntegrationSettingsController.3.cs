@@ -56,13 +56,13 @@ public partial class FortnoxIntegrationSettingsController : BaseAdminController
             await AddWarningAsync(Constants.Resources.ConnectionOrdersScopeMissingWarning);
         }
 
-        var currencyCode = await _currencyService.GetPrimaryCurrencyCodeAsync();
+        var currencyCode = await _invoiceBuilder.GetPrimaryCurrencyCodeAsync();
         var primaryCurrencyIsOtherThanSek = !string.IsNullOrWhiteSpace(currencyCode)
             && !string.Equals(currencyCode, Constants.Currency.Sek, StringComparison.InvariantCultureIgnoreCase);
 
         if (primaryCurrencyIsOtherThanSek)
         {
-            var (currencies, currencyError) = await _fortnoxService.GetCurrenciesAsync(settings, storeScope);
+            var (currencies, currencyError) = await _fortnoxIntegrationService.GetCurrenciesAsync(settings, storeScope);
             if (string.IsNullOrEmpty(currencyError) && !currencies.Any(currency => currency.Code is not null && string.Equals(currency.Code, currencyCode, StringComparison.InvariantCultureIgnoreCase)))
             {
                 await AddWarningAsync(Constants.Resources.ConnectionForeignCurrencyTurnoverWarning, currencyCode);
@@ -70,7 +70,7 @@ public partial class FortnoxIntegrationSettingsController : BaseAdminController
         }
 
         var unitCode = string.IsNullOrWhiteSpace(settings.UnitCode) ? Constants.DefaultUnitCode : settings.UnitCode.Trim();
-        var (units, unitError) = await _fortnoxService.GetUnitsAsync(settings, storeScope);
+        var (units, unitError) = await _fortnoxIntegrationService.GetUnitsAsync(settings, storeScope);
         if (string.IsNullOrEmpty(unitError) && units.Any() && !units.Any(unit => unit.Code is not null && string.Equals(unit.Code, unitCode, StringComparison.InvariantCultureIgnoreCase)))
         {
             await AddWarningAsync(Constants.Resources.ConnectionUnitCodeMissingWarning, unitCode, Constants.DefaultUnitCode);
@@ -99,7 +99,7 @@ public partial class FortnoxIntegrationSettingsController : BaseAdminController
 
     private async Task NotifyLicenceErrorsAsync()
     {
-        var error = await _fortnoxService.GetMessageAboutLicenceAsync();
+        var error = await _testDataPlugin.GetMessageAboutLicenceAsync();
 
         if (!string.IsNullOrEmpty(error))
         {

@@ -15,7 +15,7 @@ public partial class FortnoxIntegrationSettingsController : BaseAdminController
 {
     protected virtual async Task<ConfigurationModel> PrepareConfigurationModelAsync(int storeScope, Store store)
     {
-        var settings = await _fortnoxIntegrationSettingsService.LoadSettingsAsync(storeScope);
+        var settings = await _stateService.LoadSettingsAsync(storeScope);
 
         var globalSettings = storeScope <= 0 ?
             settings :
@@ -29,7 +29,7 @@ public partial class FortnoxIntegrationSettingsController : BaseAdminController
             ActiveStoreScopeConfiguration = storeScope,
             Enabled = settings.Enabled,
             ClientId = settings.ClientId,
-            Scopes = string.IsNullOrWhiteSpace(settings.Scopes) ? FortnoxIntegrationSettings.DefaultScopes : settings.Scopes,
+            Scopes = string.IsNullOrWhiteSpace(settings.Scopes) ? FortnoxIntegrationDefaults.DefaultScopes : settings.Scopes,
             UseServiceAccount = settings.UseServiceAccount,
             UsePkce = settings.UsePkce,
             HasCredentials = _fortnoxIntegrationService.HasCredentials(settings),
@@ -50,7 +50,7 @@ public partial class FortnoxIntegrationSettingsController : BaseAdminController
                 ? await _dateTimeHelper.ConvertToUserTimeAsync(settings.RefreshTokenIssuedOnUtc.Value, DateTimeKind.Utc)
                 : null,
             RedirectUri = _fortnoxIntegrationService.GetRedirectUri(store),
-            SetupWarnings = await GetSetupWarningsAsync(settings, connected, storeScope),
+            SetupWarnings = await BuildConnectionStatusWarningsAsync(settings, connected, storeScope),
             DocumentTypeId = (int)settings.DocumentType,
             ExportTriggerId = (int)settings.ExportTrigger,
             ExportFromDateUtc = settings.ExportFromDateUtc,
@@ -99,14 +99,14 @@ public partial class FortnoxIntegrationSettingsController : BaseAdminController
             AddInvoiceToOrderNotes = settings.AddInvoiceToOrderNotes,
             InvoiceEmailModeId = (int)settings.InvoiceEmailMode,
             MarkInvoiceSentInFortnox = settings.MarkInvoiceSentInFortnox,
-            MessageTemplateId = (await _messageTemplateService.GetMessageTemplatesByNameAsync(OrderExportRequestedTokenProvider.TEMPLATE_NAME)).FirstOrDefault()?.Id ?? 0,
+            MessageTemplateId = (await _messageTemplateService.GetMessageTemplatesByNameAsync(FortnoxIntegrationDefaults.InvoiceEmailTemplateName)).FirstOrDefault()?.Id ?? 0,
             LogRetentionDays = globalSettings.LogRetentionDays,
             showDebugInfo = globalSettings.showDebugInfo,
             SerialNumber = globalSettings.SerialNumber,
             LogModeId = (int)settings.LogMode,
-            LicenseStatus = await _licenseService.GetLicenseStatusAsync(),
-            StoreUrl = await _licenseService.GetStoreUrlAsync(),
-            TrialPeriodEnd = _licenseService.GetTrialPeriodEnd()
+            LicenseStatus = await _testDataPlugin.GetLicenseStatusAsync(),
+            StoreUrl = await _testDataPlugin.GetStoreUrlAsync(),
+            TrialPeriodEnd = _testDataPlugin.GetTrialPeriodEnd()
         };
 
         model.AvailableDocumentTypes = await PrepareEnumSelectListAsync(settings.DocumentType);
@@ -160,22 +160,22 @@ public partial class FortnoxIntegrationSettingsController : BaseAdminController
                 .ToList();
         }
 
-        ensureSelection(model.AvailablePrintTemplates, settings.PrintTemplate);
+        AddMissingOption(model.AvailablePrintTemplates, settings.PrintTemplate);
         model.AvailablePrintTemplates.Insert(0, new SelectListItem(noneLocalizationKey, string.Empty));
-        ensureSelection(model.AvailableTermsOfPayments, settings.TermsOfPaymentPaid);
-        ensureSelection(model.AvailableTermsOfPayments, settings.TermsOfPaymentUnpaid);
+        AddMissingOption(model.AvailableTermsOfPayments, settings.TermsOfPaymentPaid);
+        AddMissingOption(model.AvailableTermsOfPayments, settings.TermsOfPaymentUnpaid);
         model.AvailableTermsOfPayments.Insert(0, new SelectListItem(noneLocalizationKey, string.Empty));
-        ensureSelection(model.AvailableModesOfPayments, settings.DefaultModeOfPayment);
+        AddMissingOption(model.AvailableModesOfPayments, settings.DefaultModeOfPayment);
         model.AvailableModesOfPayments.Insert(0, new SelectListItem(noListsOptionText, string.Empty));
 
-        var paymentMethods = await _pluginManager.LoadAllPluginsAsync();
+        var paymentMethods = await _paymentPluginManager.LoadAllPluginsAsync();
         foreach (var paymentMethod in paymentMethods)
         {
             model.AvailablePaymentMethods.Add(new SelectListItem(paymentMethod.PluginDescriptor.FriendlyName, paymentMethod.PluginDescriptor.SystemName));
         }
         foreach (var method in model.SelectedExcludedPaymentMethods)
         {
-            ensureSelection(model.AvailablePaymentMethods, method);
+            AddMissingOption(model.AvailablePaymentMethods, method);
         }
 
         if (listErrors.Any())

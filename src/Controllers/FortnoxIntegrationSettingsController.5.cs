@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using FortnoxIntegration_b.b;
 using MelveVo.Plugin.Misc.FortnoxIntegration.Services;
 using MelveVo.Plugin.Misc.FortnoxIntegration.Models;
 using MelveVo.Plugin.Misc.FortnoxIntegration.Domain;
@@ -23,34 +22,34 @@ public partial class FortnoxIntegrationSettingsController : BaseAdminController
 {
     protected async Task<bool> SaveSettingAsync(int storeScope, ConfigurationModel model)
     {
-        FortnoxIntegrationSettings settings = await _fortnoxSettingsService.LoadSettingsAsync(storeScope);
+        FortnoxIntegrationSettings settings = await _stateService.LoadSettingsAsync(storeScope);
         settings.Enabled = model.Enabled;
         string clientId = model.ClientId?.Trim() ?? string.Empty;
         bool clientIdChanged = clientId != (settings.ClientId?.Trim() ?? string.Empty);
-        bool clientSecretChanged = !string.IsNullOrWhiteSpace(model.ClientSecret) && model.ClientSecret.Trim() != _fortnoxAuthService.DecryptSecret(settings.ClientSecret);
+        bool clientSecretChanged = !string.IsNullOrWhiteSpace(model.ClientSecret) && model.ClientSecret.Trim() != _fortnoxIntegrationService.DecryptSecret(settings.ClientSecret);
         settings.ClientId = clientId;
         if (!string.IsNullOrWhiteSpace(model.ClientSecret))
         {
-            settings.ClientSecret = _fortnoxAuthService.EncryptSecret(model.ClientSecret);
+            settings.ClientSecret = _fortnoxIntegrationService.EncryptSecret(model.ClientSecret);
         }
-        settings.Scopes = FortnoxHttpClient.NormalizeScopes(string.IsNullOrWhiteSpace(model.Scopes) ? FBobfuscator.a() : model.Scopes);
+        settings.Scopes = FortnoxHttpClient.NormalizeScopes(string.IsNullOrWhiteSpace(model.Scopes) ? FortnoxIntegrationDefaults.DefaultScopes : model.Scopes);
         settings.UseServiceAccount = model.UseServiceAccount;
         settings.UsePkce = model.UsePkce;
-        settings.DocumentType = ParseEnum(model.DocumentTypeId, DocumentType.Invoice);
-        settings.ExportTrigger = ParseEnum(model.ExportTriggerId, ExportTrigger.OrderPaid);
+        settings.DocumentType = ToEnumOrDefault(model.DocumentTypeId, DocumentType.Invoice);
+        settings.ExportTrigger = ToEnumOrDefault(model.ExportTriggerId, ExportTrigger.OrderPaid);
         settings.ExportFromDateUtc = model.ExportFromDateUtc;
-        settings.ExcludedPaymentMethods = string.Join(FBobfuscator.b(), (from systemName in model.SelectedExcludedPaymentMethods ?? new List<string>()
+        settings.ExcludedPaymentMethods = string.Join(FortnoxIntegrationDefaults.ExcludedPaymentMethodsSeparator, (from systemName in model.SelectedExcludedPaymentMethods ?? new List<string>()
                                        where !string.IsNullOrWhiteSpace(systemName)
                                        select systemName.Trim()).Distinct(StringComparer.InvariantCultureIgnoreCase));
         settings.SkipZeroTotalOrders = model.SkipZeroTotalOrders;
         settings.MaxUploadAttempts = Math.Clamp(model.MaxUploadAttempts, 1, 100);
         settings.BookkeepInvoices = model.BookkeepInvoices;
         settings.CreateInvoiceFromOrder = model.CreateInvoiceFromOrder;
-        settings.InvoiceDateSource = ParseEnum(model.InvoiceDateSourceId, InvoiceDateSource.ExportDate);
-        settings.DeliveryDateSource = ParseEnum(model.DeliveryDateSourceId, DeliveryDateSource.ShippedDate);
-        settings.SalesType = ParseEnum(model.SalesTypeId, SalesType.Goods);
-        settings.TaxMode = ParseEnum(model.TaxModeId, TaxMode.Auto);
-        settings.DocumentLanguage = ParseEnum(model.DocumentLanguageId, DocumentLanguage.Swedish);
+        settings.InvoiceDateSource = ToEnumOrDefault(model.InvoiceDateSourceId, InvoiceDateSource.ExportDate);
+        settings.DeliveryDateSource = ToEnumOrDefault(model.DeliveryDateSourceId, DeliveryDateSource.ShippedDate);
+        settings.SalesType = ToEnumOrDefault(model.SalesTypeId, SalesType.Goods);
+        settings.TaxMode = ToEnumOrDefault(model.TaxModeId, TaxMode.Auto);
+        settings.DocumentLanguage = ToEnumOrDefault(model.DocumentLanguageId, DocumentLanguage.Swedish);
         settings.PrintTemplate = model.PrintTemplate?.Trim() ?? string.Empty;
         settings.TermsOfPaymentPaid = model.TermsOfPaymentPaid?.Trim() ?? string.Empty;
         settings.TermsOfPaymentUnpaid = model.TermsOfPaymentUnpaid?.Trim() ?? string.Empty;
@@ -59,13 +58,13 @@ public partial class FortnoxIntegrationSettingsController : BaseAdminController
         settings.InvoiceRemarksPaid = CommonHelper.EnsureMaximumLength(model.InvoiceRemarksPaid?.Trim() ?? string.Empty, 1024);
         settings.InvoiceRemarksUnpaid = CommonHelper.EnsureMaximumLength(model.InvoiceRemarksUnpaid?.Trim() ?? string.Empty, 1024);
         settings.InvoiceComments = CommonHelper.EnsureMaximumLength(model.InvoiceComments?.Trim() ?? string.Empty, 1024);
-        settings.UnitCode = CommonHelper.EnsureMaximumLength(string.IsNullOrWhiteSpace(model.UnitCode) ? FBobfuscator.c() : model.UnitCode.Trim(), 20);
-        settings.CustomerMode = ParseEnum(model.CustomerModeId, CustomerMode.CollectiveCustomer);
-        settings.CollectiveCustomerNumberPrefix = (string.IsNullOrWhiteSpace(model.CollectiveCustomerNumberPrefix) ? FBobfuscator.d() : model.CollectiveCustomerNumberPrefix.Trim());
+        settings.UnitCode = CommonHelper.EnsureMaximumLength(string.IsNullOrWhiteSpace(model.UnitCode) ? FortnoxIntegrationDefaults.DefaultUnit : model.UnitCode.Trim(), 20);
+        settings.CustomerMode = ToEnumOrDefault(model.CustomerModeId, CustomerMode.CollectiveCustomer);
+        settings.CollectiveCustomerNumberPrefix = (string.IsNullOrWhiteSpace(model.CollectiveCustomerNumberPrefix) ? FortnoxIntegrationDefaults.DefaultCollectiveCustomerNumberPrefix : model.CollectiveCustomerNumberPrefix.Trim());
         settings.CustomerNumberPrefix = model.CustomerNumberPrefix?.Trim() ?? string.Empty;
         settings.UseCompanyAsCustomer = model.UseCompanyAsCustomer;
-        settings.ItemSyncMode = ParseEnum(model.ItemSyncModeId, ItemSyncMode.CustomLines);
-        settings.ProductKey = ParseEnum(model.ProductKeyId, ProductKey.Sku);
+        settings.ItemSyncMode = ToEnumOrDefault(model.ItemSyncModeId, ItemSyncMode.CustomLines);
+        settings.ProductKey = ToEnumOrDefault(model.ProductKeyId, ProductKey.Sku);
         settings.UseOss = model.UseOss;
         settings.SalesAccount25 = Math.Max(0, model.SalesAccount25);
         settings.SalesAccount12 = Math.Max(0, model.SalesAccount12);
@@ -82,9 +81,9 @@ public partial class FortnoxIntegrationSettingsController : BaseAdminController
         settings.SyncRefunds = model.SyncRefunds;
         settings.VoidCancelledOrders = model.VoidCancelledOrders;
         settings.AddInvoiceToOrderNotes = model.AddInvoiceToOrderNotes;
-        settings.InvoiceEmailMode = ParseEnum(model.InvoiceEmailModeId, InvoiceEmailMode.None);
+        settings.InvoiceEmailMode = ToEnumOrDefault(model.InvoiceEmailModeId, InvoiceEmailMode.None);
         settings.MarkInvoiceSentInFortnox = model.MarkInvoiceSentInFortnox;
-        settings.LogMode = ParseEnum(model.LogModeId, IntegrationLogMode.All);
+        settings.LogMode = ToEnumOrDefault(model.LogModeId, IntegrationLogMode.All);
         settings.LogRetentionDays = Math.Max(0, model.LogRetentionDays);
         settings.showDebugInfo = model.showDebugInfo;
         settings.SerialNumber = model.SerialNumber?.Trim() ?? string.Empty;
@@ -162,7 +161,7 @@ public partial class FortnoxIntegrationSettingsController : BaseAdminController
         bool credentialsChanged = (clientIdChanged || clientSecretChanged) && appliesToScope;
         if (credentialsChanged && !string.IsNullOrWhiteSpace(settings.RefreshToken))
         {
-            await _fortnoxAuthService.ResetConnectionAsync(storeScope);
+            await _fortnoxIntegrationService.ResetConnectionAsync(storeScope);
         }
         return credentialsChanged;
     }

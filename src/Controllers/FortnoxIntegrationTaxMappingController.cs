@@ -6,7 +6,7 @@ using MelveVo.Plugin.Misc.FortnoxIntegration.Services;
 using Nop.Core;
 using Nop.Services.Messages;
 using Nop.Services.Directory;
-using Nop.Services.Extensions;
+using Nop.Services;
 using Nop.Services.Localization;
 using Nop.Services.Security;
 using Nop.Services.Stores;
@@ -67,7 +67,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Controllers
         private async Task<string> GetVatTypeNameAsync(string value)
         {
             return string.IsNullOrWhiteSpace(value)
-                ? await _localizationService.GetResourceAsync("Nop.Admin.Common.Save")
+                ? await _localizationService.GetResourceAsync("Nop.Admin.Catalog.Attributes.SpecificationAttributes.Options.Fields.Name.Any")
                 : await _localizationService.GetResourceAsync(FortnoxIntegrationDefaults.Localization_SaveAction_WithValue_Key + value);
         }
 

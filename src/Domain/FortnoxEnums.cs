@@ -83,7 +83,9 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Domain
         PaymentStatus = 70,
         Tax = 80,
         Document = 90,
-        Bookkeeping = 100
+        Bookkeeping = 100,
+        Invoice = 110,
+        General = 120
     }
 
     public enum FortnoxPaymentStatus

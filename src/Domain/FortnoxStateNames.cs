@@ -24,5 +24,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Domain
         /// When the plugin was first used (store 0); the licence's trial period is counted from it
         /// </summary>
         public const string TrialStartedOnUtc = "TrialStartedOnUtc";
+        public const string AuthorizationCode = "AuthorizationCode";
+        public const string BaseUrl = "BaseUrl";
     }
 }

@@ -52,6 +52,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Logger
                 try
                 {
                     var logFile = new FileInfo(LogFilePath);
+                    logFile.Directory.Create();
                     if (logFile.Exists && logFile.Length > MaxLogFileSize)
                     {
                         logFile.Delete();

@@ -10,7 +10,6 @@ using Nop.Core.Domain.Messages;
 using Nop.Core.Domain.Orders;
 using Nop.Services.Common;
 using Nop.Services.Events;
-using Nop.Services.FileProviders;
 using Nop.Services.Localization;
 using Nop.Services.Messages;
 using Nop.Services.Orders;
@@ -34,17 +33,17 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             !_orderProcessingService.CanMarkOrderAsPaid(order))
             return false;
 
-        var hasOpenRefund = (await _fortnoxOrderSyncService.GetRefundsByOrderIdAsync(record.OrderId))
+        var hasOpenRefund = (await _orderSyncService.GetRefundsByOrderIdAsync(record.OrderId))
             .Any(refund => refund.Status == FortnoxRefundStatus.Created &&
                 refund.RefundType != FortnoxRefundType.Partial);
         if (hasOpenRefund)
         {
             record.MarkedPaidOnUtc = DateTime.UtcNow;
-            await _fortnoxOrderSyncService.UpdateAsync(record);
-            await _fortnoxLogService.LogAsync(
+            await _orderSyncService.UpdateAsync(record);
+            await _logService.LogAsync(
                 settings,
                 record.StoreId,
-                FortnoxLogType.OrderPayment,
+                FortnoxLogType.PaymentStatus,
                 FortnoxLogLevel.Warning,
                 $"Refund flow for invoice {record.InvoiceNumber} (order {order.CustomOrderNumber}) is not finished; " +
                     "automatic mark paid skipped",
@@ -55,10 +54,10 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         var paymentResponse = await _fortnoxHttpClient.ListInvoicePaymentsAsync(connection, record.InvoiceNumber);
         if (!paymentResponse.IsSuccess)
         {
-            await _fortnoxLogService.LogAsync(
+            await _logService.LogAsync(
                 settings,
                 record.StoreId,
-                FortnoxLogType.OrderPayment,
+                FortnoxLogType.PaymentStatus,
                 FortnoxLogLevel.Warning,
                 $"Could not read payments for invoice {record.InvoiceNumber} (order {order.CustomOrderNumber}). {paymentResponse.Error}",
                 paymentResponse.FormatDetails(),
@@ -70,11 +69,11 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         if (paid <= 0)
         {
             record.MarkedPaidOnUtc = DateTime.UtcNow;
-            await _fortnoxOrderSyncService.UpdateAsync(record);
-            await _fortnoxLogService.LogAsync(
+            await _orderSyncService.UpdateAsync(record);
+            await _logService.LogAsync(
                 settings,
                 record.StoreId,
-                FortnoxLogType.OrderPayment,
+                FortnoxLogType.PaymentStatus,
                 FortnoxLogLevel.Warning,
                 $"Invoice {record.InvoiceNumber} is not paid in Fortnox, order {order.CustomOrderNumber} left unchanged",
                 paymentResponse.FormatDetails(),
@@ -85,13 +84,13 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         record.MarkedPaidOnUtc = DateTime.UtcNow;
         record.PaymentSyncStatus = FortnoxPaymentSyncStatus.Registered;
         record.PaymentRegisteredOnUtc ??= DateTime.UtcNow;
-        await _fortnoxOrderSyncService.UpdateAsync(record);
+        await _orderSyncService.UpdateAsync(record);
         await _orderProcessingService.MarkOrderAsPaidAsync(order);
-        await _fortnoxLogService.LogAsync(
+        await _logService.LogAsync(
             settings,
             record.StoreId,
-            FortnoxLogType.OrderPayment,
-            FortnoxLogLevel.Information,
+            FortnoxLogType.PaymentStatus,
+            FortnoxLogLevel.Success,
             $"Order {order.CustomOrderNumber} marked paid after payment in Fortnox for invoice {record.InvoiceNumber} " +
                 $"(amount {paid:0.##}{(record.PaidOnUtc.HasValue ? $", {record.PaidOnUtc:yyyy-MM-dd HH:mm}" : "")})",
             paymentResponse.FormatDetails(),
@@ -107,7 +106,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 
         var markedPaid = 0;
         var createdAfterUtc = DateTime.UtcNow.AddDays(-7);
-        var pending = await _fortnoxOrderSyncService.GetPaidNotMarkedAsync(storeId, createdAfterUtc, 20);
+        var pending = await _orderSyncService.GetPaidNotMarkedAsync(storeId, createdAfterUtc, 20);
         foreach (var record in pending)
             if (await TryMarkOrderPaidAsync(record, settings, connection))
                 markedPaid++;
@@ -147,14 +146,14 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             return (false, markedPaid);
         }
 
-        await _fortnoxOrderSyncService.UpdateAsync(record);
+        await _orderSyncService.UpdateAsync(record);
 
         if (record.PaymentStatus == FortnoxPaymentStatus.Voided && oldPaymentStatus != FortnoxPaymentStatus.Voided)
         {
-            await _fortnoxLogService.LogAsync(
+            await _logService.LogAsync(
                 settings,
                 record.StoreId,
-                FortnoxLogType.OrderPayment,
+                FortnoxLogType.PaymentStatus,
                 FortnoxLogLevel.Warning,
                 $"Invoice {record.InvoiceNumber} for order {record.OrderId} was cancelled in Fortnox",
                 null,

@@ -14,8 +14,8 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 
     protected virtual async Task<string> CheckDocumentStatusAsync(FortnoxConnection connection, FortnoxIntegrationSettings settings, FortnoxRunResult runResult)
     {
-        var stateName = FortnoxIntegrationDefaults.StateVoucherStatusCheck + connection.DatabaseNumber.ToString(CultureInfo.InvariantCulture);
-        var state = await _stateService.GetValueAsync<string>(stateName) ?? string.Empty;
+        var stateName = FortnoxStateNames.LastStatusCheckPrefix + connection.DatabaseNumber.ToString(CultureInfo.InvariantCulture);
+        var state = await _stateService.GetValueAsync<string>(stateName, 0) ?? string.Empty;
         var startedUtc = DateTime.UtcNow;
         var parts = state.Split('|');
         var startPage = 1;
@@ -48,7 +48,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         while (page < startPage + 20)
         {
             nextPage = page + 1;
-            var response = await _httpClient.ListInvoicesAsync(connection, filters, page, 500);
+            var response = await _fortnoxHttpClient.ListInvoicesAsync(connection, filters, page, 500);
 
             if (!response.IsSuccess)
             {
@@ -67,7 +67,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             {
                 var byNumber = items.Where(item => !string.IsNullOrWhiteSpace(item.DocumentNumber))
                     .GroupBy(item => item.DocumentNumber.Trim()).ToDictionary(group => group.Key, group => group.Last());
-                var records = await _syncService.GetByInvoiceNumbersAsync(connection.DatabaseNumber, numbers);
+                var records = await _orderSyncService.GetByInvoiceNumbersAsync(connection.DatabaseNumber, numbers);
 
                 foreach (var record in records)
                 {
@@ -83,7 +83,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
                         runResult.OrdersMarkedPaid++;
                 }
 
-                var refunds = await _syncService.GetRefundsByCreditInvoiceNumbersAsync(connection.DatabaseNumber, numbers);
+                var refunds = await _orderSyncService.GetRefundsByCreditInvoiceNumbersAsync(connection.DatabaseNumber, numbers);
 
                 foreach (var record in refunds)
                 {
@@ -97,7 +97,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
                     {
                         record.CreditInvoiceStatus = status;
                         record.IsBooked = booked;
-                        await _syncService.UpdateRefundAsync(record);
+                        await _orderSyncService.UpdateRefundAsync(record);
                     }
                 }
             }
@@ -115,13 +115,13 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         if (complete && settings.DocumentType == DocumentType.Order)
         {
             var orderFilters = new List<KeyValuePair<string, string>> { new("lastmodified", FortnoxHttpClient.FormatLastModified(fromUtc)) };
-            var orderResponse = await _httpClient.ListOrdersAsync(connection, orderFilters, 1, 500);
+            var orderResponse = await _fortnoxHttpClient.ListOrdersAsync(connection, orderFilters, 1, 500);
 
             if (orderResponse.IsSuccess)
             {
                 var fortnoxOrders = (orderResponse.Data ?? new List<FortnoxOrder>()).Where(item => !string.IsNullOrWhiteSpace(item.DocumentNumber))
                     .GroupBy(item => item.DocumentNumber.Trim()).ToDictionary(group => group.Key, group => group.Last());
-                var records = await _syncService.GetByFortnoxOrderNumbersAsync(connection.DatabaseNumber, fortnoxOrders.Keys.ToArray());
+                var records = await _orderSyncService.GetByFortnoxOrderNumbersAsync(connection.DatabaseNumber, fortnoxOrders.Keys.ToArray());
 
                 foreach (var record in records.Where(item => !item.HasInvoice() && fortnoxOrders.TryGetValue(item.FortnoxOrderNumber, out _)))
                 {
@@ -132,19 +132,19 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 
                     if (!string.IsNullOrWhiteSpace(fortnoxOrder.InvoiceReference) && fortnoxOrder.InvoiceReference != "0")
                     {
-                        var invoiceResponse = await _httpClient.GetInvoiceAsync(connection, fortnoxOrder.InvoiceReference);
+                        var invoiceResponse = await _fortnoxHttpClient.GetInvoiceAsync(connection, fortnoxOrder.InvoiceReference);
                         if (invoiceResponse.IsSuccess && invoiceResponse.Data != null)
                         {
                             var order = await _orderService.GetOrderByIdAsync(record.OrderId);
                             await LinkInvoiceAsync(record, order, recordSettings, connection, invoiceResponse.Data);
-                            await _logService.LogAsync(recordSettings, record.StoreId, FortnoxLogType.PaymentStatus, FortnoxLogLevel.Information, $"Fortnox kopplade fakturan {record.InvoiceNumber} till order med nr {record.FortnoxOrderNumber} och order id {record.OrderId}", null, record.OrderId);
+                            await _logService.LogAsync(recordSettings, record.StoreId, FortnoxLogType.PaymentStatus, FortnoxLogLevel.Success, $"Fortnox kopplade fakturan {record.InvoiceNumber} till order med nr {record.FortnoxOrderNumber} och order id {record.OrderId}", null, record.OrderId);
                         }
                     }
-                    else if (fortnoxOrder.Cancelled == true && record.InvoiceStatus != InvoiceStatusCancelled)
+                    else if (fortnoxOrder.Cancelled == true && record.InvoiceStatus != FortnoxInvoiceStatus.Cancelled)
                     {
-                        record.InvoiceStatus = InvoiceStatusCancelled;
+                        record.InvoiceStatus = FortnoxInvoiceStatus.Cancelled;
                         record.PaymentStatus = FortnoxPaymentStatus.Voided;
-                        await _syncService.UpdateAsync(record);
+                        await _orderSyncService.UpdateAsync(record);
                         await _logService.LogAsync(recordSettings, record.StoreId, FortnoxLogType.PaymentStatus, FortnoxLogLevel.Warning, $"Fortnox har makulerat ordern med nr {record.FortnoxOrderNumber} och order id {record.OrderId}", null, record.OrderId);
                     }
                 }
@@ -155,13 +155,13 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             }
         }
 
-        await _stateService.SetValueAsync(stateName, complete ? startedUtc.ToString(FortnoxHttpClient.LastModifiedFormat, CultureInfo.InvariantCulture) : $"{fromUtc.ToString(FortnoxHttpClient.LastModifiedFormat, CultureInfo.InvariantCulture)}|{Math.Max(1, nextPage - 1)}");
+        await _stateService.SetValueAsync(stateName, complete ? startedUtc.ToString(FortnoxIntegrationDefaults.TimestampFormat, CultureInfo.InvariantCulture) : $"{fromUtc.ToString(FortnoxIntegrationDefaults.TimestampFormat, CultureInfo.InvariantCulture)}|{Math.Max(1, nextPage - 1)}", 0);
         return null;
     }
 
     internal static bool TryParseState(string value, out DateTime date)
     {
-        return DateTime.TryParseExact(value, FortnoxHttpClient.LastModifiedFormat, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out date);
+        return DateTime.TryParseExact(value, FortnoxIntegrationDefaults.TimestampFormat, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out date);
     }
 
     protected class DocumentLookup
@@ -204,9 +204,9 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         }
     }
 
-    public virtual async Task<(FortnoxOrderSync Record, string Error)> RefreshStatusManuallyAsync(int orderId)
+    public virtual async Task<(FortnoxOrderSync, string)> RefreshStatusManuallyAsync(int orderId)
     {
-        var record = await _syncService.GetByOrderIdAsync(orderId);
+        var record = await _orderSyncService.GetByOrderIdAsync(orderId);
         if (record == null || !record.HasDocument())
             return (record, "Ordern har ingen lagrad Fortnox-faktura eller -order.");
 
@@ -218,7 +218,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 
         if (!record.HasInvoice())
         {
-            var orderResponse = await _httpClient.GetOrderAsync(connection, record.FortnoxOrderNumber);
+            var orderResponse = await _fortnoxHttpClient.GetOrderAsync(connection, record.FortnoxOrderNumber);
             if (!orderResponse.IsSuccess || orderResponse.Data == null)
                 return (record, orderResponse.Error ?? "Kunde inte hämta ordern i Fortnox.");
 
@@ -226,13 +226,13 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 
             if (string.IsNullOrWhiteSpace(fortnoxOrder.InvoiceReference) || fortnoxOrder.InvoiceReference == "0")
             {
-                record.InvoiceStatus = fortnoxOrder.Cancelled == true ? FortnoxIntegrationDefaults.InvoiceStatusCancelled : FortnoxIntegrationDefaults.InvoiceStatusPending;
+                record.InvoiceStatus = fortnoxOrder.Cancelled == true ? FortnoxInvoiceStatus.Cancelled : FortnoxInvoiceStatus.Pending;
                 record.InvoiceTotal = fortnoxOrder.Total ?? record.InvoiceTotal;
-                await _syncService.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
                 return (record, null);
             }
 
-            var linkedResponse = await _httpClient.GetInvoiceAsync(connection, fortnoxOrder.InvoiceReference);
+            var linkedResponse = await _fortnoxHttpClient.GetInvoiceAsync(connection, fortnoxOrder.InvoiceReference);
             if (!linkedResponse.IsSuccess || linkedResponse.Data == null)
                 return (record, linkedResponse.Error ?? "Kunde inte hämta fakturan i Fortnox.");
 
@@ -241,7 +241,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             return (record, null);
         }
 
-        var fetched = await _httpClient.GetInvoiceAsync(connection, record.InvoiceNumber);
+        var fetched = await _fortnoxHttpClient.GetInvoiceAsync(connection, record.InvoiceNumber);
         if (!fetched.IsSuccess || fetched.Data == null)
             return (record, fetched.Error ?? "Kunde inte hämta fakturan i Fortnox.");
 

@@ -27,11 +27,11 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
                 "EN",
                 StringComparison.InvariantCultureIgnoreCase);
             var creditTemplate = isEnglishDocument
-                ? settings.CreditInvoiceRemarksEnglish
-                : settings.CreditInvoiceRemarksSwedish;
+                ? FortnoxIntegrationDefaults.EnglishCode
+                : FortnoxIntegrationDefaults.SwedishCode;
             var defaultCreditTemplate = refund.RefundType == FortnoxRefundType.Void && !partialAmount.HasValue
-                ? FortnoxDocumentTexts.DefaultCreditInvoiceRemarksForCancellationSwedish
-                : FortnoxDocumentTexts.DefaultCreditInvoiceRemarksSwedish;
+                ? FortnoxDocumentTexts.CancellationRemarks
+                : FortnoxDocumentTexts.CreditRemarks;
             var originalInvoiceReference = record.InvoiceNumber;
             var originalOrderReference = order?.CustomOrderNumber ?? refund.OrderId.ToString();
             var creditRemarks = FortnoxDocumentTexts.Format(
@@ -50,16 +50,16 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
             };
 
             var unitCode = FortnoxInvoiceBuilder.Cut(
-                string.IsNullOrWhiteSpace(settings.UnitCode) ? FortnoxHttpClient.UnitCode : settings.UnitCode,
+                string.IsNullOrWhiteSpace(settings.UnitCode) ? FortnoxIntegrationDefaults.DefaultUnit : settings.UnitCode,
                 20);
 
             if (partialAmount.HasValue)
             {
                 creditInvoice.VATIncluded = invoice.VATIncluded;
-                creditInvoice.InvoiceRows = _invoiceService.BuildCreditRows(invoice, partialAmount.Value, unitCode);
+                creditInvoice.InvoiceRows = _invoiceBuilder.BuildCreditRows(invoice, partialAmount.Value, unitCode);
             }
 
-            var creditResponse = await _httpClient.UpdateInvoiceAsync(
+            var creditResponse = await _fortnoxHttpClient.UpdateInvoiceAsync(
                 connection,
                 creditNumber,
                 creditInvoice);
@@ -84,7 +84,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
                 return (CreditNumber: creditNumber, InfoEntries: infoEntries, ErrorMessage: null, ConnectionProblem: false, RetryAt: null);
             }
 
-            var cancelResponse = await _httpClient.CancelInvoiceAsync(connection, creditNumber);
+            var cancelResponse = await _fortnoxHttpClient.CancelInvoiceAsync(connection, creditNumber);
             details.Add(cancelResponse.FormatDetails());
 
             if (!cancelResponse.IsSuccess)
@@ -101,7 +101,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
             }
 
             refund.CreditInvoiceNumber = null;
-            await _refundRepository.UpdateRefundAsync(refund);
+            await _orderSyncService.UpdateRefundAsync(refund);
 
             var independentInvoice = new FortnoxInvoice
             {
@@ -112,7 +112,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
                 ZipCode = invoice.ZipCode,
                 City = invoice.City,
                 InvoiceDate = FortnoxHttpClient.FormatDate(FortnoxHttpClient.GetSwedishToday()),
-                InvoiceType = FortnoxHttpClient.InvoiceType.Credit,
+                InvoiceType = FortnoxIntegrationDefaults.FortnoxInvoiceTypeStandard,
                 Language = invoice.Language,
                 Currency = invoice.Currency,
                 VATIncluded = invoice.VATIncluded,
@@ -127,7 +127,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
                 InvoiceRows = creditInvoice.InvoiceRows
             };
 
-            var independentCreditResponse = await _httpClient.CreateInvoiceAsync(connection, independentInvoice);
+            var independentCreditResponse = await _fortnoxHttpClient.CreateInvoiceAsync(connection, independentInvoice);
             details.Add(independentCreditResponse.FormatDetails());
 
             if (!independentCreditResponse.IsSuccess || string.IsNullOrWhiteSpace(independentCreditResponse.Data?.DocumentNumber))
@@ -144,6 +144,14 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
             infoEntries.Add("Kreditering: Kreditfaktura " + creditNumber + " kunde inte redigeras med rätt belopp (" + creditResponse.Error + "), så en helt ny kreditfaktura " + independentCreditResponse.Data.DocumentNumber + " skapades i stället.");
 
             return (CreditNumber: independentCreditResponse.Data.DocumentNumber.Trim(), InfoEntries: infoEntries, ErrorMessage: null, ConnectionProblem: false, RetryAt: null);
+        }
+
+        /// <summary>
+        /// Gets the reference a refund's credit invoice carries (ExternalInvoiceReference1): the order's reference and the refund
+        /// </summary>
+        protected static string GetRefundReference(FortnoxRefundSync refund)
+        {
+            return $"{FortnoxIntegrationDefaults.ExternalReferencePrefix}{refund.OrderId}-{refund.Id}";
         }
     }
 }

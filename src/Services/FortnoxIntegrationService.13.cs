@@ -8,17 +8,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services;
 /// <summary>
 /// Represents the FortnoxIntegrationService
 /// </summary>
-/// <param name="logger"></param>
-/// <param name="httpClientFactory"></param>
-/// <param name="fortnoxIntegrationSettingsService"></param>
-/// <param name="settingService"></param>
-/// <param name="localizationService"></param>
-public partial class FortnoxIntegrationService(
-    ILogger logger,
-    IHttpClientFactory httpClientFactory,
-    IFortnoxIntegrationSettingsService fortnoxIntegrationSettingsService,
-    ISettingService settingService,
-    ILocalizationService localizationService) : IFortnoxIntegrationService
+public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 {
     #region Methods
 
@@ -27,21 +17,21 @@ public partial class FortnoxIntegrationService(
     /// </summary>
     /// <param name="storeId">The store ident.</param>
     /// <returns>The <see cref="Task"/></returns>
-    public async Task DisconnectFromFortnoxAsync(int storeId)
+    public async Task ClearConnectionValuesAsync(int storeId)
     {
-        await fortnoxIntegrationSettingsService.SetValueAsync(FortnoxApiSettingConstants.AccessToken, string.Empty, storeId);
+        await _stateService.SetValueAsync(FortnoxStateNames.AccessToken, string.Empty, storeId);
 
-        await fortnoxIntegrationSettingsService.SetValueAsync(FortnoxApiSettingConstants.RefreshToken, string.Empty, storeId);
+        await _stateService.SetValueAsync(FortnoxStateNames.RefreshToken, string.Empty, storeId);
 
-        await fortnoxIntegrationSettingsService.SetValueAsync(FortnoxApiSettingConstants.AccessTokenExpirationDateTime, default(DateTime?), storeId);
+        await _stateService.SetValueAsync(FortnoxStateNames.AccessTokenExpiresOnUtc, default(DateTime?), storeId);
 
-        await fortnoxIntegrationSettingsService.SetValueAsync(FortnoxApiSettingConstants.RefreshTokenExpirationDateTime, default(DateTime?), storeId);
+        await _stateService.SetValueAsync(FortnoxStateNames.RefreshTokenIssuedOnUtc, default(DateTime?), storeId);
 
-        await fortnoxIntegrationSettingsService.SetValueAsync(FortnoxApiSettingConstants.AuthorizationCode, string.Empty, storeId);
+        await _stateService.SetValueAsync(FortnoxStateNames.AuthorizationCode, string.Empty, storeId);
 
-        await fortnoxIntegrationSettingsService.SetValueAsync(FortnoxApiSettingConstants.BaseUrl, string.Empty, storeId);
+        await _stateService.SetValueAsync(FortnoxStateNames.BaseUrl, string.Empty, storeId);
 
-        var fortnoxIntegrationSettings = await settingService.LoadSettingAsync<FortnoxIntegrationSettings>(storeId);
+        var fortnoxIntegrationSettings = await _settingService.LoadSettingAsync<FortnoxIntegrationSettings>(storeId);
 
         fortnoxIntegrationSettings.CompanyName = string.Empty;
 
@@ -55,19 +45,19 @@ public partial class FortnoxIntegrationService(
 
         fortnoxIntegrationSettings.ConnectedOnUtc = default;
 
-        await settingService.SaveSettingAsync(fortnoxIntegrationSettings, currentSettings => currentSettings.CompanyName, storeId, clearCache: false);
+        await _settingService.SaveSettingAsync(fortnoxIntegrationSettings, currentSettings => currentSettings.CompanyName, storeId, clearCache: false);
 
-        await settingService.SaveSettingAsync(fortnoxIntegrationSettings, currentSettings => currentSettings.OrganizationNumber, storeId, clearCache: false);
+        await _settingService.SaveSettingAsync(fortnoxIntegrationSettings, currentSettings => currentSettings.OrganizationNumber, storeId, clearCache: false);
 
-        await settingService.SaveSettingAsync(fortnoxIntegrationSettings, currentSettings => currentSettings.CompanyVatNumber, storeId, clearCache: false);
+        await _settingService.SaveSettingAsync(fortnoxIntegrationSettings, currentSettings => currentSettings.CompanyVatNumber, storeId, clearCache: false);
 
-        await settingService.SaveSettingAsync(fortnoxIntegrationSettings, currentSettings => currentSettings.DatabaseNumber, storeId, clearCache: false);
+        await _settingService.SaveSettingAsync(fortnoxIntegrationSettings, currentSettings => currentSettings.DatabaseNumber, storeId, clearCache: false);
 
-        await settingService.SaveSettingAsync(fortnoxIntegrationSettings, currentSettings => currentSettings.AccountingMethod, storeId, clearCache: false);
+        await _settingService.SaveSettingAsync(fortnoxIntegrationSettings, currentSettings => currentSettings.AccountingMethod, storeId, clearCache: false);
 
-        await settingService.SaveSettingAsync(fortnoxIntegrationSettings, currentSettings => currentSettings.ConnectedOnUtc, storeId, clearCache: false);
+        await _settingService.SaveSettingAsync(fortnoxIntegrationSettings, currentSettings => currentSettings.ConnectedOnUtc, storeId, clearCache: false);
 
-        await settingService.ClearCacheAsync();
+        await _settingService.ClearCacheAsync();
     }
 
     #endregion

@@ -11,12 +11,12 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services;
 public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 {
     /// <inheritdoc />
-    public async Task<(bool Success, string? ErrorMessage, string? CompanyName, string? OrganizationNumber, IList<string> CheckResults)>
-        HandleOAuthCallbackAsync(int storeScope, string? code, Store store, string? codeVerifier = null)
+    public async Task<(bool, string?, string?, string?, IList<string>)>
+        CompleteAuthorizationAsync(int storeScope, Store store, string? code, string? codeVerifier = null)
     {
         var settings = await _stateService.LoadSettingsAsync(storeScope);
         var secret = DecryptSecret(settings.ClientSecret);
-        var (tokens, error) = await _apiService.ExchangeCodeAsync(settings.ClientId?.Trim(), secret, code, GetRedirectUri(store), string.IsNullOrEmpty(codeVerifier) ? null : codeVerifier);
+        var (tokens, error) = await _fortnoxHttpClient.ExchangeCodeAsync(settings.ClientId?.Trim(), secret, code, GetRedirectUri(store), string.IsNullOrEmpty(codeVerifier) ? null : codeVerifier);
         if (tokens is null)
         {
             await _logService.LogAsync(settings, storeScope, FortnoxLogType.Connection, FortnoxLogLevel.Error,
@@ -25,15 +25,15 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         }
 
         var expectedDatabaseNumber = settings.DatabaseNumber;
-        await _stateService.SetValueAsync(FortnoxIntegrationDefaults.AccessTokenKey, EncryptSecret(tokens.AccessToken), storeScope);
+        await _stateService.SetValueAsync(FortnoxStateNames.AccessToken, EncryptSecret(tokens.AccessToken), storeScope);
         
-        await _stateService.SetValueAsync(FortnoxIntegrationDefaults.RefreshTokenKey, EncryptSecret(tokens.RefreshToken), storeScope);
+        await _stateService.SetValueAsync(FortnoxStateNames.RefreshToken, EncryptSecret(tokens.RefreshToken), storeScope);
         
-        await _stateService.SetValueAsync<DateTime?>(FortnoxIntegrationDefaults.TokenExpiresKey,
+        await _stateService.SetValueAsync<DateTime?>(FortnoxStateNames.AccessTokenExpiresOnUtc,
         DateTime.UtcNow.AddSeconds(tokens.ExpiresIn > 0 ? tokens.ExpiresIn : 3600), storeScope);
-        await _stateService.SetValueAsync<DateTime?>(FortnoxIntegrationDefaults.LastAuthorizationKey, DateTime.UtcNow, storeScope);
-        await _stateService.SetValueAsync(FortnoxIntegrationDefaults.GrantedScopesKey, FortnoxHttpClient.NormalizeScopes(string.IsNullOrWhiteSpace(tokens.Scope) ? settings.Scopes : tokens.Scope), storeScope);
-        await _stateService.SetValueAsync(FortnoxIntegrationDefaults.ScopeWarningKey, string.Empty, storeScope);
+        await _stateService.SetValueAsync<DateTime?>(FortnoxStateNames.RefreshTokenIssuedOnUtc, DateTime.UtcNow, storeScope);
+        await _stateService.SetValueAsync(FortnoxStateNames.GrantedScopes, FortnoxHttpClient.NormalizeScopes(string.IsNullOrWhiteSpace(tokens.Scope) ? settings.Scopes : tokens.Scope), storeScope);
+        await _stateService.SetValueAsync(FortnoxStateNames.ConnectionError, string.Empty, storeScope);
         settings.ConnectedOnUtc = DateTime.UtcNow;
         await _settingService.SaveSettingOverridablePerStoreAsync(settings, settingsModel => settingsModel.ConnectedOnUtc, storeScope != 0, storeScope, false);
         await _settingService.ClearCacheAsync();
@@ -54,15 +54,15 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             await ClearCacheAsync();
         }
 
-        await SaveCompanyAsync(storeScope, company, companyErrorCategory, tokenScopeDenied, true);
+        await SaveCompanyInformationAsync(storeScope, true, company, companyErrorCategory, tokenScopeDenied);
         settings = await _stateService.LoadSettingsAsync(storeScope);
         connection.DatabaseNumber = settings.DatabaseNumber;
         var checks = await CheckCompanySetupAsync(settings, storeScope, connection);
 
-        await _logService.LogAsync(settings, storeScope, FortnoxLogType.Connection, FortnoxLogLevel.Information,
+        await _logService.LogAsync(settings, storeScope, FortnoxLogType.Connection, FortnoxLogLevel.Success,
             $"Connected to Fortnox company '{company.CompanyName}' ({company.OrganizationNumber}) on database {company.DatabaseNumber}" +
             $"; token scopes missing: {(string.IsNullOrEmpty(tokenScopeDenied) ? "none" : tokenScopeDenied)}" +
-            $"; granted scopes: {settings.GrantedScopes}", companyErrorDetail, maxLength: 0);
+            $"; granted scopes: {settings.GrantedScopes}", companyErrorDetail);
 
         return (true, null, company.CompanyName, company.OrganizationNumber, checks);
     }

@@ -29,15 +29,16 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
     /// Delete plugin settings
     /// </summary>
     /// <param name="storeId">Store id</param>
-    public async Task DeleteSettingsAsync(int storeId)
+    public async Task DeleteConnectionValuesAsync(int storeId)
     {
-        await _settingValueService.DeleteValuesAsync(storeId,
+        await _stateService.DeleteValuesAsync(storeId,
         [
-            NopCustomerDefaults.CompanyNameAttribute,
-            NopCustomerDefaults.CompanyVatNumberAttribute,
-            NopCustomerDefaults.GenderAttribute,
-            NopCustomerDefaults.FirstNameAttribute,
-            NopCustomerDefaults.LastNameAttribute
+            FortnoxStateNames.AccessToken,
+            FortnoxStateNames.RefreshToken,
+            FortnoxStateNames.AccessTokenExpiresOnUtc,
+            FortnoxStateNames.RefreshTokenIssuedOnUtc,
+            FortnoxStateNames.GrantedScopes,
+            FortnoxStateNames.ConnectionError
         ]);
         var fortnoxSettings = await _settingService.LoadSettingAsync<FortnoxIntegrationSettings>(storeId);
 

@@ -7,13 +7,18 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services;
 /// </summary>
 public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 {
-    public async Task<(FortnoxOrderSync? record, FortnoxUploadResult result)> UploadOrderAsync(int orderId)
+    /// <summary>
+    /// Appended to the message of an order whose Fortnox document has been credited
+    /// </summary>
+    private const string BlockedFootnote = " The order is not exported again.";
+
+    public async Task<(FortnoxOrderSync?, FortnoxUploadResult)> ExportOrderManuallyAsync(int orderId)
     {
         var order = await _orderService.GetOrderByIdAsync(orderId);
         if (order == null || order.Deleted)
             return (null, ErrorResult($"Order {orderId} was not found."));
 
-        var settings = await _settingService.LoadSettingsAsync(order.StoreId);
+        var settings = await _stateService.LoadSettingsAsync(order.StoreId);
         if (!IsEnabledAndConfigured(settings))
             return (null, ErrorResult("The Fortnox integration is disabled or missing connection details."));
 

@@ -53,7 +53,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             record.PaymentStatus = FortnoxPaymentStatus.None;
             record.DocumentStatus = FortnoxDocumentStatus.None;
 
-            await _fortnoxOrderSyncService.UpdateAsync(record);
+            await _orderSyncService.UpdateAsync(record);
 
             if (draft != null
                 && fortnoxOrder.Total.HasValue
@@ -64,7 +64,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 
             if (!string.IsNullOrWhiteSpace(fortnoxOrder.InvoiceReference) && fortnoxOrder.InvoiceReference != "0")
             {
-                var invoiceResponse = await _fortnoxClientService.GetInvoiceAsync(connection, fortnoxOrder.InvoiceReference);
+                var invoiceResponse = await _fortnoxHttpClient.GetInvoiceAsync(connection, fortnoxOrder.InvoiceReference);
                 if (invoiceResponse.IsSuccess && invoiceResponse.Data != null)
                 {
                     warnings.AddRange(await LinkInvoiceAsync(record, order, settings, connection, invoiceResponse.Data));
@@ -118,8 +118,8 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             ? $"Order {order?.CustomOrderNumber} already existed in Fortnox as {documentKind} {documentNumber}; adopted."
             : $"Order {order?.CustomOrderNumber} uploaded as {documentKind} {documentNumber}. Status {record.InvoiceStatus}, total {record.InvoiceTotal:0.00} {record.CurrencyCode}, VAT {record.VatType}, customer {record.CustomerNumber}.";
 
-        await _fortnoxLogService.LogAsync(settings, record.StoreId, FortnoxLogType.OrderUpload,
-            warnings.Any() || alreadyExisted ? FortnoxLogLevel.Warning : FortnoxLogLevel.Information,
+        await _logService.LogAsync(settings, record.StoreId, FortnoxLogType.OrderUpload,
+            warnings.Any() || alreadyExisted ? FortnoxLogLevel.Warning : FortnoxLogLevel.Success,
             summary + (warnings.Any() ? $" {string.Join(" ", warnings)}" : string.Empty), details: details,
             orderId: record.OrderId);
 

@@ -104,7 +104,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         // Fetch invoice details from Fortnox
         string dueDate = null;
 
-        var invoiceResponse = await _fortnoxApiClient.GetInvoiceAsync(connection, record.InvoiceNumber);
+        var invoiceResponse = await _fortnoxHttpClient.GetInvoiceAsync(connection, record.InvoiceNumber);
 
         if (invoiceResponse.IsSuccess && invoiceResponse.Data != null)
         {

@@ -45,7 +45,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             // An unpaid order is not an error: the payment is registered once the order has been paid.
             record.PaymentSyncStatus = FortnoxPaymentSyncStatus.None;
             record.PaymentNextAttemptOnUtc = null;
-            await this._orderSyncRepository.UpdateAsync(record);
+            await this._orderSyncService.UpdateAsync(record);
 
             return (null, false, $"The order has not been paid yet (\"{order.CustomOrderNumber}\" is \"{order.PaymentStatus}\").");
         }
@@ -54,11 +54,11 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         var modeOfPayment = GetModeOfPayment(settings, order.PaymentMethodSystemName);
         if (string.IsNullOrWhiteSpace(modeOfPayment))
         {
-            var message = $"No Fortnox mode of payment is configured for payment method \"{order.PaymentMethodSystemName}\".";
+            var reason = $"No Fortnox mode of payment is configured for payment method \"{order.PaymentMethodSystemName}\".";
 
-            await this.SkipPaymentAsync(record, order, settings, message);
+            await this.SkipPaymentAsync(record, order, settings, reason);
 
-            return (null, false, message);
+            return (null, false, reason);
         }
 
         // Without an invoice number there is no invoice to pay.
@@ -66,27 +66,27 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         {
             var invoiceNumberError = $"Invoice number \"{record.InvoiceNumber}\" could not be used as the Fortnox invoice number.";
 
-            await this.FailPaymentAsync(record, order, settings, invoiceNumberError, null, retriable: false);
+            await this.FailPaymentAsync(record, order, settings, invoiceNumberError, null, retryable: false);
 
             return (false, false, invoiceNumberError);
         }
 
         // The Fortnox invoice number is the order's document reference, so this reads the invoice of exactly the order being registered.
-        var invoiceResult = await this._fortnoxApiClient.GetInvoiceAsync(connection, record.InvoiceNumber);
+        var invoiceResult = await this._fortnoxHttpClient.GetInvoiceAsync(connection, record.InvoiceNumber);
         if (!invoiceResult.IsSuccess || invoiceResult.Data is null)
         {
             if (invoiceResult.IsConnectionProblem)
             {
                 record.PaymentLastError = CommonHelper.EnsureMaximumLength(invoiceResult.Error, 4000, null)!;
                 record.PaymentNextAttemptOnUtc = GetPostponeUntilUtc(invoiceResult.RetryAtUtc);
-                await this._orderSyncRepository.UpdateAsync(record);
+                await this._orderSyncService.UpdateAsync(record);
 
                 return (null, true, invoiceResult.Error);
             }
 
             var readError = $"Invoice {record.InvoiceNumber} could not be read from Fortnox: {invoiceResult.Error}";
 
-            await this.FailPaymentAsync(record, order, settings, readError, invoiceResult.FormatDetails(), retriable: true);
+            await this.FailPaymentAsync(record, order, settings, readError, invoiceResult.FormatDetails(), retryable: true);
 
             return (false, false, readError);
         }
@@ -108,7 +108,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         {
             await this.CompletePaymentAsync(record, null, FortnoxHttpClient.SwedishDateToUtc(invoiceResult.Data.FinalPayDate));
 
-            await this._logService.LogAsync(settings, record.StoreId, FortnoxLogType.Payment, FortnoxLogLevel.Info, $"Invoice {record.InvoiceNumber} for order {order.CustomOrderNumber} is already paid at Fortnox, no payment was registered.", invoiceResult.FormatDetails(), order.Id);
+            await this._logService.LogAsync(settings, record.StoreId, FortnoxLogType.Payment, FortnoxLogLevel.Success, $"Invoice {record.InvoiceNumber} for order {order.CustomOrderNumber} is already paid at Fortnox, no payment was registered.", invoiceResult.FormatDetails(), order.Id);
 
             return (null, false, null);
         }
@@ -158,7 +158,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         // A payment whose result was lost may in fact exist in Fortnox. It may only be recognised by the exact payment date, mode of payment and amount.
         if (record.PaymentAttempts > 0)
         {
-            var existingResult = await this._fortnoxApiClient.ListInvoicePaymentsAsync(connection, record.InvoiceNumber);
+            var existingResult = await this._fortnoxHttpClient.ListInvoicePaymentsAsync(connection, record.InvoiceNumber);
 
             if (existingResult.IsSuccess)
             {
@@ -177,13 +177,13 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             {
                 record.PaymentLastError = CommonHelper.EnsureMaximumLength(existingResult.Error, 4000, null)!;
                 record.PaymentNextAttemptOnUtc = GetPostponeUntilUtc(existingResult.RetryAtUtc);
-                await this._orderSyncRepository.UpdateAsync(record);
+                await this._orderSyncService.UpdateAsync(record);
 
                 return (null, true, existingResult.Error);
             }
         }
 
-        var paymentResult = await this._fortnoxApiClient.CreateInvoicePaymentAsync(connection, payment);
+        var paymentResult = await this._fortnoxHttpClient.CreateInvoicePaymentAsync(connection, payment);
 
         var paymentDetails = new List<string> { paymentResult.FormatDetails() };
 
@@ -193,7 +193,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             {
                 record.PaymentLastError = CommonHelper.EnsureMaximumLength(paymentResult.Error, 4000, null)!;
                 record.PaymentNextAttemptOnUtc = GetPostponeUntilUtc(paymentResult.RetryAtUtc);
-                await this._orderSyncRepository.UpdateAsync(record);
+                await this._orderSyncService.UpdateAsync(record);
 
                 return (null, true, paymentResult.Error);
             }
@@ -202,7 +202,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             if (paymentResult.IsUncertain)
                 problem += " The outcome is uncertain.";
 
-            await this.FailPaymentAsync(record, order, settings, problem, string.Join(Environment.NewLine + Environment.NewLine, paymentDetails), retriable: true);
+            await this.FailPaymentAsync(record, order, settings, problem, string.Join(Environment.NewLine + Environment.NewLine, paymentDetails), retryable: true);
 
             return (false, false, problem);
         }
@@ -213,7 +213,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 
         if (settings.BookkeepPayments && !string.IsNullOrWhiteSpace(paymentNumber) && paymentResult.Data?.Booked != true)
         {
-            var bookkeepResult = await this._fortnoxApiClient.BookkeepInvoicePaymentAsync(connection, paymentNumber);
+            var bookkeepResult = await this._fortnoxHttpClient.BookkeepInvoicePaymentAsync(connection, paymentNumber);
             paymentDetails.Add(bookkeepResult.FormatDetails());
 
             if (!bookkeepResult.IsSuccess)
@@ -224,7 +224,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 
         record.InvoiceBalance = decimal.Zero;
         record.InvoiceStatus = "Settled";
-        await this._orderSyncRepository.UpdateAsync(record);
+        await this._orderSyncService.UpdateAsync(record);
 
         var message = $"Order {order.CustomOrderNumber}: invoice {record.InvoiceNumber} was paid at Fortnox with payment {paymentNumber}, {payment.Amount:0.00} {invoiceResult.Data.Currency ?? "SEK"}, {paymentDate} as payment date and mode of payment {modeOfPayment}";
 
@@ -234,10 +234,26 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 
         message = message + writeOffMessage + ".";
 
-        await this._logService.LogAsync(settings, record.StoreId, FortnoxLogType.Payment, bookkeepWarnings.Any() ? FortnoxLogLevel.Warning : FortnoxLogLevel.Info, message + (bookkeepWarnings.Any() ? " " + string.Join(" ", bookkeepWarnings) : string.Empty), string.Join(Environment.NewLine + Environment.NewLine, paymentDetails), order.Id);
+        await this._logService.LogAsync(settings, record.StoreId, FortnoxLogType.Payment, bookkeepWarnings.Any() ? FortnoxLogLevel.Warning : FortnoxLogLevel.Success, message + (bookkeepWarnings.Any() ? " " + string.Join(" ", bookkeepWarnings) : string.Empty), string.Join(Environment.NewLine + Environment.NewLine, paymentDetails), order.Id);
 
         await this.AddOrderNoteAsync(order.Id, message, false, 0);
 
         return (true, false, null);
+    }
+
+    /// <summary>
+    /// Compares two Fortnox dates (yyyy-MM-dd)
+    /// </summary>
+    private static bool DatesEqual(string first, string second)
+    {
+        return string.Equals(first?.Trim(), second?.Trim(), StringComparison.InvariantCulture);
+    }
+
+    /// <summary>
+    /// Compares two amounts to the öre
+    /// </summary>
+    private static bool AmountsEqual(decimal? first, decimal? second)
+    {
+        return first.HasValue && second.HasValue && Math.Abs(first.Value - second.Value) < 0.005m;
     }
 }

@@ -2,9 +2,7 @@ using System.Globalization;
 using System.IO;
 using MelveVo.Plugin.Misc.FortnoxIntegration.Api;
 using MelveVo.Plugin.Misc.FortnoxIntegration.Domain;
-using MelveVo.Plugin.Misc.FortnoxIntegration.Domain.Settings;
 using MelveVo.Plugin.Misc.FortnoxIntegration.Infrastructure.Cache;
-using MelveVo.Plugin.Misc.FortnoxIntegration.Infrastructure.Http;
 using Nop.Core.Caching;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Infrastructure;
@@ -98,9 +96,9 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
     /// <summary>
     /// Performs a minimal company request and persists connection details
     /// </summary>
-    public virtual async Task<(FortnoxCompanyInformation Company, string AccountingMethod, string Error)> TestConnectionAsync(int storeScope)
+    public virtual async Task<(FortnoxCompanyInformation, string, string)> TestConnectionAsync(int storeScope)
     {
-        var settings = await _settingsService.LoadSettingsAsync(storeScope);
+        var settings = await _stateService.LoadSettingsAsync(storeScope);
 
         if (!HasCredentials(settings))
             return (null, null, "Admin.FortnoxIntegration.Connection.Missing");
@@ -122,7 +120,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         if (company.DatabaseNumber != settings.DatabaseNumber)
             await ClearCacheAsync();
 
-        await SaveCompanyAsync(storeScope, company, vatNumber, accountingMethod, false);
+        await SaveCompanyInformationAsync(storeScope, false, company, vatNumber, accountingMethod);
 
         await _logService.LogAsync(settings, storeScope, FortnoxLogType.Connection,
             FortnoxLogLevel.Success, $"Connected to Fortnox company {company.CompanyName} " +
@@ -135,9 +133,9 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
     /// <summary>
     /// Clears the stored connection values
     /// </summary>
-    public virtual async Task<(bool Success, string Error)> DisconnectAsync(int storeScope)
+    public virtual async Task<(bool, string)> DisconnectAsync(int storeScope)
     {
-        var settings = await _settingsService.LoadSettingsAsync(storeScope);
+        var settings = await _stateService.LoadSettingsAsync(storeScope);
         var storeId = await GetTokenStoreAsync(storeScope);
         if (storeScope > 0 && storeId == 0)
             return (false, "Admin.FortnoxIntegration.Connection.EnableOverrideRequired");
@@ -171,7 +169,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
     /// </summary>
     public virtual async Task ClearCacheAsync()
     {
-        await _cacheManager.RemoveByPrefixAsync(FortnoxCacheKeys.Prefix);
+        await _staticCacheManager.RemoveByPrefixAsync(FortnoxCacheKeys.FortnoxPrefix);
     }
 
     #endregion
@@ -181,46 +179,46 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
     /// <summary>
     /// Returns payment terms from the connected database
     /// </summary>
-    public virtual Task<(IList<FortnoxTermsOfPayment> Terms, string Error)> GetTermsOfPaymentsAsync(FortnoxIntegrationSettings settings, int storeId)
+    public virtual Task<(IList<FortnoxTermsOfPayment>, string)> GetTermsOfPaymentsAsync(FortnoxIntegrationSettings settings, int storeId)
     {
         return GetCachedListAsync(settings, storeId, FortnoxCacheKeys.TermsOfPaymentsCacheKey,
-            connection => _apiClient.GetTermsOfPaymentsAsync(connection));
+            connection => _fortnoxHttpClient.GetTermsOfPaymentsAsync(connection));
     }
 
     /// <summary>
     /// Returns payment methods from the connected database
     /// </summary>
-    public virtual Task<(IList<FortnoxModeOfPayment> Modes, string Error)> GetModesOfPaymentsAsync(FortnoxIntegrationSettings settings, int storeId)
+    public virtual Task<(IList<FortnoxModeOfPayment>, string)> GetModesOfPaymentsAsync(FortnoxIntegrationSettings settings, int storeId)
     {
         return GetCachedListAsync(settings, storeId, FortnoxCacheKeys.ModesOfPaymentsCacheKey,
-            connection => _apiClient.GetModesOfPaymentsAsync(connection));
+            connection => _fortnoxHttpClient.GetModesOfPaymentsAsync(connection));
     }
 
     /// <summary>
     /// Returns currencies from the connected database
     /// </summary>
-    public virtual Task<(IList<FortnoxCurrency> Currencies, string Error)> GetCurrenciesAsync(FortnoxIntegrationSettings settings, int storeId)
+    public virtual Task<(IList<FortnoxCurrency>, string)> GetCurrenciesAsync(FortnoxIntegrationSettings settings, int storeId)
     {
         return GetCachedListAsync(settings, storeId, FortnoxCacheKeys.CurrenciesCacheKey,
-            connection => _apiClient.GetCurrenciesAsync(connection));
+            connection => _fortnoxHttpClient.GetCurrenciesAsync(connection));
     }
 
     /// <summary>
     /// Returns units from the connected database
     /// </summary>
-    public virtual Task<(IList<FortnoxUnit> Units, string Error)> GetUnitsAsync(FortnoxIntegrationSettings settings, int storeId)
+    public virtual Task<(IList<FortnoxUnit>, string)> GetUnitsAsync(FortnoxIntegrationSettings settings, int storeId)
     {
         return GetCachedListAsync(settings, storeId, FortnoxCacheKeys.UnitsCacheKey,
-            connection => _apiClient.GetUnitsAsync(connection));
+            connection => _fortnoxHttpClient.GetUnitsAsync(connection));
     }
 
     /// <summary>
     /// Returns print templates from the connected database
     /// </summary>
-    public virtual Task<(IList<FortnoxPrintTemplate> Templates, string Error)> GetPrintTemplatesAsync(FortnoxIntegrationSettings settings, int storeId)
+    public virtual Task<(IList<FortnoxPrintTemplate>, string)> GetPrintTemplatesAsync(FortnoxIntegrationSettings settings, int storeId)
     {
         return GetCachedListAsync(settings, storeId, FortnoxCacheKeys.PrintTemplatesCacheKey,
-            connection => _apiClient.GetPrintTemplatesAsync(connection));
+            connection => _fortnoxHttpClient.GetPrintTemplatesAsync(connection));
     }
 
     #endregion
@@ -254,7 +252,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         if (_fileProvider.FileExists(path))
             return (await _fileProvider.ReadAllBytesAsync(path), path, fileName, null, false, null);
 
-        var (response, content) = await _apiClient.DownloadInvoicePdfAsync(connection, record.InvoiceNumber);
+        var (response, content) = await _fortnoxHttpClient.DownloadInvoicePdfAsync(connection, record.InvoiceNumber);
         if (!response.IsSuccess || content == null || content.Length == 0)
             return (null, null, fileName, response.Error ?? "Admin.FortnoxIntegration.Functionality.PdfStorageFailed",
                 response.IsConnectionProblem, response.RetryAtUtc);
@@ -271,9 +269,9 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 
         var maxAttempts = Math.Max(1, settings.MaxUploadAttempts);
         var finalAttempt = RegisterFailedAttempt(record, settings, error, retryable);
-        record.DocumentStatus = finalAttempt ? FortnoxDocumentStatus.Error : FortnoxDocumentStatus.Retry;
+        record.DocumentStatus = finalAttempt ? FortnoxDocumentStatus.Abandoned : FortnoxDocumentStatus.Failed;
         await _orderSyncService.UpdateAsync(record);
-        await _logService.LogAsync(settings, record.StoreId, FortnoxLogType.Functionality,
+        await _logService.LogAsync(settings, record.StoreId, FortnoxLogType.Document,
             FortnoxLogLevel.Warning, $"Fortnox invoice {record.InvoiceNumber} for order " +
                 $"{GetOrderNumber(order, record)} failed, attempt {record.Attempts} of {maxAttempts}. {error}",
             details, record.OrderId);

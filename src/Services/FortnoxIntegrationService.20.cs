@@ -18,16 +18,16 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
         /// <returns>
         /// The order sync record and an error message, or null when the payment was registered
         /// </returns>
-        public virtual async Task<(FortnoxOrderSync orderSync, string error)> RetryPaymentRegistrationAsync(int orderId)
+        public virtual async Task<(FortnoxOrderSync, string)> RegisterPaymentManuallyAsync(int orderId)
         {
-            var orderSync = await _fortnoxOrderSyncService.GetByOrderIdAsync(orderId);
+            var orderSync = await _orderSyncService.GetByOrderIdAsync(orderId);
             if (orderSync == null || orderSync.Status != FortnoxSyncStatus.Uploaded || !orderSync.HasInvoice())
                 return (orderSync, "");
 
             if (orderSync.PaymentSyncStatus == FortnoxPaymentSyncStatus.Registered)
                 return (orderSync, "");
 
-            var settings = await _fortnoxSettingsLoader.LoadSettingsAsync(orderSync.StoreId);
+            var settings = await _stateService.LoadSettingsAsync(orderSync.StoreId);
             if (!IsEnabledAndConfigured(settings))
                 return (orderSync, "");
 
@@ -42,7 +42,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
             try
             {
                 //reload the record, it may have changed while waiting for the lock
-                orderSync = await _fortnoxOrderSyncService.GetByOrderIdAsync(orderId);
+                orderSync = await _orderSyncService.GetByOrderIdAsync(orderId);
                 if (orderSync == null || !orderSync.HasInvoice())
                     return (orderSync, "");
 
@@ -53,8 +53,8 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
                     orderSync.PaymentAttempts = 0;
                 orderSync.PaymentSyncStatus = FortnoxPaymentSyncStatus.Pending;
 
-                var (registered, _, error) = await RegisterPaymentAsync(orderSync, null, settings,
-                    await CreateConnectionAsync(settings, orderSync.StoreId), true);
+                var (registered, _, error) = await ProcessPaymentAsync(orderSync, null, settings,
+                    await CreateConnectionAsync(settings, orderSync.StoreId));
 
                 if (orderSync.PaymentSyncStatus == FortnoxPaymentSyncStatus.Registered)
                     return (orderSync, null);

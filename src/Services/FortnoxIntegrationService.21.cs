@@ -15,14 +15,14 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
     /// </summary>
     /// <param name="orderId">Nop order identifier</param>
     /// <returns>No error on success; otherwise a description of why the order was not uploaded</returns>
-    public async Task<(FortnoxOrderSync Row, string Error)> UploadOrderAsync(int orderId)
+    public async Task<(FortnoxOrderSync, string)> SendDocumentManuallyAsync(int orderId)
     {
-        var row = await _store.GetByOrderIdAsync(orderId);
+        var row = await _orderSyncService.GetByOrderIdAsync(orderId);
         if (row is null || row.Status != FortnoxSyncStatus.Uploaded || !row.HasInvoice())
             return (row, "Plugins.MelveVo.FortnoxIntegration.Upload.NotUploaded");
 
         //the settings gate applies to manual uploads exactly as to the scheduled task
-        var settings = await _adapter.LoadSettingsAsync(row.StoreId);
+        var settings = await _stateService.LoadSettingsAsync(row.StoreId);
         if (!IsEnabledAndConfigured(settings))
             return (row, "Plugins.MelveVo.FortnoxIntegration.Upload.NotConfigured");
 
@@ -38,7 +38,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 
         try
         {
-            row = await _store.GetByOrderIdAsync(orderId);
+            row = await _orderSyncService.GetByOrderIdAsync(orderId);
             if (row is null || row.Status != FortnoxSyncStatus.Uploaded || !row.HasInvoice())
                 return (row, "Plugins.MelveVo.FortnoxIntegration.Upload.NotUploaded");
 
@@ -59,9 +59,9 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
     /// </summary>
     /// <param name="refundId">Refund sync row identifier</param>
     /// <returns>Null on success; otherwise a description of why the document could not be sent</returns>
-    public async Task<(FortnoxRefundSync Row, string Error)> UploadRefundAsync(int refundId)
+    public async Task<(FortnoxRefundSync, string)> SendRefundManuallyAsync(int refundId)
     {
-        var row = await _store.GetRefundByIdAsync(refundId);
+        var row = await _orderSyncService.GetRefundByIdAsync(refundId);
         if (row is null)
             return (row, "Plugins.MelveVo.FortnoxIntegration.Upload.NotUploaded");
 
@@ -70,7 +70,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             return (row, "Plugins.MelveVo.FortnoxIntegration.Upload.RefundCreated");
 
         //the settings gate applies to manual uploads exactly as to the scheduled task
-        var settings = await _adapter.LoadSettingsAsync(row.StoreId);
+        var settings = await _stateService.LoadSettingsAsync(row.StoreId);
         if (!IsEnabledAndConfigured(settings))
             return (row, "Plugins.MelveVo.FortnoxIntegration.Upload.NotConfigured");
 
@@ -84,7 +84,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 
         try
         {
-            row = await _store.GetRefundByIdAsync(refundId);
+            row = await _orderSyncService.GetRefundByIdAsync(refundId);
             if (row is null)
                 return (row, "Plugins.MelveVo.FortnoxIntegration.Upload.NotUploaded");
 
@@ -101,7 +101,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             var connection = await CreateConnectionAsync(settings, row.StoreId);
             var result = await SendRefundAsync(row, settings, connection, UploadSource.Manual);
 
-            return (row, result.Ok == true ? null : row.LastError ?? "n/a");
+            return (row, result.success == true ? null : row.LastError ?? "n/a");
         }
         finally
         {

@@ -20,13 +20,6 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services;
 /// </summary>
 public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 {
-    private readonly EmailAccountSettings _emailAccountSettings;
-    private readonly FortnoxHttpClient _fortnoxHttpClient;
-    private readonly FortnoxInvoiceBuilder _fortnoxInvoiceBuilder;
-    private readonly IFortnoxLogService _fortnoxLogService;
-
-    private readonly IStaticCacheManager _staticCacheManager;
-
     private static readonly ConcurrentDictionary<int, SemaphoreSlim> _orderLocks = new();
 
     /// <summary>
@@ -177,7 +170,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             if (!existing.IsNotFound)
                 return outcome.Fail(existing, $"Checking the customer '{number}' failed: {existing.Error}");
 
-            var customer = await _fortnoxInvoiceBuilder.PrepareCustomerAsync(order, settings, draft, true);
+            var customer = await _invoiceBuilder.PrepareCustomerAsync(order, settings, draft, true);
             customer.CustomerNumber = number;
 
             var response = await _fortnoxHttpClient.CreateCustomerAsync(connection, customer);
@@ -191,7 +184,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             outcome.CustomerNumber = response.Data?.CustomerNumber ?? number;
             await _staticCacheManager.SetAsync(outcome.CacheKey, outcome.CustomerNumber);
 
-            await _fortnoxLogService.LogAsync(settings, order.StoreId, FortnoxLogType.CustomerCreation, FortnoxLogLevel.Info,
+            await _logService.LogAsync(settings, order.StoreId, FortnoxLogType.Customer, FortnoxLogLevel.Success,
                 $"The collective customer '{outcome.CustomerNumber}' ({draft.VatType}, {draft.CountryCode}) has been created for the order {order.CustomOrderNumber}",
                 response.FormatDetails(), order.Id);
 

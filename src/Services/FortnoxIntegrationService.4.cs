@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using MelveVo.Plugin.Misc.FortnoxIntegration.Api;
 using MelveVo.Plugin.Misc.FortnoxIntegration.Domain;
 using MelveVo.Plugin.Misc.FortnoxIntegration.Infrastructure.Cache;
-using MelveVo.Plugin.Misc.FortnoxIntegration.Infrastructure.Sync;
 using Nop.Core;
 using Nop.Core.Caching;
 using Nop.Core.Domain.Messages;
@@ -18,12 +17,6 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services;
 public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 
 {
-    private readonly EmailAccountSettings _settings;
-    private readonly FortnoxHttpClient _fortnoxHttpClient;
-    private readonly FortnoxInvoiceBuilder _invoiceBuilder;
-    private readonly IFortnoxLogService _logService;
-    private readonly IStaticCacheManager _staticCacheManager;
-
     /// <summary>
     /// Per-order semaphores.
     /// </summary>
@@ -117,7 +110,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             outcome.CustomerNumber = createResponse.Data?.CustomerNumber ?? lookupNumber;
             await _staticCacheManager.SetAsync(outcome.CacheKey, outcome.CustomerNumber + "|" + signature);
 
-            await _logService.LogAsync(settings, order.StoreId, FortnoxLogType.Customer, FortnoxLogLevel.Success, $"TEST: Customer '{outcome.CustomerNumber}' ({prepared.Name}, VAT type {prepared.VATType}) created for order '{order.CustomOrderNumber}'", createResponse.FormatDetails(), relatedEntityId: order.Id);
+            await _logService.LogAsync(settings, order.StoreId, FortnoxLogType.Customer, FortnoxLogLevel.Success, $"TEST: Customer '{outcome.CustomerNumber}' ({prepared.Name}, VAT type {prepared.VATType}) created for order '{order.CustomOrderNumber}'", createResponse.FormatDetails(), orderId: order.Id);
             return outcome;
         }
 
@@ -152,7 +145,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 
             var msg = $"TEST: Customer '{outcome.CustomerNumber}' updated to match order '{order.CustomOrderNumber}' (" + string.Join(", ", parts) + ") (reused despite disparity).";
             warnings.Add(msg);
-            await _logService.LogAsync(settings, order.StoreId, FortnoxLogType.Customer, FortnoxLogLevel.Warning, msg, updateResponse.FormatDetails(), relatedEntityId: order.Id);
+            await _logService.LogAsync(settings, order.StoreId, FortnoxLogType.Customer, FortnoxLogLevel.Warning, msg, updateResponse.FormatDetails(), orderId: order.Id);
         }
 
         await _staticCacheManager.SetAsync(outcome.CacheKey, outcome.CustomerNumber + "|" + signature);
@@ -165,7 +158,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
     /// </summary>
     protected virtual async Task ResolveArticlesAsync(FortnoxInvoiceDraft draft, FortnoxIntegrationSettings settings, FortnoxConnection connection, Order order)
     {
-        if (settings.ItemSyncMode == ItemSyncMode.None || !draft.ArticleCandidates.Any())
+        if (settings.ItemSyncMode == ItemSyncMode.CustomLines || !draft.ArticleCandidates.Any())
             return;
 
         foreach (var group in draft.ArticleCandidates.GroupBy(candidate => candidate.ArticleNumber, StringComparer.InvariantCultureIgnoreCase))
@@ -208,12 +201,12 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
                     if (!createResponse.IsSuccess)
                     {
                         draft.Warnings.Add($"Fortnox article '{group.Key}' could not be created: {createResponse.Error}");
-                        await _logService.LogAsync(settings, order.StoreId, FortnoxLogType.Article, FortnoxLogLevel.Warning, $"TEST: Article '{group.Key}' could not be created for order '{order.CustomOrderNumber}': {createResponse.Error}", createResponse.FormatDetails(), relatedEntityId: order.Id, entityNumber: group.Key);
+                        await _logService.LogAsync(settings, order.StoreId, FortnoxLogType.Article, FortnoxLogLevel.Warning, $"TEST: Article '{group.Key}' could not be created for order '{order.CustomOrderNumber}': {createResponse.Error}", createResponse.FormatDetails(), orderId: order.Id, sku: group.Key);
                         continue;
                     }
 
                     articleNumber = createResponse.Data?.ArticleNumber ?? group.Key;
-                    await _logService.LogAsync(settings, order.StoreId, FortnoxLogType.Article, FortnoxLogLevel.Success, $"TEST: Article '{articleNumber}' created for order '{order.CustomOrderNumber}'", createResponse.FormatDetails(), relatedEntityId: order.Id, entityNumber: group.Key);
+                    await _logService.LogAsync(settings, order.StoreId, FortnoxLogType.Article, FortnoxLogLevel.Success, $"TEST: Article '{articleNumber}' created for order '{order.CustomOrderNumber}'", createResponse.FormatDetails(), orderId: order.Id, sku: group.Key);
                 }
                 else
                 {

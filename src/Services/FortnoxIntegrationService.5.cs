@@ -32,7 +32,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         FortnoxIntegrationSettings settings, FortnoxConnection connection)
     {
         DocumentLookup lookup = new();
-        string reference = InvoiceReferenceOne + record.OrderId;
+        string reference = FortnoxIntegrationDefaults.ExternalReferencePrefix + record.OrderId;
         List<KeyValuePair<string, string>> filter = new()
         {
             new KeyValuePair<string, string>(FortnoxFilter.ExternalInvoiceReference1, reference)
@@ -52,7 +52,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
                 .Select(item => item.DocumentNumber?.Trim())
                 .Where(number => !string.IsNullOrWhiteSpace(number))
                 .ToArray();
-            IList<FortnoxOrderSync> owners = await _orderSyncDbService.GetByFortnoxOrderNumbersAsync(
+            IList<FortnoxOrderSync> owners = await _orderSyncService.GetByFortnoxOrderNumbersAsync(
                 connection.DatabaseNumber, orderNumbers);
             HashSet<string> owned = owners
                 .Where(item => item.OrderId != record.OrderId)
@@ -93,13 +93,13 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         if (!invoiceNumbers.Any())
             return lookup;
 
-        IList<FortnoxOrderSync> invoiceOwners = await _orderSyncDbService.GetByInvoiceNumbersAsync(
+        IList<FortnoxOrderSync> invoiceOwners = await _orderSyncService.GetByInvoiceNumbersAsync(
             connection.DatabaseNumber, invoiceNumbers);
         HashSet<string> ownedInvoices = invoiceOwners
             .Where(item => item.OrderId != record.OrderId)
             .Select(item => item.InvoiceNumber)
             .ToHashSet(StringComparer.InvariantCultureIgnoreCase);
-        IList<FortnoxRefundSync> refundInvoices = await _orderSyncDbService.GetRefundsByCreditInvoiceNumbersAsync(
+        IList<FortnoxRefundSync> refundInvoices = await _orderSyncService.GetRefundsByCreditInvoiceNumbersAsync(
             connection.DatabaseNumber, invoiceNumbers);
         HashSet<string> credits = refundInvoices.Select(item => item.CreditInvoiceNumber)
             .ToHashSet(StringComparer.InvariantCultureIgnoreCase);
@@ -162,14 +162,14 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             else if (record.InvoiceStatus == FortnoxInvoiceStatus.Unpaid)
                 record.InvoiceStatus = FortnoxInvoiceStatus.Booked;
 
-            await _fortnoxLogService.LogAsync(settings, record.StoreId, FortnoxLogType.Bookkeeping,
-                FortnoxLogLevel.Information, $"Fortnoxfaktura {record.InvoiceNumber} bokfors automatiskt fran order {orderId}.",
+            await _logService.LogAsync(settings, record.StoreId, FortnoxLogType.Bookkeeping,
+                FortnoxLogLevel.Success, $"Fortnoxfaktura {record.InvoiceNumber} bokfors automatiskt fran order {orderId}.",
                 response.FormatDetails(), orderId);
             return null;
         }
 
         string warning = $"Fortnoxfaktura {record.InvoiceNumber} kunde inte bokforas automatiskt: {response.Error}";
-        await _fortnoxLogService.LogAsync(settings, record.StoreId, FortnoxLogType.Bookkeeping,
+        await _logService.LogAsync(settings, record.StoreId, FortnoxLogType.Bookkeeping,
             FortnoxLogLevel.Warning, warning, response.FormatDetails(), orderId);
         return warning;
     }
@@ -189,17 +189,17 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         if (!hadInvoice)
         {
             record.DocumentStatus = settings.AddInvoiceToOrderNotes || settings.InvoiceEmailMode != InvoiceEmailMode.None
-                ? FortnoxDocumentStatus.Sent
-                : FortnoxDocumentStatus.Attached;
+                ? FortnoxDocumentStatus.Pending
+                : FortnoxDocumentStatus.None;
             if (settings.RegisterPayments && order != null && FortnoxInvoiceBuilder.IsPaid(order)
-                && record.PaymentSyncStatus == FortnoxPaymentSyncStatus.NotApplicable)
+                && record.PaymentSyncStatus == FortnoxPaymentSyncStatus.None)
             {
                 record.PaymentSyncStatus = FortnoxPaymentSyncStatus.Pending;
                 record.PaymentAttempts = 0;
                 record.PaymentNextAttemptOnUtc = null;
             }
         }
-        await _orderSyncDbService.UpdateAsync(record);
+        await _orderSyncService.UpdateAsync(record);
 
         if (!hadInvoice)
             await RequeueSkippedRefundsAsync(record.OrderId);
@@ -221,7 +221,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             {
                 record.LastError = CommonHelper.EnsureMaximumLength(created.Error, 4000);
                 record.NextAttemptOnUtc = GetPostponeUntilUtc(created.RetryAtUtc);
-                await _orderSyncDbService.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
                 return (false, true, created.Error);
             }
 
@@ -241,8 +241,8 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         {
             string error = $"Fortnoxfaktura kunde inte skapas for order {record.FortnoxOrderNumber}: {created.Error ?? "okant fel"}";
             bool abandoned = RegisterFailedAttempt(record, settings, error, true);
-            await _orderSyncDbService.UpdateAsync(record);
-            await _fortnoxLogService.LogAsync(settings, record.StoreId, FortnoxLogType.Invoice,
+            await _orderSyncService.UpdateAsync(record);
+            await _logService.LogAsync(settings, record.StoreId, FortnoxLogType.Invoice,
                 FortnoxLogLevel.Error, $"{error} Forsok {record.Attempts}/{Math.Max(1, settings.MaxUploadAttempts)}." +
                 (abandoned ? " Fjarrversionen raknades inte som foral pa konflikt." : string.Empty),
                 details, record.OrderId);
@@ -253,8 +253,8 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         record.LastError = null;
         record.NextAttemptOnUtc = null;
         IList<string> postWarnings = await LinkInvoiceAsync(record, order, settings, connection, invoice);
-        await _fortnoxLogService.LogAsync(settings, record.StoreId, FortnoxLogType.Invoice,
-            postWarnings.Any() ? FortnoxLogLevel.Warning : FortnoxLogLevel.Information,
+        await _logService.LogAsync(settings, record.StoreId, FortnoxLogType.Invoice,
+            postWarnings.Any() ? FortnoxLogLevel.Warning : FortnoxLogLevel.Success,
             $"Fortnoxfaktura {record.InvoiceNumber} skapad fran ordern {record.FortnoxOrderNumber} for order {GetOrderNumber(order, record)}." +
             (postWarnings.Any() ? $" {string.Join(" ", postWarnings)}" : string.Empty), details, record.OrderId);
         await AddOrderNoteAsync(record.OrderId,

@@ -73,7 +73,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
                 ssIds: shippingStatusIds,
                 pageIndex: pageIndex,
                 pageSize: 200);
-            var syncsByOrder = (await _fortnoxOrderSyncService.GetByOrderIdsAsync(
+            var syncsByOrder = (await _orderSyncService.GetByOrderIdsAsync(
                     orders.Select(order => order.Id).ToArray()))
                 .ToDictionary(record => record.OrderId);
 
@@ -83,7 +83,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
                 {
                     if (GetExportBlocker(order, settings, UploadSource.Scheduled) == null)
                     {
-                        _ = await _fortnoxOrderSyncService.GetOrCreateAsync(
+                        _ = await _orderSyncService.GetOrCreateAsync(
                             order,
                             FortnoxSyncStatus.Pending,
                             source);
@@ -103,7 +103,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
                 sync.Status = FortnoxSyncStatus.Pending;
                 sync.NextAttemptOnUtc = null;
                 sync.LastSource = source;
-                await _fortnoxOrderSyncService.UpdateAsync(sync);
+                await _orderSyncService.UpdateAsync(sync);
                 queued++;
             }
 
@@ -143,7 +143,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
     protected virtual async Task ExportOrdersPerStoreAsync(Store store, FortnoxRunResult runResult,
         bool waitForRun, ISet<int> checkedCompanies)
     {
-        var settings = await _fortnoxStateService.LoadSettingsAsync(store.Id);
+        var settings = await _stateService.LoadSettingsAsync(store.Id);
         if (!IsEnabledAndConfigured(settings))
             return;
 
@@ -169,11 +169,11 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
                     UploadSource.Scheduled);
             }
 
-            _ = await FindMissedRefundsAsync(store, settings, createdFromUtc);
-            _ = await QueuePaymentCandidatesAsync(store.Id, settings);
+            await FindMissedRefundsAsync(store, settings, createdFromUtc);
+            await QueuePaymentCandidatesAsync(store.Id, settings);
             var connection = await CreateConnectionAsync(settings, store.Id);
 
-            var dueSyncs = await _fortnoxOrderSyncService.GetDueAsync(store.Id, DateTime.UtcNow, 50);
+            var dueSyncs = await _orderSyncService.GetDueAsync(store.Id, DateTime.UtcNow, 50);
 
             foreach (var record in dueSyncs)
             {
@@ -194,7 +194,9 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
                         null,
                         settings,
                         exception.Message,
-                        exception.ToString());
+                        exception.ToString(),
+                        FortnoxLogType.OrderUpload,
+                        true);
                 }
 
                 CountUploadResult(runResult, result);
@@ -208,7 +210,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 
             if (settings.CreateInvoiceFromOrder)
             {
-                var awaitingRecords = await _fortnoxOrderSyncService.GetOrdersAwaitingInvoiceAsync(
+                var awaitingRecords = await _orderSyncService.GetOrdersAwaitingInvoiceAsync(
                     store.Id,
                     DateTime.UtcNow,
                     Math.Max(1, settings.MaxUploadAttempts),
@@ -231,8 +233,8 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
                     }
                     catch (Exception exception)
                     {
-                        RegisterFailedAttempt(record, settings, exception.Message);
-                        await _fortnoxOrderSyncService.UpdateAsync(record);
+                        RegisterFailedAttempt(record, settings, exception.Message, true);
+                        await _orderSyncService.UpdateAsync(record);
                     }
                 }
             }
@@ -249,18 +251,17 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 
             runResult.OrdersMarkedPaid += await RetryMarkOrdersPaidAsync(store.Id, settings, connection);
 
-            var paymentRecords = await _fortnoxOrderSyncService.GetDuePaymentsAsync(store.Id,
+            var paymentRecords = await _orderSyncService.GetDuePaymentsAsync(store.Id,
                 DateTime.UtcNow, 50);
             foreach (var record in paymentRecords)
             {
                 try
                 {
-                    var (registered, stopRun, paymentError) = await RegisterPaymentAsync(
+                    var (registered, stopRun, paymentError) = await ProcessPaymentAsync(
                         record,
                         null,
                         settings,
-                        connection,
-                        false);
+                        connection);
                     if (registered == true)
                         runResult.PaymentsRegistered++;
                     if (stopRun)
@@ -271,11 +272,11 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
                 }
                 catch (Exception exception)
                 {
-                    await FailPaymentAsync(record, null, settings, exception.Message, exception.ToString());
+                    await FailPaymentAsync(record, null, settings, exception.Message, exception.ToString(), true);
                 }
             }
 
-            var documentRecords = await _fortnoxOrderSyncService.GetDueDocumentsAsync(store.Id,
+            var documentRecords = await _orderSyncService.GetDueDocumentsAsync(store.Id,
                 DateTime.UtcNow, 50);
             foreach (var record in documentRecords)
             {
@@ -302,7 +303,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
                 }
             }
 
-            var refunds = await _fortnoxOrderSyncService.GetDueRefundsAsync(store.Id,
+            var refunds = await _orderSyncService.GetDueRefundsAsync(store.Id,
                 DateTime.UtcNow, 50);
             foreach (var refund in refunds)
             {
@@ -346,7 +347,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 
         try
         {
-            var settings = await _fortnoxStateService.LoadSettingsAsync(order.StoreId);
+            var settings = await _stateService.LoadSettingsAsync(order.StoreId);
             if (settings.ExportTrigger != trigger ||
                 !IsEnabledAndConfigured(settings) ||
                 order.CreatedOnUtc < settings.ExportFromDateUtc)
@@ -354,12 +355,12 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
                 return;
             }
 
-            var sync = await _fortnoxOrderSyncService.GetByOrderIdAsync(order.Id);
+            var sync = await _orderSyncService.GetByOrderIdAsync(order.Id);
             if (sync == null)
             {
                 if (GetExportBlocker(order, settings, UploadSource.Event) == null)
                 {
-                    _ = await _fortnoxOrderSyncService.GetOrCreateAsync(order, FortnoxSyncStatus.Pending,
+                    _ = await _orderSyncService.GetOrCreateAsync(order, FortnoxSyncStatus.Pending,
                         UploadSource.Event);
                 }
 
@@ -372,7 +373,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
                 sync.Attempts = 0;
                 sync.NextAttemptOnUtc = null;
                 sync.LastSource = UploadSource.Event;
-                await _fortnoxOrderSyncService.UpdateAsync(sync);
+                await _orderSyncService.UpdateAsync(sync);
             }
         }
         catch (Exception exception)
@@ -411,8 +412,8 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             {
                 runResult.Errors.Add($"{store.Name}: {exception.Message}");
                 await _logger.ErrorAsync($"Fortnox export failed for store {store.Id} ({store.Name}).", exception);
-                var settings = await _fortnoxStateService.LoadSettingsAsync(store.Id);
-                await _fortnoxLogService.LogAsync(settings, store.Id, FortnoxLogType.Connection, FortnoxLogLevel.Error,
+                var settings = await _stateService.LoadSettingsAsync(store.Id);
+                await _logService.LogAsync(settings, store.Id, FortnoxLogType.Connection, FortnoxLogLevel.Error,
                     $"Export failed for store {store.Name}: {exception.Message}", exception.ToString());
             }
         }

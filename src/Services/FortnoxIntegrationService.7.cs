@@ -38,6 +38,50 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 {
     #region Methods
 
+    /// <summary>
+    /// Gets the number of the credit invoice Fortnox created: the credit action answers with the original invoice,
+    /// which then refers to its newest credit invoice
+    /// </summary>
+    protected static string GetCreditInvoiceNumber(FortnoxInvoice invoice, string originalInvoiceNumber)
+    {
+        if (invoice == null)
+            return null;
+
+        if (invoice.Credit == true && !string.Equals(invoice.DocumentNumber?.Trim(), originalInvoiceNumber, StringComparison.InvariantCulture))
+            return invoice.DocumentNumber?.Trim();
+
+        var reference = invoice.CreditInvoiceReference?.Trim();
+        return string.IsNullOrEmpty(reference) || reference == "0" || reference == originalInvoiceNumber ? null : reference;
+    }
+
+    /// <summary>
+    /// Looks for a credit invoice an earlier attempt of the refund created: the original invoice's newest credit invoice,
+    /// unless another refund already owns it
+    /// </summary>
+    protected virtual async Task<DocumentLookup> FindCreatedCreditInvoiceAsync(FortnoxRefundSync refund, FortnoxOrderSync record, FortnoxConnection connection)
+    {
+        var lookup = new DocumentLookup();
+        var originalResponse = await _fortnoxHttpClient.GetInvoiceAsync(connection, record.InvoiceNumber);
+        if (!originalResponse.IsSuccess || originalResponse.Data == null)
+            return lookup.Fail(originalResponse);
+
+        var creditNumber = GetCreditInvoiceNumber(originalResponse.Data, record.InvoiceNumber);
+        if (string.IsNullOrEmpty(creditNumber))
+            return lookup;
+
+        var owners = await _orderSyncService.GetRefundsByCreditInvoiceNumbersAsync(connection.DatabaseNumber, new[] { creditNumber });
+        if (owners.Any(owner => owner.Id != refund.Id))
+            return lookup;
+
+        var creditResponse = await _fortnoxHttpClient.GetInvoiceAsync(connection, creditNumber);
+        if (!creditResponse.IsSuccess || creditResponse.Data == null)
+            return lookup.Fail(creditResponse);
+
+        lookup.Invoice = creditResponse.Data.Cancelled == true ? null : creditResponse.Data;
+        lookup.Details = creditResponse.FormatDetails();
+        return lookup;
+    }
+
     protected virtual async Task<(bool? Result, bool Postponed)> FinishCreditInvoiceAsync(
         FortnoxRefundSync refund, FortnoxOrderSync record, Order order,
         FortnoxIntegrationSettings settings, FortnoxConnection connection,
@@ -66,21 +110,21 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             {
                 var bookkeepWarning = $"Credit invoice {refund.CreditInvoiceNumber} created, but bookkeeping failed: {bookkeepResponse.Error}.";
                 warnings.Add(bookkeepWarning);
-                await _fortnoxLogService.LogAsync(settings, refund.StoreId, FortnoxLogType.Bookkeeping, FortnoxLogLevel.Warning, bookkeepWarning, bookkeepResponse.FormatDetails(), refund.OrderId, null);
+                await _logService.LogAsync(settings, refund.StoreId, FortnoxLogType.Bookkeeping, FortnoxLogLevel.Warning, bookkeepWarning, bookkeepResponse.FormatDetails(), refund.OrderId, null);
             }
         }
-        await _fortnoxOrderSyncService.UpdateRefundAsync(refund);
+        await _orderSyncService.UpdateRefundAsync(refund);
 
         //a void marks the order sync record as voided
         if (refund.RefundType == FortnoxRefundType.Void && record.Status != FortnoxSyncStatus.Voided)
         {
             record.Status = FortnoxSyncStatus.Voided;
-            record.InvoiceStatus = "cancelled";
-            await _fortnoxOrderSyncService.UpdateAsync(record);
+            record.InvoiceStatus = FortnoxInvoiceStatus.Cancelled;
+            await _orderSyncService.UpdateAsync(record);
         }
         if (refund.RefundType != FortnoxRefundType.Void)
         {
-            var settleError = await SettleCreditInvoiceAsync(refund, record, order, settings, connection, refund.Amount);
+            var settleError = await RegisterRefundPaymentIfNeededAsync(settings, connection, refund, refund.Amount, record, order);
             if (!string.IsNullOrEmpty(settleError))
                 warnings.Add(settleError);
         }
@@ -108,7 +152,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         }
 
         ApplyInvoiceFields(record, invoice);
-        await _fortnoxOrderSyncService.UpdateAsync(record);
+        await _orderSyncService.UpdateAsync(record);
 
         //a cancelled invoice cannot be credited
         if (invoice.Cancelled == true)
@@ -162,8 +206,8 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
                     refund.DatabaseNumber = connection.DatabaseNumber;
                     record.Status = FortnoxSyncStatus.Voided;
                     record.PaymentStatus = FortnoxPaymentStatus.Voided;
-                    record.InvoiceStatus = "cancelled";
-                    await _fortnoxOrderSyncService.UpdateAsync(record);
+                    record.InvoiceStatus = FortnoxInvoiceStatus.Cancelled;
+                    await _orderSyncService.UpdateAsync(record);
                     await CompleteRefundAsync(refund, order, settings, $"{DescribeRefund(refund, order)} The invoice {record.InvoiceNumber} was cancelled.", string.Join($"{Environment.NewLine}{Environment.NewLine}", details), null);
                     return (true, false);
                 }
@@ -203,7 +247,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         if (string.IsNullOrWhiteSpace(creditNumber))
         {
             refund.UncertainSinceUtc = DateTime.UtcNow;
-            await _fortnoxOrderSyncService.UpdateRefundAsync(refund);
+            await _orderSyncService.UpdateRefundAsync(refund);
 
             //create a credit invoice for the whole invoice
             var response = await _fortnoxHttpClient.CreditInvoiceAsync(connection, record.InvoiceNumber);
@@ -229,25 +273,25 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         refund.CreditInvoiceNumber = CommonHelper.EnsureMaximumLength(creditNumber, 50)!;
         refund.RefundMethod = FortnoxRefundMethod.CreditInvoice;
         refund.DatabaseNumber = connection.DatabaseNumber;
-        await _fortnoxOrderSyncService.UpdateRefundAsync(refund);
+        await _orderSyncService.UpdateRefundAsync(refund);
 
-        var adjustment = await AdjustCreditInvoiceAsync(refund, record, order, settings, connection, invoice, creditNumber, partialAmount, sequence, details);
+        var adjustment = await TryCreateIndependentCreditInvoiceAsync(settings, connection, creditNumber, invoice, refund, partialAmount, record, order, sequence, details);
         var finalNumber = adjustment.CreditNumber;
-        warnings.AddRange(adjustment.Warnings);
-        if (!string.IsNullOrEmpty(adjustment.Error))
+        warnings.AddRange(adjustment.InfoEntries);
+        if (!string.IsNullOrEmpty(adjustment.ErrorMessage))
         {
-            if (adjustment.StopRun)
+            if (adjustment.ConnectionProblem)
             {
-                await PostponeRefundAsync(refund, settings, adjustment.Error, adjustment.RetryAtUtc);
+                await PostponeRefundAsync(refund, settings, adjustment.ErrorMessage, adjustment.RetryAt);
                 return (null, true);
             }
             //keep the marker, the next attempt looks for the document
-            await FailRefundAsync(refund, order, settings, adjustment.Error, string.Join($"{Environment.NewLine}{Environment.NewLine}", details), false);
+            await FailRefundAsync(refund, order, settings, adjustment.ErrorMessage, string.Join($"{Environment.NewLine}{Environment.NewLine}", details), false);
             return (false, false);
         }
         //the adjustment may return a different document number
         refund.CreditInvoiceNumber = CommonHelper.EnsureMaximumLength(finalNumber, 50)!;
-        await _fortnoxOrderSyncService.UpdateRefundAsync(refund);
+        await _orderSyncService.UpdateRefundAsync(refund);
 
         return await FinishCreditInvoiceAsync(refund, record, order, settings, connection, details, warnings,
             $"{DescribeRefund(refund, order)} A credit invoice {refund.CreditInvoiceNumber} for {(partialAmount ?? refund.Amount):0.00} was created for invoice {record.InvoiceNumber}.");

@@ -38,17 +38,17 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
             FortnoxConnection connection,
             UploadSource source)
         {
-            var order = await u.GetOrderByIdAsync(refund.OrderId);
+            var order = await _orderService.GetOrderByIdAsync(refund.OrderId);
             if (order == null)
             {
                 await SkipRefundAsync(refund, null, settings, "Order no longer exists.");
                 return (null, false);
             }
 
-            var record = await l.GetByOrderIdAsync(refund.OrderId);
+            var record = await _orderSyncService.GetByOrderIdAsync(refund.OrderId);
             if (record != null && !string.IsNullOrWhiteSpace(refund.CreditInvoiceNumber))
             {
-                return await CompleteKnownCreditInvoiceAsync(refund, record, order, settings, connection);
+                return await FinishCreditInvoiceAsync(refund, record, order, settings, connection, new List<string>(), new List<string>(), $"{DescribeRefund(refund, order)} Credit invoice {refund.CreditInvoiceNumber}.");
             }
 
             if (record == null || !record.HasDocument() || record.Status != FortnoxSyncStatus.Uploaded)
@@ -58,7 +58,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
                 {
                     refund.LastError = "The order document is not linked yet; retry once it has been sent.";
                     refund.NextAttemptOnUtc = DateTime.UtcNow.AddMinutes(10);
-                    await l.UpdateRefundAsync(refund);
+                    await _orderSyncService.UpdateRefundAsync(refund);
                     return (null, false);
                 }
 
@@ -91,7 +91,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
 
             if (!record.HasInvoice())
             {
-                var orderResponse = await d.GetOrderAsync(connection, record.FortnoxOrderNumber);
+                var orderResponse = await _fortnoxHttpClient.GetOrderAsync(connection, record.FortnoxOrderNumber);
                 if (!orderResponse.IsSuccess || orderResponse.Data == null)
                 {
                     if (orderResponse.IsConnectionProblem)
@@ -108,10 +108,10 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
 
                 var fortnoxOrder = orderResponse.Data;
                 if (!string.IsNullOrWhiteSpace(fortnoxOrder.InvoiceReference) &&
-                    fortnoxOrder.InvoiceReference != "*")
+                    fortnoxOrder.InvoiceReference != "0")
                 {
                     // the order has been invoiced, link that invoice first
-                    var invoiceResponse = await d.GetInvoiceAsync(connection, fortnoxOrder.InvoiceReference);
+                    var invoiceResponse = await _fortnoxHttpClient.GetInvoiceAsync(connection, fortnoxOrder.InvoiceReference);
                     if (!invoiceResponse.IsSuccess || invoiceResponse.Data == null)
                     {
                         await FailRefundAsync(refund, order, settings,
@@ -133,7 +133,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
 
                     if (refund.RefundType == FortnoxRefundType.Void)
                     {
-                        var cancelResponse = await d.CancelOrderAsync(connection, record.FortnoxOrderNumber);
+                        var cancelResponse = await _fortnoxHttpClient.CancelOrderAsync(connection, record.FortnoxOrderNumber);
                         if (!cancelResponse.IsSuccess)
                         {
                             if (cancelResponse.IsConnectionProblem)
@@ -151,9 +151,9 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
                         refund.RefundMethod = FortnoxRefundMethod.OrderCancelled;
                         refund.DatabaseNumber = connection.DatabaseNumber;
                         record.Status = FortnoxSyncStatus.Voided;
-                        record.InvoiceStatus = "cancelled";
+                        record.InvoiceStatus = FortnoxInvoiceStatus.Cancelled;
                         record.PaymentStatus = FortnoxPaymentStatus.Voided;
-                        await l.UpdateAsync(record);
+                        await _orderSyncService.UpdateAsync(record);
 
                         await CompleteRefundAsync(refund, order, settings,
                             $"{DescribeRefund(refund, order)} as the Fortnox order {record.FortnoxOrderNumber}.",
@@ -167,7 +167,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
                 }
             }
 
-            var existingRefunds = await l.GetRefundsByOrderIdAsync(order.Id);
+            var existingRefunds = await _orderSyncService.GetRefundsByOrderIdAsync(order.Id);
             return await SendCreditInvoiceAsync(refund, record, order, settings, connection, existingRefunds);
         }
 
@@ -198,7 +198,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
 
             var isFullRefund = !instructedRefunds.Any() && difference >= order.OrderTotal - 0.005m;
             return (isFullRefund ? FortnoxRefundType.Full : FortnoxRefundType.Partial, difference,
-                $"nopCommerce reports a refunded amount of {order.RefundedAmount:0.00} while Fortnox has been instructed for {difference:0.00}.");
+                $"nopCommerce reports a refunded amount of {order.RefundedAmount:0.00} while Fortnox has been instructed for {instructedRefunds.Sum(refund => refund.Amount):0.00}.");
         }
     }
 }

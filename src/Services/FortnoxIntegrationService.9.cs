@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
 using Nop.Core;
 using Nop.Core.Caching;
-using Nop.Core.Domain.Addresses;
 using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Messages;
 using Nop.Core.Domain.Orders;
@@ -51,8 +50,8 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             UpdatedOnUtc = utcNow
         };
 
-        await _fortnoxOrderSyncService.InsertRefundAsync(refund);
-        await _fortnoxLogService.LogAsync(settings, order.StoreId, FortnoxLogType.CreditInvoice, FortnoxLogLevel.Warning, $"{DescribeRefund(refund, order)}: {refund.LastError}", null, order.Id);
+        await _orderSyncService.InsertRefundAsync(refund);
+        await _logService.LogAsync(settings, order.StoreId, FortnoxLogType.CreditInvoice, FortnoxLogLevel.Warning, $"{DescribeRefund(refund, order)}: {refund.LastError}", null, order.Id);
         await AddOrderNoteAsync(order.Id, $"{DescribeRefund(refund, order)}: {refund.LastError}");
     }
 
@@ -87,8 +86,8 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
                     pageSize: 200);
 
                 var orderIds = orders.Select(order => order.Id).ToArray();
-                var records = (await _fortnoxOrderSyncService.GetByOrderIdsAsync(orderIds)).ToDictionary(record => record.OrderId);
-                var refunds = (await _fortnoxOrderSyncService.GetRefundsByOrderIdsAsync(orderIds)).ToLookup(refund => refund.OrderId);
+                var records = (await _orderSyncService.GetByOrderIdsAsync(orderIds)).ToDictionary(record => record.OrderId);
+                var refunds = (await _orderSyncService.GetRefundsByOrderIdsAsync(orderIds)).ToLookup(refund => refund.OrderId);
 
                 foreach (var order in orders)
                 {
@@ -101,11 +100,11 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
                     if (missedRefund != null && !(await _orderService.GetOrderNotesByOrderIdAsync(order.Id)).Any(note => note.CreatedOnUtc > DateTime.UtcNow.AddMinutes(-10)))
                     {
                         // Re-read so a refund recorded in the meantime is not added twice
-                        var latestRefunds = await _fortnoxOrderSyncService.GetRefundsByOrderIdAsync(order.Id);
+                        var latestRefunds = await _orderSyncService.GetRefundsByOrderIdAsync(order.Id);
                         missedRefund = GetMissedRefund(order, record, latestRefunds, cancellation);
 
                         if (missedRefund != null)
-                            await AddMissedRefundAsync(order, settings, missedRefund.Value.refundType, missedRefund.Value.amount, missedRefund.Value.reason);
+                            await AddMissedRefundAsync(order, settings, missedRefund.Value.type, missedRefund.Value.amount, missedRefund.Value.reason);
                     }
                 }
 
@@ -127,16 +126,16 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 
         try
         {
-            var settings = await _fortnoxStateService.LoadSettingsAsync(order.StoreId);
+            var settings = await _stateService.LoadSettingsAsync(order.StoreId);
 
             if (!settings.Enabled || !settings.SyncRefunds)
                 return;
 
-            var refunds = await _fortnoxOrderSyncService.GetRefundsByOrderIdAsync(order.Id);
+            var refunds = await _orderSyncService.GetRefundsByOrderIdAsync(order.Id);
             var fullRefund = !refunds.Where(refund => refund.RefundType != FortnoxRefundType.Void).ToList().Any() && amount >= order.OrderTotal - 0.005m;
             var utcNow = DateTime.UtcNow;
 
-            await _fortnoxOrderSyncService.InsertRefundAsync(new FortnoxRefundSync
+            await _orderSyncService.InsertRefundAsync(new FortnoxRefundSync
             {
                 OrderId = order.Id,
                 StoreId = order.StoreId,
@@ -165,17 +164,17 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 
         try
         {
-            var settings = await _fortnoxStateService.LoadSettingsAsync(order.StoreId);
+            var settings = await _stateService.LoadSettingsAsync(order.StoreId);
 
             if (!settings.Enabled || !settings.VoidCancelledOrders)
                 return;
 
-            var record = await _fortnoxOrderSyncService.GetByOrderIdAsync(order.Id);
+            var record = await _orderSyncService.GetByOrderIdAsync(order.Id);
 
             if (record?.Status != FortnoxSyncStatus.Uploaded || !record.HasDocument())
                 return;
 
-            var refunds = await _fortnoxOrderSyncService.GetRefundsByOrderIdAsync(order.Id);
+            var refunds = await _orderSyncService.GetRefundsByOrderIdAsync(order.Id);
 
             if (refunds.Any(refund => refund.RefundType == FortnoxRefundType.Void && refund.Status != FortnoxRefundStatus.Skipped)
                 || refunds.Any(refund => refund.RefundType == FortnoxRefundType.Full && refund.Status != FortnoxRefundStatus.Skipped))
@@ -183,7 +182,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 
             var utcNow = DateTime.UtcNow;
 
-            await _fortnoxOrderSyncService.InsertRefundAsync(new FortnoxRefundSync
+            await _orderSyncService.InsertRefundAsync(new FortnoxRefundSync
             {
                 OrderId = order.Id,
                 StoreId = order.StoreId,

@@ -94,10 +94,10 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
                 await _downloadService.InsertDownloadAsync(download);
 
                 var language = await _languageService.GetLanguageByIdAsync(order.CustomerLanguageId);
-                var isSwedish = language?.LanguageCulture?.StartsWith(FortnoxDocumentTexts.SwedishCulture, StringComparison.InvariantCultureIgnoreCase) == true;
+                var isSwedish = language?.LanguageCulture?.StartsWith(FortnoxIntegrationDefaults.SwedishCode, StringComparison.InvariantCultureIgnoreCase) == true;
 
                 record.OrderNoteId = await AddOrderNoteAsync(order.Id,
-                    FortnoxDocumentTexts.Format(isSwedish ? FortnoxDocumentTexts.SwedishCulture : FortnoxDocumentTexts.EnglishCulture, "", record.InvoiceNumber),
+                    FortnoxDocumentTexts.Format(isSwedish ? FortnoxIntegrationDefaults.SwedishCode : FortnoxIntegrationDefaults.EnglishCode, FortnoxDocumentTexts.InvoiceNote, record.InvoiceNumber),
                     true, download.Id);
 
                 await _orderSyncService.UpdateAsync(record);
@@ -111,7 +111,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
 
             if (emailMode == InvoiceEmailMode.NopCommerce)
             {
-                (string Error, bool Retryable) queued = await QueueInvoiceEmailAsync(order, record, connection, pdf.FilePath, pdf.FileName);
+                (string Error, bool Retryable) queued = await SendInvoiceOnOrderPlacedAsync(order, connection, record, pdf.FilePath, pdf.FileName);
                 emailError = queued.Error;
                 emailRetryable = queued.Retryable;
 
@@ -120,7 +120,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
             }
             else if (emailMode == InvoiceEmailMode.Fortnox)
             {
-                var response = await _httpClient.EmailInvoiceAsync(connection, record.InvoiceNumber);
+                var response = await _fortnoxHttpClient.EmailInvoiceAsync(connection, record.InvoiceNumber);
                 details.Add(response.FormatDetails());
 
                 if (response.IsSuccess)
@@ -146,7 +146,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
             {
                 record.DocumentSentOnUtc = DateTime.UtcNow;
 
-                await _logService.LogAsync(settings, record.StoreId, FortnoxLogType.Document, FortnoxLogLevel.Information,
+                await _logService.LogAsync(settings, record.StoreId, FortnoxLogType.Document, FortnoxLogLevel.Success,
                     $"Invoice {record.InvoiceNumber} related to order {order.CustomOrderNumber}: {string.Join(", ", messages)}.",
                     details.Any() ? string.Join(Environment.NewLine + Environment.NewLine, details) : null, order.Id);
 
@@ -154,7 +154,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
 
                 if (settings.MarkInvoiceSentInFortnox && emailMode != InvoiceEmailMode.Fortnox)
                 {
-                    var markSent = await _httpClient.SetInvoiceSentAsync(connection, record.InvoiceNumber);
+                    var markSent = await _fortnoxHttpClient.SetInvoiceSentAsync(connection, record.InvoiceNumber);
 
                     if (!markSent.IsSuccess)
                         await _logService.LogAsync(settings, record.StoreId, FortnoxLogType.Document, FortnoxLogLevel.Warning, $"Could not mark invoice {record.InvoiceNumber} as sent in Fortnox: {markSent.Error}", markSent.FormatDetails(), order.Id);
@@ -182,7 +182,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
         /// <summary>
         /// Gets the PDF of the Fortnox document of an order
         /// </summary>
-        public virtual async Task<(byte[] Content, string FileName, string Error)> GetInvoicePdfAsync(int orderId)
+        public virtual async Task<(byte[], string, string)> GetInvoicePdfAsync(int orderId)
         {
             var record = await _orderSyncService.GetByOrderIdAsync(orderId);
 
@@ -206,7 +206,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
                 return (result.Content, result.FileName, result.Error);
             }
 
-            (response, content) = await _httpClient.DownloadOrderPdfAsync(connection, record.FortnoxOrderNumber);
+            (response, content) = await _fortnoxHttpClient.DownloadOrderPdfAsync(connection, record.FortnoxOrderNumber);
 
             if (!response.IsSuccess || content == null || content.Length == 0)
                 return (null, null, response.Error ?? "The document is empty");
@@ -217,7 +217,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
         /// <summary>
         /// Gets the PDF of the credit invoice of a refund
         /// </summary>
-        public virtual async Task<(byte[] Content, string FileName, string Error)> GetCreditInvoicePdfAsync(int refundId)
+        public virtual async Task<(byte[], string, string)> GetCreditInvoicePdfAsync(int refundId)
         {
             var refund = await _orderSyncService.GetRefundByIdAsync(refundId);
 
@@ -233,19 +233,19 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
             var path = GetPdfPath(refund.DatabaseNumber, refund.CreditInvoiceNumber, fileName);
 
             //Reuse a stored copy instead of calling Fortnox again
-            if (FileProvider.FileExists(path))
+            if (_fileProvider.FileExists(path))
             {
-                var stored = await FileProvider.ReadAllBytesAsync(path);
+                var stored = await _fileProvider.ReadAllBytesAsync(path);
                 return (stored, fileName, null);
             }
 
             var creditConnection = await CreateConnectionAsync(settings, refund.StoreId);
-            var (response, content) = await _httpClient.DownloadInvoicePdfAsync(creditConnection, refund.CreditInvoiceNumber);
+            var (response, content) = await _fortnoxHttpClient.DownloadInvoicePdfAsync(creditConnection, refund.CreditInvoiceNumber);
 
             if (!response.IsSuccess || content == null || content.Length == 0)
                 return (null, null, response.Error ?? "The document is empty");
 
-            await FileProvider.WriteAllBytesAsync(path, content);
+            await _fileProvider.WriteAllBytesAsync(path, content);
 
             return (content, fileName, null);
         }

@@ -20,7 +20,7 @@ public partial class FortnoxIntegrationService
         record.Status = FortnoxSyncStatus.Skipped;
         record.LastError = CommonHelper.EnsureMaximumLength(reason, 4000);
         record.NextAttemptOnUtc = null;
-        await _syncRecordService.UpdateAsync(record);
+        await _orderSyncService.UpdateAsync(record);
 
         await _logService.LogAsync(settings, record.StoreId, FortnoxLogType.OrderUpload, FortnoxLogLevel.Warning,
             $"{T("Plugins.MelveVo.FortnoxIntegration.LogSkipped")} " + GetOrderNumber(order, record) + $": {reason}", orderId: record.OrderId);
@@ -44,7 +44,7 @@ public partial class FortnoxIntegrationService
     {
         record.LastError = CommonHelper.EnsureMaximumLength(error, 4000);
         record.NextAttemptOnUtc = GetPostponeUntilUtc(retryAtUtc);
-        await _syncRecordService.UpdateAsync(record);
+        await _orderSyncService.UpdateAsync(record);
 
         await _logService.LogAsync(settings, record.StoreId, FortnoxLogType.General, FortnoxLogLevel.Error,
             $"{T("Plugins.MelveVo.FortnoxIntegration.LogPostponed")} {error} {T("Plugins.MelveVo.FortnoxIntegration.Order").Text}: {GetOrderNumber(order, record)}. " +
@@ -70,7 +70,7 @@ public partial class FortnoxIntegrationService
         var maxAttempts = Math.Max(1, settings.MaxUploadAttempts);
         var abandoned = RegisterFailedAttempt(record, settings, error, retryable);
         record.Status = abandoned ? FortnoxSyncStatus.Abandoned : FortnoxSyncStatus.Failed;
-        await _syncRecordService.UpdateAsync(record);
+        await _orderSyncService.UpdateAsync(record);
 
         await _logService.LogAsync(settings, record.StoreId, logType, FortnoxLogLevel.Error,
             $"{T("Plugins.MelveVo.FortnoxIntegration.Order")} {GetOrderNumber(order, record)} — " +
@@ -108,7 +108,7 @@ public partial class FortnoxIntegrationService
             record.Status = FortnoxSyncStatus.Uploaded;
             record.LastError = null;
             record.NextAttemptOnUtc = null;
-            await _syncRecordService.UpdateAsync(record);
+            await _orderSyncService.UpdateAsync(record);
             return GetExistingResult(record);
         }
 
@@ -129,7 +129,7 @@ public partial class FortnoxIntegrationService
         if (settings.DocumentType == DocumentType.Order && !string.IsNullOrWhiteSpace(settings.GrantedScopes) &&
             !FortnoxHttpClient.HasScope(settings.GrantedScopes, "order"))
         {
-            var notGranted = await _locService.GetResourceAsync("Plugins.MelveVo.FortnoxIntegration.ScopeNotGranted");
+            var notGranted = await _localizationService.GetResourceAsync("Plugins.MelveVo.FortnoxIntegration.ScopeNotGranted");
             return await FailUploadAsync(record, order, settings, notGranted, null, FortnoxLogType.Connection, false);
         }
 
@@ -144,7 +144,7 @@ public partial class FortnoxIntegrationService
                 return await FailUploadAsync(record, order, settings, $"{T("Plugins.MelveVo.FortnoxIntegration.ReconcileFailed")} {order.CustomOrderNumber}: {lookup.Error}", lookup.Details, FortnoxLogType.OrderUpload, true);
 
             if (lookup.Found)
-                return await LinkUploadedAsync(record, order, settings, connection, null, lookup, lookup.Details, true);
+                return await CompleteUploadAsync(record, null, lookup, connection, true, order, settings, lookup.Details);
         }
 
         // A blocked order is skipped once no earlier document was found.
@@ -160,7 +160,7 @@ public partial class FortnoxIntegrationService
 
         // Warnings from resolving the customer are carried over to the draft.
         var customerWarnings = new List<string>();
-        var customer = settings.CustomerMode == CustomerMode.OneCustomer && !draft.RequiresPerCustomer
+        var customer = settings.CustomerMode == CustomerMode.CollectiveCustomer && !draft.RequiresPerCustomer
             ? await ResolveCollectiveCustomerAsync(order, settings, connection, draft)
             : await ResolvePerCustomerAsync(order, settings, connection, draft, customerWarnings);
 
@@ -179,7 +179,7 @@ public partial class FortnoxIntegrationService
         await ResolveArticlesAsync(draft, settings, connection, order);
 
         record.UncertainSinceUtc = DateTime.UtcNow;
-        await _syncRecordService.UpdateAsync(record);
+        await _orderSyncService.UpdateAsync(record);
 
         DocumentLookup created = null;
         string details;
@@ -190,7 +190,7 @@ public partial class FortnoxIntegrationService
 
         if (draft.Order != null)
         {
-            var result = await _httpClient.CreateOrderAsync(connection, draft.Order);
+            var result = await _fortnoxHttpClient.CreateOrderAsync(connection, draft.Order);
             details = result.FormatDetails();
             if (result.IsSuccess && !string.IsNullOrWhiteSpace(result.Data?.DocumentNumber))
                 created = new DocumentLookup { Order = result.Data };
@@ -203,7 +203,7 @@ public partial class FortnoxIntegrationService
         }
         else
         {
-            var result = await _httpClient.CreateInvoiceAsync(connection, draft.Invoice);
+            var result = await _fortnoxHttpClient.CreateInvoiceAsync(connection, draft.Invoice);
             details = result.FormatDetails();
             if (result.IsSuccess && !string.IsNullOrWhiteSpace(result.Data?.DocumentNumber))
                 created = new DocumentLookup { Invoice = result.Data };
@@ -216,7 +216,7 @@ public partial class FortnoxIntegrationService
         }
 
         if (created != null)
-            return await LinkUploadedAsync(record, order, settings, connection, draft, created, details, false);
+            return await CompleteUploadAsync(record, draft, created, connection, false, order, settings, details);
 
         if (!uncertain)
             record.UncertainSinceUtc = null;
@@ -226,7 +226,7 @@ public partial class FortnoxIntegrationService
 
         // A customer number Fortnox rejects is dropped from the cache.
         if (validation && customer.CacheKey != null)
-            await _cacheManager.RemoveAsync(customer.CacheKey);
+            await _staticCacheManager.RemoveAsync(customer.CacheKey);
 
         if (error == null)
             error = uncertain ? T("Plugins.MelveVo.FortnoxIntegration.ExportUncertain").Text : T("Plugins.MelveVo.FortnoxIntegration.ExportFailed").Text;
@@ -238,5 +238,21 @@ public partial class FortnoxIntegrationService
             error += $" {T("Plugins.MelveVo.FortnoxIntegration.ExportValidationHint")}";
 
         return await FailUploadAsync(record, order, settings, error, details, FortnoxLogType.OrderUpload, true);
+    }
+
+    /// <summary>
+    /// Gets the localized text of a resource key
+    /// </summary>
+    protected LocalizedText T(string resourceKey)
+    {
+        return new LocalizedText(_localizationService.GetResourceAsync(resourceKey).GetAwaiter().GetResult());
+    }
+
+    /// <summary>
+    /// A localized text; it reads as its text
+    /// </summary>
+    protected record LocalizedText(string Text)
+    {
+        public override string ToString() => Text;
     }
 }

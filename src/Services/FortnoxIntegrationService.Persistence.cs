@@ -29,7 +29,7 @@ public partial class FortnoxIntegrationService
         if (!int.TryParse(refund.CreditInvoiceNumber, NumberStyles.Integer, CultureInfo.InvariantCulture, out var creditInvoiceNumber))
             return null;
 
-        var paymentResult = await _client.CreateInvoicePaymentAsync(connection, new FortnoxInvoicePayment
+        var paymentResult = await _fortnoxHttpClient.CreateInvoicePaymentAsync(connection, new FortnoxInvoicePayment
         {
             InvoiceNumber = creditInvoiceNumber,
             Amount = -FortnoxInvoiceBuilder.Round2(amount),
@@ -41,33 +41,33 @@ public partial class FortnoxIntegrationService
         {
             var message = $"Refund payment for credit invoice {refund.CreditInvoiceNumber} and amount {-amount:0.00} could not be registered. Result: {paymentResult.Error}";
 
-            await _logger.LogAsync(settings, refund.StoreId, FortnoxLogType.Payment, FortnoxLogLevel.Warning, message,
+            await _logService.LogAsync(settings, refund.StoreId, FortnoxLogType.Payment, FortnoxLogLevel.Warning, message,
                 paymentResult.FormatDetails(), refund.OrderId);
 
             return message;
         }
 
         refund.RefundPaymentNumber = CommonHelper.EnsureMaximumLength(paymentResult.Data?.Number, 50);
-        await _refundService.UpdateRefundAsync(refund);
+        await _orderSyncService.UpdateRefundAsync(refund);
 
         var details = paymentResult.FormatDetails();
         if (settings.BookkeepPayments && !string.IsNullOrWhiteSpace(refund.RefundPaymentNumber) && paymentResult.Data?.Booked != true)
         {
-            var bookkeepResult = await _client.BookkeepInvoicePaymentAsync(connection, refund.RefundPaymentNumber);
+            var bookkeepResult = await _fortnoxHttpClient.BookkeepInvoicePaymentAsync(connection, refund.RefundPaymentNumber);
             details = $"{details}{Environment.NewLine}{Environment.NewLine}{bookkeepResult.FormatDetails()}";
 
             if (!bookkeepResult.IsSuccess)
             {
                 var message = $"Refund payment {refund.RefundPaymentNumber} for credit invoice {refund.CreditInvoiceNumber} could not be booked. Result: {bookkeepResult.Error}";
 
-                await _logger.LogAsync(settings, refund.StoreId, FortnoxLogType.Payment, FortnoxLogLevel.Warning, message, details,
+                await _logService.LogAsync(settings, refund.StoreId, FortnoxLogType.Payment, FortnoxLogLevel.Warning, message, details,
                     refund.OrderId);
 
                 return message;
             }
         }
 
-        await _logger.LogAsync(settings, refund.StoreId, FortnoxLogType.Payment, FortnoxLogLevel.Information,
+        await _logService.LogAsync(settings, refund.StoreId, FortnoxLogType.Payment, FortnoxLogLevel.Success,
             $"Refund payment for credit invoice {refund.CreditInvoiceNumber}. Payment number: {refund.RefundPaymentNumber}. Amount: {-amount:0.00}. ModeOfPayment: {modeOfPayment}.",
             details, refund.OrderId);
 

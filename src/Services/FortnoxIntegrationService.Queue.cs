@@ -21,7 +21,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
     /// orders only get their failed follow-up steps queued again.
     /// </summary>
     /// <returns>Number queued and number skipped.</returns>
-    public virtual async Task<(int Queued, int Skipped)> QueueOrdersAsync(IList<int> orderIds, UploadSource source)
+    public virtual async Task<(int, int)> QueueOrdersAsync(IList<int> orderIds, UploadSource source)
     {
         var ids = (orderIds ?? new List<int>()).Where(id => id > 0).Distinct().ToArray();
         if (!ids.Any())
@@ -32,15 +32,15 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         // settings are loaded once per store
         var settingsByStore = new Dictionary<int, FortnoxIntegrationSettings>();
 
-        foreach (var order in await u.GetOrdersByIdsAsync(ids))
+        foreach (var order in await _orderService.GetOrdersByIdsAsync(ids))
         {
             if (!(settingsByStore.TryGetValue(order.StoreId, out var settings)))
-                settingsByStore[order.StoreId] = settings = await m.LoadSettingsAsync(order.StoreId);
+                settingsByStore[order.StoreId] = settings = await _stateService.LoadSettingsAsync(order.StoreId);
 
             if (!IsEnabledAndConfigured(settings))
                 continue;
 
-            var record = await l.GetByOrderIdAsync(order.Id);
+            var record = await _orderSyncService.GetByOrderIdAsync(order.Id);
 
             // already uploaded -> only the failed follow-up steps are queued again
             if (record?.Status == FortnoxSyncStatus.Uploaded && record.HasDocument())
@@ -76,11 +76,11 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
                 if (requeued)
                 {
                     record.LastSource = source;
-                    await l.UpdateAsync(record);
+                    await _orderSyncService.UpdateAsync(record);
                 }
 
                 // refunds too — a dead credit is brought back in with it
-                foreach (var refund in await l.GetRefundsByOrderIdAsync(order.Id))
+                foreach (var refund in await _orderSyncService.GetRefundsByOrderIdAsync(order.Id))
                 {
                     if (refund.Status != FortnoxRefundStatus.Failed
                         && refund.Status != FortnoxRefundStatus.Abandoned
@@ -90,7 +90,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
                     refund.Status = FortnoxRefundStatus.Pending;
                     refund.Attempts = 0;
                     refund.NextAttemptOnUtc = null;
-                    await l.UpdateRefundAsync(refund);
+                    await _orderSyncService.UpdateRefundAsync(refund);
                     requeued = true;
                 }
 
@@ -106,7 +106,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             if (GetExportBlocker(order, settings, source) is not null)
                 continue;
 
-            record ??= await l.GetOrCreateAsync(order, FortnoxSyncStatus.Pending, source);
+            record ??= await _orderSyncService.GetOrCreateAsync(order, FortnoxSyncStatus.Pending, source);
 
             // tried again on purpose -> the attempt counter starts over
             if (record.Status is FortnoxSyncStatus.Abandoned or FortnoxSyncStatus.Skipped)
@@ -115,7 +115,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             record.Status = FortnoxSyncStatus.Pending;
             record.NextAttemptOnUtc = null;
             record.LastSource = source;
-            await l.UpdateAsync(record);
+            await _orderSyncService.UpdateAsync(record);
 
             queued++;
         }
@@ -127,17 +127,17 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
     /// Detects and queues missing orders in a date range.
     /// </summary>
     /// <returns>Number of queued and already-existing orders.</returns>
-    public virtual async Task<(int Queued, int Existing)> QueueMissingOrdersAsync(int? storeId, DateTime createdFromUtc, DateTime createdToUtc)
+    public virtual async Task<(int, int)> QueueMissingOrdersAsync(int? storeId, DateTime createdFromUtc, DateTime createdToUtc)
     {
         var queued = 0;
         var existing = 0;
 
-        foreach (var store in await x.GetAllStoresAsync())
+        foreach (var store in await _storeService.GetAllStoresAsync())
         {
             if (storeId is > 0 && store.Id != storeId.Value)
                 continue;
 
-            var settings = await m.LoadSettingsAsync(store.Id);
+            var settings = await _stateService.LoadSettingsAsync(store.Id);
             if (!IsEnabledAndConfigured(settings))
                 continue;
 
@@ -242,9 +242,9 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         var abandoned = RegisterFailedPaymentAttempt(record, settings, error, retryable);
 
         record.PaymentSyncStatus = abandoned ? FortnoxPaymentSyncStatus.Abandoned : FortnoxPaymentSyncStatus.Failed;
-        await l.UpdateAsync(record);
+        await _orderSyncService.UpdateAsync(record);
 
-        await k.LogAsync(settings, record.StoreId, FortnoxLogType.Payment, FortnoxLogLevel.Error,
+        await _logService.LogAsync(settings, record.StoreId, FortnoxLogType.Payment, FortnoxLogLevel.Error,
             $"Payment on order #{GetOrderNumber(order, record)} failed · invoice {record.InvoiceNumber} · attempt {record.PaymentAttempts}/{maxAttempts}: {error}",
             details, record.OrderId);
 
@@ -264,9 +264,9 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         record.PaymentSyncStatus = FortnoxPaymentSyncStatus.Skipped;
         record.PaymentLastError = CommonHelper.EnsureMaximumLength(reason, 4000);
         record.PaymentNextAttemptOnUtc = null;
-        await l.UpdateAsync(record);
+        await _orderSyncService.UpdateAsync(record);
 
-        await k.LogAsync(settings, record.StoreId, FortnoxLogType.Payment, FortnoxLogLevel.Warning,
+        await _logService.LogAsync(settings, record.StoreId, FortnoxLogType.Payment, FortnoxLogLevel.Warning,
             $"[Fortnox] Payment for order #{GetOrderNumber(order, record)} left unregistered – {reason}",
             null, record.OrderId);
     }
@@ -290,7 +290,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         // marked paid by the plugin
         record.MarkedPaidOnUtc ??= DateTime.UtcNow;
 
-        await l.UpdateAsync(record);
+        await _orderSyncService.UpdateAsync(record);
     }
 
     /// <summary>
@@ -301,12 +301,12 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         if (!settings.RegisterPayments)
             return;
 
-        foreach (var record in await l.GetPaymentCandidatesAsync(storeId, 200))
+        foreach (var record in await _orderSyncService.GetPaymentCandidatesAsync(storeId, 200))
         {
             record.PaymentSyncStatus = FortnoxPaymentSyncStatus.Pending;
             record.PaymentAttempts = 0;
             record.PaymentNextAttemptOnUtc = null;
-            await l.UpdateAsync(record);
+            await _orderSyncService.UpdateAsync(record);
         }
     }
 
@@ -320,18 +320,18 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 
         try
         {
-            var settings = await m.LoadSettingsAsync(order.StoreId);
+            var settings = await _stateService.LoadSettingsAsync(order.StoreId);
             if (!settings.Enabled || !settings.RegisterPayments || !FortnoxInvoiceBuilder.IsPaid(order))
                 return;
 
-            var record = await l.GetByOrderIdAsync(order.Id);
+            var record = await _orderSyncService.GetByOrderIdAsync(order.Id);
             if (record?.Status != FortnoxSyncStatus.Uploaded || !record.HasInvoice() || record.PaymentSyncStatus != FortnoxPaymentSyncStatus.None)
                 return;
 
             record.PaymentSyncStatus = FortnoxPaymentSyncStatus.Pending;
             record.PaymentAttempts = 0;
             record.PaymentNextAttemptOnUtc = null;
-            await l.UpdateAsync(record);
+            await _orderSyncService.UpdateAsync(record);
         }
         catch (Exception ex)
         {
@@ -375,6 +375,95 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         return refund.RefundType == FortnoxRefundType.Void
             ? $"void (cancellation) of order {orderIdentifier}"
             : $"credit invoice AMOUNT {refund.Amount:0.00} for order {orderIdentifier}";
+    }
+
+    /// <summary>
+    /// Leaves a refund unsent for good and logs why
+    /// </summary>
+    protected virtual async Task SkipRefundAsync(FortnoxRefundSync refund, Order order, FortnoxIntegrationSettings settings, string reason)
+    {
+        refund.Status = FortnoxRefundStatus.Skipped;
+        refund.LastError = CommonHelper.EnsureMaximumLength(reason, 4000);
+        refund.NextAttemptOnUtc = null;
+        refund.UpdatedOnUtc = DateTime.UtcNow;
+        await _orderSyncService.UpdateRefundAsync(refund);
+
+        await _logService.LogAsync(settings, refund.StoreId, FortnoxLogType.CreditInvoice, FortnoxLogLevel.Warning,
+            $"The {DescribeRefund(refund, order)} was skipped: {reason}", null, refund.OrderId);
+    }
+
+    /// <summary>
+    /// Schedules a refund for a later run after a connection problem; no attempt is counted
+    /// </summary>
+    protected virtual async Task PostponeRefundAsync(FortnoxRefundSync refund, FortnoxIntegrationSettings settings, string error, DateTime? retryAtUtc)
+    {
+        refund.LastError = CommonHelper.EnsureMaximumLength(error, 4000);
+        refund.NextAttemptOnUtc = GetPostponeUntilUtc(retryAtUtc);
+        refund.UpdatedOnUtc = DateTime.UtcNow;
+        await _orderSyncService.UpdateRefundAsync(refund);
+
+        await _logService.LogAsync(settings, refund.StoreId, FortnoxLogType.CreditInvoice, FortnoxLogLevel.Error,
+            $"The {DescribeRefund(refund, null)} was postponed to {refund.NextAttemptOnUtc:yyyy-MM-dd HH:mm}: {error}", null, refund.OrderId);
+    }
+
+    /// <summary>
+    /// Records a failed refund attempt: retried on the back-off schedule, abandoned after the last attempt
+    /// </summary>
+    protected virtual async Task FailRefundAsync(FortnoxRefundSync refund, Order order, FortnoxIntegrationSettings settings,
+        string error, string details, bool retryable = true)
+    {
+        error = string.IsNullOrWhiteSpace(error) ? "Unknown error." : error;
+
+        var maxAttempts = Math.Max(1, settings.MaxUploadAttempts);
+        var abandoned = RegisterFailedAttempt(refund, settings, error, retryable);
+        refund.Status = abandoned ? FortnoxRefundStatus.Abandoned : FortnoxRefundStatus.Failed;
+        refund.UpdatedOnUtc = DateTime.UtcNow;
+        await _orderSyncService.UpdateRefundAsync(refund);
+
+        await _logService.LogAsync(settings, refund.StoreId, FortnoxLogType.CreditInvoice, FortnoxLogLevel.Error,
+            $"The {DescribeRefund(refund, order)} failed, attempt {refund.Attempts}/{maxAttempts}: {error}", details, refund.OrderId);
+
+        await AddOrderNoteAsync(refund.OrderId, $"[Fortnox] The {DescribeRefund(refund, order)} failed (attempt {refund.Attempts}/{maxAttempts}): {error}" +
+            (abandoned ? "" : $" Retry at {refund.NextAttemptOnUtc:yyyy-MM-dd HH:mm} UTC."));
+    }
+
+    /// <summary>
+    /// Marks a refund as done in Fortnox, logs it and notes it on the order
+    /// </summary>
+    protected virtual async Task CompleteRefundAsync(FortnoxRefundSync refund, Order order, FortnoxIntegrationSettings settings,
+        string message, string details, IList<string> warnings)
+    {
+        refund.Status = FortnoxRefundStatus.Created;
+        refund.LastError = null;
+        refund.NextAttemptOnUtc = null;
+        refund.UncertainSinceUtc = null;
+        refund.UpdatedOnUtc = DateTime.UtcNow;
+        await _orderSyncService.UpdateRefundAsync(refund);
+
+        var hasWarnings = warnings?.Any() == true;
+        await _logService.LogAsync(settings, refund.StoreId, FortnoxLogType.CreditInvoice,
+            hasWarnings ? FortnoxLogLevel.Warning : FortnoxLogLevel.Success,
+            message + (hasWarnings ? " " + string.Join(" ", warnings) : string.Empty), details, refund.OrderId);
+
+        await AddOrderNoteAsync(refund.OrderId, "[Fortnox] " + message);
+    }
+
+    /// <summary>
+    /// Queues again the refunds of an order that were skipped while it had no Fortnox invoice
+    /// </summary>
+    protected virtual async Task RequeueSkippedRefundsAsync(int orderId)
+    {
+        foreach (var refund in await _orderSyncService.GetRefundsByOrderIdAsync(orderId))
+        {
+            if (refund.Status != FortnoxRefundStatus.Skipped)
+                continue;
+
+            refund.Status = FortnoxRefundStatus.Pending;
+            refund.Attempts = 0;
+            refund.NextAttemptOnUtc = null;
+            refund.UpdatedOnUtc = DateTime.UtcNow;
+            await _orderSyncService.UpdateRefundAsync(refund);
+        }
     }
 
     #endregion

@@ -3,7 +3,6 @@ using MelveVo.Plugin.Misc.FortnoxIntegration.Api;
 using MelveVo.Plugin.Misc.FortnoxIntegration.Domain;
 using MelveVo.Plugin.Misc.FortnoxIntegration.Logger;
 using MelveVo.Plugin.Misc.FortnoxIntegration.Models;
-using MelveVo.Plugin.Misc.FortnoxIntegration.Utils;
 using Nop.Core;
 using Nop.Core.Caching;
 using Nop.Core.Domain.Messages;
@@ -124,7 +123,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
     }
 
     protected static SemaphoreSlim GetStoreLock(int storeId) =>
-        a.GetOrAdd(storeId, _ => new SemaphoreSlim(1, 1));
+        _storeLocks.GetOrAdd(storeId, _ => new SemaphoreSlim(1, 1));
 
     /// <summary>
     /// Checks if the test data plugin's license is invalid and returns a message to show the user.
@@ -172,7 +171,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
     protected async Task<int> GetTokenStoreAsync(int storeId)
     {
         return storeId > 0 &&
-               await _stateService.ValueExistsAsync(FortnoxIntegrationSettings.AccessTokenSetting, storeId)
+               await _stateService.ValueExistsAsync(FortnoxStateNames.AccessToken, storeId)
             ? storeId
             : 0;
     }
@@ -208,13 +207,13 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
     {
         var targetStoreId = await GetTokenStoreAsync(storeId);
 
-        await _stateService.SetValueAsync(FortnoxIntegrationSettings.AccessTokenSetting, EncryptSecret(accessToken), targetStoreId);
-        await _stateService.SetValueAsync(FortnoxIntegrationSettings.RefreshTokenSetting, EncryptSecret(refreshToken), targetStoreId);
-        await _stateService.SetValueAsync<DateTime?>(FortnoxIntegrationSettings.AccessTokenExpiresSetting, expiresOnUtc, targetStoreId);
-        await _stateService.SetValueAsync<DateTime?>(FortnoxIntegrationSettings.AccessTokenCreatedSetting, DateTime.UtcNow, targetStoreId);
+        await _stateService.SetValueAsync(FortnoxStateNames.AccessToken, EncryptSecret(accessToken), targetStoreId);
+        await _stateService.SetValueAsync(FortnoxStateNames.RefreshToken, EncryptSecret(refreshToken), targetStoreId);
+        await _stateService.SetValueAsync<DateTime?>(FortnoxStateNames.AccessTokenExpiresOnUtc, expiresOnUtc, targetStoreId);
+        await _stateService.SetValueAsync<DateTime?>(FortnoxStateNames.RefreshTokenIssuedOnUtc, DateTime.UtcNow, targetStoreId);
 
         if (!string.IsNullOrWhiteSpace(scope))
-            await _stateService.SetValueAsync(FortnoxIntegrationSettings.AccessTokenScopeSetting, FortnoxHttpClient.NormalizeScopes(scope), targetStoreId);
+            await _stateService.SetValueAsync(FortnoxStateNames.GrantedScopes, FortnoxHttpClient.NormalizeScopes(scope), targetStoreId);
 
         await LogMessageAsync($"Fortnox tokens saved for store {targetStoreId}. Refresh token: {FortnoxHttpClient.Mask(refreshToken)}.");
     }
@@ -236,7 +235,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 
         settings.ConnectionError = CommonHelper.EnsureMaximumLength(string.IsNullOrWhiteSpace(error) ? "Fortnox connection failed." : error.Trim(), 1000);
 
-        await _stateService.SetValueAsync(FortnoxIntegrationSettings.ConnectionErrorSetting, settings.ConnectionError, targetStoreId);
+        await _stateService.SetValueAsync(FortnoxStateNames.ConnectionError, settings.ConnectionError, targetStoreId);
         await _logService.LogAsync(settings, storeId, FortnoxLogType.Connection, FortnoxLogLevel.Error, $"Fortnox connection error: {settings.ConnectionError}");
         await _logger.WarningAsync($"ZENDATRA connection error for store {targetStoreId}: {settings.ConnectionError}");
     }

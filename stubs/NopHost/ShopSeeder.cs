@@ -11,6 +11,7 @@ using Nop.Core.Domain.Stores;
 using Nop.Core.Domain.Tax;
 using Nop.Data;
 using Nop.Services.Configuration;
+using Nop.Services.Localization;
 
 namespace NopHost;
 
@@ -84,5 +85,14 @@ public static class ShopSeeder
         var settingService = services.GetRequiredService<ISettingService>();
         await settingService.SaveSettingAsync(new CurrencySettings { PrimaryStoreCurrencyId = sek.Id });
         await settingService.SaveSettingAsync(new EmailAccountSettings { DefaultEmailAccountId = account.Id });
+
+        // the admin's common texts that nopCommerce ships and the plugin's pages use
+        await services.GetRequiredService<ILocalizationService>().AddOrUpdateLocaleResourceAsync(new Dictionary<string, string>
+        {
+            ["Admin.Common.AddNew"] = "Add new", ["Admin.Common.All"] = "All", ["Admin.Common.BackToList"] = "back to list",
+            ["Admin.Common.DataSaved"] = "The data has been saved.", ["Admin.Common.Delete"] = "Delete", ["Admin.Common.Edit"] = "Edit",
+            ["Admin.Common.Save"] = "Save", ["Admin.Common.SaveContinue"] = "Save and continue edit", ["Admin.Common.Search"] = "Search",
+            ["Admin.Common.StoresAll"] = "All stores", ["Admin.Common.View"] = "View"
+        });
     }
 }

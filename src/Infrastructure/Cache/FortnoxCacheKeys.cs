@@ -21,49 +21,49 @@ public static class FortnoxCacheKeys
     /// Key for caching payment terms list from Fortnox
     /// </summary>
     public static CacheKey TermsOfPaymentsCacheKey
-        => new CacheKey(FortnoxPrefix + "TermsOfPayments");
+        => new CacheKey(FortnoxPrefix + "TermsOfPayments.{0}");
 
     /// <summary>
     /// Key for caching payment modes list from Fortnox
     /// </summary>
     public static CacheKey ModesOfPaymentsCacheKey
-        => new CacheKey(FortnoxPrefix + "ModesOfPayments");
+        => new CacheKey(FortnoxPrefix + "ModesOfPayments.{0}");
 
     /// <summary>
     /// Key for caching currencies list from Fortnox
     /// </summary>
     public static CacheKey CurrenciesCacheKey
-        => new CacheKey(FortnoxPrefix + "Currencies");
+        => new CacheKey(FortnoxPrefix + "Currencies.{0}");
 
     /// <summary>
     /// Key for caching units of measurement list from Fortnox
     /// </summary>
     public static CacheKey UnitsCacheKey
-        => new CacheKey(FortnoxPrefix + "Units");
+        => new CacheKey(FortnoxPrefix + "Units.{0}");
 
     /// <summary>
     /// Key for caching print templates list from Fortnox
     /// </summary>
     public static CacheKey PrintTemplatesCacheKey
-        => new CacheKey(FortnoxPrefix + "PrintTemplates");
+        => new CacheKey(FortnoxPrefix + "PrintTemplates.{0}");
 
     /// <summary>
     /// Key for caching pre-defined accounts list from Fortnox
     /// </summary>
     public static CacheKey PreDefinedAccountsCacheKey
-    => new CacheKey(FortnoxPrefix + "PreDefinedAccounts");
+    => new CacheKey(FortnoxPrefix + "PreDefinedAccounts.{0}");
 
     /// <summary>
     /// Key for caching Fortnox CustomerNumberCache
     /// </summary>
     public static CacheKey CustomerNumberCacheKey
-        => new CacheKey(FortnoxPrefix + "CustomerNumberCache");
+        => new CacheKey(FortnoxPrefix + "CustomerNumberCache.{0}.{1}");
 
     /// <summary>
     /// Key for caching Fortnox ArticleNumberCache
     /// </summary>
     public static CacheKey ArticleNumberCacheKey
-        => new CacheKey(FortnoxPrefix + "ArticleNumberCache");
+        => new CacheKey(FortnoxPrefix + "ArticleNumberCache.{0}.{1}");
 
     /// <summary>
     /// Key for caching Fortnox TaxMappingCache

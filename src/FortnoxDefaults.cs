@@ -1,0 +1,23 @@
+namespace MelveVo.Plugin.Misc.FortnoxIntegration
+{
+    /// <summary>
+    /// Represents the views of the plugin's widgets
+    /// </summary>
+    public static class FortnoxDefaults
+    {
+        /// <summary>
+        /// The order list buttons (export the selected orders)
+        /// </summary>
+        public const string ORDER_LIST_BUTTONS_VIEW_COMPONENT = FortnoxIntegrationDefaults.ViewOverrideMelveVoMisc + "OrderListButtons" + FortnoxIntegrationDefaults.ViewOverrideMelveVoAdmin;
+
+        /// <summary>
+        /// The order details buttons (export this order)
+        /// </summary>
+        public const string ORDER_DETAILS_BUTTONS_VIEW_COMPONENT = FortnoxIntegrationDefaults.ViewOverrideMelveVoMisc + "OrderDetailsButtons" + FortnoxIntegrationDefaults.ViewOverrideMelveVoAdmin;
+
+        /// <summary>
+        /// The order details block (sync status, refunds and actions)
+        /// </summary>
+        public const string ORDER_DETAILS_VIEW_COMPONENT = FortnoxIntegrationDefaults.ViewOverrideMelveVoMisc + "OrderDetailsBlock" + FortnoxIntegrationDefaults.ViewOverrideMelveVoAdmin;
+    }
+}
