@@ -55,7 +55,7 @@ public partial class FortnoxIntegrationSettingsController : BaseAdminController
             ExportTriggerId = (int)settings.ExportTrigger,
             ExportFromDateUtc = settings.ExportFromDateUtc,
             SelectedExcludedPaymentMethods = (settings.ExcludedPaymentMethods ?? string.Empty)
-                .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                .Split(FortnoxIntegrationDefaults.ExcludedPaymentMethodsSeparator, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                 .ToList(),
             SkipZeroTotalOrders = settings.SkipZeroTotalOrders,
             MaxUploadAttempts = settings.MaxUploadAttempts,

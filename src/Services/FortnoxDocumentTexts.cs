@@ -31,8 +31,8 @@ public static class FortnoxDocumentTexts
         [Rounding] = ("nopCommerce rounding adjustment", "nopCommerce rounding adjustment"),
         [ArticleNumber] = ("Article number: {0}", "Article number: {0}"),
         [Refund] = ("nopCommerce refund", "nopCommerce refund"),
-        [CreditRemarks] = ("Credit for nopCommerce order {0}{1}", "Credit for nopCommerce order {0}{1}"),
-        [CancellationRemarks] = ("Cancellation for nopCommerce order {0}{1}", "Cancellation for nopCommerce order {0}{1}"),
+        [CreditRemarks] = ("Credit for nopCommerce order {1}, invoice {0}", "Credit for nopCommerce order {1}, invoice {0}"),
+        [CancellationRemarks] = ("Cancellation for nopCommerce order {1}, invoice {0}", "Cancellation for nopCommerce order {1}, invoice {0}"),
         [InvoiceNote] = ("Thank you for your order. Invoice for nopCommerce order {0}.", "Thank you for your order. Invoice for nopCommerce order {0}."),
         [CollectiveCustomer] = ("Collective Online Purchases", "Collective Online Purchases")
     };

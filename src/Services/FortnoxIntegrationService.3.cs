@@ -47,7 +47,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             return null;
 
         var excludedMethods = (settings.ExcludedPaymentMethods ?? string.Empty)
-            .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            .Split(FortnoxIntegrationDefaults.ExcludedPaymentMethodsSeparator, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
         if (!string.IsNullOrWhiteSpace(order.PaymentMethodSystemName) &&
             excludedMethods.Contains(order.PaymentMethodSystemName, StringComparer.InvariantCultureIgnoreCase))
@@ -142,7 +142,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             return outcome;
         }
 
-        var prefix = string.IsNullOrWhiteSpace(settings.CollectiveCustomerNumberPrefix) ? "CO" : settings.CollectiveCustomerNumberPrefix.Trim();
+        var prefix = string.IsNullOrWhiteSpace(settings.CollectiveCustomerNumberPrefix) ? FortnoxIntegrationDefaults.DefaultCollectiveCustomerNumberPrefix : settings.CollectiveCustomerNumberPrefix.Trim();
         var numbers = new[] { $"{prefix}-{draft.CountryCode}", $"{prefix}-{draft.CountryCode}-{draft.VatType}" }
             .Select(number => number.ToUpperInvariant()).ToList();
 

@@ -124,6 +124,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         switch (result.Outcome)
         {
             case FortnoxUploadResult.UploadOutcome.Uploaded:
+            case FortnoxUploadResult.UploadOutcome.UploadedWithWarnings:
             case FortnoxUploadResult.UploadOutcome.AlreadyUploaded:
                 runResult.Succeeded++;
                 break;

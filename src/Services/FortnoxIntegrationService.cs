@@ -272,7 +272,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
     {
         var warnings = new List<string>();
 
-        var unitCode = string.IsNullOrWhiteSpace(settings.UnitCode) ? "NFS" : settings.UnitCode.Trim();
+        var unitCode = string.IsNullOrWhiteSpace(settings.UnitCode) ? FortnoxIntegrationDefaults.DefaultUnit : settings.UnitCode.Trim();
         var unitsResponse = await _fortnoxHttpClient.GetUnitsAsync(connection);
         if (unitsResponse.IsSuccess && !(unitsResponse.Data?.Any(unit => string.Equals(unit.Code?.Trim(), unitCode, StringComparison.InvariantCultureIgnoreCase)) ?? false))
         {

@@ -13,6 +13,7 @@ using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Data;
 using Nop.Services.Configuration;
+using Nop.Services.Directory;
 using Nop.Services.Orders;
 using Nop.Services.Stores;
 using NopOrder = Nop.Core.Domain.Orders.Order;
@@ -60,18 +61,24 @@ public sealed class ConnectedShop : IAsyncDisposable
         configure?.Invoke(settings);
         await settingService.SaveSettingAsync(settings);
 
-        // the authorize redirect of the stand-in gives the code the plugin's callback exchanges
         var store = (await shop.Get<IStoreService>().GetAllStoresAsync()).First();
-        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-        var redirect = await http.GetAsync(QueryHelpers.AddQueryString(url + "/oauth-v1/auth", new Dictionary<string, string>
-        {
-            ["client_id"] = settings.ClientId, ["redirect_uri"] = shop.Service.GetRedirectUri(store), ["scope"] = settings.Scopes,
-            ["state"] = "test", ["response_type"] = "code"
-        }));
-        var code = QueryHelpers.ParseQuery(redirect.Headers.Location!.Query)["code"].ToString();
+        var (code, _) = await shop.AuthorizeAsync(null);
         var (connected, error, _, _, _) = await shop.Service.CompleteAuthorizationAsync(0, store, code, null);
         Assert.True(connected, error);
         return shop;
+    }
+
+    /// <summary>
+    /// Follows the plugin's authorization address (with an optional PKCE challenge) to the stand-in, which approves at once:
+    /// the code its redirect gives the plugin's callback, and the redirect address
+    /// </summary>
+    public async Task<(string Code, string RedirectUri)> AuthorizeAsync(string codeChallenge)
+    {
+        var settings = await Get<ISettingService>().LoadSettingAsync<FortnoxIntegrationSettings>();
+        var redirectUri = Service.GetRedirectUri((await Get<IStoreService>().GetAllStoresAsync()).First());
+        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var redirect = await http.GetAsync(FortnoxHttpClient.BuildAuthorizationUrl(settings.ClientId, redirectUri, settings.Scopes, "test", false, codeChallenge));
+        return (QueryHelpers.ParseQuery(redirect.Headers.Location!.Query)["code"].ToString(), redirectUri);
     }
 
     /// <summary>
@@ -271,6 +278,27 @@ public class ExportJobTests
         Assert.Equal(FortnoxSyncStatus.Abandoned, record.Status);
         Assert.Equal(2, record.Attempts);
         Assert.Null(record.NextAttemptOnUtc);
+    }
+
+    [Fact]
+    public async Task Run_AbandonsAValidationError_WithoutRetryingIt()
+    {
+        await using var shop = await ConnectedShop.StartAsync(null);
+        var sweden = await shop.Get<ICountryService>().GetCountryByTwoLetterIsoCodeAsync("SE");
+        // reverse charge for a consumer without a VAT number: the invoice builder rejects the order
+        await shop.Get<IFortnoxTaxMappingService>().InsertAsync(new FortnoxTaxMapping
+            { CountryId = sweden.Id, CustomerType = CustomerType.Any, VatType = FortnoxIntegrationDefaults.VatTypeEuReversed });
+        var order = await shop.PlaceOrderAsync();
+
+        await shop.RunAsync();
+        var run = await shop.RunAsync();
+
+        Assert.Equal(0, run.Processed);
+        var record = await shop.RecordAsync(order);
+        Assert.Equal(FortnoxSyncStatus.Abandoned, record.Status);
+        Assert.Equal(1, record.Attempts);
+        Assert.Null(record.NextAttemptOnUtc);
+        Assert.Contains("VAT number", record.LastError);
     }
 
     [Fact]
