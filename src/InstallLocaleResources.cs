@@ -285,7 +285,6 @@ public static class InstallLocaleResources
         ["Plugins.MelveVo.FortnoxIntegration.Refund.Method"] = "Method",
         ["Plugins.MelveVo.FortnoxIntegration.Refund.Status"] = "Status",
         ["Plugins.MelveVo.FortnoxIntegration.Refund.Type"] = "Type",
-        ["Plugins.MelveVo.FortnoxIntegration.Sync.Missing.DatesRequired"] = "Enter both dates.",
         ["Plugins.MelveVo.FortnoxIntegration.Sync.Missing.Queue"] = "Queue missing orders",
         ["Plugins.MelveVo.FortnoxIntegration.Sync.Missing.Queued"] = "Queued: {0}; already exported or queued: {1}.",
         ["Plugins.MelveVo.FortnoxIntegration.TaxMapping.VatType.SEVAT"] = "Swedish VAT",

@@ -71,8 +71,8 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Controllers
         {
             var (record, result) = await _fortnoxIntegrationService.ExportOrderManuallyAsync(id);
 
-            var failed = result is null || result.Outcome == FortnoxUploadResult.UploadOutcome.Failed || result.Outcome == FortnoxUploadResult.UploadOutcome.Skipped;
-            await NotifyAsync(failed ? result?.ErrorMessage ?? string.Empty : null,
+            var failed = result.Outcome == FortnoxUploadResult.UploadOutcome.Failed || result.Outcome == FortnoxUploadResult.UploadOutcome.Skipped;
+            await NotifyAsync(failed ? result.ErrorMessage ?? string.Empty : null,
                 "Plugins.MelveVo.FortnoxIntegration.Order.Exported", record?.GetDocumentNumber());
             if (!failed && !string.IsNullOrEmpty(result.Warnings))
                 _notificationService.WarningNotification(result.Warnings);

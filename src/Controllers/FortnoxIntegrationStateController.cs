@@ -99,14 +99,8 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Controllers
         [CheckPermission(FortnoxPermissions.ManageSync)]
         public async Task<IActionResult> QueueMissing(FortnoxOrderSyncSearchModel searchModel)
         {
-            if (!searchModel.MissingFrom.HasValue || !searchModel.MissingTo.HasValue)
-            {
-                _notificationService.ErrorNotification(await _localizationService.GetResourceAsync("Plugins.MelveVo.FortnoxIntegration.Sync.Missing.DatesRequired"));
-                return RedirectToAction(nameof(List));
-            }
-
-            var fromUtc = DateTime.SpecifyKind(searchModel.MissingFrom.Value.Date, DateTimeKind.Local).ToUniversalTime();
-            var toUtc = DateTime.SpecifyKind(searchModel.MissingTo.Value.Date.AddDays(1), DateTimeKind.Local).ToUniversalTime();
+            var fromUtc = DateTime.SpecifyKind(searchModel.MissingFrom?.Date ?? DateTime.MinValue, DateTimeKind.Local).ToUniversalTime();
+            var toUtc = DateTime.SpecifyKind(searchModel.MissingTo?.Date.AddDays(1) ?? DateTime.MaxValue, DateTimeKind.Local).ToUniversalTime();
 
             var (queued, existing) = await _fortnoxIntegrationService.QueueMissingOrdersAsync(searchModel.StoreId > 0 ? searchModel.StoreId : null, fromUtc, toUtc);
 

@@ -51,10 +51,6 @@ public class FortnoxModelFactory
     /// </summary>
     public virtual async Task<FortnoxOrderSyncModel> PrepareSyncModelAsync(FortnoxOrderSync record, Order order, string storeName, IList<FortnoxRefundSync> refunds)
     {
-        ArgumentNullException.ThrowIfNull(record);
-
-        refunds ??= new List<FortnoxRefundSync>();
-
         return new FortnoxOrderSyncModel
         {
             Id = record.Id,
@@ -108,8 +104,6 @@ public class FortnoxModelFactory
     /// <param name="canSend">Whether the user may send the refund to Fortnox</param>
     public virtual async Task<FortnoxRefundModel> PrepareRefundModelAsync(FortnoxRefundSync refund, bool canSend)
     {
-        ArgumentNullException.ThrowIfNull(refund);
-
         return new FortnoxRefundModel
         {
             Id = refund.Id,

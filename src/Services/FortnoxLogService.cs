@@ -111,9 +111,6 @@ public class FortnoxLogService : IFortnoxLogService
 
     public virtual async Task DeleteAsync(int[] ids)
     {
-        if (ids is null || ids.Length == 0)
-            return;
-
         await _logRepository.DeleteAsync(log => ids.Contains(log.Id));
     }
 

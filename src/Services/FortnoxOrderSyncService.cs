@@ -59,17 +59,11 @@ public class FortnoxOrderSyncService : IFortnoxOrderSyncService
 
     public virtual async Task<IList<FortnoxOrderSync>> GetByOrderIdsAsync(int[] orderIds)
     {
-        if (orderIds is null || orderIds.Length == 0)
-            return new List<FortnoxOrderSync>();
-
         return await _orderSyncRepository.Table.Where(record => orderIds.Contains(record.OrderId)).ToListAsync();
     }
 
     public virtual async Task<IList<FortnoxOrderSync>> GetByInvoiceNumbersAsync(int databaseNumber, string[] invoiceNumbers)
     {
-        if (invoiceNumbers is null || invoiceNumbers.Length == 0)
-            return new List<FortnoxOrderSync>();
-
         return await _orderSyncRepository.Table
             .Where(record => record.DatabaseNumber == databaseNumber && invoiceNumbers.Contains(record.InvoiceNumber))
             .ToListAsync();
@@ -77,9 +71,6 @@ public class FortnoxOrderSyncService : IFortnoxOrderSyncService
 
     public virtual async Task<IList<FortnoxOrderSync>> GetByFortnoxOrderNumbersAsync(int databaseNumber, string[] orderNumbers)
     {
-        if (orderNumbers is null || orderNumbers.Length == 0)
-            return new List<FortnoxOrderSync>();
-
         return await _orderSyncRepository.Table
             .Where(record => record.DatabaseNumber == databaseNumber && orderNumbers.Contains(record.FortnoxOrderNumber))
             .ToListAsync();
@@ -256,9 +247,6 @@ public class FortnoxOrderSyncService : IFortnoxOrderSyncService
 
     public virtual async Task<IList<FortnoxRefundSync>> GetRefundsByOrderIdsAsync(int[] orderIds)
     {
-        if (orderIds is null || orderIds.Length == 0)
-            return new List<FortnoxRefundSync>();
-
         return await _refundSyncRepository.Table
             .Where(refund => orderIds.Contains(refund.OrderId))
             .OrderBy(refund => refund.Id)
@@ -267,9 +255,6 @@ public class FortnoxOrderSyncService : IFortnoxOrderSyncService
 
     public virtual async Task<IList<FortnoxRefundSync>> GetRefundsByCreditInvoiceNumbersAsync(int databaseNumber, string[] creditInvoiceNumbers)
     {
-        if (creditInvoiceNumbers is null || creditInvoiceNumbers.Length == 0)
-            return new List<FortnoxRefundSync>();
-
         return await _refundSyncRepository.Table
             .Where(refund => refund.DatabaseNumber == databaseNumber && creditInvoiceNumbers.Contains(refund.CreditInvoiceNumber))
             .ToListAsync();
@@ -287,7 +272,6 @@ public class FortnoxOrderSyncService : IFortnoxOrderSyncService
 
     public virtual async Task UpdateRefundAsync(FortnoxRefundSync refund)
     {
-        refund.UpdatedOnUtc = DateTime.UtcNow;
         await _refundSyncRepository.UpdateAsync(refund, false);
     }
 

@@ -33,7 +33,7 @@ public static class NopComposition
 
         var pluginFile = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(pluginJsonPath))!, PluginDescriptor.ReadFromFile(pluginJsonPath).FileName);
         var assembly = Assembly.LoadFrom(pluginFile);
-        services.AddNopPlugin(PluginDescriptor.ReadFromFile(pluginJsonPath, assembly));
+        services.AddSingleton(PluginDescriptor.ReadFromFile(pluginJsonPath, assembly));
         services.AddNopSettings(assembly);
 
         var startups = new List<INopStartup>();

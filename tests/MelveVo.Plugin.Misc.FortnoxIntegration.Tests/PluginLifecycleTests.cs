@@ -1,4 +1,6 @@
 using LinqToDB;
+using MelveVo.Plugin.Misc.FortnoxIntegration.Domain;
+using MelveVo.Plugin.Misc.FortnoxIntegration.Services;
 using LinqToDB.Data;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Caching;
@@ -20,12 +22,9 @@ public class PluginLifecycleTests
 {
     private static async Task<bool> InstalledPartsExistAsync(IServiceProvider services)
     {
-        using var db = new DataConnection(services.GetRequiredService<DataOptions>());
-        var tables = db.Query<string>("SELECT name FROM sqlite_master WHERE type = 'table'").ToList();
         var settings = await services.GetRequiredService<ISettingService>().GetAllSettingsAsync();
         var parts = new[]
         {
-            new[] { "FortnoxOrderSync", "FortnoxRefundSync", "FortnoxLog", "FortnoxTaxMapping", "FortnoxState" }.All(tables.Contains),
             settings.Any(setting => setting.Name == "fortnoxintegrationsettings.version" && setting.Value == "101"),
             await services.GetRequiredService<ILocalizationService>().GetResourceAsync("Plugins.MelveVo.FortnoxIntegration.Order") == "Order",
             (await services.GetRequiredService<IMessageTemplateService>().GetMessageTemplatesByNameAsync(Messages.EmailTemplateName)).Any(),
@@ -42,7 +41,10 @@ public class PluginLifecycleTests
     public async Task Install_CreatesTablesSettingsResourcesTemplateWidgetAndExportTask()
     {
         using var scope = PluginFixture.CreateScope();
+        using var db = new DataConnection(scope.ServiceProvider.GetRequiredService<DataOptions>());
+        var tables = db.Query<string>("SELECT name FROM sqlite_master WHERE type = 'table'").ToList();
 
+        Assert.Subset(tables.ToHashSet(), new[] { "FortnoxOrderSync", "FortnoxRefundSync", "FortnoxLog", "FortnoxTaxMapping", "FortnoxState" }.ToHashSet());
         Assert.True(await InstalledPartsExistAsync(scope.ServiceProvider));
     }
 
@@ -52,10 +54,19 @@ public class PluginLifecycleTests
         using var scope = PluginFixture.CreateScope();
         var pluginService = scope.ServiceProvider.GetRequiredService<IPluginService>();
 
-        await pluginService.UninstallPluginAsync(await pluginService.GetPluginDescriptorBySystemNameAsync<IPlugin>(PluginLog.SystemName));
+        await scope.ServiceProvider.GetRequiredService<IFortnoxStateService>().SetValueAsync(FortnoxStateNames.TrialStartedOnUtc, DateTime.UtcNow.AddDays(-10), 0);
+        var trialEnd = scope.ServiceProvider.GetRequiredService<TestDataPlugin>().GetTrialPeriodEnd();
+        var descriptor = await pluginService.GetPluginDescriptorBySystemNameAsync<IPlugin>(PluginLog.SystemName);
+
+        await pluginService.UninstallPluginAsync(descriptor);
 
         Assert.False(await InstalledPartsExistAsync(scope.ServiceProvider));
         Assert.Null(await pluginService.GetPluginDescriptorBySystemNameAsync<IPlugin>(PluginLog.SystemName));
+
+        // a reinstall does not start the trial period again
+        await pluginService.InstallPluginAsync(descriptor);
+        using var reinstalled = scope.ServiceProvider.CreateScope();
+        Assert.Equal(trialEnd, reinstalled.ServiceProvider.GetRequiredService<TestDataPlugin>().GetTrialPeriodEnd());
     }
 
     [Fact]

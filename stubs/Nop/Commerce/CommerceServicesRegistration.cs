@@ -31,8 +31,8 @@ public static class CommerceServicesRegistration
         services.AddScoped<ICurrencyService, CurrencyService>();
         services.AddScoped<ITaxService, TaxService>();
         services.AddScoped<IPaymentPluginManager, PaymentPluginManager>();
-        services.AddScoped<IPaymentMethod>(_ => new StandInPaymentMethod(StandInPaymentMethod.CheckMoneyOrder, "Check / Money Order"));
-        services.AddScoped<IPaymentMethod>(_ => new StandInPaymentMethod(StandInPaymentMethod.Manual, "Credit card"));
+        services.AddScoped<IPaymentMethod>(_ => new StandInPaymentMethod("Payments.CheckMoneyOrder", "Check / Money Order"));
+        services.AddScoped<IPaymentMethod>(_ => new StandInPaymentMethod("Payments.Manual", "Credit card"));
 
         return services;
     }

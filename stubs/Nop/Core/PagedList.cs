@@ -6,15 +6,7 @@ namespace Nop.Core;
 /// </summary>
 public interface IPagedList<T> : IList<T>
 {
-    int PageIndex { get; }
-
-    int PageSize { get; }
-
     int TotalCount { get; }
-
-    int TotalPages { get; }
-
-    bool HasPreviousPage { get; }
 
     bool HasNextPage { get; }
 }
@@ -24,25 +16,13 @@ public interface IPagedList<T> : IList<T>
 /// </summary>
 public class PagedList<T> : List<T>, IPagedList<T>
 {
-    public PagedList(IList<T> source, int pageIndex, int pageSize, int? totalCount = null)
+    public PagedList(IList<T> source, int pageIndex, int pageSize, int totalCount) : base(source)
     {
-        pageSize = Math.Max(pageSize, 1);
-        TotalCount = totalCount ?? source.Count;
-        PageSize = pageSize;
-        PageIndex = pageIndex;
-        TotalPages = TotalCount / pageSize + (TotalCount % pageSize > 0 ? 1 : 0);
-        AddRange(totalCount.HasValue ? source : source.Skip(pageIndex * pageSize).Take(pageSize));
+        TotalCount = totalCount;
+        HasNextPage = (pageIndex + 1L) * pageSize < totalCount;
     }
-
-    public int PageIndex { get; }
-
-    public int PageSize { get; }
 
     public int TotalCount { get; }
 
-    public int TotalPages { get; }
-
-    public bool HasPreviousPage => PageIndex > 0;
-
-    public bool HasNextPage => PageIndex + 1 < TotalPages;
+    public bool HasNextPage { get; }
 }

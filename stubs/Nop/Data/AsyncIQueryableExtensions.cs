@@ -13,8 +13,8 @@ public static class AsyncIQueryableExtensions
     public static Task<bool> AnyAsync<TSource>(this IQueryable<TSource> source, Expression<Func<TSource, bool>> predicate = null) =>
         predicate is null ? L2.AnyAsync(source) : L2.AnyAsync(source, predicate);
 
-    public static Task<TSource> FirstOrDefaultAsync<TSource>(this IQueryable<TSource> source, Expression<Func<TSource, bool>> predicate = null) =>
-        predicate is null ? L2.FirstOrDefaultAsync(source) : L2.FirstOrDefaultAsync(source, predicate);
+    public static Task<TSource> FirstOrDefaultAsync<TSource>(this IQueryable<TSource> source, Expression<Func<TSource, bool>> predicate) =>
+        L2.FirstOrDefaultAsync(source, predicate);
 
     public static Task<int> CountAsync<TSource>(this IQueryable<TSource> source, Expression<Func<TSource, bool>> predicate = null) =>
         predicate is null ? L2.CountAsync(source) : L2.CountAsync(source, predicate);

@@ -96,12 +96,4 @@ public static class PlatformServicesRegistration
 
         return services;
     }
-
-    /// <summary>
-    /// Makes a plugin known to IPluginService (descriptor from PluginDescriptor.ReadFromFile)
-    /// </summary>
-    public static IServiceCollection AddNopPlugin(this IServiceCollection services, PluginDescriptor descriptor)
-    {
-        return services.AddSingleton(descriptor);
-    }
 }

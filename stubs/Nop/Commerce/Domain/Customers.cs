@@ -28,13 +28,9 @@ public class Customer : BaseEntity
 /// </summary>
 public class RewardPointsHistory : BaseEntity
 {
-    public int CustomerId { get; set; }
-
     public int Points { get; set; }
 
     public decimal UsedAmount { get; set; }
-
-    public int? UsedWithOrderId { get; set; }
 }
 
 /// <summary>
@@ -42,15 +38,5 @@ public class RewardPointsHistory : BaseEntity
 /// </summary>
 public static class NopCustomerDefaults
 {
-    public static string FirstNameAttribute => "FirstName";
-
-    public static string LastNameAttribute => "LastName";
-
-    public static string GenderAttribute => "Gender";
-
-    public static string CompanyNameAttribute => "Company";
-
-    public static string CompanyVatNumberAttribute => "VatNumber";
-
     public static string AdminAreaGeneralAttribute => "AdminAreaGeneral";
 }

@@ -7,8 +7,6 @@ namespace Nop.Core.Domain.Orders;
 public class GiftCard : BaseEntity
 {
     public string GiftCardCouponCode { get; set; }
-
-    public decimal Amount { get; set; }
 }
 
 /// <summary>

@@ -1,6 +1,4 @@
 // Stand-in for nopCommerce (Nop.Core.Domain.Payments): written from the plugin's calls, not nopCommerce's code.
-using Nop.Core.Configuration;
-
 namespace Nop.Core.Domain.Payments;
 
 public enum PaymentStatus
@@ -11,12 +9,4 @@ public enum PaymentStatus
     PartiallyRefunded = 35,
     Refunded = 40,
     Voided = 50
-}
-
-/// <summary>
-/// Payment settings: the payment methods a store offers
-/// </summary>
-public class PaymentSettings : ISettings
-{
-    public List<string> ActivePaymentMethodSystemNames { get; set; } = new() { "Payments.CheckMoneyOrder", "Payments.Manual" };
 }

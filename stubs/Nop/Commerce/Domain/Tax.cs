@@ -12,8 +12,7 @@ public enum TaxBasedOn
 
 public enum TaxDisplayType
 {
-    IncludingTax = 0,
-    ExcludingTax = 10
+    IncludingTax = 0
 }
 
 public class TaxSettings : ISettings
@@ -23,11 +22,6 @@ public class TaxSettings : ISettings
     public bool TaxBasedOnPickupPointAddress { get; set; }
 
     public int DefaultTaxAddressId { get; set; }
-
-    public TaxDisplayType TaxDisplayType { get; set; } = TaxDisplayType.IncludingTax;
-
-    /// <summary>Tax category of shipping charges (0: not taxed)</summary>
-    public int ShippingTaxCategoryId { get; set; }
 }
 
 /// <summary>

@@ -15,6 +15,6 @@ public class AddressService : IAddressService
 
     public AddressService(IRepository<Address> addressRepository) => _addressRepository = addressRepository;
 
-    public virtual async Task<Address> GetAddressByIdAsync(int addressId) =>
-        addressId > 0 ? await _addressRepository.GetByIdAsync(addressId) : null;
+    public virtual Task<Address> GetAddressByIdAsync(int addressId) =>
+        _addressRepository.GetByIdAsync(addressId);
 }

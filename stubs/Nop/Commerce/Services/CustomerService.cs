@@ -15,6 +15,6 @@ public class CustomerService : ICustomerService
 
     public CustomerService(IRepository<Customer> customerRepository) => _customerRepository = customerRepository;
 
-    public virtual async Task<Customer> GetCustomerByIdAsync(int customerId) =>
-        customerId > 0 ? await _customerRepository.GetByIdAsync(customerId) : null;
+    public virtual Task<Customer> GetCustomerByIdAsync(int customerId) =>
+        _customerRepository.GetByIdAsync(customerId);
 }

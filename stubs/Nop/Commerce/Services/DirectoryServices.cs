@@ -22,8 +22,8 @@ public class CountryService : ICountryService
 
     public CountryService(IRepository<Country> countryRepository) => _countryRepository = countryRepository;
 
-    public virtual async Task<Country> GetCountryByIdAsync(int countryId) =>
-        countryId > 0 ? await _countryRepository.GetByIdAsync(countryId) : null;
+    public virtual Task<Country> GetCountryByIdAsync(int countryId) =>
+        _countryRepository.GetByIdAsync(countryId);
 
     public virtual async Task<Country> GetCountryByTwoLetterIsoCodeAsync(string twoLetterIsoCode)
     {
@@ -51,6 +51,6 @@ public class CurrencyService : ICurrencyService
 
     public CurrencyService(IRepository<Currency> currencyRepository) => _currencyRepository = currencyRepository;
 
-    public virtual async Task<Currency> GetCurrencyByIdAsync(int currencyId) =>
-        currencyId > 0 ? await _currencyRepository.GetByIdAsync(currencyId) : null;
+    public virtual Task<Currency> GetCurrencyByIdAsync(int currencyId) =>
+        _currencyRepository.GetByIdAsync(currencyId);
 }

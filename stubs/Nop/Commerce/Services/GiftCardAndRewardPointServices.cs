@@ -23,8 +23,8 @@ public class GiftCardService : IGiftCardService
         _usageHistoryRepository = usageHistoryRepository;
     }
 
-    public virtual async Task<GiftCard> GetGiftCardByIdAsync(int giftCardId) =>
-        giftCardId > 0 ? await _giftCardRepository.GetByIdAsync(giftCardId) : null;
+    public virtual Task<GiftCard> GetGiftCardByIdAsync(int giftCardId) =>
+        _giftCardRepository.GetByIdAsync(giftCardId);
 
     public virtual async Task<IList<GiftCardUsageHistory>> GetGiftCardUsageHistoryAsync(Order order)
     {
@@ -44,6 +44,6 @@ public class RewardPointService : IRewardPointService
 
     public RewardPointService(IRepository<RewardPointsHistory> historyRepository) => _historyRepository = historyRepository;
 
-    public virtual async Task<RewardPointsHistory> GetRewardPointsHistoryEntryByIdAsync(int rewardPointsHistoryId) =>
-        rewardPointsHistoryId > 0 ? await _historyRepository.GetByIdAsync(rewardPointsHistoryId) : null;
+    public virtual Task<RewardPointsHistory> GetRewardPointsHistoryEntryByIdAsync(int rewardPointsHistoryId) =>
+        _historyRepository.GetByIdAsync(rewardPointsHistoryId);
 }

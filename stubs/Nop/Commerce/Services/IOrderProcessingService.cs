@@ -13,7 +13,7 @@ public interface IOrderProcessingService
     /// Places an order of the given products (prices excl. tax) for a customer; billing/shipping address default to the customer's
     /// </summary>
     Task<Order> PlaceOrderAsync(int storeId, int customerId, IList<(int ProductId, int Quantity)> items,
-        string paymentMethodSystemName, int? billingAddressId = null, int? shippingAddressId = null, decimal shippingExclTax = 0);
+        string paymentMethodSystemName, int? billingAddressId = null, int? shippingAddressId = null);
 
     bool CanMarkOrderAsPaid(Order order);
 

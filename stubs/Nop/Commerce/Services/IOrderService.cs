@@ -20,7 +20,7 @@ public interface IOrderService
 
     Task<IList<OrderItem>> GetOrderItemsAsync(int orderId);
 
-    Task<IList<OrderNote>> GetOrderNotesByOrderIdAsync(int orderId, bool? displayToCustomer = null);
+    Task<IList<OrderNote>> GetOrderNotesByOrderIdAsync(int orderId);
 
     Task InsertOrderNoteAsync(OrderNote orderNote);
 

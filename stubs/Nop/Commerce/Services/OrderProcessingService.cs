@@ -74,7 +74,7 @@ public class OrderProcessingService : IOrderProcessingService
     }
 
     public virtual async Task<Order> PlaceOrderAsync(int storeId, int customerId, IList<(int ProductId, int Quantity)> items,
-        string paymentMethodSystemName, int? billingAddressId = null, int? shippingAddressId = null, decimal shippingExclTax = 0)
+        string paymentMethodSystemName, int? billingAddressId = null, int? shippingAddressId = null)
     {
         var customer = await _customerService.GetCustomerByIdAsync(customerId)
             ?? throw new ArgumentException($"No customer {customerId}", nameof(customerId));
@@ -116,11 +116,6 @@ public class OrderProcessingService : IOrderProcessingService
             shippable |= product.IsShipEnabled;
         }
 
-        var shippingRate = await _taxService.GetTaxRateAsync(taxSettings.ShippingTaxCategoryId, countryId);
-        var shippingInclTax = Round(shippingExclTax * (100m + shippingRate) / 100m);
-        if (shippingExclTax != 0)
-            taxRates[shippingRate] = taxRates.GetValueOrDefault(shippingRate) + shippingInclTax - shippingExclTax;
-
         var order = new Order
         {
             StoreId = storeId,
@@ -131,18 +126,15 @@ public class OrderProcessingService : IOrderProcessingService
             OrderStatus = OrderStatus.Pending,
             PaymentStatus = PaymentStatus.Pending,
             ShippingStatus = shippable ? ShippingStatus.NotYetShipped : ShippingStatus.ShippingNotRequired,
-            CustomerTaxDisplayType = taxSettings.TaxDisplayType,
             PaymentMethodSystemName = paymentMethodSystemName,
             VatNumber = customer.VatNumber,
             OrderSubtotalExclTax = orderItems.Sum(item => item.PriceExclTax),
             OrderSubtotalInclTax = orderItems.Sum(item => item.PriceInclTax),
-            OrderShippingExclTax = shippingExclTax,
-            OrderShippingInclTax = shippingInclTax,
             OrderTax = taxRates.Values.Sum(),
             TaxRates = string.Concat(taxRates.Select(pair => string.Format(CultureInfo.InvariantCulture, "{0}:{1};", pair.Key, pair.Value))),
             CreatedOnUtc = DateTime.UtcNow
         };
-        order.OrderTotal = order.OrderSubtotalInclTax + order.OrderShippingInclTax;
+        order.OrderTotal = order.OrderSubtotalInclTax;
 
         await _orderRepository.InsertAsync(order);
         order.CustomOrderNumber = order.Id.ToString(CultureInfo.InvariantCulture);

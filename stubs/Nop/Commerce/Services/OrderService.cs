@@ -21,11 +21,11 @@ public class OrderService : IOrderService
         _orderNoteRepository = orderNoteRepository;
     }
 
-    public virtual async Task<Order> GetOrderByIdAsync(int orderId) =>
-        orderId > 0 ? await _orderRepository.GetByIdAsync(orderId) : null;
+    public virtual Task<Order> GetOrderByIdAsync(int orderId) =>
+        _orderRepository.GetByIdAsync(orderId);
 
-    public virtual async Task<IList<Order>> GetOrdersByIdsAsync(int[] orderIds) =>
-        orderIds?.Length > 0 ? await _orderRepository.GetByIdsAsync(orderIds) : new List<Order>();
+    public virtual Task<IList<Order>> GetOrdersByIdsAsync(int[] orderIds) =>
+        _orderRepository.GetByIdsAsync(orderIds);
 
     public virtual async Task<IPagedList<Order>> SearchOrdersAsync(int storeId = 0,
         DateTime? createdFromUtc = null, DateTime? createdToUtc = null,
@@ -55,17 +55,8 @@ public class OrderService : IOrderService
     public virtual async Task<IList<OrderItem>> GetOrderItemsAsync(int orderId) =>
         await _orderItemRepository.GetAllAsync(query => query.Where(i => i.OrderId == orderId).OrderBy(i => i.Id));
 
-    public virtual async Task<IList<OrderNote>> GetOrderNotesByOrderIdAsync(int orderId, bool? displayToCustomer = null)
-    {
-        return await _orderNoteRepository.GetAllAsync(query =>
-        {
-            query = query.Where(n => n.OrderId == orderId);
-            if (displayToCustomer.HasValue)
-                query = query.Where(n => n.DisplayToCustomer == displayToCustomer.Value);
-
-            return query.OrderBy(n => n.CreatedOnUtc).ThenBy(n => n.Id);
-        });
-    }
+    public virtual async Task<IList<OrderNote>> GetOrderNotesByOrderIdAsync(int orderId) =>
+        await _orderNoteRepository.GetAllAsync(query => query.Where(n => n.OrderId == orderId).OrderBy(n => n.CreatedOnUtc).ThenBy(n => n.Id));
 
     public virtual async Task InsertOrderNoteAsync(OrderNote orderNote)
     {

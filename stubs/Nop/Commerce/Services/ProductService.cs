@@ -24,8 +24,8 @@ public class ProductService : IProductService
 
     public ProductService(IRepository<Product> productRepository) => _productRepository = productRepository;
 
-    public virtual async Task<Product> GetProductByIdAsync(int productId) =>
-        productId > 0 ? await _productRepository.GetByIdAsync(productId) : null;
+    public virtual Task<Product> GetProductByIdAsync(int productId) =>
+        _productRepository.GetByIdAsync(productId);
 
     public virtual Task<string> FormatSkuAsync(Product product, string attributesXml = null) =>
         Task.FromResult(product?.Sku);

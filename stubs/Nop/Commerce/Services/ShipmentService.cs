@@ -7,7 +7,7 @@ namespace Nop.Services.Shipping;
 public interface IShipmentService
 {
     /// <summary>
-    /// Shipments of an order; shipped: true only sent ones, false only unsent ones, null all
+    /// Shipments of an order; shipped: true only sent ones
     /// </summary>
     Task<IList<Shipment>> GetShipmentsByOrderIdAsync(int orderId, bool? shipped = null);
 }
@@ -25,8 +25,6 @@ public class ShipmentService : IShipmentService
             query = query.Where(s => s.OrderId == orderId);
             if (shipped == true)
                 query = query.Where(s => s.ShippedDateUtc != null);
-            else if (shipped == false)
-                query = query.Where(s => s.ShippedDateUtc == null);
 
             return query.OrderBy(s => s.CreatedOnUtc).ThenBy(s => s.Id);
         });

@@ -47,16 +47,9 @@ public static class FluentMigratorExtensions
     {
         _ when type == typeof(string) => column.AsString(int.MaxValue),
         _ when type == typeof(int) => column.AsInt32(),
-        _ when type == typeof(long) => column.AsInt64(),
-        _ when type == typeof(short) => column.AsInt16(),
-        _ when type == typeof(byte) => column.AsByte(),
         _ when type == typeof(bool) => column.AsBoolean(),
         _ when type == typeof(decimal) => column.AsDecimal(18, 4),
-        _ when type == typeof(double) => column.AsDouble(),
-        _ when type == typeof(float) => column.AsFloat(),
         _ when type == typeof(DateTime) => column.AsDateTime2(),
-        _ when type == typeof(DateTimeOffset) => column.AsDateTimeOffset(),
-        _ when type == typeof(TimeSpan) => column.AsTime(),
         _ when type == typeof(Guid) => column.AsGuid(),
         _ when type == typeof(byte[]) => column.AsBinary(int.MaxValue),
         _ => throw new NotSupportedException($"No column type for {type}")

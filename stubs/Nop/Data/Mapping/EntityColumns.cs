@@ -1,19 +1,18 @@
 // Stand-in for nopCommerce (Nop.Data.Mapping): written from the plugin's calls, not nopCommerce's code.
-using System.ComponentModel.DataAnnotations.Schema;
 using System.Reflection;
 
 namespace Nop.Data.Mapping;
 
 /// <summary>
 /// Which entity properties are columns: every public read/write scalar property, except enum
-/// wrappers over an int "…Id" sibling and [NotMapped] ones
+/// wrappers over an int "…Id" sibling
 /// </summary>
 internal static class EntityColumns
 {
     public static IEnumerable<PropertyInfo> GetColumns(Type entityType) =>
         entityType.GetProperties(BindingFlags.Public | BindingFlags.Instance)
             .Where(p => p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0)
-            .Where(p => IsScalar(p.PropertyType) && GetWrappedColumn(p) is null && p.GetCustomAttribute<NotMappedAttribute>() is null)
+            .Where(p => IsScalar(p.PropertyType) && GetWrappedColumn(p) is null)
             .OrderBy(p => p.Name == "Id" ? 0 : 1);
 
     /// <summary>
@@ -35,6 +34,6 @@ internal static class EntityColumns
         type = Nullable.GetUnderlyingType(type) ?? type;
 
         return type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(decimal) || type == typeof(DateTime)
-            || type == typeof(DateTimeOffset) || type == typeof(TimeSpan) || type == typeof(Guid) || type == typeof(byte[]);
+            || type == typeof(Guid) || type == typeof(byte[]);
     }
 }

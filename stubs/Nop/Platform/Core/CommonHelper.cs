@@ -9,16 +9,6 @@ public static class CommonHelper
     /// <summary>
     /// Cuts a string to at most maxLength characters; the postfix (if any) counts toward the length
     /// </summary>
-    public static string EnsureMaximumLength(string str, int maxLength, string postfix = null)
-    {
-        if (string.IsNullOrEmpty(str) || str.Length <= maxLength)
-            return str;
-
-        var pLen = postfix?.Length ?? 0;
-        var result = str[..Math.Max(0, maxLength - pLen)];
-        if (!string.IsNullOrEmpty(postfix))
-            result += postfix;
-
-        return result;
-    }
+    public static string EnsureMaximumLength(string str, int maxLength, string postfix = null) =>
+        string.IsNullOrEmpty(str) || str.Length <= maxLength ? str : str[..Math.Max(0, maxLength - (postfix?.Length ?? 0))] + postfix;
 }

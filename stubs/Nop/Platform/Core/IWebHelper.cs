@@ -9,5 +9,5 @@ public interface IWebHelper
     /// <summary>
     /// The store's base URL with a trailing slash: from the current request, else the current store's Url
     /// </summary>
-    string GetStoreLocation(bool? useSsl = null);
+    string GetStoreLocation();
 }

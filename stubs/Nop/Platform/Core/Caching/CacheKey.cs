@@ -2,20 +2,16 @@
 namespace Nop.Core.Caching;
 
 /// <summary>
-/// A cache key: a key string (a format string when it has parameters), the prefixes it can be
-/// removed by, and its lifetime in minutes
+/// A cache key: a key string (a format string when it has parameters) and its lifetime in minutes
 /// </summary>
 public class CacheKey
 {
-    public CacheKey(string key, params string[] prefixes)
+    public CacheKey(string key)
     {
         Key = key;
-        Prefixes.AddRange(prefixes.Where(prefix => !string.IsNullOrEmpty(prefix)));
     }
 
-    public string Key { get; protected set; }
-
-    public List<string> Prefixes { get; protected set; } = new();
+    public string Key { get; }
 
     /// <summary>
     /// Minutes to keep the entry; 0 or less = not cached
@@ -23,18 +19,12 @@ public class CacheKey
     public int CacheTime { get; set; } = 60;
 
     /// <summary>
-    /// A copy of this key with the key and prefixes formatted with the parameters
+    /// A copy of this key with the key formatted with the parameters
     /// </summary>
     public virtual CacheKey Create(Func<object, object> createParameter, params object[] keyObjects)
     {
-        if (keyObjects.Length == 0)
-            return new CacheKey(Key, Prefixes.ToArray()) { CacheTime = CacheTime };
+        var key = keyObjects.Length == 0 ? Key : string.Format(Key, keyObjects.Select(createParameter).ToArray());
 
-        var parameters = keyObjects.Select(createParameter).ToArray();
-
-        return new CacheKey(string.Format(Key, parameters), Prefixes.Select(prefix => string.Format(prefix, parameters)).ToArray())
-        {
-            CacheTime = CacheTime
-        };
+        return new CacheKey(key) { CacheTime = CacheTime };
     }
 }

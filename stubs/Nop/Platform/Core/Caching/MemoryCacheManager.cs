@@ -25,7 +25,7 @@ public interface IStaticCacheManager
 
     Task RemoveAsync(CacheKey cacheKey, params object[] cacheKeyParameters);
 
-    Task RemoveByPrefixAsync(string prefix, params object[] prefixParameters);
+    Task RemoveByPrefixAsync(string prefix);
 }
 
 /// <summary>
@@ -98,11 +98,8 @@ public class MemoryCacheManager : IStaticCacheManager
         return Task.CompletedTask;
     }
 
-    public virtual Task RemoveByPrefixAsync(string prefix, params object[] prefixParameters)
+    public virtual Task RemoveByPrefixAsync(string prefix)
     {
-        if (prefixParameters.Length > 0)
-            prefix = string.Format(prefix, prefixParameters.Select(CreateParameter).ToArray());
-
         foreach (var key in _items.Keys.Where(key => key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)))
             _items.TryRemove(key, out _);
 

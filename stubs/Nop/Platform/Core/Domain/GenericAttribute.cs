@@ -13,8 +13,4 @@ public class GenericAttribute : BaseEntity
     public string Key { get; set; }
 
     public string Value { get; set; }
-
-    public int StoreId { get; set; }
-
-    public DateTime? CreatedOrUpdatedDateUTC { get; set; }
 }

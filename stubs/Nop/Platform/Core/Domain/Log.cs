@@ -3,7 +3,6 @@ namespace Nop.Core.Domain.Logging;
 
 public enum LogLevel
 {
-    Information = 20,
     Warning = 30,
     Error = 40
 }
@@ -20,8 +19,6 @@ public class Log : BaseEntity
     public string ShortMessage { get; set; }
 
     public string FullMessage { get; set; }
-
-    public int? CustomerId { get; set; }
 
     public DateTime CreatedOnUtc { get; set; }
 }

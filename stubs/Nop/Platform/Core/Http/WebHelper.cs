@@ -19,15 +19,11 @@ public class WebHelper : IWebHelper
         _storeRepository = storeRepository;
     }
 
-    public virtual string GetStoreLocation(bool? useSsl = null)
+    public virtual string GetStoreLocation()
     {
         var request = _httpContextAccessor.HttpContext?.Request;
         if (request != null && request.Host.HasValue)
-        {
-            var scheme = useSsl.HasValue ? (useSsl.Value ? "https" : "http") : request.Scheme;
-
-            return $"{scheme}://{request.Host}{request.PathBase}/";
-        }
+            return $"{request.Scheme}://{request.Host}{request.PathBase}/";
 
         // no request: the current store (the first one)'s URL
         var url = _storeRepository.Table

@@ -19,15 +19,14 @@ public static class EngineContext
 public class NopEngine
 {
     private static readonly AsyncLocal<IServiceProvider> _ambientProvider = new();
-
-    public IServiceProvider ServiceProvider { get; private set; }
+    private IServiceProvider _serviceProvider;
 
     /// <summary>
     /// Sets the application's root service provider (called once by the host or a test after building it)
     /// </summary>
     public void ConfigureServiceProvider(IServiceProvider serviceProvider)
     {
-        ServiceProvider = serviceProvider;
+        _serviceProvider = serviceProvider;
     }
 
     /// <summary>
@@ -44,7 +43,7 @@ public class NopEngine
 
     protected IServiceProvider GetRootProvider()
     {
-        return ServiceProvider ?? throw new InvalidOperationException("EngineContext.Current has no service provider; call ConfigureServiceProvider.");
+        return _serviceProvider ?? throw new InvalidOperationException("EngineContext.Current has no service provider; call ConfigureServiceProvider.");
     }
 
     protected virtual IServiceProvider GetServiceProvider()
@@ -59,12 +58,7 @@ public class NopEngine
 
     public T Resolve<T>() where T : class
     {
-        return (T)Resolve(typeof(T));
-    }
-
-    public object Resolve(Type type)
-    {
-        return GetServiceProvider().GetRequiredService(type);
+        return GetServiceProvider().GetRequiredService<T>();
     }
 
     private sealed class AmbientScope : IServiceScope, IAsyncDisposable

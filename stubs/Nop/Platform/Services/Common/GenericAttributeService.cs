@@ -8,16 +8,16 @@ using Nop.Data;
 namespace Nop.Services.Common;
 
 /// <summary>
-/// Generic attributes: key/values per entity (KeyGroup = entity type name) and store
+/// Generic attributes: key/values per entity (KeyGroup = entity type name)
 /// </summary>
 public interface IGenericAttributeService
 {
-    Task<TPropType> GetAttributeAsync<TPropType>(BaseEntity entity, string key, int storeId = 0, TPropType defaultValue = default);
+    Task<TPropType> GetAttributeAsync<TPropType>(BaseEntity entity, string key);
 
     /// <summary>
     /// Saves the value; a null or empty value deletes the attribute
     /// </summary>
-    Task SaveAttributeAsync<TPropType>(BaseEntity entity, string key, TPropType value, int storeId = 0);
+    Task SaveAttributeAsync<TPropType>(BaseEntity entity, string key, TPropType value);
 }
 
 public class GenericAttributeService : IGenericAttributeService
@@ -29,7 +29,7 @@ public class GenericAttributeService : IGenericAttributeService
         _genericAttributeRepository = genericAttributeRepository;
     }
 
-    protected virtual async Task<GenericAttribute> FindAttributeAsync(BaseEntity entity, string key, int storeId)
+    protected virtual async Task<GenericAttribute> FindAttributeAsync(BaseEntity entity, string key)
     {
         ArgumentNullException.ThrowIfNull(entity);
         ArgumentException.ThrowIfNullOrWhiteSpace(key);
@@ -38,15 +38,15 @@ public class GenericAttributeService : IGenericAttributeService
         var entityId = entity.Id;
 
         return (await _genericAttributeRepository.GetAllAsync(query => query.Where(attribute =>
-                attribute.EntityId == entityId && attribute.KeyGroup == keyGroup && attribute.Key == key && attribute.StoreId == storeId)))
+                attribute.EntityId == entityId && attribute.KeyGroup == keyGroup && attribute.Key == key)))
             .FirstOrDefault();
     }
 
-    public virtual async Task<TPropType> GetAttributeAsync<TPropType>(BaseEntity entity, string key, int storeId = 0, TPropType defaultValue = default)
+    public virtual async Task<TPropType> GetAttributeAsync<TPropType>(BaseEntity entity, string key)
     {
-        var attribute = await FindAttributeAsync(entity, key, storeId);
+        var attribute = await FindAttributeAsync(entity, key);
         if (string.IsNullOrEmpty(attribute?.Value))
-            return defaultValue;
+            return default;
 
         var converter = TypeDescriptor.GetConverter(typeof(TPropType));
         try
@@ -55,13 +55,13 @@ public class GenericAttributeService : IGenericAttributeService
         }
         catch (Exception)
         {
-            return defaultValue;
+            return default;
         }
     }
 
-    public virtual async Task SaveAttributeAsync<TPropType>(BaseEntity entity, string key, TPropType value, int storeId = 0)
+    public virtual async Task SaveAttributeAsync<TPropType>(BaseEntity entity, string key, TPropType value)
     {
-        var attribute = await FindAttributeAsync(entity, key, storeId);
+        var attribute = await FindAttributeAsync(entity, key);
         var valueStr = value == null
             ? null
             : TypeDescriptor.GetConverter(typeof(TPropType)).ConvertToString(null, CultureInfo.InvariantCulture, value);
@@ -81,15 +81,12 @@ public class GenericAttributeService : IGenericAttributeService
                 EntityId = entity.Id,
                 KeyGroup = entity.GetType().Name,
                 Key = key,
-                Value = valueStr,
-                StoreId = storeId,
-                CreatedOrUpdatedDateUTC = DateTime.UtcNow
+                Value = valueStr
             });
         }
         else if (attribute.Value != valueStr)
         {
             attribute.Value = valueStr;
-            attribute.CreatedOrUpdatedDateUTC = DateTime.UtcNow;
             await _genericAttributeRepository.UpdateAsync(attribute);
         }
     }

@@ -1,18 +1,18 @@
 // Stand-in for nopCommerce (Nop.Services.Configuration): written from the plugin's calls, not nopCommerce's code.
 using System.ComponentModel;
-using System.Globalization;
 using System.Linq.Expressions;
 using System.Reflection;
 using Nop.Core.Caching;
 using Nop.Core.Configuration;
 using Nop.Core.Domain.Configuration;
 using Nop.Data;
+using Nop.Services.Localization;
 
 namespace Nop.Services.Configuration;
 
 /// <summary>
 /// Settings over the Setting table; values are converted with their TypeConverter (invariant culture),
-/// List&lt;string&gt; and List&lt;int&gt; as comma-separated values
+/// List&lt;string&gt; as comma-separated values
 /// </summary>
 public class SettingService : ISettingService
 {
@@ -34,11 +34,7 @@ public class SettingService : ISettingService
 
     protected static string GetSettingKey<T, TPropType>(Expression<Func<T, TPropType>> keySelector)
     {
-        var body = keySelector.Body is UnaryExpression { NodeType: ExpressionType.Convert } unary ? unary.Operand : keySelector.Body;
-        if (body is not MemberExpression { Member: PropertyInfo property })
-            throw new ArgumentException($"Expression '{keySelector}' does not refer to a property.");
-
-        return GetSettingKey(typeof(T), property.Name);
+        return GetSettingKey(typeof(T), LocalizedEntityService.GetPropertyName(keySelector));
     }
 
     protected static IEnumerable<PropertyInfo> GetSettingProperties(Type type)
@@ -53,7 +49,6 @@ public class SettingService : ISettingService
         {
             null => string.Empty,
             IEnumerable<string> strings => string.Join(",", strings),
-            IEnumerable<int> ints => string.Join(",", ints.Select(i => i.ToString(CultureInfo.InvariantCulture))),
             _ => TypeDescriptor.GetConverter(type).ConvertToInvariantString(value) ?? string.Empty
         };
     }
@@ -66,12 +61,6 @@ public class SettingService : ISettingService
         if (type == typeof(List<string>))
         {
             result = parts.ToList();
-            return true;
-        }
-
-        if (type == typeof(List<int>))
-        {
-            result = parts.Select(part => int.Parse(part, CultureInfo.InvariantCulture)).ToList();
             return true;
         }
 

@@ -8,19 +8,19 @@ namespace Nop.Services.FileProviders;
 /// </summary>
 public class NopFileProvider : INopFileProvider
 {
+    private readonly string _rootPath;
+
     public NopFileProvider(string rootPath)
     {
-        RootPath = Path.GetFullPath(rootPath);
+        _rootPath = Path.GetFullPath(rootPath);
     }
-
-    public string RootPath { get; }
 
     public virtual string MapPath(string path)
     {
         path = (path ?? string.Empty).Replace("~/", string.Empty).TrimStart('~', '/', '\\')
             .Replace('/', Path.DirectorySeparatorChar).Replace('\\', Path.DirectorySeparatorChar);
 
-        return Path.GetFullPath(Path.Combine(RootPath, path));
+        return Path.GetFullPath(Path.Combine(_rootPath, path));
     }
 
     public virtual string GetFileName(string path) => Path.GetFileName(path);

@@ -33,8 +33,6 @@ public class LanguageService : ILanguageService
             .OrderBy(language => language.DisplayOrder).ThenBy(language => language.Id));
     }
 
-    public virtual async Task<Language> GetLanguageByIdAsync(int languageId)
-    {
-        return languageId > 0 ? await _languageRepository.GetByIdAsync(languageId) : null;
-    }
+    public virtual Task<Language> GetLanguageByIdAsync(int languageId) =>
+        _languageRepository.GetByIdAsync(languageId);
 }

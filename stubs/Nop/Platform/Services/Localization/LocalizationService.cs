@@ -6,7 +6,6 @@ using Nop.Core;
 using Nop.Core.Caching;
 using Nop.Core.Domain.Localization;
 using Nop.Data;
-using Nop.Services.Plugins;
 
 namespace Nop.Services.Localization;
 
@@ -16,19 +15,19 @@ namespace Nop.Services.Localization;
 public interface ILocalizationService
 {
     /// <summary>
-    /// The resource in the language (default: the working language); the key itself when missing
+    /// The resource in the working language; the key itself when missing
     /// </summary>
-    Task<string> GetResourceAsync(string resourceKey, int? languageId = null);
+    Task<string> GetResourceAsync(string resourceKey);
 
     /// <summary>
-    /// Adds or updates resources in the language (all languages when languageId is null)
+    /// Adds or updates resources in all languages
     /// </summary>
-    Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources, int? languageId = null);
+    Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources);
 
     /// <summary>
-    /// Deletes the resources whose names start with the prefix (all languages when languageId is null)
+    /// Deletes the resources whose names start with the prefix (all languages)
     /// </summary>
-    Task DeleteLocaleResourcesAsync(string resourceNamePrefix, int? languageId = null);
+    Task DeleteLocaleResourcesAsync(string resourceNamePrefix);
 
     /// <summary>
     /// The localized value of the entity's property, else (returnDefaultValue) the property's own value
@@ -39,19 +38,13 @@ public interface ILocalizationService
     /// <summary>
     /// Resource "Enums.&lt;FullTypeName&gt;.&lt;Member&gt;", falling back to the member name
     /// </summary>
-    Task<string> GetLocalizedEnumAsync<TEnum>(TEnum enumValue, int? languageId = null) where TEnum : struct;
-
-    /// <summary>
-    /// Resource "Plugins.FriendlyName.&lt;SystemName&gt;", else (returnDefaultValue) the descriptor's FriendlyName
-    /// </summary>
-    Task<string> GetLocalizedFriendlyNameAsync<TPlugin>(TPlugin plugin, int languageId, bool returnDefaultValue = true)
-        where TPlugin : IPlugin;
+    Task<string> GetLocalizedEnumAsync<TEnum>(TEnum enumValue) where TEnum : struct;
 }
 
 public class LocalizationService : ILocalizationService
 {
-    private static readonly CacheKey _resourcesCacheKey = new("Nop.localization.resources.{0}", ResourcesPrefix);
     private const string ResourcesPrefix = "Nop.localization.resources.";
+    private static readonly CacheKey _resourcesCacheKey = new(ResourcesPrefix + "{0}");
 
     private readonly ILanguageService _languageService;
     private readonly ILocalizedEntityService _localizedEntityService;
@@ -97,35 +90,28 @@ public class LocalizationService : ILocalizationService
     /// <summary>
     /// The resource value, or null when the language has no such resource
     /// </summary>
-    protected virtual async Task<string> FindResourceAsync(string resourceKey, int? languageId)
+    protected virtual async Task<string> FindResourceAsync(string resourceKey)
     {
-        var resources = await GetAllResourcesAsync(await GetLanguageIdAsync(languageId));
+        var resources = await GetAllResourcesAsync(await GetLanguageIdAsync(null));
 
         return resources.TryGetValue(resourceKey.Trim(), out var value) ? value : null;
-    }
-
-    protected virtual async Task<IList<int>> GetLanguageIdsAsync(int? languageId)
-    {
-        return languageId.HasValue
-            ? new List<int> { languageId.Value }
-            : (await _languageService.GetAllLanguagesAsync(showHidden: true)).Select(language => language.Id).ToList();
     }
 
     #endregion
 
     #region Methods
 
-    public virtual async Task<string> GetResourceAsync(string resourceKey, int? languageId = null)
+    public virtual async Task<string> GetResourceAsync(string resourceKey)
     {
         if (string.IsNullOrWhiteSpace(resourceKey))
             return string.Empty;
 
-        return await FindResourceAsync(resourceKey, languageId) ?? resourceKey;
+        return await FindResourceAsync(resourceKey) ?? resourceKey;
     }
 
-    public virtual async Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources, int? languageId = null)
+    public virtual async Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources)
     {
-        foreach (var id in await GetLanguageIdsAsync(languageId))
+        foreach (var id in (await _languageService.GetAllLanguagesAsync(showHidden: true)).Select(language => language.Id))
         {
             var existing = (await _resourceRepository.GetAllAsync(query => query.Where(resource => resource.LanguageId == id)))
                 .GroupBy(resource => resource.ResourceName, StringComparer.OrdinalIgnoreCase)
@@ -151,10 +137,9 @@ public class LocalizationService : ILocalizationService
         await _staticCacheManager.RemoveByPrefixAsync(ResourcesPrefix);
     }
 
-    public virtual async Task DeleteLocaleResourcesAsync(string resourceNamePrefix, int? languageId = null)
+    public virtual async Task DeleteLocaleResourcesAsync(string resourceNamePrefix)
     {
-        var ids = await GetLanguageIdsAsync(languageId);
-        var resources = (await _resourceRepository.GetAllAsync(query => query.Where(resource => ids.Contains(resource.LanguageId))))
+        var resources = (await _resourceRepository.GetAllAsync())
             .Where(resource => resource.ResourceName?.StartsWith(resourceNamePrefix, StringComparison.OrdinalIgnoreCase) == true)
             .ToList();
 
@@ -182,28 +167,14 @@ public class LocalizationService : ILocalizationService
         return returnDefaultValue ? keySelector.Compile()(entity) : default;
     }
 
-    public virtual async Task<string> GetLocalizedEnumAsync<TEnum>(TEnum enumValue, int? languageId = null) where TEnum : struct
+    public virtual async Task<string> GetLocalizedEnumAsync<TEnum>(TEnum enumValue) where TEnum : struct
     {
         if (!typeof(TEnum).IsEnum)
             throw new ArgumentException("An enumeration type is required.", nameof(enumValue));
 
-        var value = await FindResourceAsync($"Enums.{typeof(TEnum).FullName}.{enumValue}", languageId);
+        var value = await FindResourceAsync($"Enums.{typeof(TEnum).FullName}.{enumValue}");
 
         return string.IsNullOrEmpty(value) ? enumValue.ToString() : value;
-    }
-
-    public virtual async Task<string> GetLocalizedFriendlyNameAsync<TPlugin>(TPlugin plugin, int languageId, bool returnDefaultValue = true)
-        where TPlugin : IPlugin
-    {
-        ArgumentNullException.ThrowIfNull(plugin);
-
-        var descriptor = plugin.PluginDescriptor;
-        if (descriptor == null)
-            return null;
-
-        var value = await FindResourceAsync($"Plugins.FriendlyName.{descriptor.SystemName}", languageId);
-
-        return !string.IsNullOrEmpty(value) ? value : returnDefaultValue ? descriptor.FriendlyName : null;
     }
 
     #endregion

@@ -1,5 +1,4 @@
 // Stand-in for nopCommerce (Nop.Services.Logging): written from the plugin's calls, not nopCommerce's code.
-using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Logging;
 using Nop.Data;
 
@@ -10,13 +9,9 @@ namespace Nop.Services.Logging;
 /// </summary>
 public interface ILogger
 {
-    Task InsertLogAsync(LogLevel logLevel, string shortMessage, string fullMessage = "", Customer customer = null);
+    Task WarningAsync(string message);
 
-    Task InformationAsync(string message, Exception exception = null, Customer customer = null);
-
-    Task WarningAsync(string message, Exception exception = null, Customer customer = null);
-
-    Task ErrorAsync(string message, Exception exception = null, Customer customer = null);
+    Task ErrorAsync(string message, Exception exception = null);
 }
 
 public class DefaultLogger : ILogger
@@ -28,30 +23,24 @@ public class DefaultLogger : ILogger
         _logRepository = logRepository;
     }
 
-    public virtual async Task InsertLogAsync(LogLevel logLevel, string shortMessage, string fullMessage = "", Customer customer = null)
+    protected virtual async Task InsertLogAsync(LogLevel logLevel, string shortMessage, string fullMessage)
     {
         await _logRepository.InsertAsync(new Log
         {
             LogLevel = logLevel,
             ShortMessage = shortMessage ?? string.Empty,
             FullMessage = fullMessage ?? string.Empty,
-            CustomerId = customer?.Id,
             CreatedOnUtc = DateTime.UtcNow
         }, false);
     }
 
-    public virtual Task InformationAsync(string message, Exception exception = null, Customer customer = null)
+    public virtual Task WarningAsync(string message)
     {
-        return InsertLogAsync(LogLevel.Information, message, exception?.ToString(), customer);
+        return InsertLogAsync(LogLevel.Warning, message, null);
     }
 
-    public virtual Task WarningAsync(string message, Exception exception = null, Customer customer = null)
+    public virtual Task ErrorAsync(string message, Exception exception = null)
     {
-        return InsertLogAsync(LogLevel.Warning, message, exception?.ToString(), customer);
-    }
-
-    public virtual Task ErrorAsync(string message, Exception exception = null, Customer customer = null)
-    {
-        return InsertLogAsync(LogLevel.Error, message, exception?.ToString(), customer);
+        return InsertLogAsync(LogLevel.Error, message, exception?.ToString());
     }
 }

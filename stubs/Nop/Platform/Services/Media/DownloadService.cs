@@ -9,8 +9,6 @@ namespace Nop.Services.Media;
 /// </summary>
 public interface IDownloadService
 {
-    Task<Download> GetDownloadByIdAsync(int downloadId);
-
     Task InsertDownloadAsync(Download download);
 }
 
@@ -21,11 +19,6 @@ public class DownloadService : IDownloadService
     public DownloadService(IRepository<Download> downloadRepository)
     {
         _downloadRepository = downloadRepository;
-    }
-
-    public virtual async Task<Download> GetDownloadByIdAsync(int downloadId)
-    {
-        return downloadId > 0 ? await _downloadRepository.GetByIdAsync(downloadId) : null;
     }
 
     public virtual async Task InsertDownloadAsync(Download download)

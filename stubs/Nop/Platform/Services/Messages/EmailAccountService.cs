@@ -23,10 +23,8 @@ public class EmailAccountService : IEmailAccountService
         _emailAccountRepository = emailAccountRepository;
     }
 
-    public virtual async Task<EmailAccount> GetEmailAccountByIdAsync(int emailAccountId)
-    {
-        return emailAccountId > 0 ? await _emailAccountRepository.GetByIdAsync(emailAccountId) : null;
-    }
+    public virtual Task<EmailAccount> GetEmailAccountByIdAsync(int emailAccountId) =>
+        _emailAccountRepository.GetByIdAsync(emailAccountId);
 
     public virtual async Task<IList<EmailAccount>> GetAllEmailAccountsAsync()
     {

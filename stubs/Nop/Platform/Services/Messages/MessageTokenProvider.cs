@@ -17,7 +17,7 @@ public interface IMessageTokenProvider
 {
     Task AddStoreTokensAsync(IList<Token> tokens, Store store, EmailAccount emailAccount, int languageId);
 
-    Task AddOrderTokensAsync(IList<Token> tokens, Order order, int languageId, int vendorId = 0);
+    Task AddOrderTokensAsync(IList<Token> tokens, Order order, int languageId);
 
     Task AddCustomerTokensAsync(IList<Token> tokens, int customerId);
 }
@@ -46,9 +46,9 @@ public class MessageTokenProvider : IMessageTokenProvider
         return Task.CompletedTask;
     }
 
-    public virtual async Task AddOrderTokensAsync(IList<Token> tokens, Order order, int languageId, int vendorId = 0)
+    public virtual async Task AddOrderTokensAsync(IList<Token> tokens, Order order, int languageId)
     {
-        var billingAddress = order.BillingAddressId > 0 ? await _addressRepository.GetByIdAsync(order.BillingAddressId) : null;
+        var billingAddress = await _addressRepository.GetByIdAsync(order.BillingAddressId);
         var createdOn = await _dateTimeHelper.ConvertToUserTimeAsync(order.CreatedOnUtc, DateTimeKind.Utc);
 
         tokens.Add(new Token("Order.OrderId", order.Id));
@@ -62,7 +62,7 @@ public class MessageTokenProvider : IMessageTokenProvider
 
     public virtual async Task AddCustomerTokensAsync(IList<Token> tokens, int customerId)
     {
-        var customer = customerId > 0 ? await _customerRepository.GetByIdAsync(customerId) : null;
+        var customer = await _customerRepository.GetByIdAsync(customerId);
 
         tokens.Add(new Token("Customer.Email", customer?.Email));
     }

@@ -40,7 +40,7 @@ public interface INotificationService
     /// <summary>
     /// Logs the exception and shows its message as an error
     /// </summary>
-    Task ErrorNotificationAsync(Exception exception, bool logException = true);
+    Task ErrorNotificationAsync(Exception exception);
 }
 
 /// <summary>
@@ -107,13 +107,12 @@ public class NotificationService : INotificationService
 
     public virtual void ErrorNotification(string message, bool encode = true) => AddNotification(NotifyType.Error, message, encode);
 
-    public virtual async Task ErrorNotificationAsync(Exception exception, bool logException = true)
+    public virtual async Task ErrorNotificationAsync(Exception exception)
     {
         if (exception == null)
             return;
 
-        if (logException)
-            await _logger.ErrorAsync(exception.Message, exception);
+        await _logger.ErrorAsync(exception.Message, exception);
 
         ErrorNotification(exception.Message);
     }

@@ -15,6 +15,4 @@ public class Token
     public string Key { get; }
 
     public object Value { get; }
-
-    public override string ToString() => $"{Key}: {Value}";
 }

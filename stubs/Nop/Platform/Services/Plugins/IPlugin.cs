@@ -36,6 +36,5 @@ public abstract class BasePlugin : IPlugin
 public enum LoadPluginsMode
 {
     All = 0,
-    InstalledOnly = 10,
-    NotInstalledOnly = 20
+    InstalledOnly = 10
 }

@@ -16,17 +16,9 @@ public class PluginDescriptor
 
     public string Version { get; set; }
 
-    public string Group { get; set; }
-
-    public string Author { get; set; }
-
     public string Description { get; set; }
 
     public string FileName { get; set; }
-
-    public int DisplayOrder { get; set; }
-
-    public IList<string> SupportedVersions { get; set; } = new List<string>();
 
     [JsonIgnore]
     public bool Installed { get; set; }
@@ -64,6 +56,4 @@ public class PluginDescriptor
 
         return plugin;
     }
-
-    public override string ToString() => FriendlyName;
 }

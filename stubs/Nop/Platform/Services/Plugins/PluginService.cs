@@ -30,7 +30,7 @@ public interface IPluginService
     Task InstallPluginAsync(PluginDescriptor descriptor);
 
     /// <summary>
-    /// Runs the plugin's UninstallAsync and marks it not installed
+    /// Runs the plugin's UninstallAsync and marks it not installed; its tables stay (the trial start in its state table with them)
     /// </summary>
     Task UninstallPluginAsync(PluginDescriptor descriptor);
 
@@ -107,13 +107,11 @@ public class PluginService : IPluginService
         {
             descriptor.Installed = installed.Contains(GetInstalledKey(descriptor));
 
-            if (loadMode == LoadPluginsMode.All
-                || (loadMode == LoadPluginsMode.InstalledOnly && descriptor.Installed)
-                || (loadMode == LoadPluginsMode.NotInstalledOnly && !descriptor.Installed))
+            if (loadMode == LoadPluginsMode.All || descriptor.Installed)
                 result.Add(descriptor);
         }
 
-        return result.OrderBy(descriptor => descriptor.Group).ThenBy(descriptor => descriptor.DisplayOrder).ToList();
+        return result;
     }
 
     public virtual async Task<PluginDescriptor> GetPluginDescriptorBySystemNameAsync<TPlugin>(string systemName,
@@ -147,7 +145,6 @@ public class PluginService : IPluginService
             return;
 
         await descriptor.Instance<IPlugin>(_serviceProvider).UninstallAsync();
-        _serviceProvider.GetRequiredService<IMigrationManager>().ApplyDownMigrations(descriptor.PluginType.Assembly);
         await SetInstalledAsync(descriptor, false);
     }
 

@@ -39,10 +39,8 @@ public class ScheduleTaskService : IScheduleTaskService
         _taskRepository = taskRepository;
     }
 
-    public virtual async Task<ScheduleTask> GetTaskByIdAsync(int taskId)
-    {
-        return taskId > 0 ? await _taskRepository.GetByIdAsync(taskId) : null;
-    }
+    public virtual Task<ScheduleTask> GetTaskByIdAsync(int taskId) =>
+        _taskRepository.GetByIdAsync(taskId);
 
     public virtual async Task<ScheduleTask> GetTaskByTypeAsync(string type)
     {

@@ -10,45 +10,39 @@ namespace Nop.Services.Security;
 /// </summary>
 public interface IEncryptionService
 {
-    string EncryptText(string plainText, string encryptionPrivateKey = "");
+    string EncryptText(string plainText);
 
-    string DecryptText(string cipherText, string encryptionPrivateKey = "");
+    string DecryptText(string cipherText);
 }
 
 /// <summary>
-/// AES-256-CBC; the key is derived (SHA-256) from the given private key or else the stand-in's own
-/// passphrase; the result is base64 of IV + cipher text
+/// AES-256-CBC; the key is derived (SHA-256) from the stand-in's own passphrase; the result is base64 of IV + cipher text
 /// </summary>
 public class EncryptionService : IEncryptionService
 {
-    protected static byte[] DeriveKey(string encryptionPrivateKey)
-    {
-        var passphrase = string.IsNullOrEmpty(encryptionPrivateKey) ? SecurityDefaults.EncryptionPassphrase : encryptionPrivateKey;
+    private static readonly byte[] _key = SHA256.HashData(Encoding.UTF8.GetBytes(SecurityDefaults.EncryptionPassphrase));
 
-        return SHA256.HashData(Encoding.UTF8.GetBytes(passphrase));
-    }
-
-    public virtual string EncryptText(string plainText, string encryptionPrivateKey = "")
+    public virtual string EncryptText(string plainText)
     {
         if (string.IsNullOrEmpty(plainText))
             return plainText;
 
         using var aes = Aes.Create();
-        aes.Key = DeriveKey(encryptionPrivateKey);
+        aes.Key = _key;
         aes.GenerateIV();
         var cipher = aes.EncryptCbc(Encoding.UTF8.GetBytes(plainText), aes.IV);
 
         return Convert.ToBase64String(aes.IV.Concat(cipher).ToArray());
     }
 
-    public virtual string DecryptText(string cipherText, string encryptionPrivateKey = "")
+    public virtual string DecryptText(string cipherText)
     {
         if (string.IsNullOrEmpty(cipherText))
             return cipherText;
 
         var data = Convert.FromBase64String(cipherText);
         using var aes = Aes.Create();
-        aes.Key = DeriveKey(encryptionPrivateKey);
+        aes.Key = _key;
         var ivLength = aes.BlockSize / 8;
         if (data.Length <= ivLength)
             throw new CryptographicException("The cipher text is too short.");

@@ -31,8 +31,6 @@ public class StoreService : IStoreService
         return await _storeRepository.GetAllAsync(query => query.OrderBy(store => store.DisplayOrder).ThenBy(store => store.Id));
     }
 
-    public virtual async Task<Store> GetStoreByIdAsync(int storeId)
-    {
-        return storeId > 0 ? await _storeRepository.GetByIdAsync(storeId) : null;
-    }
+    public virtual Task<Store> GetStoreByIdAsync(int storeId) =>
+        _storeRepository.GetByIdAsync(storeId);
 }

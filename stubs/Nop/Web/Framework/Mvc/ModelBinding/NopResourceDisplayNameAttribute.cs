@@ -13,10 +13,7 @@ public class NopResourceDisplayNameAttribute : DisplayNameAttribute
 {
     public NopResourceDisplayNameAttribute(string resourceKey) : base(resourceKey)
     {
-        ResourceKey = resourceKey;
     }
-
-    public string ResourceKey { get; }
 
     public override string DisplayName
     {
@@ -24,11 +21,11 @@ public class NopResourceDisplayNameAttribute : DisplayNameAttribute
         {
             try
             {
-                return EngineContext.Current.Resolve<ILocalizationService>().GetResourceAsync(ResourceKey).GetAwaiter().GetResult();
+                return EngineContext.Current.Resolve<ILocalizationService>().GetResourceAsync(DisplayNameValue).GetAwaiter().GetResult();
             }
             catch (InvalidOperationException)
             {
-                return ResourceKey;
+                return DisplayNameValue;
             }
         }
     }

@@ -20,8 +20,5 @@ public record SystemWarningModel : BaseNopModel
 
 public enum SystemWarningLevel
 {
-    Pass,
-    Recommendation,
-    Warning,
-    Fail
+    Recommendation
 }
