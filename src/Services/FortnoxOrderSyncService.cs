@@ -46,6 +46,17 @@ public class FortnoxOrderSyncService : IFortnoxOrderSyncService
                select record;
     }
 
+    /// <summary>
+    /// The store's uploaded records that have a Fortnox invoice
+    /// </summary>
+    protected virtual IQueryable<FortnoxOrderSync> GetUploadedInvoices(int storeId)
+    {
+        return _orderSyncRepository.Table
+            .Where(record => record.StoreId == storeId &&
+                             record.StatusId == (int)FortnoxSyncStatus.Uploaded &&
+                             record.InvoiceNumber != null && record.InvoiceNumber != string.Empty);
+    }
+
     #endregion
 
     #region Methods
@@ -152,11 +163,8 @@ public class FortnoxOrderSyncService : IFortnoxOrderSyncService
     /// </summary>
     public virtual async Task<IList<FortnoxOrderSync>> GetDueDocumentsAsync(int storeId, DateTime utcNow, int batchSize)
     {
-        return await _orderSyncRepository.Table
-            .Where(record => record.StoreId == storeId &&
-                             record.StatusId == (int)FortnoxSyncStatus.Uploaded &&
-                             record.InvoiceNumber != null && record.InvoiceNumber != string.Empty &&
-                             (record.DocumentStatusId == (int)FortnoxDocumentStatus.Pending || record.DocumentStatusId == (int)FortnoxDocumentStatus.Failed) &&
+        return await GetUploadedInvoices(storeId)
+            .Where(record => (record.DocumentStatusId == (int)FortnoxDocumentStatus.Pending || record.DocumentStatusId == (int)FortnoxDocumentStatus.Failed) &&
                              (record.NextAttemptOnUtc == null || record.NextAttemptOnUtc <= utcNow))
             .OrderBy(record => record.NextAttemptOnUtc)
             .ThenBy(record => record.Id)
@@ -169,11 +177,8 @@ public class FortnoxOrderSyncService : IFortnoxOrderSyncService
     /// </summary>
     public virtual async Task<IList<FortnoxOrderSync>> GetDuePaymentsAsync(int storeId, DateTime utcNow, int batchSize)
     {
-        return await _orderSyncRepository.Table
-            .Where(record => record.StoreId == storeId &&
-                             record.StatusId == (int)FortnoxSyncStatus.Uploaded &&
-                             record.InvoiceNumber != null && record.InvoiceNumber != string.Empty &&
-                             (record.PaymentSyncStatusId == (int)FortnoxPaymentSyncStatus.Pending || record.PaymentSyncStatusId == (int)FortnoxPaymentSyncStatus.Failed) &&
+        return await GetUploadedInvoices(storeId)
+            .Where(record => (record.PaymentSyncStatusId == (int)FortnoxPaymentSyncStatus.Pending || record.PaymentSyncStatusId == (int)FortnoxPaymentSyncStatus.Failed) &&
                              (record.PaymentNextAttemptOnUtc == null || record.PaymentNextAttemptOnUtc <= utcNow))
             .OrderBy(record => record.PaymentNextAttemptOnUtc)
             .ThenBy(record => record.Id)
@@ -186,11 +191,8 @@ public class FortnoxOrderSyncService : IFortnoxOrderSyncService
     /// </summary>
     public virtual async Task<IList<FortnoxOrderSync>> GetPaymentCandidatesAsync(int storeId, int batchSize)
     {
-        var query = _orderSyncRepository.Table
-            .Where(record => record.StoreId == storeId &&
-                             record.StatusId == (int)FortnoxSyncStatus.Uploaded &&
-                             record.InvoiceNumber != null && record.InvoiceNumber != string.Empty &&
-                             record.PaymentSyncStatusId == (int)FortnoxPaymentSyncStatus.None);
+        var query = GetUploadedInvoices(storeId)
+            .Where(record => record.PaymentSyncStatusId == (int)FortnoxPaymentSyncStatus.None);
 
         return await WherePaidOrder(query)
             .OrderBy(record => record.Id)
