@@ -1,262 +1,252 @@
-using MelveVo.Plugin.Misc.FortnoxIntegration.Components;
-using MelveVo.Plugin.Misc.FortnoxIntegration.Controllers;
+using AngleSharp.Dom;
+using AngleSharp.Html.Dom;
 using MelveVo.Plugin.Misc.FortnoxIntegration.Domain;
 using MelveVo.Plugin.Misc.FortnoxIntegration.Models;
 using MelveVo.Plugin.Misc.FortnoxIntegration.Services;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Mvc;
-using Microsoft.AspNetCore.Mvc.Abstractions;
-using Microsoft.AspNetCore.Mvc.ModelBinding;
-using Microsoft.AspNetCore.Mvc.Routing;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.AspNetCore.Mvc.Rendering;
-using Microsoft.AspNetCore.Mvc.ViewComponents;
-using Microsoft.AspNetCore.Mvc.ViewEngines;
-using Microsoft.AspNetCore.Mvc.ViewFeatures;
-using Microsoft.Extensions.DependencyInjection;
+using Nop.Core;
 using Nop.Core.Domain.Orders;
 using Nop.Data;
-using Nop.Services.Configuration;
-using Nop.Services.Events;
-using Nop.Services.Messages;
 using Nop.Services.Orders;
-using Nop.Services.Payments;
 using Nop.Services.Stores;
-using Nop.Web.Areas.Admin.Models.Orders;
-using Nop.Web.Framework.Events;
 using Nop.Web.Framework.Infrastructure;
-using Nop.Web.Framework.Menu;
 
 namespace MelveVo.Plugin.Misc.FortnoxIntegration.Tests;
 
 /// <summary>
-/// The admin pages of issue 10: tax mappings, the order widgets and their actions, the Log and State pages, the admin menu
+/// The admin pages as the admin uses them in the host: tax mappings, the order widgets and their actions, the Log and State
+/// pages, the admin menu and the system warnings; one shop for the class, exporting only on request
 /// </summary>
-public class AdminPagesTests
+public class AdminPagesTests : IClassFixture<ShopHost>
 {
+    private readonly ShopHost _shop;
+
+    public AdminPagesTests(ShopHost shop)
+    {
+        _shop = shop;
+    }
+
     #region Utilities
 
-    private static T Get<T>(IServiceScope scope) => scope.ServiceProvider.GetRequiredService<T>();
-
-    private sealed class NoTempData : ITempDataProvider
-    {
-        public IDictionary<string, object> LoadTempData(HttpContext context) => new Dictionary<string, object>();
-
-        public void SaveTempData(HttpContext context, IDictionary<string, object> values) { }
-    }
-
-    /// <summary>
-    /// The view component's result is checked, not rendered
-    /// </summary>
-    private sealed class NoViewEngine : ICompositeViewEngine
-    {
-        public IReadOnlyList<IViewEngine> ViewEngines => Array.Empty<IViewEngine>();
-
-        public ViewEngineResult FindView(ActionContext context, string viewName, bool isMainPage) => ViewEngineResult.NotFound(viewName, []);
-
-        public ViewEngineResult GetView(string executingFilePath, string viewPath, bool isMainPage) => ViewEngineResult.NotFound(viewPath, []);
-    }
-
-    private static T Controller<T>(IServiceScope scope, Type type = null) where T : Controller
-    {
-        var controller = (T)ActivatorUtilities.CreateInstance(scope.ServiceProvider, type ?? typeof(T));
-        var httpContext = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
-        controller.ControllerContext = new ControllerContext { HttpContext = httpContext };
-        controller.TempData = new TempDataDictionary(httpContext, new NoTempData());
-        controller.Url = new UrlHelper(new ActionContext(httpContext, new RouteData(), new ActionDescriptor()));
-        return controller;
-    }
-
-    private static IList<NotifyData> Notifications(IServiceScope scope) => Get<NotificationService>(scope).TakeNotifications();
-
-    /// <summary>
-    /// The shop connected to the Fortnox stand-in, exporting only on request
-    /// </summary>
-    private static Task<ConnectedShop> StartShopAsync() => ConnectedShop.StartAsync(settings =>
+    private Task ConnectAsync() => _shop.ConnectAsync(settings =>
     {
         settings.ExportTrigger = ExportTrigger.Manual;
         settings.SyncRefunds = true;
     });
 
-    private static async Task<Order> PlacePaidOrderAsync(ConnectedShop shop)
+    private async Task<Order> PlacePaidOrderAsync()
     {
-        var order = await shop.PlaceOrderAsync();
-        await shop.Get<IOrderProcessingService>().MarkOrderAsPaidAsync(order);
-        return await shop.Get<IOrderService>().GetOrderByIdAsync(order.Id);
+        var order = await _shop.PlaceOrderAsync();
+        await _shop.Get<IOrderProcessingService>().MarkOrderAsPaidAsync(order);
+        return order;
     }
+
+    private static IHtmlFormElement Form(IHtmlDocument page, string selector) => page.QuerySelector<IHtmlFormElement>(selector) ?? throw new InvalidOperationException($"No form {selector}.");
+
+    private static void Set(IHtmlFormElement form, string name, string value)
+    {
+        if (form.QuerySelector($"[name='{name}']") is IHtmlSelectElement select)
+            select.Value = value;
+        else
+            form.QuerySelector<IHtmlInputElement>($"input[name='{name}']")!.Value = value;
+    }
+
+    /// <summary>
+    /// Clicks one of the order block's action buttons: the order page again
+    /// </summary>
+    private async Task<IHtmlDocument> ClickAsync(IHtmlDocument orderPage, string action) =>
+        await _shop.FollowAsync(await _shop.SubmitAsync(Form(orderPage, $"#fortnox-order-block form[action*='/{action}/']")));
+
+    private async Task<byte[]> DownloadAsync(IHtmlDocument page, string link) =>
+        await _shop.Browser.GetByteArrayAsync(page.QuerySelector<IHtmlAnchorElement>($"#fortnox-order-block a[href*='/{link}/']")!.Href);
 
     #endregion
 
     [Fact]
     public async Task TaxMappings_AreCreatedListedEditedAndDeleted_AndAnEmptyOneIsRefused()
     {
-        using var scope = PluginFixture.CreateScope();
-        var mappings = Get<IRepository<FortnoxTaxMapping>>(scope);
+        var list = await _shop.OpenAsync(Constants.Routes.TaxMapping);
+        async Task<IList<FortnoxTaxMappingModel>> RowsAsync() =>
+            (await ShopHost.JsonAsync<FortnoxTaxMappingListModel>(await _shop.SubmitAsync(Form(list, "#tax-mappings-search")))).Data.ToList();
+        var create = await _shop.OpenAsync(list.QuerySelector<IHtmlAnchorElement>("a[href$='/Create']")!.Href);
 
-        var refused = await Controller<FortnoxIntegrationTaxMappingController>(scope).Create(new FortnoxTaxMappingModel(), false);
-        Assert.IsType<ViewResult>(refused);
-        Assert.Empty(mappings.Table);
+        var refused = await _shop.FollowAsync(await _shop.SubmitAsync(Form(create, "form[action$='/Create']"), "save"));
+        Assert.NotNull(refused.QuerySelector(".validation-summary-errors"));
+        Assert.Empty(await RowsAsync());
 
-        var created = await Controller<FortnoxIntegrationTaxMappingController>(scope).Create(new FortnoxTaxMappingModel { VatType = "euvat", SalesAccount = 3108 }, false);
-        Assert.Equal("List", Assert.IsType<RedirectToActionResult>(created).ActionName);
-        var id = Assert.Single(mappings.Table).Id;
+        var form = Form(create, "form[action$='/Create']");
+        Set(form, "VatType", FortnoxIntegrationDefaults.VatTypeEu);
+        Set(form, "SalesAccount", "3108");
+        Assert.EndsWith(Constants.Routes.TaxMapping, (await _shop.SubmitAsync(form, "save")).Headers.Location!.ToString());
+        var row = Assert.Single(await RowsAsync());
+        Assert.Equal((FortnoxIntegrationDefaults.VatTypeEu, 3108), (row.VatType, row.SalesAccount));
 
-        var list = await Controller<FortnoxIntegrationTaxMappingController>(scope).List(new FortnoxTaxMappingSearchModel());
-        var row = Assert.Single(Assert.IsType<FortnoxTaxMappingListModel>(Assert.IsType<JsonResult>(list).Value).Data);
-        Assert.Equal((id, FortnoxIntegrationDefaults.VatTypeEu, 3108), (row.Id, row.VatType, row.SalesAccount));
+        var edit = await _shop.OpenAsync($"/Admin/FortnoxIntegrationTaxMapping/Edit/{row.Id}");
+        form = Form(edit, "form[action*='/Edit']");
+        Set(form, "VatType", FortnoxIntegrationDefaults.VatTypeExport);
+        Set(form, "SalesAccount", "3105");
+        await _shop.FollowAsync(await _shop.SubmitAsync(form, "save"));
+        row = Assert.Single(await RowsAsync());
+        Assert.Equal((FortnoxIntegrationDefaults.VatTypeExport, 3105), (row.VatType, row.SalesAccount));
 
-        await Controller<FortnoxIntegrationTaxMappingController>(scope).Edit(new FortnoxTaxMappingModel { Id = id, VatType = "EXPORT", SalesAccount = 3105 }, true);
-        var edited = await mappings.GetByIdAsync(id);
-        Assert.Equal((FortnoxIntegrationDefaults.VatTypeExport, 3105), (edited.VatType, edited.SalesAccount));
-
-        await Controller<FortnoxIntegrationTaxMappingController>(scope).Delete(id);
-        Assert.Empty(mappings.Table);
+        await _shop.FollowAsync(await _shop.SubmitAsync(Form(edit, $"form[action$='/Delete/{row.Id}']")));
+        Assert.Empty(await RowsAsync());
     }
 
     [Fact]
     public async Task OrderBlock_ShowsTheSyncedOrder_AndEachOfItsActionsDoesItsJob()
     {
-        await using var shop = await StartShopAsync();
-        var scope = shop.Scope;
-        var order = await PlacePaidOrderAsync(shop);
-        var (exported, _) = await Get<IFortnoxIntegrationService>(scope).ExportOrderManuallyAsync(order.Id);
-        Assert.True(exported.HasInvoice());
+        await ConnectAsync();
+        var order = await PlacePaidOrderAsync();
+        var syncService = _shop.Get<IFortnoxOrderSyncService>();
+        var page = await _shop.OpenAsync($"/Admin/Order/Edit/{order.Id}");
 
-        var component = ActivatorUtilities.CreateInstance<FortnoxIntegrationViewComponent>(scope.ServiceProvider);
-        var viewData = new ViewDataDictionary(new EmptyModelMetadataProvider(), new ModelStateDictionary());
-        component.ViewComponentContext = new ViewComponentContext
-        {
-            ViewContext = new ViewContext { HttpContext = new DefaultHttpContext { RequestServices = scope.ServiceProvider }, ViewData = viewData }
-        };
-        component.ViewEngine = new NoViewEngine();
-        var block = await component.InvokeAsync(AdminWidgetZones.OrderDetailsBlock, new OrderModel { Id = order.Id });
-        var model = Assert.IsType<FortnoxOrderSyncModel>(Assert.IsType<ViewViewComponentResult>(block).ViewData.Model);
-        Assert.Equal(exported.InvoiceNumber, model.InvoiceNumber);
-        Assert.True(model.HasPdf && model.CanEdit && model.IsEnabled);
+        page = await ClickAsync(page, "ExportOrder");
+        var record = await syncService.GetByOrderIdAsync(order.Id);
+        Assert.True(record.HasInvoice());
+        Assert.Contains(page.QuerySelectorAll("#fortnox-order-block td"), cell => cell.TextContent == record.InvoiceNumber);
 
-        var orders = Controller<FortnoxIntegrationOrderController>(scope);
-        var syncService = Get<IFortnoxOrderSyncService>(scope);
+        page = await ClickAsync(page, "RefreshStatus");
+        Assert.NotEmpty(ShopHost.Notifications(page, "Success"));
 
-        await orders.RefreshStatus(order.Id);
-        Assert.Equal(NotifyType.Success, Assert.Single(Notifications(scope)).Type);
-
-        Assert.True(model.CanRegisterPayment);
-        await orders.RegisterPayment(order.Id);
+        page = await ClickAsync(page, "RegisterPayment");
         Assert.Equal(FortnoxPaymentSyncStatus.Registered, (await syncService.GetByOrderIdAsync(order.Id)).PaymentSyncStatus);
 
-        await orders.SendDocument(order.Id);
+        page = await ClickAsync(page, "SendDocument");
         Assert.NotNull((await syncService.GetByOrderIdAsync(order.Id)).DocumentSentOnUtc);
 
-        var pdf = Assert.IsType<FileContentResult>(await orders.InvoicePdf(order.Id));
-        Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(pdf.FileContents, 0, 4));
+        Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(await DownloadAsync(page, "InvoicePdf"), 0, 4));
 
-        await Get<IOrderProcessingService>(scope).RefundAsync(order, 50m);
-        var refund = Assert.Single(await syncService.GetRefundsByOrderIdAsync(order.Id));
-        var back = Assert.IsType<RedirectToActionResult>(await orders.SendRefund(refund.Id));
-        Assert.Equal(order.Id, back.RouteValues!["id"]);
-        Assert.False(string.IsNullOrEmpty((await syncService.GetRefundByIdAsync(refund.Id)).CreditInvoiceNumber));
-        Assert.IsType<FileContentResult>(await orders.CreditInvoicePdf(refund.Id));
+        // a partial refund from the host's order page, then sent from the block
+        var refund = Form(page, "form:has(input[name='amount'])");
+        Set(refund, "amount", "50");
+        page = await _shop.FollowAsync(await _shop.SubmitAsync(refund));
+        page = await ClickAsync(page, "SendRefund");
+        var credit = Assert.Single(await syncService.GetRefundsByOrderIdAsync(order.Id)).CreditInvoiceNumber;
+        Assert.False(string.IsNullOrEmpty(credit));
+        Assert.Contains(page.QuerySelectorAll("#fortnox-order-block td"), cell => cell.TextContent.StartsWith(credit));
+        Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(await DownloadAsync(page, "CreditInvoicePdf"), 0, 4));
     }
 
     [Fact]
-    public async Task OrderButton_ExportsTheOrder_AndReturnsToTheOrderPageWithTheMessage()
+    public async Task OrderButton_ExportsTheOrder_AndIsGoneOnceItIsExported()
     {
-        await using var shop = await StartShopAsync();
-        var scope = shop.Scope;
-        var order = await PlacePaidOrderAsync(shop);
+        await ConnectAsync();
+        var order = await PlacePaidOrderAsync();
+        var buttons = $".widget-zone[data-zone='{AdminWidgetZones.OrderDetailsButtons}'] form";
+        var page = await _shop.OpenAsync($"/Admin/Order/Edit/{order.Id}");
 
-        var result = Assert.IsType<RedirectToActionResult>(await Controller<FortnoxIntegrationOrderController>(scope).ExportOrder(order.Id));
+        var result = await _shop.SubmitAsync(Form(page, buttons));
 
-        Assert.Equal(("Edit", "Order", (object)order.Id), (result.ActionName, result.ControllerName, result.RouteValues!["id"]));
-        Assert.True((await Get<IFortnoxOrderSyncService>(scope).GetByOrderIdAsync(order.Id)).IsExported());
-        Assert.Equal(NotifyType.Success, Assert.Single(Notifications(scope)).Type);
+        Assert.EndsWith($"/Admin/Order/Edit/{order.Id}", result.Headers.Location!.ToString());
+        page = await _shop.FollowAsync(result);
+        Assert.NotEmpty(ShopHost.Notifications(page, "Success"));
+        Assert.True((await _shop.RecordAsync(order)).IsExported());
+        Assert.Null(page.QuerySelector(buttons));
     }
 
     [Fact]
     public async Task ListButton_QueuesTheSelectedOrders()
     {
-        await using var shop = await StartShopAsync();
-        var scope = shop.Scope;
-        var first = await PlacePaidOrderAsync(shop);
-        var second = await PlacePaidOrderAsync(shop);
-        var notSelected = await PlacePaidOrderAsync(shop);
+        await ConnectAsync();
+        var first = await PlacePaidOrderAsync();
+        var second = await PlacePaidOrderAsync();
+        var notSelected = await PlacePaidOrderAsync();
+        var page = await _shop.OpenAsync("/Admin/Order/List");
 
-        await Controller<FortnoxIntegrationOrderController>(scope).QueueOrders(new List<int> { first.Id, second.Id });
+        // as the button's script does: the orders checked on the list, as selectedIds of its form
+        var form = Form(page, "#fortnox-queue-orders");
+        foreach (var id in new[] { first.Id, second.Id })
+        {
+            var input = (IHtmlInputElement)page.CreateElement("input");
+            input.Type = "hidden";
+            input.Name = "selectedIds";
+            input.Value = id.ToString();
+            form.AppendChild(input);
+        }
+        await _shop.FollowAsync(await _shop.SubmitAsync(form));
 
-        var records = await Get<IFortnoxOrderSyncService>(scope).GetByOrderIdsAsync(new[] { first.Id, second.Id, notSelected.Id });
+        var records = await _shop.Get<IFortnoxOrderSyncService>().GetByOrderIdsAsync(new[] { first.Id, second.Id, notSelected.Id });
         Assert.Equal(new[] { first.Id, second.Id }, records.Where(record => record.Status == FortnoxSyncStatus.Pending).Select(record => record.OrderId).OrderBy(id => id));
     }
 
     [Fact]
-    public async Task EveryMenuEntry_OpensAPage()
+    public async Task EveryMenuEntry_OpensItsPage()
     {
-        using var scope = PluginFixture.CreateScope();
-        var root = new AdminMenuItem();
-        await Get<IEventPublisher>(scope).PublishAsync(new AdminMenuCreatedEvent(root));
+        var home = await _shop.OpenAsync("/Admin");
 
-        var entries = root.ChildNodes.SelectMany(panel => panel.ChildNodes).Where(node => node.SystemName == Constants.Routes.Plugin).SelectMany(node => node.ChildNodes).ToList();
-        Assert.Equal(4, entries.Count);
+        var entries = home.QuerySelectorAll<IHtmlAnchorElement>("h2:first-of-type + ul a").Select(link => link.PathName).Where(path => path.Contains("FortnoxIntegration")).ToList();
+
+        Assert.Equal(new[] { Constants.Routes.Log, Constants.Routes.Configure, Constants.Routes.State, Constants.Routes.TaxMapping }, entries.Order());
         foreach (var entry in entries)
-        {
-            // /Admin/{controller}/{action}
-            var parts = entry.Url.Trim('/').Split('/');
-            var type = typeof(FortnoxIntegrationOrderController).Assembly.GetType($"{typeof(FortnoxIntegrationOrderController).Namespace}.{parts[1]}Controller");
-            Assert.True(type is not null, entry.Url);
-            var action = type.GetMethods().Single(method => method.Name == parts[2] && !method.GetCustomAttributes(typeof(HttpPostAttribute), true).Any());
-            var controller = Controller<Controller>(scope, type);
-
-            var result = await (Task<IActionResult>)action.Invoke(controller, action.GetParameters().Select(parameter => parameter.DefaultValue is DBNull ? null : parameter.DefaultValue).ToArray())!;
-
-            var view = Assert.IsType<ViewResult>(result);
-            Assert.True(File.Exists(Path.Combine(AppContext.BaseDirectory, "Views", Path.GetFileName(view.ViewName))), view.ViewName);
-        }
+            Assert.NotNull((await _shop.OpenAsync(entry)).QuerySelector("h1"));
     }
 
     [Fact]
-    public async Task LogPage_Filters_DeletesSelected_AndClears()
+    public async Task LogPage_Filters_ShowsDetails_DeletesSelected_AndClears()
     {
-        using var scope = PluginFixture.CreateScope();
-        var logService = Get<IFortnoxLogService>(scope);
+        var logService = _shop.Get<IFortnoxLogService>();
         var settings = new FortnoxIntegrationSettings { LogMode = IntegrationLogMode.All };
-        await logService.LogAsync(settings, 1, FortnoxLogType.OrderUpload, FortnoxLogLevel.Error, "Export failed", orderId: 7);
-        await logService.LogAsync(settings, 1, FortnoxLogType.OrderUpload, FortnoxLogLevel.Success, "Exported", orderId: 7);
-        await logService.LogAsync(settings, 1, FortnoxLogType.Connection, FortnoxLogLevel.Success, "Connected");
+        const int orderId = 4242;
+        await logService.LogAsync(settings, 1, FortnoxLogType.OrderUpload, FortnoxLogLevel.Error, "Export failed", "the details", orderId);
+        await logService.LogAsync(settings, 1, FortnoxLogType.OrderUpload, FortnoxLogLevel.Success, "Exported", orderId: orderId);
+        await logService.LogAsync(settings, 1, FortnoxLogType.Connection, FortnoxLogLevel.Success, "Connected", orderId: orderId);
+        var page = await _shop.OpenAsync(Constants.Routes.Log);
 
-        async Task<IList<FortnoxLogModel>> ListAsync(FortnoxLogSearchModel search) =>
-            Assert.IsType<FortnoxLogListModel>(Assert.IsType<JsonResult>(await Controller<FortnoxIntegrationLogController>(scope).List(search)).Value).Data.ToList();
+        async Task<IList<FortnoxLogModel>> SearchAsync(string logLevelId = "0")
+        {
+            var search = Form(page, "#log-search");
+            Set(search, "OrderId", orderId.ToString());
+            Set(search, "LogLevelId", logLevelId);
+            return (await ShopHost.JsonAsync<FortnoxLogListModel>(await _shop.SubmitAsync(search))).Data.ToList();
+        }
 
-        var errors = await ListAsync(new FortnoxLogSearchModel { OrderId = 7, LogLevelId = (int)FortnoxLogLevel.Error });
-        Assert.Equal("Export failed", Assert.Single(errors).Message);
+        var error = Assert.Single(await SearchAsync(((int)FortnoxLogLevel.Error).ToString()));
+        Assert.Equal("Export failed", error.Message);
+        Assert.Contains("the details", (await _shop.OpenAsync($"/Admin/FortnoxIntegrationLog/Details/{error.Id}")).QuerySelector("pre")!.TextContent);
 
-        await Controller<FortnoxIntegrationLogController>(scope).DeleteSelected(new List<int> { errors[0].Id });
-        Assert.Equal(new[] { "Connected", "Exported" }, (await ListAsync(new FortnoxLogSearchModel())).Select(log => log.Message).OrderBy(message => message));
+        await _shop.PostAsync("/Admin/FortnoxIntegrationLog/DeleteSelected", page, ("selectedIds", error.Id.ToString()));
+        Assert.Equal(new[] { "Connected", "Exported" }, (await SearchAsync()).Select(log => log.Message).Order());
 
-        await Controller<FortnoxIntegrationLogController>(scope).ClearAll();
-        Assert.Empty(await ListAsync(new FortnoxLogSearchModel()));
+        await _shop.FollowAsync(await _shop.SubmitAsync(Form(page, "form[action$='/ClearAll']")));
+        Assert.Empty(await logService.SearchAsync());
     }
 
     [Fact]
     public async Task StatePage_ListsRecords_AndQueuesTheMissingOrdersOfADateRange()
     {
-        await using var shop = await StartShopAsync();
-        var scope = shop.Scope;
-        var synced = await PlacePaidOrderAsync(shop);
-        var missing = await PlacePaidOrderAsync(shop);
-        await Get<IFortnoxIntegrationService>(scope).QueueOrdersAsync(new List<int> { synced.Id }, UploadSource.Manual);
+        await ConnectAsync();
+        var synced = await PlacePaidOrderAsync();
+        var missing = await PlacePaidOrderAsync();
+        await _shop.Service.QueueOrdersAsync(new List<int> { synced.Id }, UploadSource.Manual);
+        var page = await _shop.OpenAsync(Constants.Routes.State);
 
-        async Task<IList<FortnoxOrderSyncModel>> ListAsync() =>
-            Assert.IsType<FortnoxOrderSyncListModel>(Assert.IsType<JsonResult>(await Controller<FortnoxIntegrationStateController>(scope)
-                .List(new FortnoxOrderSyncSearchModel())).Value).Data.ToList();
+        async Task<IList<int>> ListedAsync() =>
+            (await ShopHost.JsonAsync<FortnoxOrderSyncListModel>(await _shop.SubmitAsync(Form(page, "#sync-search")))).Data.Select(record => record.OrderId).ToList();
 
-        Assert.Equal(synced.Id, Assert.Single(await ListAsync()).OrderId);
+        Assert.Contains(synced.Id, await ListedAsync());
+        Assert.DoesNotContain(missing.Id, await ListedAsync());
 
-        await Controller<FortnoxIntegrationStateController>(scope).QueueMissing(new FortnoxOrderSyncSearchModel
-        {
-            MissingFrom = DateTime.Now.AddDays(-1),
-            MissingTo = DateTime.Now
-        });
+        // today as both dates: both days are included
+        var queue = Form(page, "form[action$='/QueueMissing']");
+        Set(queue, "MissingFrom", DateTime.Now.ToString("yyyy-MM-dd"));
+        Set(queue, "MissingTo", DateTime.Now.ToString("yyyy-MM-dd"));
+        await _shop.FollowAsync(await _shop.SubmitAsync(queue));
 
-        Assert.Equal(new[] { synced.Id, missing.Id }, (await ListAsync()).Select(record => record.OrderId).OrderBy(id => id));
+        Assert.Contains(missing.Id, await ListedAsync());
+    }
+
+    [Fact]
+    public async Task SystemWarnings_TellTheLicenceAndTheStoresWhoseConnectionIsLost_WithAReconnectLink()
+    {
+        await ConnectAsync();
+        var store = (await _shop.Get<IStoreService>().GetAllStoresAsync()).Last();
+        await _shop.Get<IFortnoxStateService>().SetValueAsync(FortnoxStateNames.ConnectionError, "invalid_grant", store.Id);
+
+        var warnings = (await _shop.OpenAsync("/Admin")).QuerySelectorAll("li").Where(item => item.QuerySelector("ul") == null).ToList();
+
+        var licenceMessage = await _shop.Get<TestDataPlugin>().GetMessageAboutLicenceAsync();
+        Assert.Contains(warnings, warning => warning.TextContent.EndsWith(licenceMessage));
+        var lost = Assert.Single(warnings, warning => warning.TextContent.Contains(store.Name));
+        Assert.Equal($"{_shop.Get<IWebHelper>().GetStoreLocation()}{FortnoxIntegrationDefaults.ReconnectPath}", lost.QuerySelector<IHtmlAnchorElement>("a")!.GetAttribute("href"));
     }
 }

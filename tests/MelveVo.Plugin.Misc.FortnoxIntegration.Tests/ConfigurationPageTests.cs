@@ -1,251 +1,203 @@
+using AngleSharp.Dom;
+using AngleSharp.Html.Dom;
 using LicenceServer;
-using MelveVo.Plugin.Misc.FortnoxIntegration.Controllers;
-using MelveVo.Plugin.Misc.FortnoxIntegration.Domain;
 using MelveVo.Plugin.Misc.FortnoxIntegration.Logger;
-using MelveVo.Plugin.Misc.FortnoxIntegration.Models;
-using MelveVo.Plugin.Misc.FortnoxIntegration.Services;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Mvc;
-using Microsoft.AspNetCore.Mvc.Controllers;
-using Microsoft.AspNetCore.Mvc.Routing;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.AspNetCore.Mvc.ViewFeatures;
-using Microsoft.AspNetCore.WebUtilities;
-using Microsoft.Extensions.DependencyInjection;
-using Nop.Core;
-using Nop.Core.Domain.Customers;
-using Nop.Core.Domain.Orders;
-using Nop.Data;
-using Nop.Services.Events;
 using Nop.Services.Localization;
-using Nop.Services.Messages;
 using Nop.Services.Orders;
 using Nop.Services.Stores;
-using Nop.Web.Areas.Admin.Models.Common;
 
 namespace MelveVo.Plugin.Misc.FortnoxIntegration.Tests;
 
 /// <summary>
-/// The Fortnox and licence stand-ins, started once for the configuration page's tests
+/// The configuration page (FortnoxIntegrationSettingsController) as the admin uses it in the host: one shop for the class,
+/// each test connecting it where it needs the connection
 /// </summary>
-public sealed class StandInsFixture : IAsyncLifetime
+public class ConfigurationPageTests : IClassFixture<ShopHost>
 {
-    public WebApplication Fortnox { get; private set; }
+    private const string Page = "/Admin/FortnoxIntegrationSettings/Configure";
+    private const string Company = "Testbolaget Melve AB";
 
-    public WebApplication Licence { get; private set; }
+    private readonly ShopHost _shop;
 
-    public Dictionary<string, string> Configuration { get; private set; }
-
-    public async Task InitializeAsync()
+    public ConfigurationPageTests(ShopHost shop)
     {
-        Fortnox = await FortnoxApi.FortnoxApiServer.StartAsync("http://127.0.0.1:0", "--FortnoxApi:RequestsPerFiveSeconds=0");
-        (Licence, var licenceUrl) = await LicenceServerApp.StartAsync();
-        var fortnoxUrl = Fortnox.Urls.First();
-        Configuration = new()
-        {
-            ["Fortnox:ApiUrl"] = fortnoxUrl + "/3/",
-            ["Fortnox:AuthorizeUrl"] = fortnoxUrl + "/oauth-v1/auth",
-            ["Fortnox:TokenUrl"] = fortnoxUrl + "/oauth-v1/token",
-            ["Fortnox:LicenceServerUrl"] = licenceUrl
-        };
+        _shop = shop;
     }
 
-    public async Task DisposeAsync()
-    {
-        await Fortnox.DisposeAsync();
-        await Licence.DisposeAsync();
-    }
-}
+    #region Utilities
 
-/// <summary>
-/// The configuration page (FortnoxIntegrationSettingsController), called as the host calls it, and the system warnings
-/// </summary>
-public class ConfigurationPageTests : IClassFixture<StandInsFixture>
-{
-    private sealed class NoTempData : ITempDataProvider
-    {
-        public IDictionary<string, object> LoadTempData(HttpContext context) => new Dictionary<string, object>();
+    private static IHtmlFormElement SettingsForm(IHtmlDocument page) => page.QuerySelector<IHtmlFormElement>($"form[action$='{Page}']")!;
 
-        public void SaveTempData(HttpContext context, IDictionary<string, object> values) { }
-    }
-
-    private readonly StandInsFixture _standIns;
-
-    public ConfigurationPageTests(StandInsFixture standIns)
-    {
-        _standIns = standIns;
-    }
-
-    private static T Get<T>(IServiceScope scope) => scope.ServiceProvider.GetRequiredService<T>();
-
-    private static FortnoxIntegrationSettingsController Controller(IServiceScope scope)
-    {
-        var controller = ActivatorUtilities.CreateInstance<FortnoxIntegrationSettingsController>(scope.ServiceProvider);
-        var httpContext = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
-        controller.ControllerContext = new ControllerContext(new ActionContext(httpContext, new RouteData(), new ControllerActionDescriptor()));
-        controller.Url = new UrlHelper(controller.ControllerContext);
-        controller.TempData = new TempDataDictionary(httpContext, new NoTempData());
-        return controller;
-    }
-
-    private static async Task<ConfigurationModel> OpenAsync(IServiceScope scope) =>
-        Assert.IsType<ConfigurationModel>(Assert.IsType<ViewResult>(await Controller(scope).Configure()).Model);
-
-    private static IList<NotifyData> Notifications(IServiceScope scope) => Get<NotificationService>(scope).TakeNotifications();
+    private Task<string> TextAsync(string key) => _shop.Get<ILocalizationService>().GetResourceAsync(key);
 
     /// <summary>
-    /// The browser's part of the connection: Connect, the stand-in's authorize page, back to the callback with its query
+    /// Fills the settings form: text, select and checkbox fields by name
     /// </summary>
-    private static async Task<IQueryCollection> AuthorizeAsync(IServiceScope scope)
+    private static IHtmlFormElement Fill(IHtmlFormElement form, params (string Name, string Value)[] fields)
     {
-        var model = await OpenAsync(scope);
-        model.Enabled = true;
-        model.ClientId = "nop-fortnox-standin";
-        model.ClientSecret = "standin-secret-0123456789";
-        model.UsePkce = true;
-        model.Scopes = FortnoxIntegrationDefaults.DefaultScopes;
-        var authorize = Assert.IsType<RedirectResult>(await Controller(scope).Connect(model));
+        foreach (var (name, value) in fields)
+        {
+            switch (form.QuerySelector($"[name='{name}']"))
+            {
+                case IHtmlInputElement { Type: "checkbox" } box:
+                    box.IsChecked = value == "true";
+                    break;
+                case IHtmlInputElement input:
+                    input.Value = value;
+                    break;
+                case IHtmlSelectElement select:
+                    select.Value = value;
+                    break;
+                default:
+                    throw new InvalidOperationException($"The form has no field '{name}'.");
+            }
+        }
+
+        return form;
+    }
+
+    private static string TrialEnd(IHtmlDocument page) => page.QuerySelector("#licence-status")!.ParentElement!.NextElementSibling!.LastElementChild!.TextContent;
+
+    private static bool IsChecked(IHtmlFormElement form, string name) => form.QuerySelector<IHtmlInputElement>($"input[name='{name}'][type='checkbox']")!.IsChecked;
+
+    /// <summary>
+    /// Enters the stand-in's client, clicks Connect and lets the browser follow the stand-in's approval: the callback address
+    /// </summary>
+    private async Task<Uri> AuthorizeAsync()
+    {
+        var form = Fill(SettingsForm(await _shop.OpenAsync(Page)),
+            ("Enabled", "true"), ("ClientId", "nop-fortnox-standin"), ("ClientSecret", "standin-secret-0123456789"), ("UsePkce", "true"));
+        var authorize = await _shop.SubmitAsync(form, "connect");
 
         using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-        var back = (await browser.GetAsync(authorize.Url)).Headers.Location!;
+        var back = (await browser.GetAsync(authorize.Headers.Location)).Headers.Location!;
         Assert.EndsWith(FortnoxIntegrationDefaults.AuthorizationPath, back.GetLeftPart(UriPartial.Path));
-        return new QueryCollection(QueryHelpers.ParseQuery(back.Query));
+        return back;
     }
 
-    private static async Task ConnectAsync(IServiceScope scope)
+    private async Task<IHtmlDocument> ConnectAsync()
     {
-        var query = await AuthorizeAsync(scope);
-        await Controller(scope).OAuthCallback(query["code"], query["state"], query["error"]);
-        Assert.Contains(Notifications(scope), notification => notification.Type == NotifyType.Success);
+        var page = await _shop.OpenAsync((await AuthorizeAsync()).ToString());
+        Assert.Contains(ShopHost.Notifications(page, "Success"), notification => notification.Contains(Company));
+        return page;
     }
+
+    #endregion
 
     [Fact]
-    public async Task Configure_OpensThePage_WithTheSettingsAndTheLicenceReadOuts()
+    public async Task Configure_ShowsTheConnectionTheListsFromFortnoxAndTheLicence()
     {
-        using var scope = PluginFixture.CreateScope(_standIns.Configuration);
+        var page = await _shop.OpenAsync(Page);
+        Assert.Contains(await TextAsync("Plugins.MelveVo.FortnoxIntegration.Configure.NotConnected"), page.Body!.TextContent);
 
-        var result = Assert.IsType<ViewResult>(await Controller(scope).Configure());
+        page = await ConnectAsync();
 
-        Assert.EndsWith("/Views/FortnoxIntegration.Configure.cshtml", result.ViewName);
-        var model = Assert.IsType<ConfigurationModel>(result.Model);
-        Assert.False(model.IsConnected);
-        Assert.Equal(FortnoxIntegrationDefaults.DefaultUnit, model.UnitCode);
-        Assert.NotEmpty(model.AvailableDocumentTypes);
-        Assert.EndsWith(FortnoxIntegrationDefaults.AuthorizationPath, model.RedirectUri);
-        Assert.Equal(LicenseStatus.Unregistered, model.LicenseStatus);
-        Assert.Equal(Get<TestDataPlugin>(scope).GetTrialPeriodEnd(), model.TrialPeriodEnd);
+        Assert.DoesNotContain(await TextAsync("Plugins.MelveVo.FortnoxIntegration.Configure.NotConnected"), page.Body!.TextContent);
+        Assert.Contains($"{Company} 556677-8899", page.Body.TextContent);
+        var terms = page.QuerySelector<IHtmlSelectElement>("select[name='TermsOfPaymentPaid']")!.Options.Select(option => option.Value);
+        Assert.Contains("30", terms);
+        Assert.Equal(nameof(LicenseStatus.Unregistered), page.QuerySelector("#licence-status")!.TextContent);
+        Assert.Equal(DateTime.UtcNow.AddDays(FortnoxIntegrationDefaults.TrialPeriodDays).ToString("yyyy-MM-dd"), TrialEnd(page));
     }
 
     [Fact]
     public async Task Save_WithAStoreOverride_KeepsTheValueForThatStoreOnly()
     {
-        using var scope = PluginFixture.CreateScope(_standIns.Configuration);
-        var store = (await Get<IStoreService>(scope).GetAllStoresAsync()).Last();
-        await Get<IStoreContext>(scope).SetActiveStoreScopeConfigurationAsync(store.Id);
-        var model = await OpenAsync(scope);
-        model.UnitCode = "kg";
-        model.UnitCode_OverrideForStore = true;
-        model.OurReference = "Not for this store only";
+        async Task<IHtmlDocument> ScopeAsync(IHtmlDocument page, int storeId)
+        {
+            var scope = page.QuerySelector<IHtmlFormElement>("form[action$='/StoreScope']")!;
+            scope.QuerySelector<IHtmlSelectElement>("select[name='storeId']")!.Value = storeId.ToString();
+            return await _shop.FollowAsync(await _shop.SubmitAsync(scope));
+        }
 
-        Assert.IsType<RedirectToActionResult>(await Controller(scope).Configure(model));
+        var store = (await _shop.Get<IStoreService>().GetAllStoresAsync()).Last();
+        var page = await ScopeAsync(await _shop.OpenAsync(Page), store.Id);
+        var form = Fill(SettingsForm(page), ("UnitCode", "kg"), ("UnitCode_OverrideForStore", "true"), ("OurReference", "Not for this store only"));
 
-        var reopened = await OpenAsync(scope);
-        Assert.Equal(store.Id, reopened.ActiveStoreScopeConfiguration);
-        Assert.True(reopened.UnitCode_OverrideForStore);
-        Assert.Equal("kg", reopened.UnitCode);
-        Assert.False(reopened.OurReference_OverrideForStore);
-        Assert.Equal(FortnoxIntegrationDefaults.DefaultUnit, (await Get<IFortnoxStateService>(scope).LoadSettingsAsync(0)).UnitCode);
+        page = await _shop.FollowAsync(await _shop.SubmitAsync(form, "save"));
+
+        Assert.Contains(await TextAsync("Admin.Common.DataSaved"), ShopHost.Notifications(page, "Success"));
+        form = SettingsForm(page);
+        Assert.Equal("kg", form.QuerySelector<IHtmlInputElement>("input[name='UnitCode']")!.Value);
+        Assert.True(IsChecked(form, "UnitCode_OverrideForStore"));
+        Assert.False(IsChecked(form, "OurReference_OverrideForStore"));
+
+        page = await ScopeAsync(page, 0);
+        Assert.Equal(FortnoxIntegrationDefaults.DefaultUnit, SettingsForm(page).QuerySelector<IHtmlInputElement>("input[name='UnitCode']")!.Value);
     }
 
     [Fact]
     public async Task Connect_CompletesTheCallback_AndRefusesAWrongStateAndShowsAnError()
     {
-        using var scope = PluginFixture.CreateScope(_standIns.Configuration);
+        await ConnectAsync();
 
-        await ConnectAsync(scope);
-        var settings = await Get<IFortnoxStateService>(scope).LoadSettingsAsync(0);
-        Assert.True(Get<IFortnoxIntegrationService>(scope).IsConnected(settings));
-        Assert.Equal("Testbolaget Melve AB", settings.CompanyName);
+        var back = await AuthorizeAsync();
+        var code = Microsoft.AspNetCore.WebUtilities.QueryHelpers.ParseQuery(back.Query)["code"];
+        var page = await _shop.OpenAsync($"{back.GetLeftPart(UriPartial.Path)}?code={code}&state=another");
+        Assert.Contains(await TextAsync("Plugins.MelveVo.FortnoxIntegration.Fields.AuthorizationStateInvalid"), ShopHost.Notifications(page, "Error"));
 
-        var query = await AuthorizeAsync(scope);
-        await Controller(scope).OAuthCallback(query["code"], "another state", null);
-        var invalid = await Get<ILocalizationService>(scope).GetResourceAsync("Plugins.MelveVo.FortnoxIntegration.Fields.AuthorizationStateInvalid");
-        Assert.Contains(Notifications(scope), notification => notification.Type == NotifyType.Error && notification.Message == invalid);
-
-        await Controller(scope).OAuthCallback(null, null, "access_denied");
-        Assert.Contains(Notifications(scope), notification => notification.Type == NotifyType.Error && notification.Message.Contains("access_denied"));
+        page = await _shop.OpenAsync($"{back.GetLeftPart(UriPartial.Path)}?error=access_denied");
+        Assert.Contains(ShopHost.Notifications(page, "Error"), notification => notification.Contains("access_denied"));
     }
 
     [Fact]
     public async Task TestConnection_ShowsTheCompany()
     {
-        using var scope = PluginFixture.CreateScope(_standIns.Configuration);
-        await ConnectAsync(scope);
+        var page = await ConnectAsync();
 
-        await Controller(scope).TestConnection(await OpenAsync(scope));
+        page = await _shop.FollowAsync(await _shop.SubmitAsync(SettingsForm(page), "testconnection"));
 
-        Assert.Contains(Notifications(scope), notification => notification.Type == NotifyType.Success && notification.Message.Contains("Testbolaget Melve AB"));
+        Assert.Contains(ShopHost.Notifications(page, "Success"), notification => notification.Contains(Company));
     }
 
     [Fact]
     public async Task Disconnect_RemovesTheConnection()
     {
-        using var scope = PluginFixture.CreateScope(_standIns.Configuration);
-        await ConnectAsync(scope);
+        var page = await ConnectAsync();
 
-        Assert.IsType<RedirectToActionResult>(await Controller(scope).Disconnect());
+        page = await _shop.FollowAsync(await _shop.SubmitAsync(SettingsForm(page), "disconnect"));
 
-        Assert.Contains(Notifications(scope), notification => notification.Type == NotifyType.Success);
-        Assert.False((await OpenAsync(scope)).IsConnected);
+        Assert.NotEmpty(ShopHost.Notifications(page, "Success"));
+        Assert.Contains(await TextAsync("Plugins.MelveVo.FortnoxIntegration.Configure.NotConnected"), page.Body!.TextContent);
     }
 
     [Fact]
     public async Task ReloadLists_ReadsTheListsFromFortnoxAgain()
     {
-        using var scope = PluginFixture.CreateScope(_standIns.Configuration);
-        await ConnectAsync(scope);
-        var model = await OpenAsync(scope);
-        model.UnitCode = "lit";
-        await Controller(scope).Configure(model);
-        var missingUnit = string.Format(await Get<ILocalizationService>(scope).GetResourceAsync(Constants.Resources.ConnectionUnitCodeMissingWarning), "lit", Constants.DefaultUnitCode);
-        Assert.Contains(missingUnit, (await OpenAsync(scope)).SetupWarnings);
+        var page = await ConnectAsync();
+        page = await _shop.FollowAsync(await _shop.SubmitAsync(Fill(SettingsForm(page), ("UnitCode", "lit")), "save"));
+        var missingUnit = string.Format(await TextAsync(Constants.Resources.ConnectionUnitCodeMissingWarning), "lit", Constants.DefaultUnitCode);
+        Assert.Contains(missingUnit, page.QuerySelectorAll("li").Select(item => item.TextContent));
 
-        _standIns.Fortnox.Services.GetRequiredService<FortnoxApi.FortnoxStore>().CreateUnit(new FortnoxApi.Unit { Code = "lit", Description = "Liter", CodeEnglish = "l" });
-        Assert.Contains(missingUnit, (await OpenAsync(scope)).SetupWarnings);
-        await Controller(scope).ReloadLists();
+        _shop.Store.CreateUnit(new FortnoxApi.Unit { Code = "lit", Description = "Liter", CodeEnglish = "l" });
+        Assert.Contains(missingUnit, (await _shop.OpenAsync(Page)).QuerySelectorAll("li").Select(item => item.TextContent));
+        page = await _shop.FollowAsync(await _shop.SubmitAsync(SettingsForm(page), "reloadlists"));
 
-        Assert.DoesNotContain(missingUnit, (await OpenAsync(scope)).SetupWarnings);
+        Assert.DoesNotContain(missingUnit, page.QuerySelectorAll("li").Select(item => item.TextContent));
     }
 
     [Fact]
-    public async Task ManualRunTask_ExportsThePaidOrder_AndAnswersWithTheRunsSummary()
+    public async Task RunExport_ExportsThePaidOrder_AndAnswersWithTheRunsSummary()
     {
-        using var scope = PluginFixture.CreateScope(_standIns.Configuration);
-        await ConnectAsync(scope);
-        var store = await Get<IStoreContext>(scope).GetCurrentStoreAsync();
-        var customer = Get<IRepository<Customer>>(scope).Table.First(customer => customer.Email != "admin@example.com");
-        var product = Get<IRepository<Nop.Core.Domain.Catalog.Product>>(scope).Table.First();
-        var orders = Get<IOrderProcessingService>(scope);
-        var order = await orders.PlaceOrderAsync(store.Id, customer.Id, [(product.Id, 1)], "Payments.CheckMoneyOrder");
-        await orders.MarkOrderAsPaidAsync(order);
+        var page = await ConnectAsync();
+        var order = await _shop.PlaceOrderAsync();
+        await _shop.Get<IOrderProcessingService>().MarkOrderAsPaidAsync(order);
 
-        var result = Assert.IsType<JsonResult>(await Controller(scope).ManualRunTask());
+        var answer = await ShopHost.JsonAsync<System.Text.Json.JsonElement>(await _shop.PostAsync("/Admin/FortnoxIntegrationSettings/ManualRunTask", page));
 
-        var answer = System.Text.Json.JsonSerializer.SerializeToElement(result.Value);
         Assert.True(answer.GetProperty("success").GetBoolean(), answer.GetProperty("message").GetString());
-        Assert.False(string.IsNullOrEmpty((await Get<IFortnoxOrderSyncService>(scope).GetByOrderIdAsync(order.Id))?.InvoiceNumber));
+        Assert.False(string.IsNullOrEmpty((await _shop.RecordAsync(order))?.InvoiceNumber));
     }
 
     [Fact]
     public async Task RestoreDefaultResources_PutsBackTheDefaultTexts()
     {
-        using var scope = PluginFixture.CreateScope(_standIns.Configuration);
-        var localization = Get<ILocalizationService>(scope);
+        var localization = _shop.Get<ILocalizationService>();
         const string key = "FortnoxIntegration.Reloaded";
         await localization.AddOrUpdateLocaleResourceAsync(new Dictionary<string, string> { [key] = "Changed by the admin" });
 
-        await Controller(scope).RestoreDefaultResources();
+        var page = await _shop.OpenAsync(Page);
+        await _shop.FollowAsync(await _shop.SubmitAsync(page.QuerySelector<IHtmlFormElement>("form[action$='/RestoreDefaultResources']")!));
 
         Assert.Equal(InstallLocaleResources.Resources[key], await localization.GetResourceAsync(key));
     }
@@ -253,45 +205,26 @@ public class ConfigurationPageTests : IClassFixture<StandInsFixture>
     [Fact]
     public async Task DebugLog_IsDownloaded_ThenCleared()
     {
-        using var scope = PluginFixture.CreateScope(_standIns.Configuration);
-        await Get<ZENDATRALogger>(scope).LogMessageAsync("debug entry for the download");
+        await _shop.Get<ZENDATRALogger>().LogMessageAsync("debug entry for the download");
+        var page = await _shop.OpenAsync(Page);
+        var download = page.QuerySelector<IHtmlAnchorElement>("a[href$='/GetLogFile']")!.Href;
 
-        var file = Assert.IsType<FileContentResult>(await Controller(scope).GetLogFile());
-        Assert.Contains("debug entry for the download", System.Text.Encoding.UTF8.GetString(file.FileContents));
+        var file = await _shop.Browser.GetAsync(download);
+        Assert.Contains("debug entry for the download", await file.Content.ReadAsStringAsync());
 
-        Controller(scope).ClearLogFile();
-        Assert.IsType<RedirectToActionResult>(await Controller(scope).GetLogFile());
+        await _shop.OpenAsync(page.QuerySelector<IHtmlAnchorElement>("a[href$='/ClearLogFile']")!.Href);
+        Assert.Equal(System.Net.HttpStatusCode.Redirect, (await _shop.Browser.GetAsync(download)).StatusCode);
     }
 
     [Fact]
-    public async Task ExtendTrial_IsRefusedByTheLicenceServer()
+    public async Task ExtendTrial_ShowsTheLicenceServersRefusal()
     {
-        using var scope = PluginFixture.CreateScope(_standIns.Configuration);
-        var trialEnd = (await OpenAsync(scope)).TrialPeriodEnd;
-        Notifications(scope);
+        var page = await _shop.OpenAsync(Page);
+        var trialEnd = TrialEnd(page);
 
-        await Controller(scope).ExtendTrial();
+        page = await _shop.OpenAsync(page.QuerySelector<IHtmlAnchorElement>("a[href$='/ExtendTrial']")!.Href);
 
-        var notifications = Notifications(scope);
-        Assert.Contains(notifications, notification => notification.Type == NotifyType.Error && notification.Message == LicenceServerApp.RefusalMessage);
-        Assert.DoesNotContain(notifications, notification => notification.Type == NotifyType.Success);
-        Assert.Equal(trialEnd, (await OpenAsync(scope)).TrialPeriodEnd);
-    }
-
-    [Fact]
-    public async Task SystemWarnings_TellTheLicenceAndTheStoresWhoseConnectionIsLost()
-    {
-        using var scope = PluginFixture.CreateScope(_standIns.Configuration);
-        await ConnectAsync(scope);
-        var store = (await Get<IStoreService>(scope).GetAllStoresAsync()).Last();
-        await Get<IFortnoxStateService>(scope).SetValueAsync(FortnoxStateNames.ConnectionError, "invalid_grant", store.Id);
-
-        var warnings = new SystemWarningCreatedEvent();
-        await Get<IEventPublisher>(scope).PublishAsync(warnings);
-
-        var licenceMessage = await Get<TestDataPlugin>(scope).GetMessageAboutLicenceAsync();
-        Assert.Contains(warnings.SystemWarnings, warning => warning.Text.EndsWith(licenceMessage));
-        Assert.Contains(warnings.SystemWarnings, warning => warning.Text.Contains(store.Name) &&
-            warning.Text.Contains($"href=\"{Get<IWebHelper>(scope).GetStoreLocation()}{FortnoxIntegrationDefaults.ReconnectPath}\""));
+        Assert.Contains(LicenceServerApp.RefusalMessage, ShopHost.Notifications(page, "Error"));
+        Assert.Equal(trialEnd, TrialEnd(page));
     }
 }

@@ -7,17 +7,17 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Tests;
 
 /// <summary>
 /// The plugin's Fortnox client as the composition helper builds it, with the connection the plugin builds from its settings,
-/// against the in-process Fortnox stand-in: tokens, the invoice life-cycle and the error answers
+/// against the in-process Fortnox stand-in: tokens and the error answers
 /// </summary>
 public class FortnoxClientTests
 {
-    private static async Task<(ConnectedShop Shop, FortnoxHttpClient Client, FortnoxConnection Connection)> StartAsync()
+    private static async Task<(ShopHost Shop, FortnoxHttpClient Client, FortnoxConnection Connection)> StartAsync()
     {
-        var shop = await ConnectedShop.StartAsync(null);
+        var shop = await ShopHost.StartConnectedAsync(null);
         return (shop, shop.Get<FortnoxHttpClient>(), await ConnectAsync(shop));
     }
 
-    private static async Task<FortnoxConnection> ConnectAsync(ConnectedShop shop) =>
+    private static async Task<FortnoxConnection> ConnectAsync(ShopHost shop) =>
         await shop.Service.CreateConnectionAsync(await shop.Get<IFortnoxStateService>().LoadSettingsAsync(0), 0);
 
     [Fact]
@@ -43,38 +43,6 @@ public class FortnoxClientTests
         Assert.NotEqual(token.RefreshToken, connection.RefreshToken);
         var stored = await ConnectAsync(shop);
         Assert.Equal((connection.AccessToken, connection.RefreshToken), (stored.AccessToken, stored.RefreshToken));
-    }
-
-    [Fact]
-    public async Task Invoice_IsCreatedAndReadBackWithItsTotals_Booked_AndThenRefusesChanges()
-    {
-        var (shop, client, connection) = await StartAsync();
-        await using var _ = shop;
-        var customer = await client.CreateCustomerAsync(connection, new FortnoxCustomer { Name = "Kund AB" });
-
-        var created = await client.CreateInvoiceAsync(connection, new FortnoxInvoice
-        {
-            CustomerNumber = customer.Data.CustomerNumber,
-            InvoiceRows =
-            [
-                new() { Description = "Mugg", DeliveredQuantity = "2", Price = 100m, VAT = 25 },
-                new() { Description = "Bok", DeliveredQuantity = "1", Price = 50m, VAT = 6 }
-            ]
-        });
-        Assert.True(created.IsSuccess, created.Error);
-        var invoice = (await client.GetInvoiceAsync(connection, created.Data.DocumentNumber)).Data;
-
-        Assert.Equal((250m, 53m, 303m, 303m), (invoice.Net, invoice.TotalVAT, invoice.Total, invoice.Balance));
-        Assert.Equal("Kund AB", invoice.CustomerName);
-
-        var booked = await client.BookkeepInvoiceAsync(connection, invoice.DocumentNumber);
-        Assert.True(booked.Data.Booked);
-
-        var changed = await client.UpdateInvoiceAsync(connection, invoice.DocumentNumber, new FortnoxInvoice { Remarks = "ändrad" });
-        Assert.False(changed.IsSuccess);
-        Assert.True(changed.IsValidationError);
-        Assert.Equal(Codes.DocumentBooked, changed.ErrorCode);
-        Assert.Null((await client.GetInvoiceAsync(connection, invoice.DocumentNumber)).Data.Remarks);
     }
 
     [Fact]

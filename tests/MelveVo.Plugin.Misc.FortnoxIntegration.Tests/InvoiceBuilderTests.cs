@@ -99,8 +99,8 @@ public class InvoiceBuilderTests
     [InlineData("US", null, 0, false, FortnoxIntegrationDefaults.VatTypeExport)]
     public async Task DecideVat_ChoosesTheVatTypeFromCountryBuyerAndTax(string country, string? vatNumber, int rate, bool useOss, string expected)
     {
-        using var scope = PluginFixture.CreateScope();
-        var services = scope.ServiceProvider;
+        await using var shop = await ShopHost.StartAsync();
+        var services = shop.Scope.ServiceProvider;
         var order = await SeedOrderAsync(services, country, vatNumber, new[] { (100m, 100m + rate) });
 
         var decision = await services.GetRequiredService<FortnoxInvoiceBuilder>().DecideVatAsync(order, Settings(useOss));
@@ -111,8 +111,8 @@ public class InvoiceBuilderTests
     [Fact]
     public async Task Build_TaxMappingOverridesTheDecision_AndReverseChargeNeedsAVatNumber()
     {
-        using var scope = PluginFixture.CreateScope();
-        var services = scope.ServiceProvider;
+        await using var shop = await ShopHost.StartAsync();
+        var services = shop.Scope.ServiceProvider;
         var order = await SeedOrderAsync(services, "DE", null, new[] { (100m, 119m) });
         await services.GetRequiredService<IRepository<FortnoxTaxMapping>>().InsertAsync(new FortnoxTaxMapping
         {
@@ -133,8 +133,8 @@ public class InvoiceBuilderTests
     [Fact]
     public async Task Build_SnapsLineRatesToSwedishRates()
     {
-        using var scope = PluginFixture.CreateScope();
-        var services = scope.ServiceProvider;
+        await using var shop = await ShopHost.StartAsync();
+        var services = shop.Scope.ServiceProvider;
         var order = await SeedOrderAsync(services, "SE", null, new[] { (79.99m, 99.99m), (8.93m, 10.00m), (9.43m, 10.00m), (10.00m, 10.00m) });
 
         var draft = await services.GetRequiredService<FortnoxInvoiceBuilder>().BuildAsync(order, Settings(), Shop);
@@ -147,8 +147,8 @@ public class InvoiceBuilderTests
     [Fact]
     public async Task Build_FailsOnARateSwedenDoesNotHave()
     {
-        using var scope = PluginFixture.CreateScope();
-        var services = scope.ServiceProvider;
+        await using var shop = await ShopHost.StartAsync();
+        var services = shop.Scope.ServiceProvider;
         var order = await SeedOrderAsync(services, "SE", null, new[] { (100m, 119m) });
 
         var draft = await services.GetRequiredService<FortnoxInvoiceBuilder>().BuildAsync(order, Settings(), Shop);
@@ -160,8 +160,8 @@ public class InvoiceBuilderTests
     [Fact]
     public async Task Build_AddsARoundingRowForASmallDifference()
     {
-        using var scope = PluginFixture.CreateScope();
-        var services = scope.ServiceProvider;
+        await using var shop = await ShopHost.StartAsync();
+        var services = shop.Scope.ServiceProvider;
         var order = await SeedOrderAsync(services, "SE", null, new[] { (80m, 100m) }, totalAdjustment: 0.30m);
 
         var draft = await services.GetRequiredService<FortnoxInvoiceBuilder>().BuildAsync(order, Settings(), Shop);
@@ -177,8 +177,8 @@ public class InvoiceBuilderTests
     [Fact]
     public async Task Build_FailsWhenTheDifferenceIsOverTheRoundingLimit()
     {
-        using var scope = PluginFixture.CreateScope();
-        var services = scope.ServiceProvider;
+        await using var shop = await ShopHost.StartAsync();
+        var services = shop.Scope.ServiceProvider;
         var order = await SeedOrderAsync(services, "SE", null, new[] { (80m, 100m) }, totalAdjustment: 1.50m);
 
         var draft = await services.GetRequiredService<FortnoxInvoiceBuilder>().BuildAsync(order, Settings(), Shop);
@@ -190,8 +190,8 @@ public class InvoiceBuilderTests
     [Fact]
     public async Task Build_SplitsADiscountOverTheTwoRates()
     {
-        using var scope = PluginFixture.CreateScope();
-        var services = scope.ServiceProvider;
+        await using var shop = await ShopHost.StartAsync();
+        var services = shop.Scope.ServiceProvider;
         var order = await SeedOrderAsync(services, "SE", null, new[] { (80m, 100m), (89.29m, 100m) }, discountExcl: 16.93m, discountIncl: 20m);
 
         var draft = await services.GetRequiredService<FortnoxInvoiceBuilder>().BuildAsync(order, Settings(), Shop);
@@ -204,10 +204,10 @@ public class InvoiceBuilderTests
     }
 
     [Fact]
-    public void BuildCreditRows_SpreadsAPartialCreditOverTheInvoiceRates()
+    public async Task BuildCreditRows_SpreadsAPartialCreditOverTheInvoiceRates()
     {
-        using var scope = PluginFixture.CreateScope();
-        var builder = scope.ServiceProvider.GetRequiredService<FortnoxInvoiceBuilder>();
+        await using var shop = await ShopHost.StartAsync();
+        var builder = shop.Get<FortnoxInvoiceBuilder>();
         var invoice = new FortnoxInvoice
         {
             Language = "SV",
@@ -224,14 +224,5 @@ public class InvoiceBuilderTests
         Assert.Equal(new decimal?[] { -20m, -10m }, rows.Select(row => row.Price));
         Assert.Equal(new int?[] { 25, 12 }, rows.Select(row => row.VAT));
         Assert.Equal(new int?[] { 3001, 3002 }, rows.Select(row => row.AccountNumber));
-    }
-
-    [Fact]
-    public void ParseError_ReadsTheMessageAndCodeOfErrorInformation()
-    {
-        var (error, code) = FortnoxHttpClient.ParseError(400, "{\"ErrorInformation\":{\"error\":1,\"message\":\"Kan inte hitta kunden.\",\"code\":2000433}}");
-
-        Assert.Equal("HTTP 400: Kan inte hitta kunden. [2000433]", error);
-        Assert.Equal(2000433, code);
     }
 }

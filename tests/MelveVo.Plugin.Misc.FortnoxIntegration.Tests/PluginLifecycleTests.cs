@@ -40,7 +40,8 @@ public class PluginLifecycleTests
     [Fact]
     public async Task Install_CreatesTablesSettingsResourcesTemplateWidgetAndExportTask()
     {
-        using var scope = PluginFixture.CreateScope();
+        await using var shop = await ShopHost.StartAsync();
+        var scope = shop.Scope;
         using var db = new DataConnection(scope.ServiceProvider.GetRequiredService<DataOptions>());
         var tables = db.Query<string>("SELECT name FROM sqlite_master WHERE type = 'table'").ToList();
 
@@ -51,7 +52,8 @@ public class PluginLifecycleTests
     [Fact]
     public async Task Uninstall_RemovesWhatInstallCreated()
     {
-        using var scope = PluginFixture.CreateScope();
+        await using var shop = await ShopHost.StartAsync();
+        var scope = shop.Scope;
         var pluginService = scope.ServiceProvider.GetRequiredService<IPluginService>();
 
         await scope.ServiceProvider.GetRequiredService<IFortnoxStateService>().SetValueAsync(FortnoxStateNames.TrialStartedOnUtc, DateTime.UtcNow.AddDays(-10), 0);
@@ -72,7 +74,8 @@ public class PluginLifecycleTests
     [Fact]
     public async Task Update_FromAnOlderVersion_UpgradesTheStoredVersionAndResources()
     {
-        using var scope = PluginFixture.CreateScope();
+        await using var shop = await ShopHost.StartAsync();
+        var scope = shop.Scope;
         var services = scope.ServiceProvider;
         var settingService = services.GetRequiredService<ISettingService>();
         var settings = await settingService.LoadSettingAsync<FortnoxIntegrationSettings>();

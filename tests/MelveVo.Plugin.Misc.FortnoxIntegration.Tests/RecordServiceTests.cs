@@ -20,7 +20,8 @@ public class RecordServiceTests
     [Fact]
     public async Task GetDueAsync_TakesPendingAndFailedRecordsOfTheStoreWhoseRetryTimeHasCome()
     {
-        using var scope = PluginFixture.CreateScope();
+        await using var shop = await ShopHost.StartAsync();
+        var scope = shop.Scope;
         var repository = Get<IRepository<FortnoxOrderSync>>(scope);
         var now = DateTime.UtcNow;
         var orderId = 100;
@@ -47,7 +48,8 @@ public class RecordServiceTests
     [Fact]
     public async Task GetOrdersAwaitingInvoiceAsync_TakesUninvoicedFortnoxOrdersOfPaidOrdersWithAttemptsLeft()
     {
-        using var scope = PluginFixture.CreateScope();
+        await using var shop = await ShopHost.StartAsync();
+        var scope = shop.Scope;
         var orders = Get<IRepository<Order>>(scope);
         var records = Get<IRepository<FortnoxOrderSync>>(scope);
 
@@ -81,7 +83,8 @@ public class RecordServiceTests
     [Fact]
     public async Task LogAsync_WritesOnlyTheLevelsTheLogModeKeeps_AndCutsTheDetails()
     {
-        using var scope = PluginFixture.CreateScope();
+        await using var shop = await ShopHost.StartAsync();
+        var scope = shop.Scope;
         var logService = Get<IFortnoxLogService>(scope);
         var settings = new FortnoxIntegrationSettings { LogMode = IntegrationLogMode.WarningsAndErrors };
         var details = new string('x', FortnoxIntegrationDefaults.MaxLoggedDetailsLength + 10);
@@ -101,7 +104,8 @@ public class RecordServiceTests
     [Fact]
     public async Task DeleteOldRecordsAsync_DeletesEntriesOlderThanTheRetentionDays()
     {
-        using var scope = PluginFixture.CreateScope();
+        await using var shop = await ShopHost.StartAsync();
+        var scope = shop.Scope;
         var settingService = Get<ISettingService>(scope);
         var settings = await settingService.LoadSettingAsync<FortnoxIntegrationSettings>();
         settings.LogRetentionDays = 7;
@@ -123,7 +127,8 @@ public class RecordServiceTests
     [Fact]
     public async Task ResolveAsync_PrefersCountryThenCustomerTypeThenStore()
     {
-        using var scope = PluginFixture.CreateScope();
+        await using var shop = await ShopHost.StartAsync();
+        var scope = shop.Scope;
         var service = Get<IFortnoxTaxMappingService>(scope);
         const int sweden = 1, norway = 2;
         await service.InsertAsync(new FortnoxTaxMapping { VatCode = "ANY" });
@@ -140,7 +145,8 @@ public class RecordServiceTests
     [Fact]
     public async Task ResolveAsync_SeesInsertsAndUpdatesAfterCaching()
     {
-        using var scope = PluginFixture.CreateScope();
+        await using var shop = await ShopHost.StartAsync();
+        var scope = shop.Scope;
         var service = Get<IFortnoxTaxMappingService>(scope);
         Assert.Null(await service.ResolveAsync(1, 5, false));
 
@@ -160,7 +166,8 @@ public class RecordServiceTests
     [Fact]
     public async Task StateValues_AreReadPerStoreWithFallbackToStoreZero_AndDeleted()
     {
-        using var scope = PluginFixture.CreateScope();
+        await using var shop = await ShopHost.StartAsync();
+        var scope = shop.Scope;
         var service = Get<IFortnoxStateService>(scope);
         await service.SetValueAsync(FortnoxStateNames.AccessToken, "shared", 0);
         await service.SetValueAsync(FortnoxStateNames.AccessToken, "store1", 1);
