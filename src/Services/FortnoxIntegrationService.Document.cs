@@ -97,7 +97,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
                 var isSwedish = language?.LanguageCulture?.StartsWith(FortnoxIntegrationDefaults.SwedishCode, StringComparison.InvariantCultureIgnoreCase) == true;
 
                 record.OrderNoteId = await AddOrderNoteAsync(order.Id,
-                    FortnoxDocumentTexts.Format(isSwedish ? FortnoxIntegrationDefaults.SwedishCode : FortnoxIntegrationDefaults.EnglishCode, FortnoxDocumentTexts.InvoiceNote, record.InvoiceNumber),
+                    FortnoxDocumentTexts.Format(isSwedish ? FortnoxIntegrationDefaults.SwedishCode : FortnoxIntegrationDefaults.EnglishCode, FortnoxDocumentTexts.InvoiceNote, order.CustomOrderNumber),
                     true, download.Id);
 
                 await _orderSyncService.UpdateAsync(record);

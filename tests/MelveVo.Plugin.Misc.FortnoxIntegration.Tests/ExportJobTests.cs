@@ -158,7 +158,10 @@ public class ExportJobTests
         {
             settings.AddInvoiceToOrderNotes = true;
             settings.InvoiceEmailMode = InvoiceEmailMode.NopCommerce;
+            settings.ExcludedPaymentMethods = "Payments.Cash";
         });
+        // an order that is not exported comes first, so the order's number is not its invoice's
+        await shop.PlaceOrderAsync(paymentMethod: "Payments.Cash");
         var order = await shop.PlaceOrderAsync();
 
         var run = await shop.RunAsync();
@@ -168,7 +171,8 @@ public class ExportJobTests
         Assert.Equal(FortnoxDocumentStatus.Sent, record.DocumentStatus);
         var note = (await shop.Get<IOrderService>().GetOrderNotesByOrderIdAsync(order.Id)).Single(item => item.Id == record.OrderNoteId);
         Assert.True(note.DownloadId > 0);
-        Assert.Contains(record.InvoiceNumber, note.Note);
+        Assert.NotEqual(order.CustomOrderNumber, record.InvoiceNumber);
+        Assert.EndsWith($"order {order.CustomOrderNumber}.", note.Note);
         var email = shop.Get<IRepository<QueuedEmail>>().Table.Single(item => item.To == "anna@example.com");
         Assert.True(File.Exists(email.AttachmentFilePath));
     }
