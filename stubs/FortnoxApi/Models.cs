@@ -282,6 +282,3 @@ public sealed class InvoicePayment
     public string VoucherYear { get; set; }
     public List<WriteOff> WriteOffs { get; set; }
 }
-
-/// <summary>An invoice e-mailed by <c>GET invoices/{n}/email</c>; kept so tests can see what was sent.</summary>
-public sealed record SentEmail(string InvoiceNumber, string To, string Cc, string Subject, DateTime SentUtc);

@@ -69,8 +69,6 @@ public sealed class FortnoxStore
 
     public StandInOptions Options { get; }
 
-    public List<SentEmail> Outbox { get; } = [];
-
     /// <summary>Runs one request's work under the store's lock.</summary>
     public T Run<T>(Func<T> work)
     {
@@ -133,11 +131,11 @@ public sealed class FortnoxStore
     {
         var email = query["email"].ToString();
         var filter = query["filter"].ToString().ToLowerInvariant();
-        if (filter is not ("" or "active" or "inactive"))
-            throw Fail(Codes.InvalidValue, "filter must be active or inactive");
+        if (filter is not ("" or "active"))
+            throw Fail(Codes.InvalidValue, "filter must be active");
         return _customers.Values
             .Where(customer => email.Length == 0 || string.Equals(customer.Email?.Trim(), email.Trim(), StringComparison.OrdinalIgnoreCase))
-            .Where(customer => filter.Length == 0 || (customer.Active != false) == (filter == "active"))
+            .Where(customer => filter.Length == 0 || customer.Active != false)
             .OrderBy(customer => NumberKey(customer.CustomerNumber)).ThenBy(customer => customer.CustomerNumber);
     }
 
@@ -305,11 +303,8 @@ public sealed class FortnoxStore
         if (invoice.Cancelled == true)
             throw Fail(Codes.DocumentCancelled, $"Faktura {number} är makulerad och kan inte skickas");
         var customer = _customers.GetValueOrDefault(invoice.CustomerNumber ?? "");
-        var to = FirstText(invoice.EmailInformation?.EmailAddressTo, customer?.EmailInvoice, customer?.Email)
+        _ = FirstText(invoice.EmailInformation?.EmailAddressTo, customer?.EmailInvoice, customer?.Email)
             ?? throw Fail(Codes.NoEmailAddress, $"Faktura {number} saknar e-postadress");
-        var subject = FirstText(invoice.EmailInformation?.EmailSubject, "Faktura {no} från {name}")!
-            .Replace("{no}", invoice.DocumentNumber).Replace("{name}", Options.Company.CompanyName);
-        Outbox.Add(new(invoice.DocumentNumber, to, invoice.EmailInformation?.EmailAddressCC, subject, DateTime.UtcNow));
         invoice.Sent = true;
         return Touch(invoice);
     }
@@ -332,22 +327,7 @@ public sealed class FortnoxStore
         return pdf;
     }
 
-    public IEnumerable<Invoice> ListInvoices(IQueryCollection query)
-    {
-        var today = SwedishToday();
-        var filter = query["filter"].ToString().ToLowerInvariant();
-        Func<Invoice, bool> state = filter switch
-        {
-            "" => _ => true,
-            "cancelled" => invoice => invoice.Cancelled == true,
-            "fullypaid" => invoice => invoice.Cancelled != true && invoice.Balance == 0 && invoice.FinalPayDate is not null,
-            "unpaid" => invoice => invoice.Cancelled != true && invoice.Balance != 0,
-            "unpaidoverdue" => invoice => invoice.Cancelled != true && invoice.Balance != 0 && string.CompareOrdinal(invoice.DueDate, today) < 0,
-            "unbooked" => invoice => invoice.Cancelled != true && invoice.Booked != true,
-            _ => throw Fail(Codes.InvalidValue, "Unknown filter " + filter)
-        };
-        return Sort(Filter(_invoices.Values, query).Where(state), query).Select(Summary);
-    }
+    public IEnumerable<Invoice> ListInvoices(IQueryCollection query) => Sort(Filter(_invoices.Values, query), query).Select(Summary);
 
     /* === Invoice payments === */
 
@@ -476,19 +456,7 @@ public sealed class FortnoxStore
         return pdf;
     }
 
-    public IEnumerable<Order> ListOrders(IQueryCollection query)
-    {
-        var filter = query["filter"].ToString().ToLowerInvariant();
-        Func<Order, bool> state = filter switch
-        {
-            "" => _ => true,
-            "cancelled" => order => order.Cancelled == true,
-            "invoicecreated" => order => order.InvoiceReference is not null,
-            "invoicenotcreated" => order => order.Cancelled != true && order.InvoiceReference is null,
-            _ => throw Fail(Codes.InvalidValue, "Unknown filter " + filter)
-        };
-        return Sort(Filter(_orders.Values, query).Where(state), query).Select(Summary);
-    }
+    public IEnumerable<Order> ListOrders(IQueryCollection query) => Sort(Filter(_orders.Values, query), query).Select(Summary);
 
     private Order OpenOrder(string number)
     {
@@ -678,16 +646,9 @@ public sealed class FortnoxStore
     {
         string Get(string name) => query[name].ToString().Trim();
         var reference1 = Get("externalinvoicereference1");
-        var reference2 = Get("externalinvoicereference2");
-        var customer = Get("customernumber");
-        var from = Get("fromdate") is { Length: > 0 } fromText ? ParseDate(fromText, "fromdate") : DateTime.MinValue;
-        var to = Get("todate") is { Length: > 0 } toText ? ParseDate(toText, "todate") : DateTime.MaxValue;
         var modified = Get("lastmodified") is { Length: > 0 } modifiedText ? ParseTimestamp(modifiedText) : DateTime.MinValue;
         return documents
             .Where(document => reference1.Length == 0 || string.Equals(document.ExternalInvoiceReference1?.Trim(), reference1, StringComparison.OrdinalIgnoreCase))
-            .Where(document => reference2.Length == 0 || string.Equals(document.ExternalInvoiceReference2?.Trim(), reference2, StringComparison.OrdinalIgnoreCase))
-            .Where(document => customer.Length == 0 || string.Equals(document.CustomerNumber, customer, StringComparison.OrdinalIgnoreCase))
-            .Where(document => ParseDate(document.Date, "date") is var date && date >= from && date <= to)
             .Where(document => document.LastModifiedUtc >= modified);
     }
 
@@ -702,20 +663,15 @@ public sealed class FortnoxStore
 
     private static IEnumerable<T> Sort<T>(IEnumerable<T> documents, IQueryCollection query) where T : SalesDocument
     {
-        var descending = query["sortorder"].ToString().ToLowerInvariant() switch
-        {
-            "" or "ascending" => false,
-            "descending" => true,
-            var other => throw Fail(Codes.InvalidValue, "Unknown sortorder " + other)
-        };
+        if (query["sortorder"].ToString().ToLowerInvariant() is not ("" or "ascending"))
+            throw Fail(Codes.InvalidValue, "Unknown sortorder " + query["sortorder"]);
         Func<T, IComparable> key = query["sortby"].ToString().ToLowerInvariant() switch
         {
-            "" or "documentnumber" => document => NumberKey(document.DocumentNumber),
+            "" => document => NumberKey(document.DocumentNumber),
             "lastmodified" => document => document.LastModifiedUtc,
             var other => throw Fail(Codes.InvalidValue, "Unknown sortby " + other)
         };
-        var sorted = documents.OrderBy(key).ThenBy(document => NumberKey(document.DocumentNumber));
-        return descending ? sorted.Reverse() : sorted;
+        return documents.OrderBy(key).ThenBy(document => NumberKey(document.DocumentNumber));
     }
 
     /* === Helpers === */

@@ -12,9 +12,4 @@ public interface IMigrationManager
     /// Runs Up of the assembly's migrations that are not applied yet, oldest first
     /// </summary>
     void ApplyUpMigrations(Assembly assembly, MigrationProcessType migrationProcessType = MigrationProcessType.Installation);
-
-    /// <summary>
-    /// Runs Down of the assembly's applied migrations, newest first, and forgets their versions
-    /// </summary>
-    void ApplyDownMigrations(Assembly assembly);
 }

@@ -34,24 +34,6 @@ public class MigrationManager : IMigrationManager
         });
     }
 
-    public void ApplyDownMigrations(Assembly assembly)
-    {
-        ArgumentNullException.ThrowIfNull(assembly);
-
-        if (!HasVersionedMigrations(assembly))
-            return;
-
-        Run(assembly, runner =>
-        {
-            var versionInfo = runner.VersionLoader.VersionInfo;
-            foreach (var migration in runner.MigrationLoader.LoadMigrations().Values.OrderByDescending(m => m.Version))
-            {
-                if (versionInfo.HasAppliedMigration(migration.Version))
-                    runner.ApplyMigrationDown(migration, migration.TransactionBehavior == TransactionBehavior.Default);
-            }
-        });
-    }
-
     private static bool HasVersionedMigrations(Assembly assembly) =>
         assembly.GetTypes().Any(type => typeof(IMigration).IsAssignableFrom(type) && !type.IsAbstract && type.GetCustomAttribute<MigrationAttribute>() is not null);
 
