@@ -30,9 +30,9 @@ using Order = Nop.Core.Domain.Orders.Order;
 namespace MelveVo.Plugin.Misc.FortnoxIntegration.Tests;
 
 /// <summary>
-/// The host (stubs/NopHost's Program) as run.sh starts it, in memory: the plugin's build output in the Plugins/ folder of a
-/// fresh content root (so a fresh database), in the production environment, pointed at in-process Fortnox and licence stand-ins. The host's schedule-task
-/// loop is left out: the export task runs when a test asks, through the admin home's "Run now".
+/// The host (stubs/NopHost's Program) as run.sh starts it, in memory: in the production environment, the plugin's build
+/// output in the Plugins/ folder of a fresh content root (so a fresh database), pointed at in-process Fortnox and licence
+/// stand-ins. The host's schedule-task loop is left out: the export task runs when a test asks, through "Run now".
 /// </summary>
 public sealed class ShopHost : WebApplicationFactory<host::Program>, IAsyncLifetime
 {
