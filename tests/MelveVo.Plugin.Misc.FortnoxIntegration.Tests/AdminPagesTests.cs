@@ -42,14 +42,6 @@ public class AdminPagesTests : IClassFixture<ShopHost>
 
     private static IHtmlFormElement Form(IHtmlDocument page, string selector) => page.QuerySelector<IHtmlFormElement>(selector) ?? throw new InvalidOperationException($"No form {selector}.");
 
-    private static void Set(IHtmlFormElement form, string name, string value)
-    {
-        if (form.QuerySelector($"[name='{name}']") is IHtmlSelectElement select)
-            select.Value = value;
-        else
-            form.QuerySelector<IHtmlInputElement>($"input[name='{name}']")!.Value = value;
-    }
-
     /// <summary>
     /// Clicks one of the order block's action buttons: the order page again
     /// </summary>
@@ -74,16 +66,14 @@ public class AdminPagesTests : IClassFixture<ShopHost>
         Assert.Empty(await RowsAsync());
 
         var form = Form(create, "form[action$='/Create']");
-        Set(form, "VatType", FortnoxIntegrationDefaults.VatTypeEu);
-        Set(form, "SalesAccount", "3108");
+        ShopHost.Fill(form, ("VatType", FortnoxIntegrationDefaults.VatTypeEu), ("SalesAccount", "3108"));
         Assert.EndsWith(Constants.Routes.TaxMapping, (await _shop.SubmitAsync(form, "save")).Headers.Location!.ToString());
         var row = Assert.Single(await RowsAsync());
         Assert.Equal((FortnoxIntegrationDefaults.VatTypeEu, 3108), (row.VatType, row.SalesAccount));
 
         var edit = await _shop.OpenAsync($"/Admin/FortnoxIntegrationTaxMapping/Edit/{row.Id}");
         form = Form(edit, "form[action*='/Edit']");
-        Set(form, "VatType", FortnoxIntegrationDefaults.VatTypeExport);
-        Set(form, "SalesAccount", "3105");
+        ShopHost.Fill(form, ("VatType", FortnoxIntegrationDefaults.VatTypeExport), ("SalesAccount", "3105"));
         await _shop.FollowAsync(await _shop.SubmitAsync(form, "save"));
         row = Assert.Single(await RowsAsync());
         Assert.Equal((FortnoxIntegrationDefaults.VatTypeExport, 3105), (row.VatType, row.SalesAccount));
@@ -117,8 +107,7 @@ public class AdminPagesTests : IClassFixture<ShopHost>
         Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(await DownloadAsync(page, "InvoicePdf"), 0, 4));
 
         // a partial refund from the host's order page, then sent from the block
-        var refund = Form(page, "form:has(input[name='amount'])");
-        Set(refund, "amount", "50");
+        var refund = ShopHost.Fill(Form(page, "form:has(input[name='amount'])"), ("amount", "50"));
         page = await _shop.FollowAsync(await _shop.SubmitAsync(refund));
         page = await ClickAsync(page, "SendRefund");
         var credit = Assert.Single(await syncService.GetRefundsByOrderIdAsync(order.Id)).CreditInvoiceNumber;
@@ -194,9 +183,7 @@ public class AdminPagesTests : IClassFixture<ShopHost>
 
         async Task<IList<FortnoxLogModel>> SearchAsync(string logLevelId = "0")
         {
-            var search = Form(page, "#log-search");
-            Set(search, "OrderId", orderId.ToString());
-            Set(search, "LogLevelId", logLevelId);
+            var search = ShopHost.Fill(Form(page, "#log-search"), ("OrderId", orderId.ToString()), ("LogLevelId", logLevelId));
             return (await ShopHost.JsonAsync<FortnoxLogListModel>(await _shop.SubmitAsync(search))).Data.ToList();
         }
 
@@ -227,9 +214,8 @@ public class AdminPagesTests : IClassFixture<ShopHost>
         Assert.DoesNotContain(missing.Id, await ListedAsync());
 
         // today as both dates: both days are included
-        var queue = Form(page, "form[action$='/QueueMissing']");
-        Set(queue, "MissingFrom", DateTime.Now.ToString("yyyy-MM-dd"));
-        Set(queue, "MissingTo", DateTime.Now.ToString("yyyy-MM-dd"));
+        var today = DateTime.Now.ToString("yyyy-MM-dd");
+        var queue = ShopHost.Fill(Form(page, "form[action$='/QueueMissing']"), ("MissingFrom", today), ("MissingTo", today));
         await _shop.FollowAsync(await _shop.SubmitAsync(queue));
 
         Assert.Contains(missing.Id, await ListedAsync());

@@ -30,32 +30,6 @@ public class ConfigurationPageTests : IClassFixture<ShopHost>
 
     private Task<string> TextAsync(string key) => _shop.Get<ILocalizationService>().GetResourceAsync(key);
 
-    /// <summary>
-    /// Fills the settings form: text, select and checkbox fields by name
-    /// </summary>
-    private static IHtmlFormElement Fill(IHtmlFormElement form, params (string Name, string Value)[] fields)
-    {
-        foreach (var (name, value) in fields)
-        {
-            switch (form.QuerySelector($"[name='{name}']"))
-            {
-                case IHtmlInputElement { Type: "checkbox" } box:
-                    box.IsChecked = value == "true";
-                    break;
-                case IHtmlInputElement input:
-                    input.Value = value;
-                    break;
-                case IHtmlSelectElement select:
-                    select.Value = value;
-                    break;
-                default:
-                    throw new InvalidOperationException($"The form has no field '{name}'.");
-            }
-        }
-
-        return form;
-    }
-
     private static string TrialEnd(IHtmlDocument page) => page.QuerySelector("#licence-status")!.ParentElement!.NextElementSibling!.LastElementChild!.TextContent;
 
     private static bool IsChecked(IHtmlFormElement form, string name) => form.QuerySelector<IHtmlInputElement>($"input[name='{name}'][type='checkbox']")!.IsChecked;
@@ -65,7 +39,7 @@ public class ConfigurationPageTests : IClassFixture<ShopHost>
     /// </summary>
     private async Task<Uri> AuthorizeAsync()
     {
-        var form = Fill(SettingsForm(await _shop.OpenAsync(Page)),
+        var form = ShopHost.Fill(SettingsForm(await _shop.OpenAsync(Page)),
             ("Enabled", "true"), ("ClientId", "nop-fortnox-standin"), ("ClientSecret", "standin-secret-0123456789"), ("UsePkce", "true"));
         var authorize = await _shop.SubmitAsync(form, "connect");
 
@@ -105,14 +79,13 @@ public class ConfigurationPageTests : IClassFixture<ShopHost>
     {
         async Task<IHtmlDocument> ScopeAsync(IHtmlDocument page, int storeId)
         {
-            var scope = page.QuerySelector<IHtmlFormElement>("form[action$='/StoreScope']")!;
-            scope.QuerySelector<IHtmlSelectElement>("select[name='storeId']")!.Value = storeId.ToString();
+            var scope = ShopHost.Fill(page.QuerySelector<IHtmlFormElement>("form[action$='/StoreScope']")!, ("storeId", storeId.ToString()));
             return await _shop.FollowAsync(await _shop.SubmitAsync(scope));
         }
 
         var store = (await _shop.Get<IStoreService>().GetAllStoresAsync()).Last();
         var page = await ScopeAsync(await _shop.OpenAsync(Page), store.Id);
-        var form = Fill(SettingsForm(page), ("UnitCode", "kg"), ("UnitCode_OverrideForStore", "true"), ("OurReference", "Not for this store only"));
+        var form = ShopHost.Fill(SettingsForm(page), ("UnitCode", "kg"), ("UnitCode_OverrideForStore", "true"), ("OurReference", "Not for this store only"));
 
         page = await _shop.FollowAsync(await _shop.SubmitAsync(form, "save"));
 
@@ -165,7 +138,7 @@ public class ConfigurationPageTests : IClassFixture<ShopHost>
     public async Task ReloadLists_ReadsTheListsFromFortnoxAgain()
     {
         var page = await ConnectAsync();
-        page = await _shop.FollowAsync(await _shop.SubmitAsync(Fill(SettingsForm(page), ("UnitCode", "lit")), "save"));
+        page = await _shop.FollowAsync(await _shop.SubmitAsync(ShopHost.Fill(SettingsForm(page), ("UnitCode", "lit")), "save"));
         var missingUnit = string.Format(await TextAsync(Constants.Resources.ConnectionUnitCodeMissingWarning), "lit", Constants.DefaultUnitCode);
         Assert.Contains(missingUnit, page.QuerySelectorAll("li").Select(item => item.TextContent));
 

@@ -165,6 +165,32 @@ public sealed class ShopHost : WebApplicationFactory<host::Program>, IAsyncLifet
     public async Task<IHtmlDocument> OpenAsync(string url) => await FollowAsync(await Browser.GetAsync(url));
 
     /// <summary>
+    /// Fills a form as the admin does: text, select and checkbox fields by name
+    /// </summary>
+    public static IHtmlFormElement Fill(IHtmlFormElement form, params (string Name, string Value)[] fields)
+    {
+        foreach (var (name, value) in fields)
+        {
+            switch (form.QuerySelector($"[name='{name}']"))
+            {
+                case IHtmlInputElement { Type: "checkbox" } box:
+                    box.IsChecked = value == "true";
+                    break;
+                case IHtmlInputElement input:
+                    input.Value = value;
+                    break;
+                case IHtmlSelectElement select:
+                    select.Value = value;
+                    break;
+                default:
+                    throw new InvalidOperationException($"The form has no field '{name}'.");
+            }
+        }
+
+        return form;
+    }
+
+    /// <summary>
     /// Submits the form as a browser does: its fields (antiforgery token included) and the button clicked, found by its name
     /// </summary>
     public async Task<HttpResponseMessage> SubmitAsync(IHtmlFormElement form, string button = null)
