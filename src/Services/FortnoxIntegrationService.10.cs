@@ -68,8 +68,6 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         var paid = (paymentResponse.Data ?? new List<FortnoxInvoicePayment>()).Sum(payment => payment.Amount ?? 0);
         if (paid <= 0)
         {
-            record.MarkedPaidOnUtc = DateTime.UtcNow;
-            await _orderSyncService.UpdateAsync(record);
             await _logService.LogAsync(
                 settings,
                 record.StoreId,

@@ -11,6 +11,7 @@ using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Data;
 using Nop.Services.Directory;
+using Nop.Services.Messages;
 using Nop.Services.Orders;
 
 namespace MelveVo.Plugin.Misc.FortnoxIntegration.Tests;
@@ -57,6 +58,19 @@ public class ExportJobTests
         Assert.StartsWith("CO", invoice.CustomerNumber);
         Assert.Equal(order.OrderTotal, invoice.Total);
         Assert.NotNull(shop.Store.GetArticle("MUG-01"));
+    }
+
+    [Fact]
+    public async Task ExportNow_ReportsTheWarningsOfAFreshUpload()
+    {
+        await using var shop = await ShopHost.StartConnectedAsync(settings => settings.ItemSyncMode = ItemSyncMode.MatchExisting);
+        var order = await shop.PlaceOrderAsync();
+
+        var (record, result) = await shop.Service.ExportOrderManuallyAsync(order.Id);
+
+        Assert.Equal(FortnoxSyncStatus.Uploaded, record.Status);
+        Assert.Equal(FortnoxUploadResult.UploadOutcome.UploadedWithWarnings, result.Outcome);
+        Assert.Contains("MUG-01", result.Warnings);
     }
 
     [Fact]
@@ -107,7 +121,11 @@ public class ExportJobTests
         var order = await shop.PlaceOrderAsync();
         await shop.RunAsync();
         var record = await shop.RecordAsync(order);
-        shop.Store.CreatePayment(new InvoicePayment { InvoiceNumber = int.Parse(record.InvoiceNumber), Amount = order.OrderTotal, ModeOfPayment = "BG" });
+        var payment = shop.Store.CreatePayment(new InvoicePayment { InvoiceNumber = int.Parse(record.InvoiceNumber), Amount = order.OrderTotal, ModeOfPayment = "BG" });
+        // the payment list lags behind the paid invoice at first: the order is left as it is, and checked again
+        payment.Amount = 0;
+        Assert.Equal(0, (await shop.RunAsync()).OrdersMarkedPaid);
+        payment.Amount = order.OrderTotal;
 
         var run = await shop.RunAsync();
 
@@ -175,6 +193,8 @@ public class ExportJobTests
         Assert.EndsWith($"order {order.CustomOrderNumber}.", note.Note);
         var email = shop.Get<IRepository<QueuedEmail>>().Table.Single(item => item.To == "anna@example.com");
         Assert.True(File.Exists(email.AttachmentFilePath));
+        var template = (await shop.Get<IMessageTemplateService>().GetMessageTemplatesByNameAsync(Messages.EmailTemplateName)).Single();
+        Assert.Equal(template.Subject, email.Subject);
     }
 
     [Fact]
