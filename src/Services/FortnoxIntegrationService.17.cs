@@ -99,7 +99,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 
         documentNumber = record.GetDocumentNumber();
 
-        var outcome = alreadyExisted
+        var outcome = alreadyExisted || warnings.Any()
             ? FortnoxUploadResult.UploadOutcome.UploadedWithWarnings
             : FortnoxUploadResult.UploadOutcome.Uploaded;
 
