@@ -35,7 +35,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 
         // Resolve and validate the message template
         var templates = await _messageTemplateService.GetMessageTemplatesByNameAsync(
-            MessageTemplateSystemNames.OrderPlacedStoreOwnerNotification,
+            FortnoxIntegrationDefaults.InvoiceEmailTemplateName,
             order.StoreId);
 
         var template = templates.FirstOrDefault();

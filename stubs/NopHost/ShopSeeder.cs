@@ -16,8 +16,7 @@ using Nop.Services.Localization;
 namespace NopHost;
 
 /// <summary>
-/// Seeds the shop once: stores, currencies, languages, countries, VAT rates, products, customers, an e-mail account
-/// and the message templates the plugin looks up
+/// Seeds the shop once: stores, currencies, languages, countries, VAT rates, products, customers and an e-mail account
 /// </summary>
 public static class ShopSeeder
 {
@@ -73,14 +72,6 @@ public static class ShopSeeder
         await CustomerAsync("john@example.com", "John", "Smith", usa);
 
         var account = await InsertAsync(new EmailAccount { Email = "shop@example.com", DisplayName = "Demo store", Host = "localhost", Port = 25 });
-        await InsertAsync(new MessageTemplate
-        {
-            Name = MessageTemplateSystemNames.OrderPlacedStoreOwnerNotification,
-            Subject = "%Store.Name%. Purchase Receipt for Order #%Order.OrderNumber%",
-            Body = "<p>%Store.Name%</p><p>Order Number: %Order.OrderNumber%</p>",
-            IsActive = true,
-            EmailAccountId = account.Id
-        });
 
         var settingService = services.GetRequiredService<ISettingService>();
         await settingService.SaveSettingAsync(new CurrencySettings { PrimaryStoreCurrencyId = sek.Id });

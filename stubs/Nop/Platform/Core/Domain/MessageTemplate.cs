@@ -18,11 +18,3 @@ public class MessageTemplate : BaseEntity
 
     public bool LimitedToStores { get; set; }
 }
-
-/// <summary>
-/// Names of the message templates the plugin looks up
-/// </summary>
-public static class MessageTemplateSystemNames
-{
-    public const string OrderPlacedStoreOwnerNotification = "OrderPlaced.StoreOwnerNotification";
-}
