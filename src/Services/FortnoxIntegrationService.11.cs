@@ -149,9 +149,13 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
                     }
                 }
             }
-            else if (orderResponse.IsConnectionProblem)
+            else
             {
-                return orderResponse.Error;
+                if (orderResponse.IsConnectionProblem)
+                    return orderResponse.Error;
+
+                await _logService.LogAsync(settings, connection.StoreId, FortnoxLogType.PaymentStatus, FortnoxLogLevel.Error, "Error fetching Fortnox order updates. " + orderResponse.Error, orderResponse.FormatDetails());
+                return null;
             }
         }
 
