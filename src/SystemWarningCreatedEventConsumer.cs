@@ -54,7 +54,7 @@ public class SystemWarningCreatedEventConsumer : IConsumer<SystemWarningCreatedE
                 if (!settings.Enabled || string.IsNullOrWhiteSpace(settings.ConnectionError))
                     continue;
 
-                if (!string.Equals(settings.ConnectionError, allStoresSettings.ConnectionError, StringComparison.Ordinal))
+                if (!allStoresSettings.Enabled || !string.Equals(settings.ConnectionError, allStoresSettings.ConnectionError, StringComparison.Ordinal))
                     lostStores.Add(store.Name);
             }
 

@@ -114,6 +114,12 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
                     var invoiceResponse = await _fortnoxHttpClient.GetInvoiceAsync(connection, fortnoxOrder.InvoiceReference);
                     if (!invoiceResponse.IsSuccess || invoiceResponse.Data == null)
                     {
+                        if (invoiceResponse.IsConnectionProblem)
+                        {
+                            await PostponeRefundAsync(refund, settings, invoiceResponse.Error, invoiceResponse.RetryAtUtc);
+                            return (null, true);
+                        }
+
                         await FailRefundAsync(refund, order, settings,
                             $"The Fortnox invoice {fortnoxOrder.InvoiceReference} could not be read. {invoiceResponse.Error}",
                             invoiceResponse.FormatDetails(), retryable: true);
