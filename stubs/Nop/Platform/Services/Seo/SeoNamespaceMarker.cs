@@ -2,7 +2,7 @@
 namespace Nop.Services.Seo;
 
 /// <summary>
-/// The plugin imports this namespace (FortnoxIntegrationService.7.cs) but calls nothing in it;
+/// The plugin imports this namespace (FortnoxIntegrationService.CreditInvoice.cs) but calls nothing in it;
 /// this internal marker only makes the namespace exist
 /// </summary>
 internal static class SeoNamespaceMarker

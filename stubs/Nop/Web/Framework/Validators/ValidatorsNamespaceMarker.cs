@@ -2,7 +2,7 @@
 namespace Nop.Web.Framework.Validators;
 
 /// <summary>
-/// The plugin imports this namespace (FortnoxIntegrationSettingsController.3.cs) but uses nothing in it;
+/// The plugin imports this namespace (FortnoxIntegrationSettingsController.Utilities.cs) but uses nothing in it;
 /// this marker only makes the namespace exist
 /// </summary>
 internal static class ValidatorsNamespaceMarker

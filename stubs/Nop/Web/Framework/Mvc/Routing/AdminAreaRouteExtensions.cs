@@ -5,7 +5,7 @@ using Microsoft.AspNetCore.Routing;
 namespace Nop.Web.Framework.Mvc.Routing;
 
 /// <summary>
-/// The admin area's route (the plugin imports this namespace in FortnoxIntegrationService.15.cs; the host maps the route)
+/// The admin area's route (the plugin imports this namespace in FortnoxIntegrationService.DeleteConnection.cs; the host maps the route)
 /// </summary>
 public static class AdminAreaRouteExtensions
 {
