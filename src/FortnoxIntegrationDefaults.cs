@@ -249,13 +249,13 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration
         /// <summary>
         /// The path of the plugin's views before and after a view name
         /// </summary>
-        public const string ViewOverrideMelveVoMisc = "~/Plugins/MelveVo.Plugin.Misc.FortnoxIntegration/Views/";
-        public const string ViewOverrideMelveVoAdmin = ".cshtml";
+        public const string ViewsPath = "~/Plugins/MelveVo.Plugin.Misc.FortnoxIntegration/Views/";
+        public const string ViewFileExtension = ".cshtml";
 
         /// <summary>
         /// The prefix of the resource keys of the VAT type names (the VAT type is appended)
         /// </summary>
-        public const string Localization_SaveAction_WithValue_Key = "Plugins.MelveVo.FortnoxIntegration.TaxMapping.VatType.";
+        public const string VatTypeResourcePrefix = "Plugins.MelveVo.FortnoxIntegration.TaxMapping.VatType.";
 
         /// <summary>
         /// The value of the "any" item of the tax mapping drop-downs (store or country 0)
@@ -376,8 +376,8 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration
         /// <summary>
         /// The content types asked for when downloading a PDF document: the preferred one, then the classic one after HTTP 406
         /// </summary>
-        public const string PdfContentTypeV2 = "application/pdf";
-        public const string PdfContentType = "application/octet-stream";
+        public const string PdfContentType = "application/pdf";
+        public const string OctetStreamContentType = "application/octet-stream";
 
         /// <summary>
         /// The hints appended to authorization errors
@@ -456,8 +456,8 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration
         /// <summary>
         /// The tags of the remarks and comments templates; the quantity tag has no value on a document and is left as the placeholder
         /// </summary>
-        public const string TagCustom = "{order_number}";
-        public const string TagOrder = "{order_id}";
+        public const string TagOrderNumber = "{order_number}";
+        public const string TagOrderId = "{order_id}";
         public const string TagDate = "{order_date}";
         public const string TagPaid = "{paid_date}";
         public const string TagShop = "{store}";

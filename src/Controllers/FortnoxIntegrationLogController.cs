@@ -96,7 +96,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Controllers
 
             searchModel.SetGridPageSize();
 
-            return View(FortnoxIntegrationDefaults.ViewOverrideMelveVoMisc + "Log.List" + FortnoxIntegrationDefaults.ViewOverrideMelveVoAdmin, searchModel);
+            return View(FortnoxIntegrationDefaults.ViewsPath + "Log.List" + FortnoxIntegrationDefaults.ViewFileExtension, searchModel);
         }
 
         [HttpPost]
@@ -124,7 +124,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Controllers
             if (log is null)
                 return RedirectToAction(nameof(List));
 
-            return View(FortnoxIntegrationDefaults.ViewOverrideMelveVoMisc + "Log.Details" + FortnoxIntegrationDefaults.ViewOverrideMelveVoAdmin, await PrepareLogModelAsync(log));
+            return View(FortnoxIntegrationDefaults.ViewsPath + "Log.Details" + FortnoxIntegrationDefaults.ViewFileExtension, await PrepareLogModelAsync(log));
         }
 
         [HttpPost]

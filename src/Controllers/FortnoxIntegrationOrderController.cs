@@ -115,7 +115,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Controllers
         {
             var (content, fileName, error) = await _fortnoxIntegrationService.GetInvoicePdfAsync(id);
             if (content is { Length: > 0 })
-                return File(content, FortnoxIntegrationDefaults.PdfContentTypeV2, fileName);
+                return File(content, FortnoxIntegrationDefaults.PdfContentType, fileName);
 
             await NotifyAsync(error ?? string.Empty, null);
 
@@ -139,7 +139,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Controllers
         {
             var (content, fileName, error) = await _fortnoxIntegrationService.GetCreditInvoicePdfAsync(id);
             if (content is { Length: > 0 })
-                return File(content, FortnoxIntegrationDefaults.PdfContentTypeV2, fileName);
+                return File(content, FortnoxIntegrationDefaults.PdfContentType, fileName);
 
             await NotifyAsync(error ?? string.Empty, null);
 

@@ -92,7 +92,7 @@ public partial class FortnoxIntegrationSettingsController : BaseAdminController
 
     private static string GetViewPath(string viewName)
     {
-        return "~/Plugins/MelveVo.Plugin.Misc.FortnoxIntegration/Views/" + viewName + ".cshtml";
+        return FortnoxIntegrationDefaults.ViewsPath + viewName + FortnoxIntegrationDefaults.ViewFileExtension;
     }
 
     private IActionResult BackToConfiguration()

@@ -73,7 +73,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Controllers
 
             searchModel.SetGridPageSize();
 
-            return View(FortnoxIntegrationDefaults.ViewOverrideMelveVoMisc + "State.List" + FortnoxIntegrationDefaults.ViewOverrideMelveVoAdmin, searchModel);
+            return View(FortnoxIntegrationDefaults.ViewsPath + "State.List" + FortnoxIntegrationDefaults.ViewFileExtension, searchModel);
         }
 
         [HttpPost]

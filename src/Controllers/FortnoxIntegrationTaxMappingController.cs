@@ -49,7 +49,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Controllers
 
         #endregion
 
-        #region Methods
+        #region Utilities
 
         private async Task PrepareLicenceWarningAsync()
         {
@@ -59,16 +59,16 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Controllers
                 _notificationService.ErrorNotification(warningMessage);
         }
 
-        private static string FoxView(string viewName)
+        private static string GetViewPath(string viewName)
         {
-            return FortnoxIntegrationDefaults.ViewOverrideMelveVoMisc + viewName + FortnoxIntegrationDefaults.ViewOverrideMelveVoAdmin;
+            return FortnoxIntegrationDefaults.ViewsPath + viewName + FortnoxIntegrationDefaults.ViewFileExtension;
         }
 
         private async Task<string> GetVatTypeNameAsync(string value)
         {
             return string.IsNullOrWhiteSpace(value)
                 ? await _localizationService.GetResourceAsync("Nop.Admin.Catalog.Attributes.SpecificationAttributes.Options.Fields.Name.Any")
-                : await _localizationService.GetResourceAsync(FortnoxIntegrationDefaults.Localization_SaveAction_WithValue_Key + value);
+                : await _localizationService.GetResourceAsync(FortnoxIntegrationDefaults.VatTypeResourcePrefix + value);
         }
 
         private async Task PrepareModelAsync(FortnoxTaxMappingModel model)
@@ -152,7 +152,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Controllers
 
             await PrepareLicenceWarningAsync();
 
-            return View(FoxView("ConfigureTaxMappings"), searchModel);
+            return View(GetViewPath("ConfigureTaxMappings"), searchModel);
         }
 
         [HttpPost]
@@ -181,7 +181,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Controllers
 
             await PrepareLicenceWarningAsync();
 
-            return View(FoxView("CreateTaxMapping"), model);
+            return View(GetViewPath("CreateTaxMapping"), model);
         }
 
         [HttpPost, ParameterBasedOnFormName("save-continue", "continueEditing")]
@@ -204,7 +204,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Controllers
             }
 
             await PrepareModelAsync(model);
-            return View(FoxView("CreateTaxMapping"), model);
+            return View(GetViewPath("CreateTaxMapping"), model);
         }
 
         #endregion
@@ -234,7 +234,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Controllers
 
             await PrepareLicenceWarningAsync();
 
-            return View(FoxView("EditTaxMapping"), model);
+            return View(GetViewPath("EditTaxMapping"), model);
         }
 
         [HttpPost, ParameterBasedOnFormName("save-continue", "continueEditing")]
@@ -260,7 +260,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Controllers
             }
 
             await PrepareModelAsync(model);
-            return View(FoxView("EditTaxMapping"), model);
+            return View(GetViewPath("EditTaxMapping"), model);
         }
 
         #endregion

@@ -13,7 +13,7 @@ public static class FortnoxFilter
 /// </summary>
 public static class FortnoxInvoiceStatus
 {
-    public const string Unpaid = "Unbooked";
+    public const string Unbooked = "Unbooked";
     public const string Booked = "Booked";
     public const string Cancelled = "Cancelled";
 
@@ -31,7 +31,7 @@ public static class FortnoxPdf
     public static string GetContentType(string fileName)
     {
         return string.Equals(Path.GetExtension(fileName), ".pdf", StringComparison.InvariantCultureIgnoreCase)
-            ? FortnoxIntegrationDefaults.PdfContentTypeV2
-            : FortnoxIntegrationDefaults.PdfContentType;
+            ? FortnoxIntegrationDefaults.PdfContentType
+            : FortnoxIntegrationDefaults.OctetStreamContentType;
     }
 }

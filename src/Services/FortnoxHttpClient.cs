@@ -908,7 +908,7 @@ public class FortnoxHttpClient
         var renewedAfterDecline = false;
 
         // The preferred content type first, the classic one after HTTP 406
-        var accept = FortnoxIntegrationDefaults.PdfContentTypeV2;
+        var accept = FortnoxIntegrationDefaults.PdfContentType;
 
         for (var attempt = 1; ; attempt++)
         {
@@ -970,10 +970,10 @@ public class FortnoxHttpClient
                             declinedToken = accessToken;
                             retry = true;
                         }
-                        else if (response.StatusCode == HttpStatusCode.NotAcceptable && accept != FortnoxIntegrationDefaults.PdfContentType)
+                        else if (response.StatusCode == HttpStatusCode.NotAcceptable && accept != FortnoxIntegrationDefaults.OctetStreamContentType)
                         {
                             // Preferred type not accepted: use the classic one
-                            accept = FortnoxIntegrationDefaults.PdfContentType;
+                            accept = FortnoxIntegrationDefaults.OctetStreamContentType;
                             retry = true;
                         }
                         else

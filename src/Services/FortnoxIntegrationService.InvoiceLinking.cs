@@ -159,7 +159,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             record.IsBooked = true;
             if (response.Data != null)
                 ApplyInvoiceFields(record, response.Data);
-            else if (record.InvoiceStatus == FortnoxInvoiceStatus.Unpaid)
+            else if (record.InvoiceStatus == FortnoxInvoiceStatus.Unbooked)
                 record.InvoiceStatus = FortnoxInvoiceStatus.Booked;
 
             await _logService.LogAsync(settings, record.StoreId, FortnoxLogType.Bookkeeping,

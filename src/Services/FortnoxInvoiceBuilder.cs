@@ -258,8 +258,8 @@ public class FortnoxInvoiceBuilder
             : (address?.FirstName + " " + address?.LastName).Trim();
 
         var result = template
-            .Replace(FortnoxIntegrationDefaults.TagCustom, order.CustomOrderNumber ?? order.Id.ToString(CultureInfo.InvariantCulture), StringComparison.InvariantCultureIgnoreCase)
-            .Replace(FortnoxIntegrationDefaults.TagOrder, order.Id.ToString(CultureInfo.InvariantCulture), StringComparison.InvariantCultureIgnoreCase)
+            .Replace(FortnoxIntegrationDefaults.TagOrderNumber, order.CustomOrderNumber ?? order.Id.ToString(CultureInfo.InvariantCulture), StringComparison.InvariantCultureIgnoreCase)
+            .Replace(FortnoxIntegrationDefaults.TagOrderId, order.Id.ToString(CultureInfo.InvariantCulture), StringComparison.InvariantCultureIgnoreCase)
             .Replace(FortnoxIntegrationDefaults.TagDate, FortnoxDocumentTexts.FormatDate(FortnoxHttpClient.ToSwedishDate(order.CreatedOnUtc)), StringComparison.InvariantCultureIgnoreCase)
             .Replace(FortnoxIntegrationDefaults.TagPaid, paid, StringComparison.InvariantCultureIgnoreCase)
             .Replace(FortnoxIntegrationDefaults.TagShop, store?.Name ?? string.Empty, StringComparison.InvariantCultureIgnoreCase)
