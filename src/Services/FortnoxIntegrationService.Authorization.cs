@@ -30,7 +30,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         await _stateService.SetValueAsync(FortnoxStateNames.RefreshToken, EncryptSecret(tokens.RefreshToken), storeScope);
         
         await _stateService.SetValueAsync<DateTime?>(FortnoxStateNames.AccessTokenExpiresOnUtc,
-        DateTime.UtcNow.AddSeconds(tokens.ExpiresIn > 0 ? tokens.ExpiresIn : 3600), storeScope);
+        DateTime.UtcNow.AddSeconds(tokens.ExpiresIn > 0 ? tokens.ExpiresIn : FortnoxIntegrationDefaults.DefaultAccessTokenLifetimeSeconds), storeScope);
         await _stateService.SetValueAsync<DateTime?>(FortnoxStateNames.RefreshTokenIssuedOnUtc, DateTime.UtcNow, storeScope);
         await _stateService.SetValueAsync(FortnoxStateNames.GrantedScopes, FortnoxHttpClient.NormalizeScopes(string.IsNullOrWhiteSpace(tokens.Scope) ? settings.Scopes : tokens.Scope), storeScope);
         await _stateService.SetValueAsync(FortnoxStateNames.ConnectionError, string.Empty, storeScope);
@@ -40,7 +40,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 
         settings = await _stateService.LoadSettingsAsync(storeScope);
         var connection = await CreateConnectionAsync(settings, storeScope);
-        var (company, companyErrorCategory, tokenScopeDenied, companyError, companyErrorDetail, _) = await ReadCompanyAsync(connection);
+        var (company, vatNumber, accountingMethod, companyError, companyErrorDetail, _) = await ReadCompanyAsync(connection);
         if (company?.DatabaseNumber is null || company.DatabaseNumber.Value <= 0)
         {
             companyError ??= "Authorization succeeded, but Fortnox did not return a usable company identity.";
@@ -54,14 +54,14 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             await ClearCacheAsync();
         }
 
-        await SaveCompanyInformationAsync(storeScope, true, company, companyErrorCategory, tokenScopeDenied);
+        await SaveCompanyInformationAsync(storeScope, true, company, vatNumber, accountingMethod);
         settings = await _stateService.LoadSettingsAsync(storeScope);
         connection.DatabaseNumber = settings.DatabaseNumber;
         var checks = await CheckCompanySetupAsync(settings, storeScope, connection);
 
         await _logService.LogAsync(settings, storeScope, FortnoxLogType.Connection, FortnoxLogLevel.Success,
             $"Connected to Fortnox company '{company.CompanyName}' ({company.OrganizationNumber}) on database {company.DatabaseNumber}" +
-            $"; token scopes missing: {(string.IsNullOrEmpty(tokenScopeDenied) ? "none" : tokenScopeDenied)}" +
+            $"; token scopes missing: {(string.IsNullOrEmpty(accountingMethod) ? "none" : accountingMethod)}" +
             $"; granted scopes: {settings.GrantedScopes}", companyErrorDetail);
 
         return (true, null, company.CompanyName, company.OrganizationNumber, checks);

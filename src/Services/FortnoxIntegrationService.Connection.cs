@@ -79,7 +79,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         return new FortnoxConnection
         {
             StoreId = storeId,
-            TokenStoreId = await GetTokenStoreAsync(storeId),
+            TokenStoreId = await GetTokenStoreIdAsync(storeId),
             ClientId = settings.ClientId?.Trim(),
             ClientSecret = DecryptSecret(settings.ClientSecret),
             Scopes = FortnoxHttpClient.NormalizeScopes(settings.Scopes),
@@ -136,8 +136,8 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
     public virtual async Task<(bool, string)> DisconnectAsync(int storeScope)
     {
         var settings = await _stateService.LoadSettingsAsync(storeScope);
-        var storeId = await GetTokenStoreAsync(storeScope);
-        if (storeScope > 0 && storeId == 0)
+        var tokenStoreId = await GetTokenStoreIdAsync(storeScope);
+        if (storeScope > 0 && tokenStoreId == 0)
             return (false, "Admin.FortnoxIntegration.Connection.EnableOverrideRequired");
 
         if (storeScope == 0)

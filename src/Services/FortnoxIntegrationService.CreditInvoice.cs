@@ -91,11 +91,11 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         refund.DatabaseNumber = connection.DatabaseNumber;
 
         //check the credit invoice's booking state - a newly created credit invoice can arrive already booked
-        var originalResponse = await _fortnoxHttpClient.GetInvoiceAsync(connection, refund.CreditInvoiceNumber);
-        if (originalResponse.IsSuccess && originalResponse.Data != null)
+        var creditResponse = await _fortnoxHttpClient.GetInvoiceAsync(connection, refund.CreditInvoiceNumber);
+        if (creditResponse.IsSuccess && creditResponse.Data != null)
         {
-            refund.IsBooked = originalResponse.Data.Booked ?? false;
-            refund.CreditInvoiceStatus = GetInvoiceStatus(originalResponse.Data);
+            refund.IsBooked = creditResponse.Data.Booked ?? false;
+            refund.CreditInvoiceStatus = GetInvoiceStatus(creditResponse.Data);
         }
         if (CanBookkeepInvoices(settings) && !refund.IsBooked)
         {
@@ -270,13 +270,12 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         }
 
         //save the marker on its own - a later failure must not drag it back to null
-        refund.CreditInvoiceNumber = CommonHelper.EnsureMaximumLength(creditNumber, 50)!;
+        refund.CreditInvoiceNumber = CommonHelper.EnsureMaximumLength(creditNumber, FortnoxIntegrationDefaults.MaxNumberLength)!;
         refund.RefundMethod = FortnoxRefundMethod.CreditInvoice;
         refund.DatabaseNumber = connection.DatabaseNumber;
         await _orderSyncService.UpdateRefundAsync(refund);
 
         var adjustment = await TryCreateIndependentCreditInvoiceAsync(settings, connection, creditNumber, invoice, refund, partialAmount, record, order, sequence, details);
-        var finalNumber = adjustment.CreditNumber;
         warnings.AddRange(adjustment.InfoEntries);
         if (!string.IsNullOrEmpty(adjustment.ErrorMessage))
         {
@@ -290,7 +289,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             return (false, false);
         }
         //the adjustment may return a different document number
-        refund.CreditInvoiceNumber = CommonHelper.EnsureMaximumLength(finalNumber, 50)!;
+        refund.CreditInvoiceNumber = CommonHelper.EnsureMaximumLength(adjustment.CreditNumber, FortnoxIntegrationDefaults.MaxNumberLength)!;
         await _orderSyncService.UpdateRefundAsync(refund);
 
         return await FinishCreditInvoiceAsync(refund, record, order, settings, connection, details, warnings,

@@ -37,19 +37,19 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             CacheKey = _staticCacheManager.PrepareKeyForDefaultCache(FortnoxCacheKeys.CustomerNumberCacheKey, connection.DatabaseNumber, $"{order.CustomerId}".ToLowerInvariant())
         };
 
-        if (lookupNumber.Length > 50)
+        if (lookupNumber.Length > FortnoxIntegrationDefaults.MaxCustomerNumberLength)
         {
-            outcome.Error = $"Mapped customer number '{lookupNumber}' exceeds {50} characters.";
+            outcome.Error = $"Mapped customer number '{lookupNumber}' exceeds {FortnoxIntegrationDefaults.MaxCustomerNumberLength} characters.";
             outcome.Retryable = false;
             return outcome;
         }
 
         // The cached entry holds the customer number together with the fields it was last reconciled against.
         var signature = $"{prepared.VATType}|{prepared.VATNumber}|{prepared.Type}";
-        var cachedCustomerNumber = await _staticCacheManager.GetAsync<string>(outcome.CacheKey, (string)null);
-        if (!string.IsNullOrEmpty(cachedCustomerNumber))
+        var cachedEntry = await _staticCacheManager.GetAsync<string>(outcome.CacheKey);
+        if (!string.IsNullOrEmpty(cachedEntry))
         {
-            var cachedParts = cachedCustomerNumber.Split('|', 2);
+            var cachedParts = cachedEntry.Split('|', 2);
             if (cachedParts.Length == 2 && string.Equals(cachedParts[1], signature, StringComparison.InvariantCultureIgnoreCase))
             {
                 outcome.CustomerNumber = cachedParts[0];
@@ -143,9 +143,9 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
                 typeDiffers ? $"type {existing.Type} -> {prepared.Type}" : null,
             }.Where(part => part != null);
 
-            var msg = $"TEST: Customer '{outcome.CustomerNumber}' updated to match order '{order.CustomOrderNumber}' (" + string.Join(", ", parts) + ") (reused despite disparity).";
-            warnings.Add(msg);
-            await _logService.LogAsync(settings, order.StoreId, FortnoxLogType.Customer, FortnoxLogLevel.Warning, msg, updateResponse.FormatDetails(), orderId: order.Id);
+            var message = $"TEST: Customer '{outcome.CustomerNumber}' updated to match order '{order.CustomOrderNumber}' (" + string.Join(", ", parts) + ") (reused despite disparity).";
+            warnings.Add(message);
+            await _logService.LogAsync(settings, order.StoreId, FortnoxLogType.Customer, FortnoxLogLevel.Warning, message, updateResponse.FormatDetails(), orderId: order.Id);
         }
 
         await _staticCacheManager.SetAsync(outcome.CacheKey, outcome.CustomerNumber + "|" + signature);
@@ -166,7 +166,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             var candidate = group.First();
             var cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(FortnoxCacheKeys.ArticleNumberCacheKey, connection.DatabaseNumber, group.Key.ToLowerInvariant());
 
-            var cachedArticleNumber = await _staticCacheManager.GetAsync<string>(cacheKey, (string)null);
+            var cachedArticleNumber = await _staticCacheManager.GetAsync<string>(cacheKey);
             string articleNumber;
             if (!string.IsNullOrEmpty(cachedArticleNumber))
             {

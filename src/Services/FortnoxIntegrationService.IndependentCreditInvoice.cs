@@ -24,19 +24,19 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
             var infoEntries = new List<string>();
             var isEnglishDocument = string.Equals(
                 invoice.Language,
-                "EN",
+                FortnoxIntegrationDefaults.EnglishCode,
                 StringComparison.InvariantCultureIgnoreCase);
-            var creditTemplate = isEnglishDocument
+            var language = isEnglishDocument
                 ? FortnoxIntegrationDefaults.EnglishCode
                 : FortnoxIntegrationDefaults.SwedishCode;
-            var defaultCreditTemplate = refund.RefundType == FortnoxRefundType.Void && !partialAmount.HasValue
+            var remarksKey = refund.RefundType == FortnoxRefundType.Void && !partialAmount.HasValue
                 ? FortnoxDocumentTexts.CancellationRemarks
                 : FortnoxDocumentTexts.CreditRemarks;
             var originalInvoiceReference = record.InvoiceNumber;
             var originalOrderReference = order?.CustomOrderNumber ?? refund.OrderId.ToString();
             var creditRemarks = FortnoxDocumentTexts.Format(
-                creditTemplate,
-                defaultCreditTemplate,
+                language,
+                remarksKey,
                 originalInvoiceReference,
                 originalOrderReference);
 
@@ -45,13 +45,13 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
 
             var creditInvoice = new FortnoxInvoice
             {
-                Remarks = FortnoxInvoiceBuilder.Cut(creditRemarks, 1024),
-                ExternalInvoiceReference1 = FortnoxInvoiceBuilder.Cut(GetRefundReference(refund), 80)
+                Remarks = FortnoxInvoiceBuilder.Cut(creditRemarks, FortnoxIntegrationDefaults.MaxRemarksLength),
+                ExternalInvoiceReference1 = FortnoxInvoiceBuilder.Cut(GetRefundReference(refund), FortnoxIntegrationDefaults.MaxExternalReferenceLength)
             };
 
             var unitCode = FortnoxInvoiceBuilder.Cut(
                 string.IsNullOrWhiteSpace(settings.UnitCode) ? FortnoxIntegrationDefaults.DefaultUnit : settings.UnitCode,
-                20);
+                FortnoxIntegrationDefaults.MaxUnitLength);
 
             if (partialAmount.HasValue)
             {

@@ -84,7 +84,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
             FortnoxCompanyInformation company, string vatNumber, string accountingMethod)
         {
             var settings = await _settingService.LoadSettingAsync<FortnoxIntegrationSettings>(storeScope);
-            var tokenStore = ownConnection ? storeScope : await GetTokenStoreAsync(storeScope);
+            var tokenStoreId = ownConnection ? storeScope : await GetTokenStoreIdAsync(storeScope);
 
             settings.CompanyName = company?.CompanyName ?? string.Empty;
             settings.OrganizationNumber = company?.OrganizationNumber ?? string.Empty;
@@ -92,11 +92,11 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
             settings.DatabaseNumber = company?.DatabaseNumber ?? 0;
             settings.AccountingMethod = accountingMethod ?? string.Empty;
 
-            await _settingService.SaveSettingAsync(settings, x => x.CompanyName, tokenStore, false);
-            await _settingService.SaveSettingAsync(settings, x => x.OrganizationNumber, tokenStore, false);
-            await _settingService.SaveSettingAsync(settings, x => x.CompanyVatNumber, tokenStore, false);
-            await _settingService.SaveSettingAsync(settings, x => x.DatabaseNumber, tokenStore, false);
-            await _settingService.SaveSettingAsync(settings, x => x.AccountingMethod, tokenStore, false);
+            await _settingService.SaveSettingAsync(settings, x => x.CompanyName, tokenStoreId, false);
+            await _settingService.SaveSettingAsync(settings, x => x.OrganizationNumber, tokenStoreId, false);
+            await _settingService.SaveSettingAsync(settings, x => x.CompanyVatNumber, tokenStoreId, false);
+            await _settingService.SaveSettingAsync(settings, x => x.DatabaseNumber, tokenStoreId, false);
+            await _settingService.SaveSettingAsync(settings, x => x.AccountingMethod, tokenStoreId, false);
 
             await _settingService.ClearCacheAsync();
         }

@@ -168,7 +168,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         }
     }
 
-    protected async Task<int> GetTokenStoreAsync(int storeId)
+    protected async Task<int> GetTokenStoreIdAsync(int storeId)
     {
         return storeId > 0 &&
                await _stateService.ValueExistsAsync(FortnoxStateNames.AccessToken, storeId)
@@ -188,9 +188,9 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         // The cache key is scoped to the Fortnox database number so switching
         // accounts can't serve a previous account's data.
         var cacheKeyWithScope = _staticCacheManager.PrepareKeyForDefaultCache(cacheKey, settings.DatabaseNumber);
-        cacheKeyWithScope.CacheTime = 60;
+        cacheKeyWithScope.CacheTime = FortnoxIntegrationDefaults.ListCacheMinutes;
 
-        var cachedItems = await _staticCacheManager.GetAsync<List<T>>(cacheKeyWithScope, (List<T>)null);
+        var cachedItems = await _staticCacheManager.GetAsync<List<T>>(cacheKeyWithScope);
         if (cachedItems != null)
             return (cachedItems, null);
 
@@ -205,7 +205,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 
     protected virtual async Task SaveTokensAsync(int storeId, string accessToken, string refreshToken, DateTime expiresOnUtc, string scope)
     {
-        var targetStoreId = await GetTokenStoreAsync(storeId);
+        var targetStoreId = await GetTokenStoreIdAsync(storeId);
 
         await _stateService.SetValueAsync(FortnoxStateNames.AccessToken, EncryptSecret(accessToken), targetStoreId);
         await _stateService.SetValueAsync(FortnoxStateNames.RefreshToken, EncryptSecret(refreshToken), targetStoreId);
@@ -231,7 +231,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
     protected virtual async Task MarkConnectionErrorAsync(int storeId, string error)
     {
         var settings = await _stateService.LoadSettingsAsync(storeId);
-        var targetStoreId = await GetTokenStoreAsync(storeId);
+        var targetStoreId = await GetTokenStoreIdAsync(storeId);
 
         settings.ConnectionError = CommonHelper.EnsureMaximumLength(string.IsNullOrWhiteSpace(error) ? "Fortnox connection failed." : error.Trim(), 1000);
 
@@ -278,7 +278,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         {
             var createResponse = await _fortnoxHttpClient.CreateUnitAsync(connection, new FortnoxUnit
             {
-                Code = FortnoxInvoiceBuilder.Cut(unitCode, 20),
+                Code = FortnoxInvoiceBuilder.Cut(unitCode, FortnoxIntegrationDefaults.MaxUnitLength),
                 Description = unitCode,
                 CodeEnglish = unitCode
             });
@@ -293,7 +293,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         }
 
         var currencyCode = await _invoiceBuilder.GetPrimaryCurrencyCodeAsync();
-        if (!string.IsNullOrWhiteSpace(currencyCode) && !string.Equals(currencyCode, "SEK", StringComparison.InvariantCultureIgnoreCase))
+        if (!string.IsNullOrWhiteSpace(currencyCode) && !string.Equals(currencyCode, FortnoxIntegrationDefaults.HomeCurrency, StringComparison.InvariantCultureIgnoreCase))
         {
             var currenciesResponse = await _fortnoxHttpClient.GetCurrenciesAsync(connection);
             if (currenciesResponse.IsSuccess && !(currenciesResponse.Data?.Any(currency => string.Equals(currency.Code?.Trim(), currencyCode, StringComparison.InvariantCultureIgnoreCase)) ?? false))
