@@ -54,7 +54,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
 
             var messages = new List<string>();
             var details = new List<string>();
-            var pdf = (Content: (byte[])null, FilePath: (string)null, FileName: (string)null, Error: (string)null, Retryable: false, RetryAtUtc: (DateTime?)null);
+            var pdf = (Content: (byte[])null, FilePath: (string)null, FileName: (string)null, Error: (string)null, ConnectionProblem: false, RetryAtUtc: (DateTime?)null);
 
             //Both the order note and the nopCommerce mail need the invoice PDF
             if (addNote || emailMode == InvoiceEmailMode.NopCommerce)
@@ -64,7 +64,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
                 if (pdf.Content == null)
                 {
                     //Not available yet: try again later
-                    if (pdf.Retryable)
+                    if (pdf.ConnectionProblem)
                     {
                         record.NextAttemptOnUtc = GetPostponeUntilUtc(pdf.RetryAtUtc);
                         await _orderSyncService.UpdateAsync(record);
@@ -111,9 +111,9 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
 
             if (emailMode == InvoiceEmailMode.NopCommerce)
             {
-                (string Error, bool Retryable) queued = await SendInvoiceOnOrderPlacedAsync(order, connection, record, pdf.FilePath, pdf.FileName);
-                emailError = queued.Error;
-                emailRetryable = queued.Retryable;
+                (string Error, bool Retryable) emailResult = await SendInvoiceEmailAsync(order, connection, record, pdf.FilePath, pdf.FileName);
+                emailError = emailResult.Error;
+                emailRetryable = emailResult.Retryable;
 
                 if (string.IsNullOrEmpty(emailError))
                     messages.Add("invoice mail queued");
@@ -196,9 +196,6 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
 
             var connection = await CreateConnectionAsync(settings, record.StoreId);
 
-            FortnoxResponse<object> response;
-            byte[] content;
-
             //An invoice has its own PDF; otherwise the order document is downloaded
             if (record.HasInvoice())
             {
@@ -206,7 +203,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
                 return (result.Content, result.FileName, result.Error);
             }
 
-            (response, content) = await _fortnoxHttpClient.DownloadOrderPdfAsync(connection, record.FortnoxOrderNumber);
+            var (response, content) = await _fortnoxHttpClient.DownloadOrderPdfAsync(connection, record.FortnoxOrderNumber);
 
             if (!response.IsSuccess || content == null || content.Length == 0)
                 return (null, null, response.Error ?? "The document is empty");
@@ -235,8 +232,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
             //Reuse a stored copy instead of calling Fortnox again
             if (_fileProvider.FileExists(path))
             {
-                var stored = await _fileProvider.ReadAllBytesAsync(path);
-                return (stored, fileName, null);
+                return (await _fileProvider.ReadAllBytesAsync(path), fileName, null);
             }
 
             var creditConnection = await CreateConnectionAsync(settings, refund.StoreId);
@@ -297,7 +293,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
                 return null;
 
             if (invoice.Cancelled == true)
-                return "Cancelled";
+                return FortnoxInvoiceStatus.Cancelled;
 
             if (invoice.Credit == true)
                 return "Credit";
@@ -308,7 +304,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
             if (!string.IsNullOrWhiteSpace(invoice.CreditInvoiceReference) && invoice.CreditInvoiceReference != "0")
                 return "Credited";
 
-            return invoice.Booked == true ? "Booked" : "Unbooked";
+            return invoice.Booked == true ? FortnoxInvoiceStatus.Booked : FortnoxInvoiceStatus.Unbooked;
         }
 
         /// <summary>

@@ -127,7 +127,7 @@ public partial class FortnoxIntegrationService
         record.LastSource = source;
 
         if (settings.DocumentType == DocumentType.Order && !string.IsNullOrWhiteSpace(settings.GrantedScopes) &&
-            !FortnoxHttpClient.HasScope(settings.GrantedScopes, "order"))
+            !FortnoxHttpClient.HasScope(settings.GrantedScopes, FortnoxScopes.Order))
         {
             var notGranted = await _localizationService.GetResourceAsync("Plugins.MelveVo.FortnoxIntegration.ScopeNotGranted");
             return await FailUploadAsync(record, order, settings, notGranted, null, FortnoxLogType.Connection, false);

@@ -148,9 +148,9 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 
         foreach (var number in numbers)
         {
-            if (number.Length > 50)
+            if (number.Length > FortnoxIntegrationDefaults.MaxCustomerNumberLength)
             {
-                outcome.Error = $"The collective customer number '{number}' is too long (max. 50 characters).";
+                outcome.Error = $"The collective customer number '{number}' is too long (max. {FortnoxIntegrationDefaults.MaxCustomerNumberLength} characters).";
                 outcome.Retryable = false;
                 return outcome;
             }

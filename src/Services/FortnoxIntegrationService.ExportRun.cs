@@ -59,7 +59,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
     {
         var (orderStatusIds, paymentStatusIds, shippingStatusIds) = GetTriggerFilters(settings);
         var queued = 0;
-        var existing = 0;
+        var alreadyTracked = 0;
         var pageIndex = 0;
 
         while (true)
@@ -72,7 +72,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
                 psIds: paymentStatusIds,
                 ssIds: shippingStatusIds,
                 pageIndex: pageIndex,
-                pageSize: 200);
+                pageSize: FortnoxIntegrationDefaults.ScanPageSize);
             var syncsByOrder = (await _orderSyncService.GetByOrderIdsAsync(
                     orders.Select(order => order.Id).ToArray()))
                 .ToDictionary(record => record.OrderId);
@@ -96,7 +96,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
                 if (sync.Status != FortnoxSyncStatus.Skipped ||
                     GetExportBlocker(order, settings, UploadSource.Scheduled) != null)
                 {
-                    existing++;
+                    alreadyTracked++;
                     continue;
                 }
 
@@ -113,7 +113,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             pageIndex++;
         }
 
-        return (queued, existing);
+        return (queued, alreadyTracked);
     }
 
     /// <summary>
@@ -157,7 +157,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 
         try
         {
-            var historyStart = DateTime.UtcNow.AddDays(-30);
+            var historyStart = DateTime.UtcNow.AddDays(-FortnoxIntegrationDefaults.UploadRecoveryDays);
             var createdFromUtc = settings.ExportFromDateUtc > historyStart ? settings.ExportFromDateUtc : historyStart;
 
             if (settings.ExportTrigger != ExportTrigger.Manual)
@@ -174,7 +174,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             await QueuePaymentCandidatesAsync(store.Id, settings);
             var connection = await CreateConnectionAsync(settings, store.Id);
 
-            var dueSyncs = await _orderSyncService.GetDueAsync(store.Id, DateTime.UtcNow, 50);
+            var dueSyncs = await _orderSyncService.GetDueAsync(store.Id, DateTime.UtcNow, FortnoxIntegrationDefaults.QueueBatchSize);
 
             foreach (var record in dueSyncs)
             {
@@ -215,7 +215,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
                     store.Id,
                     DateTime.UtcNow,
                     Math.Max(1, settings.MaxUploadAttempts),
-                    50);
+                    FortnoxIntegrationDefaults.QueueBatchSize);
                 foreach (var record in awaitingRecords)
                 {
                     try
@@ -253,7 +253,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             runResult.OrdersMarkedPaid += await RetryMarkOrdersPaidAsync(store.Id, settings, connection);
 
             var paymentRecords = await _orderSyncService.GetDuePaymentsAsync(store.Id,
-                DateTime.UtcNow, 50);
+                DateTime.UtcNow, FortnoxIntegrationDefaults.QueueBatchSize);
             foreach (var record in paymentRecords)
             {
                 try
@@ -278,7 +278,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             }
 
             var documentRecords = await _orderSyncService.GetDueDocumentsAsync(store.Id,
-                DateTime.UtcNow, 50);
+                DateTime.UtcNow, FortnoxIntegrationDefaults.QueueBatchSize);
             foreach (var record in documentRecords)
             {
                 try
@@ -305,7 +305,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             }
 
             var refunds = await _orderSyncService.GetDueRefundsAsync(store.Id,
-                DateTime.UtcNow, 50);
+                DateTime.UtcNow, FortnoxIntegrationDefaults.QueueBatchSize);
             foreach (var refund in refunds)
             {
                 try

@@ -28,7 +28,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
     /// <param name="pdfPath">The path of the invoice PDF.</param>
     /// <param name="fileName">The attachment file name.</param>
     /// <returns>The error message or null, and a flag.</returns>
-    public async Task<(string, bool)> SendInvoiceOnOrderPlacedAsync(Order order, FortnoxConnection connection,
+    public async Task<(string, bool)> SendInvoiceEmailAsync(Order order, FortnoxConnection connection,
         FortnoxOrderSync record, string pdfPath, string fileName)
     {
         var store = await _storeService.GetStoreByIdAsync(order.StoreId);

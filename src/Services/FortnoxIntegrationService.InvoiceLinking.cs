@@ -41,7 +41,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         if (settings.DocumentType == DocumentType.Order)
         {
             FortnoxResponse<List<FortnoxOrder>> ordersResponse = await _fortnoxHttpClient.ListOrdersAsync(connection,
-                filter, 1, 500);
+                filter, 1, FortnoxIntegrationDefaults.ListPageSize);
             if (!ordersResponse.IsSuccess)
                 return lookup.Fail<List<FortnoxOrder>>(ordersResponse);
 
@@ -78,7 +78,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         }
 
         FortnoxResponse<List<FortnoxInvoice>> invoicesResponse = await _fortnoxHttpClient.ListInvoicesAsync(connection,
-            filter, 1, 500);
+            filter, 1, FortnoxIntegrationDefaults.ListPageSize);
         if (!invoicesResponse.IsSuccess)
             return lookup.Fail<List<FortnoxInvoice>>(invoicesResponse);
 
@@ -126,7 +126,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
     protected static void ApplyInvoiceFields(FortnoxOrderSync record, FortnoxInvoice invoice)
     {
         if (!string.IsNullOrWhiteSpace(invoice.DocumentNumber))
-            record.InvoiceNumber = CommonHelper.EnsureMaximumLength(invoice.DocumentNumber.Trim(), 50);
+            record.InvoiceNumber = CommonHelper.EnsureMaximumLength(invoice.DocumentNumber.Trim(), FortnoxIntegrationDefaults.MaxNumberLength);
 
         record.InvoiceStatus = GetInvoiceStatus(invoice);
         record.InvoiceTotal = invoice.TotalToPay ?? invoice.Total ?? record.InvoiceTotal;
@@ -138,7 +138,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         if (!string.IsNullOrWhiteSpace(invoice.Currency))
             record.CurrencyCode = CommonHelper.EnsureMaximumLength(invoice.Currency.Trim(), 10);
         if (!string.IsNullOrWhiteSpace(invoice.CustomerNumber))
-            record.CustomerNumber = CommonHelper.EnsureMaximumLength(invoice.CustomerNumber.Trim(), 50);
+            record.CustomerNumber = CommonHelper.EnsureMaximumLength(invoice.CustomerNumber.Trim(), FortnoxIntegrationDefaults.MaxCustomerNumberLength);
 
         FortnoxPaymentStatus status = ToPaymentStatus(invoice);
         if (status == FortnoxPaymentStatus.Paid && record.PaymentStatus != FortnoxPaymentStatus.Paid)

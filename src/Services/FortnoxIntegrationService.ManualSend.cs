@@ -45,7 +45,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             var connection = await CreateConnectionAsync(settings, row.StoreId);
             var result = await SendDocumentAsync(row, null, settings, connection, true);
 
-            return (row, !result.Item1 || !string.IsNullOrEmpty(result.Item3) ? result.Item3 ?? "n/a" : null);
+            return (row, !result.Success || !string.IsNullOrEmpty(result.Error) ? result.Error ?? "n/a" : null);
         }
         finally
         {

@@ -103,8 +103,8 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             return 0;
 
         var markedPaid = 0;
-        var createdAfterUtc = DateTime.UtcNow.AddDays(-7);
-        var pending = await _orderSyncService.GetPaidNotMarkedAsync(storeId, createdAfterUtc, 20);
+        var createdAfterUtc = DateTime.UtcNow.AddDays(-FortnoxIntegrationDefaults.MarkPaidRetryDays);
+        var pending = await _orderSyncService.GetPaidNotMarkedAsync(storeId, createdAfterUtc, FortnoxIntegrationDefaults.MarkPaidRetryBatchSize);
         foreach (var record in pending)
             if (await TryMarkOrderPaidAsync(record, settings, connection))
                 markedPaid++;
@@ -117,9 +117,9 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 
     /// <summary>
     /// Applies invoice status.
-    /// Returns: (valid, paymentReceived) - valid=true if the invoice fields changed and the record was updated.
+    /// Returns: (Updated, MarkedPaid) - Updated=true if the invoice fields changed and the record was updated.
     /// </summary>
-    protected virtual async Task<(bool valid, bool paymentReceived)> ApplyInvoiceStatusAsync(
+    protected virtual async Task<(bool Updated, bool MarkedPaid)> ApplyInvoiceStatusAsync(
         FortnoxOrderSync record,
         FortnoxInvoice invoice,
         FortnoxIntegrationSettings settings,

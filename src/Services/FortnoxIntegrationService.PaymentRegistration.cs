@@ -100,7 +100,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             return (null, false, $"Fortnox invoice {record.InvoiceNumber} was cancelled, the payment cannot be registered.");
         }
 
-        var invoicePaidAt = order.PaidDateUtc ?? DateTime.UtcNow;
+        var paidOnUtc = order.PaidDateUtc ?? DateTime.UtcNow;
 
         var amountToRegister = invoiceResult.Data.Balance ?? record.InvoiceBalance;
 
@@ -113,7 +113,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
             return (null, false, null);
         }
 
-        var paymentDate = FortnoxHttpClient.FormatDate(FortnoxHttpClient.ToSwedishDate(invoicePaidAt));
+        var paymentDate = FortnoxHttpClient.FormatDate(FortnoxHttpClient.ToSwedishDate(paidOnUtc));
 
         var payment = new FortnoxInvoicePayment
         {
@@ -131,9 +131,9 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         var orderTotal = FortnoxInvoiceBuilder.Round2(order.OrderTotal);
         var roundingDifference = FortnoxInvoiceBuilder.Round2(toPay - orderTotal);
 
-        var foreignCurrency = !string.IsNullOrWhiteSpace(invoiceResult.Data.Currency) && !string.Equals(invoiceResult.Data.Currency, "SEK", StringComparison.InvariantCultureIgnoreCase);
+        var foreignCurrency = !string.IsNullOrWhiteSpace(invoiceResult.Data.Currency) && !string.Equals(invoiceResult.Data.Currency, FortnoxIntegrationDefaults.HomeCurrency, StringComparison.InvariantCultureIgnoreCase);
 
-        if (!foreignCurrency && amountToRegister == toPay && roundingDifference != decimal.Zero && Math.Abs(roundingDifference) < 1.00m && settings.RoundingAccount > 0)
+        if (!foreignCurrency && amountToRegister == toPay && roundingDifference != decimal.Zero && Math.Abs(roundingDifference) < FortnoxIntegrationDefaults.MaxWriteOff && settings.RoundingAccount > 0)
         {
             // Pay the order's amount and write the rounding difference off to the rounding account.
             payment.Amount = amountToRegister - roundingDifference;
@@ -143,7 +143,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
                 {
                     Amount = roundingDifference,
                     AccountNumber = settings.RoundingAccount.ToString(CultureInfo.InvariantCulture),
-                    Description = FortnoxDocumentTexts.Get("invoice-rounding", "Rounding")
+                    Description = FortnoxDocumentTexts.Get("invoice-rounding", FortnoxDocumentTexts.Rounding)
                 }
             };
         }
@@ -166,7 +166,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 
                 if (existingPayment is not null)
                 {
-                    await this.CompletePaymentAsync(record, existingPayment.Number, invoicePaidAt);
+                    await this.CompletePaymentAsync(record, existingPayment.Number, paidOnUtc);
 
                     await this._logService.LogAsync(settings, record.StoreId, FortnoxLogType.Payment, FortnoxLogLevel.Warning, $"Payment {existingPayment.Number} for order {order.CustomOrderNumber} was recovered as already registered for invoice {record.InvoiceNumber} " + "instead of being registered again.", existingResult.FormatDetails(), order.Id);
 
@@ -220,13 +220,13 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
                 bookkeepWarnings.Add($"Payment {paymentNumber} was created in Fortnox but could not be bookkept ({bookkeepResult.Error}).");
         }
 
-        await this.CompletePaymentAsync(record, paymentNumber, invoicePaidAt);
+        await this.CompletePaymentAsync(record, paymentNumber, paidOnUtc);
 
         record.InvoiceBalance = decimal.Zero;
         record.InvoiceStatus = "Settled";
         await this._orderSyncService.UpdateAsync(record);
 
-        var message = $"Order {order.CustomOrderNumber}: invoice {record.InvoiceNumber} was paid at Fortnox with payment {paymentNumber}, {payment.Amount:0.00} {invoiceResult.Data.Currency ?? "SEK"}, {paymentDate} as payment date and mode of payment {modeOfPayment}";
+        var message = $"Order {order.CustomOrderNumber}: invoice {record.InvoiceNumber} was paid at Fortnox with payment {paymentNumber}, {payment.Amount:0.00} {invoiceResult.Data.Currency ?? FortnoxIntegrationDefaults.HomeCurrency}, {paymentDate} as payment date and mode of payment {modeOfPayment}";
 
         var writeOffMessage = payment.WriteOffs?.Any() == true
             ? $", rounding {roundingDifference:0.00} written off to account {settings.RoundingAccount}"

@@ -130,7 +130,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
     public virtual async Task<(int, int)> QueueMissingOrdersAsync(int? storeId, DateTime createdFromUtc, DateTime createdToUtc)
     {
         var queued = 0;
-        var existing = 0;
+        var alreadyTracked = 0;
 
         foreach (var store in await _storeService.GetAllStoresAsync())
         {
@@ -142,11 +142,11 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
                 continue;
 
             var result = await QueueQualifyingOrdersAsync(store, settings, createdFromUtc, createdToUtc, UploadSource.Bulk);
-            queued += result.Item1;
-            existing += result.Item2;
+            queued += result.Queued;
+            alreadyTracked += result.AlreadyTracked;
         }
 
-        return (queued, existing);
+        return (queued, alreadyTracked);
     }
 
     /// <summary>
@@ -277,7 +277,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
     protected virtual async Task CompletePaymentAsync(FortnoxOrderSync record, string paymentNumber, DateTime? paidOnUtc)
     {
         // an empty payment number keeps the one already recorded
-        record.PaymentNumber = string.IsNullOrWhiteSpace(paymentNumber) ? record.PaymentNumber : CommonHelper.EnsureMaximumLength(paymentNumber.Trim(), 50);
+        record.PaymentNumber = string.IsNullOrWhiteSpace(paymentNumber) ? record.PaymentNumber : CommonHelper.EnsureMaximumLength(paymentNumber.Trim(), FortnoxIntegrationDefaults.MaxNumberLength);
         record.PaymentSyncStatus = FortnoxPaymentSyncStatus.Registered;
         record.PaymentAttempts = 0;
         record.PaymentLastError = null;

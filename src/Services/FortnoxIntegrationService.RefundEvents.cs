@@ -83,7 +83,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
                     osIds: orderStatusIds,
                     psIds: paymentStatusIds,
                     pageIndex: pageIndex,
-                    pageSize: 200);
+                    pageSize: FortnoxIntegrationDefaults.ScanPageSize);
 
                 var orderIds = orders.Select(order => order.Id).ToArray();
                 var records = (await _orderSyncService.GetByOrderIdsAsync(orderIds)).ToDictionary(record => record.OrderId);

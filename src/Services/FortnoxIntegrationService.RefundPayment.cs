@@ -47,7 +47,7 @@ public partial class FortnoxIntegrationService
             return message;
         }
 
-        refund.RefundPaymentNumber = CommonHelper.EnsureMaximumLength(paymentResult.Data?.Number, 50);
+        refund.RefundPaymentNumber = CommonHelper.EnsureMaximumLength(paymentResult.Data?.Number, FortnoxIntegrationDefaults.MaxNumberLength);
         await _orderSyncService.UpdateRefundAsync(refund);
 
         var details = paymentResult.FormatDetails();

@@ -30,7 +30,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         {
             fromUtc = TryParseState(parts[0], out var checkpointUtc)
                 ? checkpointUtc.Subtract(FortnoxIntegrationDefaults.StatusCheckOverlap)
-                : startedUtc.AddDays(-30);
+                : startedUtc.AddDays(-FortnoxIntegrationDefaults.StatusCheckInitialDays);
         }
 
         var filters = new List<KeyValuePair<string, string>>
@@ -45,10 +45,10 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         var nextPage = startPage;
         var page = startPage;
 
-        while (page < startPage + 20)
+        while (page < startPage + FortnoxIntegrationDefaults.StatusCheckMaxPages)
         {
             nextPage = page + 1;
-            var response = await _fortnoxHttpClient.ListInvoicesAsync(connection, filters, page, 500);
+            var response = await _fortnoxHttpClient.ListInvoicesAsync(connection, filters, page, FortnoxIntegrationDefaults.ListPageSize);
 
             if (!response.IsSuccess)
             {
@@ -77,34 +77,34 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
                     if (!settingsByStore.TryGetValue(record.StoreId, out var recordSettings))
                         settingsByStore[record.StoreId] = recordSettings = await _stateService.LoadSettingsAsync(record.StoreId);
 
-                    var paidDateChanged = (await ApplyInvoiceStatusAsync(record, invoice, recordSettings, connection)).Item2;
+                    var markedPaid = (await ApplyInvoiceStatusAsync(record, invoice, recordSettings, connection)).MarkedPaid;
 
-                    if (paidDateChanged)
+                    if (markedPaid)
                         runResult.OrdersMarkedPaid++;
                 }
 
                 var refunds = await _orderSyncService.GetRefundsByCreditInvoiceNumbersAsync(connection.DatabaseNumber, numbers);
 
-                foreach (var record in refunds)
+                foreach (var refund in refunds)
                 {
-                    if (!byNumber.TryGetValue(record.CreditInvoiceNumber, out var invoice))
+                    if (!byNumber.TryGetValue(refund.CreditInvoiceNumber, out var invoice))
                         continue;
 
                     var status = GetInvoiceStatus(invoice);
-                    var booked = invoice.Booked ?? record.IsBooked;
+                    var booked = invoice.Booked ?? refund.IsBooked;
 
-                    if (!string.Equals(record.CreditInvoiceStatus, status, StringComparison.InvariantCultureIgnoreCase) || record.IsBooked != booked)
+                    if (!string.Equals(refund.CreditInvoiceStatus, status, StringComparison.InvariantCultureIgnoreCase) || refund.IsBooked != booked)
                     {
-                        record.CreditInvoiceStatus = status;
-                        record.IsBooked = booked;
-                        await _orderSyncService.UpdateRefundAsync(record);
+                        refund.CreditInvoiceStatus = status;
+                        refund.IsBooked = booked;
+                        await _orderSyncService.UpdateRefundAsync(refund);
                     }
                 }
             }
 
             var totalPages = response.Meta?.TotalPages ?? 1;
 
-            if (page >= totalPages || items.Count < 500)
+            if (page >= totalPages || items.Count < FortnoxIntegrationDefaults.ListPageSize)
             {
                 complete = true;
                 break;
@@ -115,7 +115,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
         if (complete && settings.DocumentType == DocumentType.Order)
         {
             var orderFilters = new List<KeyValuePair<string, string>> { new("lastmodified", FortnoxHttpClient.FormatLastModified(fromUtc)) };
-            var orderResponse = await _fortnoxHttpClient.ListOrdersAsync(connection, orderFilters, 1, 500);
+            var orderResponse = await _fortnoxHttpClient.ListOrdersAsync(connection, orderFilters, 1, FortnoxIntegrationDefaults.ListPageSize);
 
             if (orderResponse.IsSuccess)
             {

@@ -41,15 +41,15 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 
             var fortnoxOrder = document.Order;
 
-            record.FortnoxOrderNumber = CommonHelper.EnsureMaximumLength(fortnoxOrder.DocumentNumber?.Trim(), 50);
+            record.FortnoxOrderNumber = CommonHelper.EnsureMaximumLength(fortnoxOrder.DocumentNumber?.Trim(), FortnoxIntegrationDefaults.MaxNumberLength);
 
             //Fortnox assigns the customer number on creation, so the one we sent may not be the one on record.
-            record.CustomerNumber = CommonHelper.EnsureMaximumLength(fortnoxOrder.CustomerNumber?.Trim() ?? draft?.Order?.CustomerNumber, 50);
+            record.CustomerNumber = CommonHelper.EnsureMaximumLength(fortnoxOrder.CustomerNumber?.Trim() ?? draft?.Order?.CustomerNumber, FortnoxIntegrationDefaults.MaxCustomerNumberLength);
             record.InvoiceTotal = fortnoxOrder.Total ?? draft?.ExpectedTotal ?? record.InvoiceTotal;
             record.InvoiceBalance = record.InvoiceTotal;
             record.InvoiceStatus = fortnoxOrder.Cancelled == true
-                ? "Cancelled"
-                : "Not cancelled";
+                ? FortnoxInvoiceStatus.Cancelled
+                : FortnoxInvoiceStatus.Pending;
             record.PaymentStatus = FortnoxPaymentStatus.None;
             record.DocumentStatus = FortnoxDocumentStatus.None;
 
@@ -57,7 +57,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 
             if (draft != null
                 && fortnoxOrder.Total.HasValue
-                && Math.Abs(fortnoxOrder.Total.Value - draft.ExpectedTotal) > 0.05m)
+                && Math.Abs(fortnoxOrder.Total.Value - draft.ExpectedTotal) > FortnoxIntegrationDefaults.RoundingTolerance)
             {
                 warnings.Add($"Fortnox values the order at {fortnoxOrder.Total.Value:0.00} but nopCommerce at {draft.ExpectedTotal:0.00}. Check the customer's VAT treatment.");
             }
@@ -90,7 +90,7 @@ public partial class FortnoxIntegrationService : IFortnoxIntegrationService
 
             if (draft != null
                 && (fortnoxInvoice.TotalToPay ?? fortnoxInvoice.Total) is { } fortnoxTotal
-                && Math.Abs(fortnoxTotal - draft.ExpectedTotal) > 0.05m)
+                && Math.Abs(fortnoxTotal - draft.ExpectedTotal) > FortnoxIntegrationDefaults.RoundingTolerance)
             {
                 warnings.Add($"Fortnox values the invoice at {fortnoxTotal:0.00} {record.CurrencyCode} but nopCommerce at {draft.ExpectedTotal:0.00} {record.CurrencyCode}."
                     + (fortnoxInvoice.RoundOff is { } roundOff && roundOff != 0 ? $" Round-off: {roundOff:0.00}." : string.Empty));
