@@ -72,7 +72,7 @@ public class FortnoxIntegrationPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
         await _messageTemplateService.InsertMessageTemplateAsync(newEmailTemplate);
 
         var languages = await _languageService.GetAllLanguagesAsync(true);
-        var swedishLanguages = languages.Where(language => language.LanguageCulture?.StartsWith("sv", StringComparison.InvariantCultureIgnoreCase) == true);
+        var swedishLanguages = languages.Where(language => language.LanguageCulture?.StartsWith(FortnoxIntegrationDefaults.SwedishCode, StringComparison.InvariantCultureIgnoreCase) == true);
         foreach (var language in swedishLanguages)
         {
             await _localizedEntityService.SaveLocalizedValueAsync(newEmailTemplate, x => x.Subject, Messages.EmailTemplateSubject, language.Id);
@@ -149,7 +149,7 @@ public class FortnoxIntegrationPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
             InvoiceRemarksPaid = "Daldarex bookkeeped invoice",
             InvoiceRemarksUnpaid = "Invoice exported from Daldarex",
             InvoiceComments = "Exported from Daldarex Online Store",
-            UnitCode = "st",
+            UnitCode = FortnoxIntegrationDefaults.DefaultUnit,
 
             CustomerMode = CustomerMode.CollectiveCustomer,
             CollectiveCustomerNumberPrefix = "DALDAREX-COLL-",
@@ -187,7 +187,7 @@ public class FortnoxIntegrationPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
             showDebugInfo = false,
                     
             SerialNumber = string.Empty,
-            Version = 101
+            Version = PluginLog.ReleaseVersion
         });
         await InstallMessageTemplateAsync();
 
@@ -198,8 +198,8 @@ public class FortnoxIntegrationPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
         }
 
 
-        var versionTask = await _scheduleTaskService.GetTaskByTypeAsync(FortnoxIntegrationDefaults.TaskType);
-        if (versionTask == null)
+        var task = await _scheduleTaskService.GetTaskByTypeAsync(FortnoxIntegrationDefaults.TaskType);
+        if (task == null)
         {
             await _scheduleTaskService.InsertTaskAsync(new ScheduleTask
             {
@@ -256,16 +256,16 @@ public class FortnoxIntegrationPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
     {
         var settingService = EngineContext.Current.Resolve<Nop.Services.Configuration.ISettingService>();
 
-        var s = await settingService.LoadSettingAsync<FortnoxIntegrationSettings>();
+        var settings = await settingService.LoadSettingAsync<FortnoxIntegrationSettings>();
 
-        var upgradeversion = s.Version < 101;
+        var upgradeVersion = settings.Version < PluginLog.ReleaseVersion;
 
-        await InstallLocaleResources.UpdateAsync(upgradeversion);
+        await InstallLocaleResources.UpdateAsync(upgradeVersion);
 
-        if (upgradeversion)
+        if (upgradeVersion)
         {
-            s.Version = 101;
-            await settingService.SaveSettingAsync(s, x => x.Version, 0, false);
+            settings.Version = PluginLog.ReleaseVersion;
+            await settingService.SaveSettingAsync(settings, x => x.Version, 0, false);
             await settingService.ClearCacheAsync();
         }
 

@@ -52,7 +52,7 @@ public static class FortnoxDocumentTexts
 
     public static string FormatDate(DateTime date)
     {
-        return date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        return date.ToString(FortnoxIntegrationDefaults.DateFormat, CultureInfo.InvariantCulture);
     }
 
     public static string FormatRate(string language, decimal rate)
@@ -68,7 +68,7 @@ public static class FortnoxDocumentTexts
 
     public static string ToFortnoxLanguage(string language)
     {
-        return IsSwedish(language) ? "SV" : "EN";
+        return IsSwedish(language) ? FortnoxIntegrationDefaults.SwedishCode : FortnoxIntegrationDefaults.EnglishCode;
     }
 
     public static CultureInfo GetCulture(string language)

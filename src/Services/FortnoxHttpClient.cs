@@ -264,7 +264,7 @@ public class FortnoxHttpClient
         request.Headers.Authorization = GetBasicAuthorization(clientId, clientSecret);
         request.Headers.Accept.Add(new("application/json"));
 
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(FortnoxIntegrationDefaults.TokenTimeoutSeconds));
 
         var grantType = form.FirstOrDefault(field => field.Key == "grant_type").Value;
         try
@@ -295,7 +295,7 @@ public class FortnoxHttpClient
 
             var token = JsonConvert.DeserializeObject<FortnoxTokenResponse>(body, SerializerSettings);
             if (string.IsNullOrEmpty(token?.AccessToken))
-                return (null, "Fortnox token response error: " + "access token missing or invalid", null);
+                return (null, "Fortnox token response error: access token missing or invalid", null);
 
             await LogMessageAsync(
                 $"{grantType} {FortnoxIntegrationDefaults.TokenUrl} clientId={clientId} => " +
@@ -304,7 +304,7 @@ public class FortnoxHttpClient
         }
         catch (OperationCanceledException)
         {
-            return (null, $"Fortnox token endpoint didn't respond {30} seconds, try again later", null);
+            return (null, $"Fortnox token endpoint didn't respond {FortnoxIntegrationDefaults.TokenTimeoutSeconds} seconds, try again later", null);
         }
         catch (HttpRequestException ex)
         {
@@ -413,7 +413,7 @@ public class FortnoxHttpClient
                 // Refresh token used up: reauthorization via browser is required
                 if (string.Equals(code, "invalid_grant", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    var message = $"Fortnox authorization has expired (invalid_grant), do a new authorization (refresh token valid {45} days), {error}";
+                    var message = $"Fortnox authorization has expired (invalid_grant), do a new authorization (refresh token valid {FortnoxIntegrationDefaults.RefreshTokenLifetimeDays} days), {error}";
                     if (connection.MarkConnectionErrorAsync is not null)
                     {
                         try
@@ -434,7 +434,7 @@ public class FortnoxHttpClient
                 return (null, "Connection to Fortnox failed when renewing the access token: " + error + ", try again later");
             }
 
-            var expiresIn = token.ExpiresIn > 0 ? token.ExpiresIn : 3600;
+            var expiresIn = token.ExpiresIn > 0 ? token.ExpiresIn : FortnoxIntegrationDefaults.DefaultAccessTokenLifetimeSeconds;
             var memory = new MemoryToken
             {
                 AccessToken = token.AccessToken,
@@ -514,9 +514,9 @@ public class FortnoxHttpClient
                 }
 
                 // { "error": 404, "message": "..." }
-                var single = document.GetValue("message", StringComparison.OrdinalIgnoreCase)?.ToString();
-                if (!string.IsNullOrWhiteSpace(single))
-                    return (error + ": " + single, 0);
+                var message = document.GetValue("message", StringComparison.OrdinalIgnoreCase)?.ToString();
+                if (!string.IsNullOrWhiteSpace(message))
+                    return (error + ": " + message, 0);
             }
         }
         catch
@@ -599,7 +599,7 @@ public class FortnoxHttpClient
 
     public static bool HasScope(string? scopes, string scope)
     {
-        return NormalizeScopes(scopes).Split(' ').Contains<string?>(scope?.Trim().ToLowerInvariant());
+        return NormalizeScopes(scopes).Split(' ').Contains(scope?.Trim().ToLowerInvariant());
     }
 
     /// <summary>
@@ -666,7 +666,7 @@ public class FortnoxHttpClient
         {
             try
             {
-                return TimeZoneInfo.FindSystemTimeZoneById("Europe/Stockholm");
+                return TimeZoneInfo.FindSystemTimeZoneById(FortnoxIntegrationDefaults.TimeZoneId);
             }
             catch
             {
@@ -766,7 +766,7 @@ public class FortnoxHttpClient
                 if (json is not null)
                     request.Content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
 
-                using var requestTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+                using var requestTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(FortnoxIntegrationDefaults.RequestTimeoutSeconds));
 
                 var retry = false;
                 var stopwatch = Stopwatch.StartNew();
@@ -805,7 +805,7 @@ public class FortnoxHttpClient
                     stopwatch.Stop();
 
                     // A request timeout (CTS 60 s), not a shutdown of the application
-                    result.Error = $"Fortnox didn't respond {60} seconds, try again later";
+                    result.Error = $"Fortnox didn't respond {FortnoxIntegrationDefaults.RequestTimeoutSeconds} seconds, try again later";
                     result.IsTimeout = true;
                     result.IsUncertain = !isGet;
                     retry = isGet;
@@ -833,7 +833,7 @@ public class FortnoxHttpClient
 
                 response?.Dispose();
 
-                if (!retry || attempt >= 4 || delay > FortnoxIntegrationDefaults.MaxRetryDelay)
+                if (!retry || attempt >= FortnoxIntegrationDefaults.MaxAttemptsPerRequest || delay > FortnoxIntegrationDefaults.MaxRetryDelay)
                 {
                     // HTTP 429: we need to delay our processing
                     if (result.StatusCode == 429)
@@ -843,7 +843,7 @@ public class FortnoxHttpClient
                     }
                     // HTTP 401 after the renewed token as well
                     else if (result.StatusCode == 401 && !result.IsAuthorizationError)
-                        ApplyError<TResult>(result, HttpStatusCode.Unauthorized, isGet);
+                        ApplyError(result, HttpStatusCode.Unauthorized, isGet);
 
                     return result;
                 }
@@ -851,7 +851,6 @@ public class FortnoxHttpClient
                 if (delay > TimeSpan.Zero)
                     await Task.Delay(delay);
             }
-            response = null;
         }
     }
 
@@ -934,7 +933,7 @@ public class FortnoxHttpClient
                 request.Headers.Authorization = new("Bearer", accessToken.Trim());
                 request.Headers.Accept.Add(new(accept));
 
-                using var requestTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+                using var requestTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(FortnoxIntegrationDefaults.RequestTimeoutSeconds));
 
                 var retry = false;
                 byte[]? content = null;
@@ -988,7 +987,7 @@ public class FortnoxHttpClient
                     stopwatch.Stop();
 
                     // A request timeout (CTS 60 s), not a shutdown of the application
-                    result.Error = $"Fortnox didn't respond {60} seconds, try again later";
+                    result.Error = $"Fortnox didn't respond {FortnoxIntegrationDefaults.RequestTimeoutSeconds} seconds, try again later";
                     result.IsTimeout = true;
                     retry = true; // A GET: the answer can be retrieved again without problems
                 }
@@ -1011,7 +1010,7 @@ public class FortnoxHttpClient
 
                 response?.Dispose();
 
-                if (!retry || attempt >= 4 || delay > FortnoxIntegrationDefaults.MaxRetryDelay)
+                if (!retry || attempt >= FortnoxIntegrationDefaults.MaxAttemptsPerRequest || delay > FortnoxIntegrationDefaults.MaxRetryDelay)
                 {
                     if (result.StatusCode == 429)
                     {
@@ -1019,7 +1018,7 @@ public class FortnoxHttpClient
                         result.RetryAtUtc = DateTime.UtcNow.Add(delay > TimeSpan.Zero ? delay : TimeSpan.FromMinutes(1));
                     }
                     else if (!result.IsSuccess && string.IsNullOrEmpty(result.Error))
-                        ApplyError<object>(result, (HttpStatusCode)result.StatusCode, true);
+                        ApplyError(result, (HttpStatusCode)result.StatusCode, true);
 
                     return (result, content);
                 }
@@ -1027,7 +1026,6 @@ public class FortnoxHttpClient
                 if (delay > TimeSpan.Zero)
                     await Task.Delay(delay);
             }
-            response = null;
         }
     }
 
@@ -1055,7 +1053,7 @@ public class FortnoxHttpClient
     {
         return SendAsync<List<FortnoxTermsOfPayment>>(connection, HttpMethod.Get, FortnoxIntegrationDefaults.TermsOfPaymentPath, null, null, new List<KeyValuePair<string, string>>
         {
-            new("limit", 500.ToString(CultureInfo.InvariantCulture))
+            new("limit", FortnoxIntegrationDefaults.ListPageSize.ToString(CultureInfo.InvariantCulture))
         }, FortnoxIntegrationDefaults.TermsOfPaymentListRoot);
     }
 
@@ -1063,7 +1061,7 @@ public class FortnoxHttpClient
     {
         return SendAsync<List<FortnoxModeOfPayment>>(connection, HttpMethod.Get, FortnoxIntegrationDefaults.ModesOfPaymentPath, null, null, new List<KeyValuePair<string, string>>
         {
-            new("limit", 500.ToString(CultureInfo.InvariantCulture))
+            new("limit", FortnoxIntegrationDefaults.ListPageSize.ToString(CultureInfo.InvariantCulture))
         }, FortnoxIntegrationDefaults.ModesOfPaymentListRoot);
     }
 
@@ -1071,7 +1069,7 @@ public class FortnoxHttpClient
     {
         return SendAsync<List<FortnoxCurrency>>(connection, HttpMethod.Get, FortnoxIntegrationDefaults.CurrenciesPath, null, null, new List<KeyValuePair<string, string>>
         {
-            new("limit", 500.ToString(CultureInfo.InvariantCulture))
+            new("limit", FortnoxIntegrationDefaults.ListPageSize.ToString(CultureInfo.InvariantCulture))
         }, FortnoxIntegrationDefaults.CurrenciesListRoot);
     }
 
@@ -1079,7 +1077,7 @@ public class FortnoxHttpClient
     {
         return SendAsync<List<FortnoxUnit>>(connection, HttpMethod.Get, FortnoxIntegrationDefaults.UnitsPath, null, null, new List<KeyValuePair<string, string>>
         {
-            new("limit", 500.ToString(CultureInfo.InvariantCulture))
+            new("limit", FortnoxIntegrationDefaults.ListPageSize.ToString(CultureInfo.InvariantCulture))
         }, FortnoxIntegrationDefaults.UnitsListRoot);
     }
 
@@ -1185,7 +1183,7 @@ public class FortnoxHttpClient
         return DownloadAsync(connection, FortnoxIntegrationDefaults.InvoicesPath + "/" + Uri.EscapeDataString(invoiceNumber) + FortnoxIntegrationDefaults.InvoicePdfPath);
     }
 
-    public virtual async Task<FortnoxResponse<List<FortnoxInvoice>>> ListInvoicesAsync(FortnoxConnection connection, IEnumerable<KeyValuePair<string, string>>? filters, int page = 1, int limit = 500)
+    public virtual async Task<FortnoxResponse<List<FortnoxInvoice>>> ListInvoicesAsync(FortnoxConnection connection, IEnumerable<KeyValuePair<string, string>>? filters, int page = 1, int limit = FortnoxIntegrationDefaults.ListPageSize)
     {
         var parameters = new List<KeyValuePair<string, string>>();
         if (filters is not null)
@@ -1245,7 +1243,7 @@ public class FortnoxHttpClient
         return DownloadAsync(connection, FortnoxIntegrationDefaults.OrdersPath + "/" + Uri.EscapeDataString(orderNumber) + FortnoxIntegrationDefaults.OrderPdfPath);
     }
 
-    public virtual async Task<FortnoxResponse<List<FortnoxOrder>>> ListOrdersAsync(FortnoxConnection connection, IEnumerable<KeyValuePair<string, string>>? filters, int page = 1, int limit = 500)
+    public virtual async Task<FortnoxResponse<List<FortnoxOrder>>> ListOrdersAsync(FortnoxConnection connection, IEnumerable<KeyValuePair<string, string>>? filters, int page = 1, int limit = FortnoxIntegrationDefaults.ListPageSize)
     {
         var parameters = new List<KeyValuePair<string, string>>();
         if (filters is not null)

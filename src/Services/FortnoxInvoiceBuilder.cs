@@ -134,7 +134,7 @@ public class FortnoxInvoiceBuilder
 
     public static string ClassifyCountry(string countryCode)
     {
-        if (string.IsNullOrWhiteSpace(countryCode) || string.Equals(countryCode, "SE", StringComparison.InvariantCultureIgnoreCase))
+        if (string.IsNullOrWhiteSpace(countryCode) || string.Equals(countryCode, FortnoxIntegrationDefaults.SwedenCountryCode, StringComparison.InvariantCultureIgnoreCase))
             return "SE";
 
         return FortnoxIntegrationDefaults.EuCountries.Contains(countryCode) ? "EU" : "OUTSIDE_EU";
@@ -211,11 +211,11 @@ public class FortnoxInvoiceBuilder
     {
         return settings.DocumentLanguage switch
         {
-            DocumentLanguage.English => "EN",
+            DocumentLanguage.English => FortnoxIntegrationDefaults.EnglishCode,
             DocumentLanguage.CustomerLanguage => await _languageService.GetLanguageByIdAsync(order.CustomerLanguageId)
                 is { LanguageCulture: { } culture } &&
-                culture.StartsWith("sv", StringComparison.InvariantCultureIgnoreCase) ? "SV" : "EN",
-            _ => "SV",
+                culture.StartsWith(FortnoxIntegrationDefaults.SwedishCode, StringComparison.InvariantCultureIgnoreCase) ? FortnoxIntegrationDefaults.SwedishCode : FortnoxIntegrationDefaults.EnglishCode,
+            _ => FortnoxIntegrationDefaults.SwedishCode,
         };
     }
 
@@ -250,7 +250,7 @@ public class FortnoxInvoiceBuilder
             return null;
 
         var address = await _addressService.GetAddressByIdAsync(order.BillingAddressId);
-        var paid = order.PaidDateUtc.HasValue || IsPaid(order)
+        var paidDate = order.PaidDateUtc.HasValue || IsPaid(order)
             ? FortnoxDocumentTexts.FormatDate(FortnoxHttpClient.ToSwedishDate(order.PaidDateUtc ?? DateTime.UtcNow))
             : string.Empty;
         var customerName = !string.IsNullOrWhiteSpace(address?.Company)
@@ -261,7 +261,7 @@ public class FortnoxInvoiceBuilder
             .Replace(FortnoxIntegrationDefaults.TagOrderNumber, order.CustomOrderNumber ?? order.Id.ToString(CultureInfo.InvariantCulture), StringComparison.InvariantCultureIgnoreCase)
             .Replace(FortnoxIntegrationDefaults.TagOrderId, order.Id.ToString(CultureInfo.InvariantCulture), StringComparison.InvariantCultureIgnoreCase)
             .Replace(FortnoxIntegrationDefaults.TagDate, FortnoxDocumentTexts.FormatDate(FortnoxHttpClient.ToSwedishDate(order.CreatedOnUtc)), StringComparison.InvariantCultureIgnoreCase)
-            .Replace(FortnoxIntegrationDefaults.TagPaid, paid, StringComparison.InvariantCultureIgnoreCase)
+            .Replace(FortnoxIntegrationDefaults.TagPaid, paidDate, StringComparison.InvariantCultureIgnoreCase)
             .Replace(FortnoxIntegrationDefaults.TagShop, store?.Name ?? string.Empty, StringComparison.InvariantCultureIgnoreCase)
             .Replace(FortnoxIntegrationDefaults.TagShipping, order.ShippingMethod ?? string.Empty, StringComparison.InvariantCultureIgnoreCase)
             .Replace(FortnoxIntegrationDefaults.TagEmail, address?.Email ?? string.Empty, StringComparison.InvariantCultureIgnoreCase)
@@ -280,7 +280,7 @@ public class FortnoxInvoiceBuilder
     public virtual async Task<VatDecision> DecideVatAsync(Order order, FortnoxIntegrationSettings settings, IList<string> warnings = null)
     {
         var taxAddress = await GetTaxAddressAsync(order);
-        var countryCode = await GetCountryCodeAsync(taxAddress) ?? "SE";
+        var countryCode = await GetCountryCodeAsync(taxAddress) ?? FortnoxIntegrationDefaults.SwedenCountryCode;
         var country = taxAddress?.CountryId is int countryId and > 0
             ? await _countryService.GetCountryByIdAsync(countryId)
             : null;
@@ -387,7 +387,7 @@ public class FortnoxInvoiceBuilder
             TaxMode.Net => false,
             _ => order.CustomerTaxDisplayType == TaxDisplayType.IncludingTax,
         };
-        var unit = Cut(string.IsNullOrWhiteSpace(settings.UnitCode) ? FortnoxIntegrationDefaults.DefaultUnit : settings.UnitCode, 20);
+        var unit = Cut(string.IsNullOrWhiteSpace(settings.UnitCode) ? FortnoxIntegrationDefaults.DefaultUnit : settings.UnitCode, FortnoxIntegrationDefaults.MaxUnitLength);
         var language = draft.Language;
         var rows = lines.Select(line =>
         {
@@ -403,7 +403,7 @@ public class FortnoxInvoiceBuilder
         }).ToList();
 
         var difference = draft.ExpectedTotal - SimulateTotal(rows, vatIncluded);
-        if (Math.Abs(difference) > 1.00m)
+        if (Math.Abs(difference) > FortnoxIntegrationDefaults.MaxAdjustment)
         {
             draft.Error = GetDifferenceError(draft.ExpectedTotal, difference, draft.CurrencyCode);
             draft.FailedStep = FortnoxLogType.Tax;
@@ -413,7 +413,7 @@ public class FortnoxInvoiceBuilder
 
         if (difference != 0)
         {
-            if (Math.Abs(difference) > 0.05m)
+            if (Math.Abs(difference) > FortnoxIntegrationDefaults.RoundingTolerance)
                 draft.Warnings.Add($"On an order total of {draft.ExpectedTotal} {draft.CurrencyCode} the rounding adjustment is {difference} {draft.CurrencyCode}.");
 
             rows.Add(ToRow(new LineDraft
@@ -458,14 +458,14 @@ public class FortnoxInvoiceBuilder
         var externalReference1 = $"{FortnoxIntegrationDefaults.ExternalReferencePrefix}{order.Id}";
         var externalReference2 = $"{FortnoxIntegrationDefaults.StoreReferencePrefix}{order.StoreId}";
         var yourReference = Cut(!string.IsNullOrWhiteSpace(billingAddress.Company) && !string.IsNullOrWhiteSpace(personName)
-            ? personName : customerName, 50);
+            ? personName : customerName, FortnoxIntegrationDefaults.MaxYourReferenceLength);
 
         string ValidateZipCode(string value)
         {
-            if (!string.IsNullOrWhiteSpace(value) && value.Trim().Length > 10)
-                draft.Warnings.Add($"Postal code {value.Trim()} is longer than {10} characters; only the first {10} characters are sent.");
+            if (!string.IsNullOrWhiteSpace(value) && value.Trim().Length > FortnoxIntegrationDefaults.MaxZipCodeLength)
+                draft.Warnings.Add($"Postal code {value.Trim()} is longer than {FortnoxIntegrationDefaults.MaxZipCodeLength} characters; only the first {FortnoxIntegrationDefaults.MaxZipCodeLength} characters are sent.");
 
-            return Cut(value, 10);
+            return Cut(value, FortnoxIntegrationDefaults.MaxZipCodeLength);
         }
 
         var bill = new FortnoxInvoice
@@ -489,15 +489,15 @@ public class FortnoxInvoiceBuilder
             Language = FortnoxDocumentTexts.ToFortnoxLanguage(language),
             Currency = draft.CurrencyCode,
             VATIncluded = vatIncluded,
-            YourOrderNumber = Cut(order.CustomOrderNumber ?? order.Id.ToString(CultureInfo.InvariantCulture), 75),
+            YourOrderNumber = Cut(order.CustomOrderNumber ?? order.Id.ToString(CultureInfo.InvariantCulture), FortnoxIntegrationDefaults.MaxYourOrderNumberLength),
             YourReference = yourReference,
-            OurReference = Cut(settings.OurReference, 50),
-            Remarks = Cut(remarks, 1024),
+            OurReference = Cut(settings.OurReference, FortnoxIntegrationDefaults.MaxOurReferenceLength),
+            Remarks = Cut(remarks, FortnoxIntegrationDefaults.MaxRemarksLength),
             Comments = Cut(comments, 1024),
             TermsOfPayment = Cut(termsOfPayment, 50),
             PrintTemplate = Cut(settings.PrintTemplate, 50),
-            ExternalInvoiceReference1 = Cut(externalReference1, 80),
-            ExternalInvoiceReference2 = Cut(externalReference2, 80),
+            ExternalInvoiceReference1 = Cut(externalReference1, FortnoxIntegrationDefaults.MaxExternalReferenceLength),
+            ExternalInvoiceReference2 = Cut(externalReference2, FortnoxIntegrationDefaults.MaxExternalReferenceLength),
             EmailInformation = !string.IsNullOrWhiteSpace(email)
                 ? new FortnoxEmailInformation { EmailAddressTo = email } : null,
             InvoiceRows = rows,
@@ -565,7 +565,7 @@ public class FortnoxInvoiceBuilder
         if (decision.AllowForeignRates)
         {
             var foreignRate = Math.Round(rate, 0, MidpointRounding.AwayFromZero);
-            if (foreignRate is < 0 or > 27)
+            if (foreignRate is < 0 or > FortnoxIntegrationDefaults.MaxEuVatRate)
                 return (rate, $"VAT rate {rate:0.####} is outside 0-27.");
 
             return Math.Abs(foreignRate - rate) <= 0.01m
@@ -573,16 +573,16 @@ public class FortnoxInvoiceBuilder
                 : (rate, $"VAT rate {rate:0.####} is not a whole percentage. Only VATType:FFAM accepts foreign VAT percentages.");
         }
 
-        var exact = FortnoxIntegrationDefaults.SwedishVatRates
+        var nearestSwedishRate = FortnoxIntegrationDefaults.SwedishVatRates
             .OrderBy(candidate => Math.Abs(candidate - rate))
             .First();
-        if (Math.Abs(exact - rate) > 0.5m)
+        if (Math.Abs(nearestSwedishRate - rate) > 0.5m)
         {
             return (rate,
                 $"VAT rate {rate:0.####} is not one of 0, 6, 12, or 25. VATType:{decision.VatType} requires a whole Swedish VAT percentage. Accepted values: {string.Join(", ", FortnoxIntegrationDefaults.SwedishVatRates.Select(item => item.ToString("0.####", CultureInfo.InvariantCulture)))}.");
         }
 
-        return (exact, null);
+        return (nearestSwedishRate, null);
     }
 
     protected static void AddSplitDiscount(List<LineDraft> lines, string name, string language, decimal discountExclTax, decimal discountInclTax)
@@ -610,14 +610,14 @@ public class FortnoxInvoiceBuilder
         {
             var isLast = index == groups.Count - 1;
             var share = groups[index].Base / totalBase;
-            var item = isLast ? remaining : Round2(discountInclTax * share);
-            var excl = Round2(item * 100m / (100m + groups[index].Rate));
-            remaining -= item;
+            var groupDiscountInclTax = isLast ? remaining : Round2(discountInclTax * share);
+            var groupDiscountExclTax = Round2(groupDiscountInclTax * 100m / (100m + groups[index].Rate));
+            remaining -= groupDiscountInclTax;
             lines.Add(new LineDraft
             {
                 Description = name + " - " + FortnoxDocumentTexts.FormatRate(language, groups[index].Rate) + " moms",
-                AmountExclTax = -excl,
-                AmountInclTax = -item,
+                AmountExclTax = -groupDiscountExclTax,
+                AmountInclTax = -groupDiscountInclTax,
                 Rate = groups[index].Rate,
             });
         }
@@ -674,13 +674,13 @@ public class FortnoxInvoiceBuilder
             if (string.IsNullOrWhiteSpace(productName))
                 productName = product.Name;
             var attributes = ToPlainText(item.AttributeDescription).Replace("\n", ", ");
-            var @internal = await _productService.FormatSkuAsync(product, item.AttributesXml);
+            var sku = await _productService.FormatSkuAsync(product, item.AttributesXml);
             var description = string.IsNullOrWhiteSpace(attributes)
                 ? productName.Trim()
                 : productName.Trim() + ", " + attributes;
 
-            if (settings.ItemSyncMode == ItemSyncMode.CustomLines && !string.IsNullOrWhiteSpace(@internal))
-                description += $" ({FortnoxDocumentTexts.Format(language, FortnoxDocumentTexts.ArticleNumber, @internal.Trim())})";
+            if (settings.ItemSyncMode == ItemSyncMode.CustomLines && !string.IsNullOrWhiteSpace(sku))
+                description += $" ({FortnoxDocumentTexts.Format(language, FortnoxDocumentTexts.ArticleNumber, sku.Trim())})";
 
             var line = new LineDraft
             {
@@ -698,8 +698,8 @@ public class FortnoxInvoiceBuilder
                 var articleNumber = await GetArticleNumberAsync(settings, product, item.AttributesXml);
                 if (string.IsNullOrWhiteSpace(articleNumber))
                     draft.Warnings.Add($"Produkten {product.Name} saknar identifierare enligt vald artikelnyckel {settings.ProductKey}.");
-                else if (articleNumber.Length > 50)
-                    draft.Warnings.Add($"Artikelnumret {articleNumber} är längre än Fortnox maximala längd 50.");
+                else if (articleNumber.Length > FortnoxIntegrationDefaults.MaxArticleNumberLength)
+                    draft.Warnings.Add($"Artikelnumret {articleNumber} är längre än Fortnox maximala längd {FortnoxIntegrationDefaults.MaxArticleNumberLength}.");
                 else
                 {
                     var ean = (await _productService.FormatGtinAsync(product, item.AttributesXml))?.Trim();
@@ -707,34 +707,34 @@ public class FortnoxInvoiceBuilder
                     line.Candidate = new FortnoxArticleCandidate
                     {
                         ArticleNumber = articleNumber,
-                        Description = Cut(productName, 200),
+                        Description = Cut(productName, FortnoxIntegrationDefaults.MaxArticleDescriptionLength),
                         Type = settings.SalesType == SalesType.Goods && product.IsShipEnabled
                             ? FortnoxIntegrationDefaults.ArticleTypeStock
                             : FortnoxIntegrationDefaults.ArticleTypeService,
                         Vat = goodsRate.Rate,
                         SalesPrice = Round2(price),
-                        Ean = !string.IsNullOrWhiteSpace(ean) && ean.All(char.IsDigit) && new[] { 8, 12, 13, 14 }.Contains(ean.Length) && ean.Length <= 30 ? ean : null,
+                        Ean = !string.IsNullOrWhiteSpace(ean) && ean.All(char.IsDigit) && new[] { 8, 12, 13, 14 }.Contains(ean.Length) && ean.Length <= FortnoxIntegrationDefaults.MaxEanLength ? ean : null,
                     };
                 }
             }
         }
 
-        var mathItemsExcl = order.OrderSubtotalExclTax - goodsAmount;
-        var mathItemsIncl = order.OrderSubtotalInclTax - goodsAmountInclTax;
-        if (Round2(mathItemsExcl) != 0 || Round2(mathItemsIncl) != 0)
+        var checkoutAttributesExclTax = order.OrderSubtotalExclTax - goodsAmount;
+        var checkoutAttributesInclTax = order.OrderSubtotalInclTax - goodsAmountInclTax;
+        if (Round2(checkoutAttributesExclTax) != 0 || Round2(checkoutAttributesInclTax) != 0)
         {
-            var giftRate = GetRate(mathItemsExcl, mathItemsIncl);
-            if (!string.IsNullOrEmpty(giftRate.Error))
-                return SetError(FortnoxDocumentTexts.Get(language, FortnoxDocumentTexts.CheckoutAttributes) + ": " + giftRate.Error, FortnoxLogType.Tax);
+            var checkoutAttributesRate = GetRate(checkoutAttributesExclTax, checkoutAttributesInclTax);
+            if (!string.IsNullOrEmpty(checkoutAttributesRate.Error))
+                return SetError(FortnoxDocumentTexts.Get(language, FortnoxDocumentTexts.CheckoutAttributes) + ": " + checkoutAttributesRate.Error, FortnoxLogType.Tax);
 
             var attributes = ToPlainText(order.CheckoutAttributeDescription).Replace("\n", ", ");
-            var giftName = FortnoxDocumentTexts.Get(language, FortnoxDocumentTexts.CheckoutAttributes);
+            var checkoutAttributesName = FortnoxDocumentTexts.Get(language, FortnoxDocumentTexts.CheckoutAttributes);
             lines.Add(new LineDraft
             {
-                Description = string.IsNullOrWhiteSpace(attributes) ? giftName : giftName + ": " + attributes,
-                AmountExclTax = mathItemsExcl,
-                AmountInclTax = mathItemsIncl,
-                Rate = giftRate.Rate,
+                Description = string.IsNullOrWhiteSpace(attributes) ? checkoutAttributesName : checkoutAttributesName + ": " + attributes,
+                AmountExclTax = checkoutAttributesExclTax,
+                AmountInclTax = checkoutAttributesInclTax,
+                Rate = checkoutAttributesRate.Rate,
                 IsGoods = true,
             });
         }
@@ -778,22 +778,22 @@ public class FortnoxInvoiceBuilder
         if (Round2(order.OrderDiscount) != 0)
         {
             var goodsRates = lines.Where(line => line.IsGoods).GroupBy(line => line.Rate).ToList();
-            var voucherDiscount = order.OrderDiscount;
+            var orderDiscountExclTax = order.OrderDiscount;
             if (goodsRates.Count == 1)
             {
-                voucherDiscount = Round2(order.OrderDiscount * 100m / (100m + goodsRates[0].Key));
+                orderDiscountExclTax = Round2(order.OrderDiscount * 100m / (100m + goodsRates[0].Key));
             }
             else if (goodsRates.Count > 1)
             {
                 var totalBase = goodsRates.Sum(group => group.Sum(line => line.AmountInclTax));
-                voucherDiscount = totalBase > 0
+                orderDiscountExclTax = totalBase > 0
                     ? Round2(goodsRates.Sum(group => order.OrderDiscount * group.Sum(line => line.AmountInclTax) / totalBase * 100m / (100m + group.Key)))
                     : order.OrderDiscount;
             }
 
             AddSplitDiscount(lines, FortnoxDocumentTexts.Get(language, FortnoxDocumentTexts.OrderDiscount),
                 language,
-                decision.IsVatFree ? order.OrderDiscount : voucherDiscount,
+                decision.IsVatFree ? order.OrderDiscount : orderDiscountExclTax,
                 order.OrderDiscount);
         }
 
@@ -803,12 +803,12 @@ public class FortnoxInvoiceBuilder
                 continue;
 
             var giftCard = await _giftCardService.GetGiftCardByIdAsync(history.GiftCardId);
-            var voucherName = FortnoxDocumentTexts.Get(language, FortnoxDocumentTexts.GiftCard);
+            var giftCardName = FortnoxDocumentTexts.Get(language, FortnoxDocumentTexts.GiftCard);
             lines.Add(new LineDraft
             {
                 Description = string.IsNullOrWhiteSpace(giftCard?.GiftCardCouponCode)
-                    ? voucherName
-                    : voucherName + " " + giftCard.GiftCardCouponCode,
+                    ? giftCardName
+                    : giftCardName + " " + giftCard.GiftCardCouponCode,
                 AmountExclTax = -history.UsedValue,
                 AmountInclTax = -history.UsedValue,
                 Rate = 0,
@@ -860,7 +860,7 @@ public class FortnoxInvoiceBuilder
 
         return new FortnoxInvoiceRow
         {
-            Description = CommonHelper.EnsureMaximumLength(string.IsNullOrWhiteSpace(line.Description) ? "Item" : line.Description.Trim(), 255),
+            Description = CommonHelper.EnsureMaximumLength(string.IsNullOrWhiteSpace(line.Description) ? "Item" : line.Description.Trim(), FortnoxIntegrationDefaults.MaxRowDescriptionLength),
             DeliveredQuantity = FormatQuantity(quantity),
             Price = Round2(amount / quantity),
             VAT = (int)Math.Round(vat, 0, MidpointRounding.AwayFromZero),
@@ -883,7 +883,7 @@ public class FortnoxInvoiceBuilder
     }
 
     protected static string GetDifferenceError(decimal orderTotal, decimal difference, string currencyCode) =>
-        $"nopCommerce total is {orderTotal} {currencyCode}; the converted invoice rows differ by {difference} {currencyCode} (tolerance {1.00m})."
+        $"nopCommerce total is {orderTotal} {currencyCode}; the converted invoice rows differ by {difference} {currencyCode} (tolerance {FortnoxIntegrationDefaults.MaxAdjustment})."
         + " Verify the billing address, VAT number, and saved nopCommerce rates.";
 
     public virtual async Task<FortnoxCustomer> PrepareCustomerAsync(Order order, FortnoxIntegrationSettings settings, FortnoxInvoiceDraft draft, bool collective)
@@ -927,7 +927,7 @@ public class FortnoxInvoiceBuilder
             VATNumber = string.IsNullOrEmpty(vatNumber) ? null : Cut(vatNumber, 50),
             Address1 = Cut(billingAddress?.Address1, 1024),
             Address2 = Cut(billingAddress?.Address2, 1024),
-            ZipCode = Cut(billingAddress?.ZipPostalCode, 10),
+            ZipCode = Cut(billingAddress?.ZipPostalCode, FortnoxIntegrationDefaults.MaxZipCodeLength),
             City = Cut(billingAddress?.City, 1024),
             CountryCode = await GetCountryCodeAsync(billingAddress) ?? draft.CountryCode,
             Email = Cut(draft.CustomerEmail, 1024),
@@ -938,7 +938,7 @@ public class FortnoxInvoiceBuilder
                 ? shippingAddress.Company : shippingAddress.FirstName + " " + shippingAddress.LastName, 1024),
             DeliveryAddress1 = Cut(shippingAddress?.Address1, 1024),
             DeliveryAddress2 = Cut(shippingAddress?.Address2, 1024),
-            DeliveryZipCode = Cut(shippingAddress?.ZipPostalCode, 10),
+            DeliveryZipCode = Cut(shippingAddress?.ZipPostalCode, FortnoxIntegrationDefaults.MaxZipCodeLength),
             DeliveryCity = Cut(shippingAddress?.City, 1024),
             DeliveryCountryCode = shippingAddress is null ? null : await GetCountryCodeAsync(shippingAddress),
             Comments = Cut("SYSTEMGEN: nopCommerce-KundID: " + order.CustomerId, 1024),
@@ -947,7 +947,7 @@ public class FortnoxInvoiceBuilder
 
     public virtual List<FortnoxInvoiceRow> BuildCreditRows(FortnoxInvoice invoice, decimal amount, string unit)
     {
-        var language = string.Equals(invoice.Language, FortnoxIntegrationDefaults.SwedishCode, StringComparison.InvariantCultureIgnoreCase) ? "SV" : "EN";
+        var language = string.Equals(invoice.Language, FortnoxIntegrationDefaults.SwedishCode, StringComparison.InvariantCultureIgnoreCase) ? FortnoxIntegrationDefaults.SwedishCode : FortnoxIntegrationDefaults.EnglishCode;
         var vatIncluded = invoice.VATIncluded == true;
         var total = Round2(amount);
         var rows = new List<FortnoxInvoiceRow>();

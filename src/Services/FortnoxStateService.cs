@@ -119,7 +119,7 @@ public partial class FortnoxStateService : IFortnoxStateService
         {
             StoreId = 0,
             Name = FortnoxStateNames.ImportedFromSettings,
-            Value = 101.ToString(),
+            Value = PluginLog.ReleaseVersion.ToString(),
             UpdatedOnUtc = DateTime.UtcNow
         });
     }
