@@ -18,7 +18,7 @@ public class FortnoxLenientIntConverter : JsonConverter<int?>
         {
             Newtonsoft.Json.Linq.JTokenType.Integer => token.Value<int>(),
             Newtonsoft.Json.Linq.JTokenType.Float => (int)Math.Round(token.Value<decimal>(), MidpointRounding.AwayFromZero),
-            Newtonsoft.Json.Linq.JTokenType.String when decimal.TryParse(token.Value<string>(), NumberStyles.Number, CultureInfo.InvariantCulture, out var d) => (int)Math.Round(d, MidpointRounding.AwayFromZero),
+            Newtonsoft.Json.Linq.JTokenType.String when decimal.TryParse(token.Value<string>(), NumberStyles.Number, CultureInfo.InvariantCulture, out var number) => (int)Math.Round(number, MidpointRounding.AwayFromZero),
             _ => null
         };
     }
@@ -41,7 +41,7 @@ public class FortnoxLenientDecimalConverter : JsonConverter<decimal?>
         return token.Type switch
         {
             Newtonsoft.Json.Linq.JTokenType.Integer or Newtonsoft.Json.Linq.JTokenType.Float => token.Value<decimal>(),
-            Newtonsoft.Json.Linq.JTokenType.String when decimal.TryParse(token.Value<string>(), NumberStyles.Number, CultureInfo.InvariantCulture, out var d) => d,
+            Newtonsoft.Json.Linq.JTokenType.String when decimal.TryParse(token.Value<string>(), NumberStyles.Number, CultureInfo.InvariantCulture, out var number) => number,
             _ => null
         };
     }
@@ -70,12 +70,12 @@ public class FortnoxLenientBoolConverter : JsonConverter<bool?>
             case Newtonsoft.Json.Linq.JTokenType.Integer:
                 return token.Value<long>() != 0;
             case Newtonsoft.Json.Linq.JTokenType.String:
-                var s = token.Value<string>()?.Trim();
-                if (bool.TryParse(s, out var b))
-                    return b;
-                if (s == "Y")
+                var text = token.Value<string>()?.Trim();
+                if (bool.TryParse(text, out var parsed))
+                    return parsed;
+                if (text == "Y")
                     return true;
-                if (s == "N")
+                if (text == "N")
                     return false;
                 return null;
         }

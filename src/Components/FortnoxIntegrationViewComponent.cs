@@ -24,7 +24,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Components;
 [ViewComponent(Name = "FortnoxIntegration")]
 public class FortnoxIntegrationViewComponent : NopViewComponent
 {
-    private readonly ZENDATRALogger _zendatra_logger;
+    private readonly ZENDATRALogger _zendatraLogger;
     private readonly FortnoxModelFactory _modelFactory;
     private readonly IFortnoxIntegrationService _integrationService;
     private readonly IFortnoxLogService _logService;
@@ -50,7 +50,7 @@ public class FortnoxIntegrationViewComponent : NopViewComponent
         IStoreService storeService,
         IWorkContext workContext)
     {
-        _zendatra_logger = zendatraLogger;
+        _zendatraLogger = zendatraLogger;
         _modelFactory = modelFactory;
         _integrationService = fortnoxIntegrationService;
         _logService = logService;
@@ -87,7 +87,7 @@ public class FortnoxIntegrationViewComponent : NopViewComponent
         catch (Exception ex)
         {
             if (settings.showDebugInfo)
-                await _zendatra_logger.LogMessageAsync($"Fortnox - couldn't load buttons for order {order.Id}: {ex.Message}");
+                await _zendatraLogger.LogMessageAsync($"Fortnox - couldn't load buttons for order {order.Id}: {ex.Message}");
         }
 
         return Content(string.Empty);
@@ -163,7 +163,7 @@ public class FortnoxIntegrationViewComponent : NopViewComponent
         catch (Exception ex)
         {
             if (settings.showDebugInfo)
-                await _zendatra_logger.LogMessageAsync($"Fortnox - couldn't load order sync block for order {order.Id}: {ex.Message}");
+                await _zendatraLogger.LogMessageAsync($"Fortnox - couldn't load order sync block for order {order.Id}: {ex.Message}");
         }
 
         return Content(string.Empty);

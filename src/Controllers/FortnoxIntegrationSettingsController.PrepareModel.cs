@@ -20,7 +20,7 @@ public partial class FortnoxIntegrationSettingsController : BaseAdminController
         var globalSettings = storeScope <= 0 ?
             settings :
             await _settingService.LoadSettingAsync<FortnoxIntegrationSettings>();
-        var noneLocalizationKey = await _localizationService.GetResourceAsync("Plugins.MelveVo.Fortnox.Admin.NoneValue");
+        var noneText = await _localizationService.GetResourceAsync("Plugins.MelveVo.Fortnox.Admin.NoneValue");
         var noListsOptionText = await _localizationService.GetResourceAsync("Plugins.MelveVo.Fortnox.Admin.NoListsOption");
         var connected = _fortnoxIntegrationService.IsConnected(settings);
 
@@ -161,10 +161,10 @@ public partial class FortnoxIntegrationSettingsController : BaseAdminController
         }
 
         AddMissingOption(model.AvailablePrintTemplates, settings.PrintTemplate);
-        model.AvailablePrintTemplates.Insert(0, new SelectListItem(noneLocalizationKey, string.Empty));
+        model.AvailablePrintTemplates.Insert(0, new SelectListItem(noneText, string.Empty));
         AddMissingOption(model.AvailableTermsOfPayments, settings.TermsOfPaymentPaid);
         AddMissingOption(model.AvailableTermsOfPayments, settings.TermsOfPaymentUnpaid);
-        model.AvailableTermsOfPayments.Insert(0, new SelectListItem(noneLocalizationKey, string.Empty));
+        model.AvailableTermsOfPayments.Insert(0, new SelectListItem(noneText, string.Empty));
         AddMissingOption(model.AvailableModesOfPayments, settings.DefaultModeOfPayment);
         model.AvailableModesOfPayments.Insert(0, new SelectListItem(noListsOptionText, string.Empty));
 

@@ -54,11 +54,11 @@ public partial class FortnoxIntegrationSettingsController : BaseAdminController
         settings.TermsOfPaymentPaid = model.TermsOfPaymentPaid?.Trim() ?? string.Empty;
         settings.TermsOfPaymentUnpaid = model.TermsOfPaymentUnpaid?.Trim() ?? string.Empty;
         settings.PaymentTermDays = Math.Clamp(model.PaymentTermDays, 0, 365);
-        settings.OurReference = CommonHelper.EnsureMaximumLength(model.OurReference?.Trim() ?? string.Empty, 50);
-        settings.InvoiceRemarksPaid = CommonHelper.EnsureMaximumLength(model.InvoiceRemarksPaid?.Trim() ?? string.Empty, 1024);
-        settings.InvoiceRemarksUnpaid = CommonHelper.EnsureMaximumLength(model.InvoiceRemarksUnpaid?.Trim() ?? string.Empty, 1024);
+        settings.OurReference = CommonHelper.EnsureMaximumLength(model.OurReference?.Trim() ?? string.Empty, FortnoxIntegrationDefaults.MaxOurReferenceLength);
+        settings.InvoiceRemarksPaid = CommonHelper.EnsureMaximumLength(model.InvoiceRemarksPaid?.Trim() ?? string.Empty, FortnoxIntegrationDefaults.MaxRemarksLength);
+        settings.InvoiceRemarksUnpaid = CommonHelper.EnsureMaximumLength(model.InvoiceRemarksUnpaid?.Trim() ?? string.Empty, FortnoxIntegrationDefaults.MaxRemarksLength);
         settings.InvoiceComments = CommonHelper.EnsureMaximumLength(model.InvoiceComments?.Trim() ?? string.Empty, 1024);
-        settings.UnitCode = CommonHelper.EnsureMaximumLength(string.IsNullOrWhiteSpace(model.UnitCode) ? FortnoxIntegrationDefaults.DefaultUnit : model.UnitCode.Trim(), 20);
+        settings.UnitCode = CommonHelper.EnsureMaximumLength(string.IsNullOrWhiteSpace(model.UnitCode) ? FortnoxIntegrationDefaults.DefaultUnit : model.UnitCode.Trim(), FortnoxIntegrationDefaults.MaxUnitLength);
         settings.CustomerMode = ToEnumOrDefault(model.CustomerModeId, CustomerMode.CollectiveCustomer);
         settings.CollectiveCustomerNumberPrefix = (string.IsNullOrWhiteSpace(model.CollectiveCustomerNumberPrefix) ? FortnoxIntegrationDefaults.DefaultCollectiveCustomerNumberPrefix : model.CollectiveCustomerNumberPrefix.Trim());
         settings.CustomerNumberPrefix = model.CustomerNumberPrefix?.Trim() ?? string.Empty;

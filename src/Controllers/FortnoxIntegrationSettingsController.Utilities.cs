@@ -31,7 +31,7 @@ public partial class FortnoxIntegrationSettingsController : BaseAdminController
             return warnings;
         }
 
-        if (settings.RefreshTokenIssuedOnUtc is { } refreshIssued && refreshIssued.AddDays(40) < DateTime.UtcNow)
+        if (settings.RefreshTokenIssuedOnUtc is { } refreshIssued && refreshIssued.AddDays(FortnoxIntegrationDefaults.RefreshTokenWarningDays) < DateTime.UtcNow)
         {
             await AddWarningAsync(Constants.Resources.ConnectionRefreshTokenLikelyExpired, refreshIssued.ToString("u"));
         }

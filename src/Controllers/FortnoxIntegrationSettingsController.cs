@@ -171,7 +171,7 @@ public partial class FortnoxIntegrationSettingsController : BaseAdminController
 
         string state = FortnoxHttpClient.CreateState();
         string codeVerifier = settings.UsePkce ? FortnoxHttpClient.CreateCodeVerifier() : string.Empty;
-        await _genericAttributeService.SaveAttributeAsync((await _workContext.GetCurrentCustomerAsync()), FortnoxIntegrationDefaults.OAuthStateAttribute, $"{state}|{storeScope}|{System.DateTime.UtcNow.Ticks}|{codeVerifier}");
+        await _genericAttributeService.SaveAttributeAsync(await _workContext.GetCurrentCustomerAsync(), FortnoxIntegrationDefaults.OAuthStateAttribute, $"{state}|{storeScope}|{DateTime.UtcNow.Ticks}|{codeVerifier}");
         string url = FortnoxHttpClient.BuildAuthorizationUrl(settings.ClientId, _fortnoxIntegrationService.GetRedirectUri(store), string.IsNullOrWhiteSpace(settings.Scopes) ? FortnoxIntegrationDefaults.DefaultScopes : settings.Scopes, state, settings.UseServiceAccount, settings.UsePkce ? FortnoxHttpClient.ComputeCodeChallenge(codeVerifier) : null);
         return Redirect(url);
     }
@@ -185,7 +185,7 @@ public partial class FortnoxIntegrationSettingsController : BaseAdminController
         if (!string.IsNullOrWhiteSpace(error))
         {
             string errorMessage = string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.FortnoxIntegration.Fields.AuthorizationFailed"), error);
-            if (string.Equals(error, "unauthorized_client", System.StringComparison.InvariantCultureIgnoreCase))
+            if (string.Equals(error, "unauthorized_client", StringComparison.InvariantCultureIgnoreCase))
             {
                 errorMessage += " " + await _localizationService.GetResourceAsync("Plugins.MelveVo.FortnoxIntegration.Errors.RegistrationScopesHint");
             }
@@ -194,7 +194,7 @@ public partial class FortnoxIntegrationSettingsController : BaseAdminController
         }
 
         string[] parts = (savedState ?? string.Empty).Split('|');
-        if (parts.Length != 4 || string.IsNullOrWhiteSpace(state) || !string.Equals(parts[0], state, System.StringComparison.Ordinal) || !int.TryParse(parts[1], out int storeScope) || !System.Int64.TryParse(parts[2], out long issuedTicks) || System.DateTime.UtcNow - new System.DateTime(issuedTicks, System.DateTimeKind.Utc) > FortnoxIntegrationDefaults.AuthorizationStateLifetime || string.IsNullOrWhiteSpace(code))
+        if (parts.Length != 4 || string.IsNullOrWhiteSpace(state) || !string.Equals(parts[0], state, StringComparison.Ordinal) || !int.TryParse(parts[1], out int storeScope) || !long.TryParse(parts[2], out long issuedTicks) || DateTime.UtcNow - new DateTime(issuedTicks, DateTimeKind.Utc) > FortnoxIntegrationDefaults.AuthorizationStateLifetime || string.IsNullOrWhiteSpace(code))
         {
             _notificationService.ErrorNotification(await _localizationService.GetResourceAsync("Plugins.MelveVo.FortnoxIntegration.Fields.AuthorizationStateInvalid"));
             return BackToConfiguration();
@@ -218,7 +218,7 @@ public partial class FortnoxIntegrationSettingsController : BaseAdminController
                 _notificationService.ErrorNotification(string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.FortnoxIntegration.Fields.ConnectionFailed"), errorDetail));
             }
         }
-        catch (System.Exception exception)
+        catch (Exception exception)
         {
             await _notificationService.ErrorNotificationAsync(exception);
         }

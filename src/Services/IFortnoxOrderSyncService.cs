@@ -28,7 +28,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Services
 
         Task<FortnoxOrderSync> GetByIdAsync(int id);
 
-        Task UpdateAsync(FortnoxOrderSync @record);
+        Task UpdateAsync(FortnoxOrderSync record);
 
         Task<IPagedList<FortnoxOrderSync>> SearchAsync(int? storeId = null, int? statusId = null, int? paymentStatusId = null, int? orderId = null, string invoiceText = null, int pageIndex = 0, int pageSize = int.MaxValue);
 
