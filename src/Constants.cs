@@ -30,7 +30,7 @@ public static class Constants
     /// </summary>
     public static class Routes
     {
-        public const string Plugin = "MelveVo.FortnoxIntegration.Admin.Menu.Plugin";
+        public const string MenuSystemName = "MelveVo.FortnoxIntegration.Admin.Menu.Plugin";
         public const string Configure = "/Admin/FortnoxIntegrationSettings/Configure";
         public const string Log = "/Admin/FortnoxIntegrationLog/List";
         public const string TaxMapping = "/Admin/FortnoxIntegrationTaxMapping/List";

@@ -70,7 +70,7 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
         {
             Title = await _localizationService.GetResourceAsync("Plugins.MelveVo.FortnoxIntegration.Admin.Menu.Plugin"),
             Visible = true,
-            SystemName = Constants.Routes.Plugin,
+            SystemName = Constants.Routes.MenuSystemName,
             IconClass = "fa fa-circle-o"
         };
 

@@ -55,7 +55,7 @@ namespace MelveVo.Plugin.Misc.FortnoxIntegration.Models
         /// </summary>
         public int DocumentTypeId { get; set; }
 
-        /// <summary>Nop payment status id.</summary>
+        /// <summary>Fortnox payment status id (FortnoxPaymentStatus).</summary>
         public int PaymentStatusId { get; set; }
         [NopResourceDisplayName("Admin.MelveVo.Plugin.Misc.FortnoxIntegration.Sync.PaymentStatus")]
         public string PaymentStatus { get; set; }
