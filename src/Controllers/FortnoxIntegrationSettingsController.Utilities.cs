@@ -17,7 +17,6 @@ using Nop.Services.Stores;
 using Nop.Web.Areas.Admin.Controllers;
 using Nop.Web.Framework.Controllers;
 using Nop.Web.Framework.Mvc.Filters;
-using Nop.Web.Framework.Validators;
 
 namespace MelveVo.Plugin.Misc.FortnoxIntegration.Controllers;
 

@@ -28,7 +28,6 @@ using Nop.Services.Orders;
 using Nop.Services.Plugins;
 using Nop.Services.ScheduleTasks;
 using Nop.Services.Security;
-using Nop.Services.Seo;
 using Nop.Services.Shipping;
 using Nop.Services.Tax;
 
